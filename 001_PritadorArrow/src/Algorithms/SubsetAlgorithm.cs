@@ -1,0 +1,65 @@
+using Apache.Arrow;
+
+namespace Pritador.Arrow.Algorithms;
+
+public enum SubsetKind
+{
+    Count,
+    Percent
+}
+
+public enum SubsetDirection
+{
+    Top,
+    Bottom
+}
+
+public static class SubsetAlgorithm
+{
+    /// <summary>
+    /// Create an array based on the length we want to take
+    /// </summary>
+    public static TArray Subset<TArray>(this TArray array, Subset skip, Subset take, SubsetDirection direction = SubsetDirection.Top)
+        where TArray : class, IArrowArray
+    {
+        // Both counts and percentages round up. For example, 25 percent of 10 rows gives 3 rows.
+        int CalculateOffset(Subset subset, int length) => subset.Kind == SubsetKind.Count
+            ? (int)Math.Ceiling(subset.Value)
+            : subset.Kind == SubsetKind.Percent
+                ? (int)Math.Ceiling(length * subset.Value / 100d)
+                : 0;
+
+        var length = array.Length;
+
+        var takeLength = CalculateOffset(take, length);
+        var skipLength = CalculateOffset(skip, length);
+
+        // For Bottom, the slice ends skipLength before the end. For example, with length 10, skip
+        // 2 and take 3, the offset is 5 and the limit is 8, giving rows 5 to 7.
+        var offset = direction == SubsetDirection.Top ? skipLength : array.Length - (skipLength + takeLength);
+
+        var limit = direction == SubsetDirection.Top ? skipLength + takeLength : length - skipLength;
+
+        return array.Subset(offset, limit - offset);
+    }
+
+    /// <summary>
+    /// Subset the Array based on the length we want to take
+    /// </summary>
+    public static TArray Subset<TArray>(this TArray array, int offset, int length)
+        where TArray : class, IArrowArray
+    {
+        // When the whole array is asked for, the same instance is returned without copying.
+        if (offset == 0 && length == array.Length)
+            return array;
+
+        var builder = array.BuilderOf();
+
+        // Values are copied one at a time into a new builder, so the result does not share buffers
+        // with the source.
+        for (var i = offset; i < offset + length; i++)
+            array.AppendTo(i, builder);
+
+        return builder.Build().Cast<TArray>();
+    }
+}

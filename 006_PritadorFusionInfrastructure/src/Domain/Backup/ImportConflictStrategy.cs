@@ -1,0 +1,11 @@
+namespace Pritador.Fusion.Infrastructure.Domain.Backup;
+
+/// <summary>
+/// Unspecified is the default and means no strategy was chosen.
+/// </summary>
+public enum ImportConflictStrategy
+{
+    Unspecified,
+    Replace,
+    CreateNew
+}

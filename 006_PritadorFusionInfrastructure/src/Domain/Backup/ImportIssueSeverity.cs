@@ -1,0 +1,11 @@
+namespace Pritador.Fusion.Infrastructure.Domain.Backup;
+
+/// <summary>
+/// Only Error makes ImportResult.Succeeded false.
+/// </summary>
+public enum ImportIssueSeverity
+{
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,10 @@
+namespace Pritador.Fusion.Infrastructure.Domain;
+
+/// <summary>
+/// Unlicensed means the update was refused for licensing reasons.
+/// </summary>
+public enum DashboardUpdateStatus
+{
+    Success,
+    Unlicensed
+}

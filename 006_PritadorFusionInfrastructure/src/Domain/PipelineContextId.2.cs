@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+using Orleans;
+
+namespace Pritador.Fusion.Infrastructure.Domain;
+
+/// <summary>
+/// Uniquely identifies a runtime context by its position in the execution hierarchy.
+/// OperatorId is null for job and pipeline contexts.
+/// </summary>
+[GenerateSerializer]
+public record struct PipelineContextId(
+    System.Guid JobId,
+    System.Guid PipelineId,
+    System.Guid? OperatorId
+);

@@ -1,0 +1,9 @@
+using Orleans;
+
+namespace Pritador.Fusion.Infrastructure.Domain
+{
+    [GenerateSerializer]
+    public class Preferences
+    {
+    }
+}

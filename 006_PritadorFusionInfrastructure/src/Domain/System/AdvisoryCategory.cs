@@ -1,0 +1,11 @@
+namespace Pritador.Fusion.Infrastructure.Domain.System;
+
+/// <summary>
+/// Groups advisories by subject; the order sets the stored values.
+/// </summary>
+public enum AdvisoryCategory
+{
+    Information,
+    Security,
+    Performance
+}

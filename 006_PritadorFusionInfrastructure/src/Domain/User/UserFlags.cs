@@ -1,0 +1,11 @@
+namespace Pritador.Fusion.Infrastructure.Domain.User;
+
+/// <summary>
+/// Bit flags, so a user can be both disabled and administrator; zero means neither flag is set.
+/// </summary>
+[Flags]
+public enum UserFlags
+{
+    Disabled = 0x0001,
+    Administrator = 0x0002
+}

@@ -1,0 +1,37 @@
+using Pritador.Fusion.Infrastructure.Domain;
+using Orleans;
+using Orleans.Concurrency;
+
+namespace Pritador.Fusion.Infrastructure.Grains;
+
+/// <summary>
+/// All calls interleave, so reads and acknowledgements can run while a dispatch awaits.
+/// </summary>
+public interface IAlertManagerGrain : IGrainWithGuidKey
+{
+    /// <summary>
+    /// A null cutoff returns the index without a time limit.
+    /// </summary>
+    [AlwaysInterleave]
+    [ReadOnly]
+    Task<Immutable<AlertIndex>> GetIndexAsync(DateTime? cutoff, CancellationToken cancellationToken);
+
+    [AlwaysInterleave]
+    Task DispatchAsync(Immutable<Alert> alert, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Acknowledges alerts up to the cutoff time.
+    /// </summary>
+    [AlwaysInterleave]
+    Task AcknowledgeAllAsync(DateTime cutoff, CancellationToken cancellationToken);
+
+    [AlwaysInterleave]
+    Task AcknowledgeAsync(Guid[] ids, CancellationToken cancellationToken);
+
+    [AlwaysInterleave]
+    [ReadOnly]
+    Task<Immutable<Alert>> GetAlertAsync(Guid id, CancellationToken cancellationToken);
+
+    [AlwaysInterleave]
+    Task DeleteAlertsAsync(DateTime cutoff, CancellationToken cancellationToken);
+}

@@ -1,0 +1,58 @@
+using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Streaming;
+
+namespace Pritador.Fusion.Infrastructure.Grains;
+
+/// <summary>
+/// Publishes pipeline alerts to the job event stream, tagged with the pipeline context of the
+/// current Orleans request.
+/// </summary>
+public class PipelineAlertDispatcher
+{
+    private readonly IBroadcastStream<PipelineJobEvent> _jobEventStream;
+
+    public PipelineAlertDispatcher(IBroadcastStream<PipelineJobEvent> jobEventStream)
+    {
+        _jobEventStream = jobEventStream;
+    }
+
+    public void Info(string message) => Alert(message, PipelineAlertSeverity.Info);
+    public void Warning(string message) => Alert(message, PipelineAlertSeverity.Warning);
+    public void Error(string message) => Alert(message, PipelineAlertSeverity.Error);
+    public void Fatal(string message) => Alert(message, PipelineAlertSeverity.Fatal);
+    
+    /// <summary>
+    /// async void: callers cannot await the dispatch or observe its completion.
+    /// </summary>
+    public async void Alert(
+        string message,
+        PipelineAlertSeverity severity,
+        Guid? operatorId = default)
+    {
+        var id = (PipelineContextId?)Orleans.Runtime.RequestContext.Get(Constants.PipelineRequestContext);
+
+        // Without a pipeline request context, the alert is dropped silently.
+        if(id == null)
+        {
+            return;
+        }
+
+        var (sessionId, pipelineId, contextOperatorId) = id.Value;
+        // An explicit operator id takes precedence over the one carried in the request context.
+        var alert = new PipelineAlert(DateTimeOffset.UtcNow, severity, sessionId, pipelineId, operatorId ?? contextOperatorId, message);
+        await DispatchAsync(alert);
+    }
+
+    private async ValueTask DispatchAsync(PipelineAlert alert)
+    {
+        // Publish failures are swallowed, so raising an alert never throws back into the caller.
+        try
+        {
+            var alertEvent = new AlertPipelineJobEvent(alert.JobId, alert.PipelineId, alert);
+            await _jobEventStream.PublishAsync(alertEvent);
+        }
+        catch(Exception)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Pritador.Fusion.Infrastructure.Streaming;
+
+public enum BroadcastMessageResult
+{
+    /// <summary>
+    /// Heartbeats carry no payload.
+    /// </summary>
+    Heartbeat = 0,
+    Payload = 1,
+}

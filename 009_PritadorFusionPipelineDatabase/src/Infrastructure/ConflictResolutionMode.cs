@@ -1,0 +1,12 @@
+namespace Pritador.Fusion.Pipeline.Database.Infrastructure;
+
+/// <summary>
+/// Says what to do when an incoming row clashes with an existing one.
+/// </summary>
+public enum ConflictResolutionMode : int
+{
+    None,
+    Update,
+    Insert,
+    UpdateOrInsert
+}

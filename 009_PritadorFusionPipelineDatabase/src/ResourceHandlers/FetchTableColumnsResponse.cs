@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using Pritador.Fusion.Pipeline.Database.Infrastructure;
+using Orleans;
+
+namespace Pritador.Fusion.Pipeline.Database.ResourceHandlers
+{
+    [GenerateSerializer]
+    public class FetchTableColumnsResponse
+    {
+        /// <summary>
+        /// Id 0 is the wire key; required forces callers to set Columns, even if empty.
+        /// </summary>
+        [Id(0)]
+        public required ICollection<Models.TableColumn> Columns { get; set; }
+    }
+}

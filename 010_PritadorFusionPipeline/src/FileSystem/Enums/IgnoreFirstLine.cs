@@ -1,0 +1,11 @@
+namespace Pritador.Fusion.Pipeline.FileSystem.Enums;
+
+/// <summary>
+/// Controls whether a header line is skipped, either always or only when the file already exists.
+/// </summary>
+public enum IgnoreFirstLine
+{
+	Never,
+	Always,
+	IfFileExists
+}

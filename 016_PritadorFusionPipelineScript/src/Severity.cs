@@ -1,0 +1,6 @@
+namespace Pritador.Fusion.Pipeline.Script;
+
+public enum Severity
+{
+    Info, Warning, Error, Debug, Fatal
+}
