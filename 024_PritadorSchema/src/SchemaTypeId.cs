@@ -49,10 +49,10 @@ public class SchemaTypeId : SchemaNode
 	
 	// CONSTRUCTOR: SchemaTypeId
 
-	public SchemaTypeId(string name, bool array)
+	public SchemaTypeId(string name, bool isArray)
 	: base(name)
 	{
-		IsArray = array;
+		IsArray = isArray;
 	}
 	
 	// METHODS: Node

@@ -34,7 +34,7 @@ namespace Pritador.Schema.Configuration
                     }
                     else if (field.TypeId.IsObject)
                     {
-                        var nested = assembly?.Schemas.FirstOrDefault(x => x.Name.Equals(field.TypeId.Name) && x.Kind == SchemaKind.Struct);
+                        var nested = assembly?.Schemas.FirstOrDefault(x => x.Name.Equals(field.TypeId.Name) && x.Kind == SchemaKind.Schema);
                         // An unresolved struct reference yields no pattern; the pushes are undone
                         // before skipping.
                         if (nested is null)

@@ -43,7 +43,7 @@ namespace Pritador.Arrow.Algorithms
         };
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static IEnumerable<T> AsEnumerable<T, TArray>(this TArray array)
-        where T : struct
+        where T : struct, IEquatable<T>
         where TArray : PrimitiveArray<T>
         {
             // This reads the raw value buffer, so null slots yield whatever value is stored there,

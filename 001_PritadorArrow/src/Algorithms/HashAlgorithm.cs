@@ -50,7 +50,7 @@ public static class HashAlgorithm {
     /// <summary>
     /// <see cref="PrimitiveArray{T}" /> に対するハッシュコードを取得する
     /// </summary>
-    public static int ToHashCode<T>(PrimitiveArray<T> array) where T : struct {
+    public static int ToHashCode<T>(PrimitiveArray<T> array) where T : struct, IEquatable<T> {
         HashCode hashCode = new();
 
         for (int i = 0; i < array.Length; i++)

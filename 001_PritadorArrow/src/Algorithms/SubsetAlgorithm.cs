@@ -14,6 +14,11 @@ public enum SubsetDirection
     Bottom
 }
 
+/// <summary>
+/// A row count, or a percentage of the rows, to skip or take.
+/// </summary>
+public readonly record struct Subset(SubsetKind Kind, double Value);
+
 public static class SubsetAlgorithm
 {
     /// <summary>

@@ -42,7 +42,7 @@ public class ValueVisitor
     /// their stored integer, not a DateTime.
     /// </summary>
     private void SetPrimitiveArrayResult<T>(PrimitiveArray<T> array)
-        where T : struct =>
+        where T : struct, IEquatable<T> =>
         this.Result = array.GetValue(this.RowIndex);
 
     public void Visit(Int8Array array) => this.SetPrimitiveArrayResult(array);

@@ -56,7 +56,7 @@ public class ArrowArrayIndexVisitor :
     /// A null cell becomes default(T), so null and zero both read back as 0.
     /// </summary>
     T GetValue<T>(PrimitiveArray<T> array)
-        where T : struct
+        where T : struct, IEquatable<T>
         => array.GetValue(_index) ?? default;
 
     public void Visit(UInt8Array array) => SetResult(GetValue(array));
