@@ -360,7 +360,7 @@ public sealed class CryptlexLicenseProvider : ILicenseProvider {
     private void OnLicenseUpdate() {
         var license = GetLicense();
         // Re-reads the whole license on each update, so handlers always get a full snapshot.
-        LicenseUpdated?.Invoke( this, new LicenseEventArgs( license, isConsistent: true ) );
+        LicenseUpdated?.Invoke( this, new LicenseEventArgs( license, changed: true ) );
     }
 
     /// <summary>
@@ -684,7 +684,7 @@ public sealed class CryptlexLicenseProvider : ILicenseProvider {
 
         if( requireActivationData ) {
             if( activation.ActivationData == null || activation.ActivationData.Value.Data.Length == 0 ) {
-                throw new LicenseException( code: -1, LicenseResultCode.InvalidInput, message: "Offline activation change response code must be provided" );
+                throw new LicenseException( providerResultCode: -1, LicenseResultCode.InvalidInput, message: "Offline activation change response code must be provided" );
             }
         }
     }

@@ -1,0 +1,9 @@
+namespace Pritador.Licensing;
+
+public enum LicenseActivationMode
+{
+    Unknown,
+    None,
+    Online,
+    Offline
+}

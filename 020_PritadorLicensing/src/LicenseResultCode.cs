@@ -1,0 +1,8 @@
+namespace Pritador.Licensing;
+
+public enum LicenseResultCode
+{
+    Success,
+    ProviderError,
+    InvalidInput
+}

@@ -1,0 +1,14 @@
+namespace Pritador.Licensing;
+
+public enum LicenseStatus
+{
+    Unknown,
+    Active,
+    Inactive,
+    Expired,
+    Suspended,
+    Revoked,
+    Pending,
+    Trial,
+    Blacklisted
+}

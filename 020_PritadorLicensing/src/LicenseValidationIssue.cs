@@ -1,0 +1,6 @@
+namespace Pritador.Licensing;
+
+public class LicenseValidationIssue(string message)
+{
+    public string Message => message;
+}
