@@ -96,7 +96,7 @@ public class EthernetIpServer
                 // Since most of the network calls will be stack calls, we can create the buffer only once and reuse it
                 // Technically we could use the remote port to distinguish between threads, or read / send the current thread,
                 // but this buffer can be huge for the default serializer implementation so keep it low
-                var protocol = new EthernetIpServerProtocol(_serviceHost, client.Client.RemoteEndPoint, _options.IdleDuration, initialCapacity: 1);
+                var protocol = new EthernetIpServerProtocol(_serviceHost, client.Client.RemoteEndPoint, _options.IdleDuration, _options.ProtocolVersion);
             
                 while (!cancellationToken.IsCancellationRequested)
                 {
@@ -156,9 +156,10 @@ public class EthernetIpServer
                     }
                     catch (Exception exception)
                     {
-                        // Other failures are logged and the loop continues, so one bad request
-                        // does not drop the connection.
+                        // Other failures are logged, the bad request is dropped and the loop
+                        // continues, so one bad request does not drop the connection.
                         Log.LogError(exception, "Failed to parse protocol");
+                        protocol.Flush();
                     }
                 }
                 Log.LogInformation("Ethernet/IP dropped connection from {ClientEndpoint}", client.Client.RemoteEndPoint);

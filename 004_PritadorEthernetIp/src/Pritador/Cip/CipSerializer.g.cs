@@ -3,10 +3,6 @@ using System.Runtime.CompilerServices;
 using Pritador.Cip.Serialization;
 using Microsoft.Extensions.Logging;
 using Pritador.EthernetIp.Commands;
-using Pritador.EthernetIp.Commands.ListIdentity;
-using Pritador.EthernetIp.Commands.ListServices;
-using Pritador.EthernetIp.Commands.RegisterSession;
-using Pritador.EthernetIp.Commands.RequestReplyData;
 using Pritador.EthernetIp.Cpf;
 using Pritador.EthernetIp;
 
