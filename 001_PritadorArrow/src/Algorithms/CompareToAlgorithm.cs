@@ -46,6 +46,42 @@ public static class CompareToAlgorithm {
         return lhs.Values[i].CompareTo(rhs.Values[j]);
     }
 
+    public static int CompareTo(this Int32Array lhs, int i, Int32Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this Int16Array lhs, int i, Int16Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this Int8Array lhs, int i, Int8Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this UInt32Array lhs, int i, UInt32Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this UInt16Array lhs, int i, UInt16Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this UInt8Array lhs, int i, UInt8Array rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this FloatArray lhs, int i, FloatArray rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this DoubleArray lhs, int i, DoubleArray rhs, int j) {
+        return lhs.Values[i].CompareTo(rhs.Values[j]);
+    }
+
+    public static int CompareTo(this BooleanArray lhs, int i, BooleanArray rhs, int j) {
+        return lhs.GetValue(i).GetValueOrDefault().CompareTo(rhs.GetValue(j).GetValueOrDefault());
+    }
+
     public static int CompareTo(this BinaryArray lhs, int i, BinaryArray rhs, int j) {
         // Byte-wise lexicographic order, so a shorter prefix sorts before a longer value, for
         // example [1,2] before [1,2,0].
@@ -68,6 +104,10 @@ public static class CompareToAlgorithm {
     public static int CompareTo(this Date32Array lhs, int i, Date32Array rhs, int j) {
         // A null date becomes the default value, so it compares equal to the default date instead
         // of failing.
+        return lhs.GetValue(i).GetValueOrDefault().CompareTo(rhs.GetValue(j).GetValueOrDefault());
+    }
+
+    public static int CompareTo(this Date64Array lhs, int i, Date64Array rhs, int j) {
         return lhs.GetValue(i).GetValueOrDefault().CompareTo(rhs.GetValue(j).GetValueOrDefault());
     }
 }

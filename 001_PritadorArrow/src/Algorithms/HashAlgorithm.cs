@@ -26,7 +26,25 @@ public static class HashAlgorithm {
     /// <see cref="Array"/> に対するハッシュコードを取得する
     /// </summary>
     public static int ToHashCode<T>(this T array) where T : class, IArrowArray {
-        return 0;
+        // Dispatch on the runtime type to the typed overloads below; other types hash as 0.
+        return array switch {
+            RecordBatch x => ToHashCode(x),
+            Int64Array x => ToHashCode(x),
+            Int32Array x => ToHashCode(x),
+            Int16Array x => ToHashCode(x),
+            Int8Array x => ToHashCode(x),
+            UInt64Array x => ToHashCode(x),
+            UInt32Array x => ToHashCode(x),
+            UInt16Array x => ToHashCode(x),
+            UInt8Array x => ToHashCode(x),
+            FloatArray x => ToHashCode(x),
+            DoubleArray x => ToHashCode(x),
+            BinaryArray x => ToHashCode(x),
+            TimestampArray x => ToHashCode(x),
+            Date32Array x => ToHashCode(x),
+            Date64Array x => ToHashCode(x),
+            _ => 0,
+        };
     }
 
     /// <summary>

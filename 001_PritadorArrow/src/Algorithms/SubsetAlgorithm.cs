@@ -1,4 +1,5 @@
 using Apache.Arrow;
+using Pritador.Abstractions;
 
 namespace Pritador.Arrow.Algorithms;
 
@@ -21,19 +22,36 @@ public readonly record struct Subset(SubsetKind Kind, double Value);
 
 public static class SubsetAlgorithm
 {
+    // Both counts and percentages round up. For example, 25 percent of 10 rows gives 3 rows.
+    private static int CalculateOffset(Subset subset, int length) => subset.Kind == SubsetKind.Count
+        ? (int)Math.Ceiling(subset.Value)
+        : subset.Kind == SubsetKind.Percent
+            ? (int)Math.Ceiling(length * subset.Value / 100d)
+            : 0;
+
+    /// <summary>
+    /// Skip rows from the top, then take rows; empty when skip and take do not fit in the batch.
+    /// </summary>
+    public static Maybe<RecordBatch> TopSubset(this RecordBatch data, Subset skip, Subset take) =>
+        TrySubset(data, skip, take, SubsetDirection.Top);
+
+    /// <summary>
+    /// Skip rows from the bottom, then take the rows above them; empty when they do not fit.
+    /// </summary>
+    public static Maybe<RecordBatch> BottomSubset(this RecordBatch data, Subset skip, Subset take) =>
+        TrySubset(data, skip, take, SubsetDirection.Bottom);
+
+    private static Maybe<RecordBatch> TrySubset(RecordBatch data, Subset skip, Subset take, SubsetDirection direction) =>
+        CalculateOffset(skip, data.Length) + CalculateOffset(take, data.Length) <= data.Length
+            ? new Maybe<RecordBatch>(RecordBatchExtensions.Subset(data, skip, take, direction))
+            : Maybe<RecordBatch>.None;
+
     /// <summary>
     /// Create an array based on the length we want to take
     /// </summary>
     public static TArray Subset<TArray>(this TArray array, Subset skip, Subset take, SubsetDirection direction = SubsetDirection.Top)
         where TArray : class, IArrowArray
     {
-        // Both counts and percentages round up. For example, 25 percent of 10 rows gives 3 rows.
-        int CalculateOffset(Subset subset, int length) => subset.Kind == SubsetKind.Count
-            ? (int)Math.Ceiling(subset.Value)
-            : subset.Kind == SubsetKind.Percent
-                ? (int)Math.Ceiling(length * subset.Value / 100d)
-                : 0;
-
         var length = array.Length;
 
         var takeLength = CalculateOffset(take, length);
@@ -57,6 +75,10 @@ public static class SubsetAlgorithm
         // When the whole array is asked for, the same instance is returned without copying.
         if (offset == 0 && length == array.Length)
             return array;
+
+        // A record batch is an IArrowArray too, but has no array data of its own: slice its columns.
+        if (array is RecordBatch batch)
+            return RecordBatchExtensions.Subset(batch, offset, length) as TArray;
 
         var builder = array.BuilderOf();
 
