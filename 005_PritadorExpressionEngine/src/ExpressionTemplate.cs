@@ -143,7 +143,9 @@ public partial class ExpressionTemplate
             var expression = match.Groups[2].Value;
             // Every placeholder is compiled here, so a bad expression fails at Create, before
             // anything is applied.
-            var unit = compiler.Compile(expression);
+            ExpressionUnit unit;
+            try { unit = compiler.Compile(expression); }
+            catch (FormatException ex) { throw new ExpressionException($"Invalid expression <{expression}>: {ex.Message}", ex); }
             var param = new ExpressionParameter(parameterMode, match, unit);
 
             parameters.Add(param);
