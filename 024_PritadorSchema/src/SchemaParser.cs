@@ -25,7 +25,7 @@ namespace Pritador.Schema
 		private SchemaTypeId DefineAnonymousSchema(bool isArray, IEnumerable<SchemaField> fields)
 		{
 			var anonymousSchema = new Schema(SchemaTypeId.AnonymousObjectId, fields, Enumerable.Empty<SchemaAttribute>());
-			return DefineSchemaTypeId(SchemaTypeId.AnonymousObjectId, isArray, anonymousSchema);
+			return new SchemaTypeId(SchemaTypeId.AnonymousObjectId, isArray) { NodeRef = anonymousSchema };
 		}
 
 		private SchemaTypeId DefineSchemaTypeId(string name, bool isArray, SchemaNode node)
