@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace Pritador.Fusion.Infrastructure;
 
 /// <summary>

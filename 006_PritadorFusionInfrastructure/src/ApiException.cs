@@ -14,6 +14,15 @@ public class ApiException : Exception
     [Id(2)]
     public IReadOnlyDictionary<string, object?> Metadata { get; }
 
+    public ApiException(string code, string message, IReadOnlyList<ApiError> errors,
+        IReadOnlyDictionary<string, object?> metadata, Exception? innerException)
+        : base(message, innerException)
+    {
+        Code = code;
+        Errors = errors;
+        Metadata = metadata;
+    }
+
     /// <summary>
     /// Gives "[code]: message", and appends " Errors: " with each error's ToString joined by commas
     /// only when the list is non-empty.

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Pritador.Fusion.Infrastructure;
 
 public class ApiHttpClientOptions

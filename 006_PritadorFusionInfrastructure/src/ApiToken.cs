@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Pritador.Fusion.Infrastructure;
 
 public class ApiToken
@@ -17,5 +19,25 @@ public class ApiToken
         this.AccessToken = accessToken;
         this.Scope       = scope;
         this.DateExpires = DateTimeOffset.UtcNow.AddSeconds(expiresIn);
+    }
+
+    /// <summary>
+    /// Reads an OAuth token response (access_token, scope, expires_in); null when it holds no
+    /// access token.
+    /// </summary>
+    public static ApiToken? Parse(string json)
+    {
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
+
+        if (!root.TryGetProperty("access_token", out var accessToken))
+        {
+            return null;
+        }
+
+        var scope = root.TryGetProperty("scope", out var s) ? s.GetString() : null;
+        var expiresIn = root.TryGetProperty("expires_in", out var e) ? e.GetInt32() : 0;
+
+        return new ApiToken(accessToken.GetString(), scope, expiresIn);
     }
 }

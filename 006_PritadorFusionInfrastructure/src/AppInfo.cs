@@ -1,5 +1,6 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
+using Serilog;
 
 namespace Pritador.Fusion.Infrastructure;
 

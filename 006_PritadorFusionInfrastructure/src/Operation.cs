@@ -46,6 +46,11 @@ public static class Operation
         return Operation<T>.Divide(lhs, rhs);
     }
 
+    public static bool NotEqual<T>(T lhs, T rhs)
+    {
+        return !Operation<T>.Equal(lhs, rhs);
+    }
+
     public static bool LessThan<T>(T lhs, T rhs)
     {
         return Operation<T>.LessThan(lhs, rhs);

@@ -70,7 +70,7 @@ public static class TagMapping
     /// <summary>
     /// Call only after ValidateInput has passed. On an empty batch lastRowIndex would be -1.
     /// </summary>
-    public static IEnumerable<TResult> GetValuesByAlias<TTag, TResult>(RecordBatch recordBatch, TTag[] tags, 
+    public static IEnumerable<TResult> GetValuesByAlias<TTag, TResult>(this RecordBatch recordBatch, TTag[] tags, 
         Func<TTag, string> getTagName, 
         Func<TTag, object?, TResult>? generateResult = null)
     {
@@ -87,7 +87,7 @@ public static class TagMapping
         }
     }
     
-    public static IEnumerable<TResult> GetValuesByIndex<TTag, TResult>(RecordBatch recordBatch, TTag[] tags, 
+    public static IEnumerable<TResult> GetValuesByIndex<TTag, TResult>(this RecordBatch recordBatch, TTag[] tags, 
         Func<TTag, object?, TResult>? generateResult = null)
     {
         var lastRowIndex = recordBatch.Length - 1;

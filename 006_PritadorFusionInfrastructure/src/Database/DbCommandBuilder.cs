@@ -14,9 +14,12 @@ public struct DbCommandBuilder
     private readonly IDbCommand _command;
     private bool _prepared;
 
-    public DbCommandBuilder(DbConnection connection)
+    public DbCommandBuilder(DbConnection connection, DbTransaction? transaction = null)
     {
         _command = connection.CreateCommand();
+        // A command on a connection with an open transaction must name it (Microsoft.Data.Sqlite
+        // refuses to execute it otherwise).
+        _command.Transaction = transaction;
         _prepared = false;
     }
 
@@ -108,20 +111,26 @@ public struct DbCommandBuilder
 
     /// <summary>
     /// The predicate checks the affected row count, for example r =&gt; r == 1 to require exactly
-    /// one row; a failing check throws DataException.
+    /// one row; a failing check throws DataException, as does no row at all with
+    /// throwIfNoRowsAffected. Without throwOnError a failing command returns -1 instead of throwing.
     /// </summary>
-    public int ExecuteNonQuery(Predicate<int>? predicate = null, bool dispose = true)
+    public int ExecuteNonQuery(Predicate<int>? predicate = null, bool dispose = true, bool throwOnError = true,
+        bool throwIfNoRowsAffected = false)
     {
         try
         {
             Prepare();
             var result = _command.ExecuteNonQuery();
-            if (predicate != null && !predicate(result))
+            if ((predicate != null && !predicate(result)) || (throwIfNoRowsAffected && result == 0))
             {
                 throw new DataException($"Command affected <{result}> row(s) which was unexpected");
             }
 
             return result;
+        }
+        catch (DbException) when (!throwOnError)
+        {
+            return -1;
         }
         finally
         {

@@ -52,7 +52,7 @@ public static class DbConnectionExtensions
             using var transaction = connection.BeginTransaction(isolationLevel);
             try
             {
-                var context = new DbContext(connection);
+                var context = new DbContext(connection, transaction);
                 var result = action(context);
                 // Commit only after the action returns, so a throwing action never leaves partial
                 // writes.

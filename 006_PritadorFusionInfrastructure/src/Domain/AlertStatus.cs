@@ -6,5 +6,7 @@
 public enum AlertStatus
 {
     Unacknowledged,
-    Acknowledged
+    Acknowledged,
+    Open = Unacknowledged,
+    Closed = Acknowledged
 }

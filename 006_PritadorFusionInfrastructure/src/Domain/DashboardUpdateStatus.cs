@@ -6,5 +6,7 @@ namespace Pritador.Fusion.Infrastructure.Domain;
 public enum DashboardUpdateStatus
 {
     Success,
-    Unlicensed
+    Unlicensed,
+    Ok = Success,
+    LimitReached = Unlicensed
 }

@@ -6,5 +6,11 @@ namespace Pritador.Fusion.Infrastructure.Domain;
 public enum MapMode
 {
     Index = 1,
-    Alias = 2
+    Alias = 2,
+    // Names the operators use: by position (Id, Name, ByIndex) or by column name (Auto, ByName).
+    Id = Index,
+    Name = Index,
+    ByIndex = Index,
+    Auto = Alias,
+    ByName = Alias
 }

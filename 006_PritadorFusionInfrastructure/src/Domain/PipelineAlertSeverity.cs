@@ -8,5 +8,7 @@ public enum PipelineAlertSeverity
     Info,
     Warning,
     Error,
-    Fatal
+    Fatal,
+    Information = Info,
+    Critical = Fatal
 }

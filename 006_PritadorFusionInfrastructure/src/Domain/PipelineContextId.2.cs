@@ -9,7 +9,7 @@ namespace Pritador.Fusion.Infrastructure.Domain;
 /// </summary>
 [GenerateSerializer]
 public record struct PipelineContextId(
-    System.Guid JobId,
-    System.Guid PipelineId,
-    System.Guid? OperatorId
+    Guid JobId,
+    Guid PipelineId,
+    Guid? OperatorId
 );

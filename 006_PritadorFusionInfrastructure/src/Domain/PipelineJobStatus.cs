@@ -12,5 +12,9 @@ public enum PipelineJobStatus
     Running,
     Completed,
     Cancelling,
-    Cancelled
+    Cancelled,
+    // A new job is created Pending and runs only when Queued: both are the Initializing state.
+    Pending = Initializing,
+    Queued = Initializing,
+    Failed = Faulted
 }

@@ -75,6 +75,11 @@ namespace Pritador.Fusion.Infrastructure.Domain
         /// </summary>
         public string FindMetadataValue(string key) => Metadata.TryGetValue(key, out var value) ? value : null;
 
+        /// <summary>
+        /// The topology's name, kept in its "name" metadata.
+        /// </summary>
+        public string? Name => FindMetadataValue("name");
+
         [GenerateSerializer]
         public class Operator
         {

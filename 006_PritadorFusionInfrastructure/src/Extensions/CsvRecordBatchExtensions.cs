@@ -134,7 +134,7 @@ public static class CsvRecordBatchExtensions
         }
     }
 
-    private static void WriteArrayValue<T>(PrimitiveArray<T> array, int index, CsvWriter csv) where T : struct
+    private static void WriteArrayValue<T>(PrimitiveArray<T> array, int index, CsvWriter csv) where T : struct, IEquatable<T>
     {
         csv.WriteField(array.GetValue(index));
     }

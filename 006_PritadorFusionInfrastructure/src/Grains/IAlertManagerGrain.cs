@@ -14,24 +14,24 @@ public interface IAlertManagerGrain : IGrainWithGuidKey
     /// </summary>
     [AlwaysInterleave]
     [ReadOnly]
-    Task<Immutable<AlertIndex>> GetIndexAsync(DateTime? cutoff, CancellationToken cancellationToken);
+    Task<Immutable<AlertIndex>> GetIndexAsync(DateTime? cutoff, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
-    Task DispatchAsync(Immutable<Alert> alert, CancellationToken cancellationToken);
+    Task DispatchAsync(Immutable<Alert> alert, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Acknowledges alerts up to the cutoff time.
     /// </summary>
     [AlwaysInterleave]
-    Task AcknowledgeAllAsync(DateTime cutoff, CancellationToken cancellationToken);
+    Task AcknowledgeAllAsync(DateTime cutoff, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
-    Task AcknowledgeAsync(Guid[] ids, CancellationToken cancellationToken);
+    Task AcknowledgeAsync(Guid[] ids, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
     [ReadOnly]
-    Task<Immutable<Alert>> GetAlertAsync(Guid id, CancellationToken cancellationToken);
+    Task<Immutable<Alert>> GetAlertAsync(Guid id, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
-    Task DeleteAlertsAsync(DateTime cutoff, CancellationToken cancellationToken);
+    Task DeleteAlertsAsync(DateTime cutoff, CancellationToken cancellationToken = default);
 }

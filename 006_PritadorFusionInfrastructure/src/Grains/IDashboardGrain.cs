@@ -33,7 +33,7 @@ public interface IDashboardGrain : IGrainWithGuidKey
     /// </summary>
     [ReadOnly]
     [AlwaysInterleave]
-    Task DeleteAsync(CancellationToken cancellationToken);
+    Task DeleteAsync(CancellationToken cancellationToken = default);
 
     [ReadOnly]
     [AlwaysInterleave]

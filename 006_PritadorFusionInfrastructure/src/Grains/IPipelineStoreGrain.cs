@@ -14,5 +14,5 @@ public interface IPipelineStoreGrain : IGrainWithGuidKey
     Task AddAsync(PipelineTopology topology, CancellationToken cancellationToken);
 
     [AlwaysInterleave, ReadOnly]
-    Task<Immutable<PipelineIndex>> GetAllAsync(CancellationToken cancellationToken);
+    Task<Immutable<PipelineIndex>> GetAllAsync(CancellationToken cancellationToken = default);
 }

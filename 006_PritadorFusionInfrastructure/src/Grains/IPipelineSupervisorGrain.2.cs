@@ -22,7 +22,7 @@ public interface IPipelineSupervisorGrain : IGrainWithGuidKey
     /// A null pipelineId cancels jobs of every pipeline.
     /// </summary>
     [AlwaysInterleave]
-    Task CancelAllJobsAsync(Guid? pipelineId);
+    Task CancelAllJobsAsync(Guid? pipelineId = null);
 
     [AlwaysInterleave]
     Task HideInactiveJobsAsync();
@@ -31,7 +31,7 @@ public interface IPipelineSupervisorGrain : IGrainWithGuidKey
     /// Marked ReadOnly so deletes do not block job execution or updates on this grain.
     /// </summary>
     [AlwaysInterleave, ReadOnly]
-    Task DeleteAllJobsAsync(Guid pipelineId, CancellationToken cancellationToken);
+    Task DeleteAllJobsAsync(Guid pipelineId, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
     Task<PipelineJob> ExecuteAsync(Guid pipelineId, PipelineExecutionOptions options, CancellationToken cancellationToken);
@@ -47,10 +47,10 @@ public interface IPipelineSupervisorGrain : IGrainWithGuidKey
     /// for them.
     /// </summary>
     [AlwaysInterleave, ReadOnly]
-    Task DeleteJobHistoryAsync(DateTime cutoff, CancellationToken cancellationToken);
+    Task DeleteJobHistoryAsync(DateTime cutoff, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave, ReadOnly]
-    Task DeleteJobAlertsAsync(DateTime cutoff, CancellationToken cancellationToken);
+    Task DeleteJobAlertsAsync(DateTime cutoff, CancellationToken cancellationToken = default);
 
     [AlwaysInterleave]
     ValueTask UpdateJobAsync(PipelineJob job);

@@ -9,9 +9,18 @@ namespace Pritador.Fusion.Infrastructure.Grains;
 /// </summary>
 public class PipelineAlertDispatcher
 {
-    private readonly IBroadcastStream<PipelineJobEvent> _jobEventStream;
+    private readonly Func<Guid, IBroadcastStream<PipelineJobEvent>> _jobEventStream;
 
     public PipelineAlertDispatcher(IBroadcastStream<PipelineJobEvent> jobEventStream)
+    {
+        _jobEventStream = _ => jobEventStream;
+    }
+
+    /// <summary>
+    /// For a dispatcher shared by jobs (a resource's): each alert goes to the event stream of the
+    /// job whose call raised it.
+    /// </summary>
+    public PipelineAlertDispatcher(Func<Guid, IBroadcastStream<PipelineJobEvent>> jobEventStream)
     {
         _jobEventStream = jobEventStream;
     }
@@ -49,7 +58,7 @@ public class PipelineAlertDispatcher
         try
         {
             var alertEvent = new AlertPipelineJobEvent(alert.JobId, alert.PipelineId, alert);
-            await _jobEventStream.PublishAsync(alertEvent);
+            await _jobEventStream(alert.JobId).PublishAsync(alertEvent);
         }
         catch(Exception)
         {

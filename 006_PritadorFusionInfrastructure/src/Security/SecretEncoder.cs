@@ -29,8 +29,8 @@ public class SecretEncoder
         var options = GetOptions();
         var passwordBytes = Encoding.UTF8.GetBytes(password);
         
-        // Output buffer of 128 bytes on the stack.
-        Span<byte> hash = stackalloc byte[128];
+        // Output buffer of 128 characters on the stack.
+        Span<char> hash = stackalloc char[Argon2id.HashSize];
 
         Argon2id.ComputeHash(
             hash,
@@ -38,7 +38,7 @@ public class SecretEncoder
             iterations: options.Iterations,
             memorySize: options.MemorySize * 1024);
 
-        var hashString = Encoding.UTF8.GetString(hash);
+        var hashString = new string(hash);
         return hashString;
     }
 
@@ -47,7 +47,7 @@ public class SecretEncoder
     /// </summary>
     public bool Verify(string secret, string hash)
     {
-        var verified = Argon2id.VerifyHash(Encoding.UTF8.GetBytes(hash), Encoding.UTF8.GetBytes(secret));
+        var verified = Argon2id.VerifyHash(hash, Encoding.UTF8.GetBytes(secret));
         return verified;
     }
 

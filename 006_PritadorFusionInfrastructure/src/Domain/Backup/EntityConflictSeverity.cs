@@ -6,5 +6,6 @@ namespace Pritador.Fusion.Infrastructure.Domain.Backup;
 public enum EntityConflictSeverity
 {
     Warning,
-    Error
+    Error,
+    Information
 }

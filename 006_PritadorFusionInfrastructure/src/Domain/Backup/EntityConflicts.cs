@@ -55,4 +55,61 @@ public class EntityConflictTextResolution : EntityConflictResolutionOption
     {
         Text = text;
     }
+
+    public EntityConflictTextResolution(string text) : this("text", text)
+    {
+    }
+}
+
+/// <summary>
+/// A resolution picked from a list of choices, shown inline or apart.
+/// </summary>
+[GenerateSerializer]
+public class EntityConflictChoiceResolution : EntityConflictResolutionOption
+{
+    [Id(0)]
+    public bool Inline { get; }
+    [Id(1)]
+    public EntityConflictChoice[] Choices { get; }
+
+    public EntityConflictChoiceResolution(bool inline, EntityConflictChoice[] choices) : base("choice")
+    {
+        Inline = inline;
+        Choices = choices;
+    }
+}
+
+[GenerateSerializer]
+public class EntityConflictChoice
+{
+    [Id(0)]
+    public string Icon { get; }
+    [Id(1)]
+    public string Title { get; }
+    [Id(2)]
+    public string Description { get; }
+    [Id(3)]
+    public string Value { get; }
+
+    public EntityConflictChoice(string icon, string title, string description, string value)
+    {
+        Icon = icon;
+        Title = title;
+        Description = description;
+        Value = value;
+    }
+}
+
+/// <summary>
+/// The value chosen for one field of a conflicting entity, sent back with the import request.
+/// </summary>
+[GenerateSerializer]
+public class EntityConflictResolution
+{
+    [Id(0)]
+    public Guid EntityId { get; set; }
+    [Id(1)]
+    public string Field { get; set; } = string.Empty;
+    [Id(2)]
+    public string Value { get; set; } = string.Empty;
 }

@@ -7,5 +7,9 @@ public enum ImportConflictStrategy
 {
     Unspecified,
     Replace,
-    CreateNew
+    CreateNew,
+    Create = CreateNew,
+    Inherit = Unspecified,
+    Ignore,
+    Rename
 }

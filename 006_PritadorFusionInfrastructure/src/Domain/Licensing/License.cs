@@ -1,4 +1,3 @@
-using Pritador.Fusion.Infrastructure.TypeAliases;
 using Orleans;
 
 namespace Pritador.Fusion.Infrastructure.Domain.Licensing;
@@ -11,8 +10,10 @@ namespace Pritador.Fusion.Infrastructure.Domain.Licensing;
 [Immutable]
 public record Licensee
 {
+    [Id(0)]
     public string Name { get; init; }
     
+    [Id(1)]
     public string Company { get; init; }
 
     public Licensee(string Name, string Company)
@@ -32,13 +33,16 @@ public record Licensee
 [Immutable]
 public record LicenseMeter
 {
+    [Id(0)]
     public string Name { get; init; }
 
+    [Id(1)]
     public int Allowed { get; init; }
 
     /// <summary>
     /// Neither count is validated, so Used may exceed Allowed and either may be negative.
     /// </summary>
+    [Id(2)]
     public int Used { get; init; }
 
     public LicenseMeter(string Name, int Allowed, int Used)
@@ -60,10 +64,13 @@ public record LicenseMeter
 [Immutable]
 public record LicenseActivationRequest
 {
+    [Id(0)]
     public bool Online { get; init; }
 
+    [Id(1)]
     public string? LicenseKey { get; init; }
 
+    [Id(2)]
     public string? ActivationData { get; init; }
 
     /// <summary>
@@ -88,10 +95,13 @@ public record LicenseActivationRequest
 [Immutable]
 public record LicenseActivationResponse
 {
+    [Id(0)]
     public bool Success { get; init; }
     
+    [Id(1)]
     public License? License { get; init; }
     
+    [Id(2)]
     public string? Error { get; init; }
 
     /// <summary>

@@ -10,5 +10,12 @@ public enum LicenseStatus
     Expired,
     Suspended,
     Error,
-    Inactive
+    Inactive,
+    // A licence set OK is the one checked as Active or Valid.
+    OK = Success,
+    Active = Success,
+    Valid = Success,
+    Blocked = Suspended,
+    Demo,
+    Invalid
 }

@@ -6,5 +6,6 @@ namespace Pritador.Fusion.Infrastructure.Domain.Licensing;
 public enum LicenseType
 {
     Trial,
-    Full
+    Full,
+    Standard = Full
 }

@@ -17,7 +17,7 @@ public static class ModuleExtensions
     private static ImmutableHashSet<string> LicensableResourceKinds { get; set; } =
         ImmutableHashSet<string>.Empty;
 
-    public static bool IsResourceKindLicensable(string kind)
+    public static bool IsResourceKindLicensable(this string kind)
     {
         return LicensableResourceKinds.Contains(kind);
     }

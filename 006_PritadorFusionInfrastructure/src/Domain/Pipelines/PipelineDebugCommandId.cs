@@ -13,5 +13,11 @@ public enum PipelineDebugCommandId
     RemoveAllBreakpoints,
     Continue,
     Step,
-    Break
+    Break,
+    SaveState = Snapshot,
+    Set = SetBreakpoint,
+    Enable = EnableBreakpoint,
+    Disable = DisableBreakpoint,
+    Remove = RemoveBreakpoint,
+    Reset = RemoveAllBreakpoints
 }

@@ -8,4 +8,6 @@ public enum PipelineDebuggerMode
     Unknown,
     Watching,
     Paused,
+    Running = Watching,
+    Break = Paused,
 }

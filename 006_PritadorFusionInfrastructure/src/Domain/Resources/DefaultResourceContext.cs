@@ -1,5 +1,7 @@
 using Pritador.Fusion.Infrastructure.Domain.Licensing;
+using Pritador.Fusion.Infrastructure.Domain.System;
 using Pritador.Fusion.Infrastructure.Grains;
+using Pritador.Fusion.Infrastructure.Streaming;
 using Pritador.Fusion.Infrastructure.Traits;
 using Microsoft.Extensions.Logging;
 using Orleans;
@@ -185,18 +187,27 @@ public class DefaultResourceContext : IResourceContext, IAsyncDisposable
 
     /// <summary>
     /// Consumes license events until the token is cancelled in DisposeAsync. The controller hears
-    /// about a change only when the licensed state flips; repeated events with the same state are
-    /// skipped.
+    /// about a change only when the licensed state of this resource flips; repeated events with the
+    /// same state are skipped.
     /// </summary>
     private async Task ProcessLicenseEventsAsync(ILicenseListener licenseListener)
     {
-        await foreach (var licenseEvent in licenseListener.SubscribeAsync(
+        var licenseEvents = GrainBase.GetStream<LicenseEvent>(BroadcastStreamId.Create(Constants.LicenseNamespace, Guid.Empty));
+
+        await foreach (var licenseEvent in licenseEvents.SubscribeAsync(
                            CancellationTokenSource.Token))
         {
+            if (licenseEvent is not LicenseUpdatedEvent licenseUpdated)
+            {
+                continue;
+            }
+
+            var isLicensed = licenseUpdated.License?.LicensedEntities?.Contains(Resource.Id) ?? false;
+
             // IsLicensed starts false, so an unlicensed first event triggers nothing, while a
             // licensed first event counts as a change.
-            var updated = IsLicensed != licenseEvent.IsLicensed;
-            IsLicensed = licenseEvent.IsLicensed;
+            var updated = IsLicensed != isLicensed;
+            IsLicensed = isLicensed;
 
             if (!updated)
             {
@@ -207,7 +218,7 @@ public class DefaultResourceContext : IResourceContext, IAsyncDisposable
             // events.
             try
             {
-                await Controller.OnLicenseChangedAsync(CancellationTokenSource.Token);
+                await licenseListener.LicenseAllocationChangedAsync(IsLicensed);
             }
             catch (Exception ex)
             {
@@ -220,18 +231,12 @@ public class DefaultResourceContext : IResourceContext, IAsyncDisposable
     }
 
     /// <summary>
-    /// Creates a pipeline dispatcher for sending alerts
+    /// Creates a pipeline dispatcher for sending alerts to the event stream of the calling job
     /// </summary>
     private PipelineAlertDispatcher CreateAlertDispatcher()
     {
-        // Maps each allocation key to the entity ids in its list. Duplicate keys cannot occur
-        // because the source is already keyed.
-        var employeeIds = Resource.Allocations
-            .ToDictionary(
-                a => a.Key,
-                x => x.Value.Select(x => x.EntityId));
-
-        return new PipelineAlertDispatcher(GrainFactory, employeeIds);
+        return new PipelineAlertDispatcher(jobId =>
+            GrainBase.GetStream<PipelineJobEvent>(BroadcastStreamId.Create(Constants.PipelineEventNamespace, jobId)));
     }
 
     /// <summary>

@@ -7,5 +7,6 @@ public enum AdvisoryCategory
 {
     Information,
     Security,
-    Performance
+    Performance,
+    Configuration
 }

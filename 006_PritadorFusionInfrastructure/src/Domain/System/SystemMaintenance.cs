@@ -1,10 +1,8 @@
 using Orleans;
 using Orleans.Concurrency;
 using System;
-using Pritador.Fusion.Infrastructure.Domain.DataFiles;
 using Orleans.Core;
-using Pritador.Fusion.Infrastructure.Domain.Messaging;
-using System.ComponentModel.Design;
+using static Pritador.Fusion.Infrastructure.Domain.System.ScheduledMaintenanceConfiguration;
 
 namespace Pritador.Fusion.Infrastructure.Domain.System;
 
@@ -41,19 +39,19 @@ public class MaintenanceActionResult {
     /// Name of the action
     /// </summary>
     [Id(0)]
-    public string Action { get; set; } = string.Empty;
+    public MaintenanceType Action { get; set; }
 
     /// <summary>
     /// When did it complete
     /// </summary>
     [Id(1)]
-    public DateTimeOffset Completed { get; set; } = DateTimeOffset.MinValue;
+    public DateTime Completed { get; set; } = DateTime.MinValue;
 
     /// <summary>
     /// What time did the system start?
     /// </summary>
     [Id(2)]
-    public DateTimeOffset? Started { get; set; } = null;
+    public DateTime Started { get; set; }
 
     /// <summary>
     /// Correllation ID that the schedule will use
@@ -97,28 +95,22 @@ public class MaintenanceHistory {
     [GenerateSerializer, Immutable]
     public class InitializationResults {
         /// <summary>
-        /// Name of the action
+        /// If it failed, error message
         /// </summary>
         [Id(0)]
-        public string Action { get; set; } = string.Empty;
+        public string? ErrorMessage { get; set; }
 
         /// <summary>
-        /// When did it complete
+        /// Did it succeed
         /// </summary>
         [Id(1)]
-        public DateTimeOffset Completed { get; set; } = DateTimeOffset.MinValue;
+        public bool Success { get; set; }
 
         /// <summary>
-        /// Any errors
+        /// When was it initialized
         /// </summary>
         [Id(2)]
-        public AdapterDataError[] Errors { get; set; } = [];
-
-        /// <summary>
-        /// Any warning
-        /// </summary>
-        [Id(3)]
-        public AdapterDataWarning[] Warnings { get; set; } = [];
+        public DateTime Timestamp { get; set; }
     }
     /// <summary>
     /// Initialize results

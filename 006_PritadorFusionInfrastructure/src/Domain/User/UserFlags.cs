@@ -7,5 +7,8 @@ namespace Pritador.Fusion.Infrastructure.Domain.User;
 public enum UserFlags
 {
     Disabled = 0x0001,
-    Administrator = 0x0002
+    Administrator = 0x0002,
+    Admin = Administrator,
+    // The installer's account: an administrator, so the Admin checks find it.
+    SystemAdmin = 0x0004 | Administrator
 }

@@ -1,13 +1,14 @@
-using Pritador.Fusion.Domain.System.InstallConfiguration;
+namespace Pritador.Fusion.Infrastructure.Domain.System;
 
-namespace Pritador.Fusion.Infrastructure.Domain.System.InstallConfiguration;
+public partial class InstallConfiguration
+{
 /// <summary>
 /// Orleans serializes this by the alias and the Id numbers, not by names, so renaming is safe but
 /// changing an alias or reusing an Id breaks data already exchanged between nodes.
 /// </summary>
 [Orleans.GenerateSerializer]
 [Orleans.Alias("Pritador.Fusion.Infrastructure.Domain.System.InstallConfiguration.DatabaseAccounts")]
-public sealed class DatabaseAccountOptions
+public sealed record DatabaseAccountOptions
 {
     [Orleans.Id(0)] public string Username { get; init; }
     [Orleans.Id(1)] public string Password { get; init; }
@@ -18,7 +19,7 @@ public sealed class DatabaseAccountOptions
 /// </summary>
 [Orleans.Alias("Pritador.Fusion.Infrastructure.Domain.System.InstallConfiguration.DatabaseOptions")]
 [Orleans.GenerateSerializer]
-public sealed class DatabaseOptions : IDatabaseOptions
+public sealed class DatabaseOptions
 {
     [Orleans.Id(0)] public string Host { get; init; }
     [Orleans.Id(1)] public int Port { get; init; }
@@ -31,4 +32,5 @@ public sealed class DatabaseOptions : IDatabaseOptions
     [Orleans.Id(4)] public bool UseExistingDatabase { get; init; }
     [Orleans.Id(5)] public string Name { get; init; }
 
+}
 }

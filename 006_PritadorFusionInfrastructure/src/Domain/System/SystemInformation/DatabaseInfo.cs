@@ -1,6 +1,9 @@
 using Orleans;
 
-namespace Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
+namespace Pritador.Fusion.Infrastructure.Domain.System;
+
+public partial class SystemInformation
+{
 
 /// <summary>
 /// Fields are matched by Id across cluster members, so changing Id 0 breaks exchange.
@@ -9,4 +12,5 @@ namespace Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
 public class DatabaseInfo
 {
     [Id(0)] public long StorageSize { get; set; }
+}
 }

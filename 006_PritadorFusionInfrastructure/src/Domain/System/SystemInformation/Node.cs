@@ -1,6 +1,9 @@
 using Orleans;
 
-namespace Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
+namespace Pritador.Fusion.Infrastructure.Domain.System;
+
+public partial class SystemInformation
+{
 
 /// <summary>
 /// Orleans serializes fields by their Id numbers, so existing Ids must never be reused or
@@ -25,4 +28,5 @@ public class Node
     [Id(9)] public string? DeploymentBranch { get; set; }
     [Id(10)] public string? DeploymentReleaseId { get; set; }
     [Id(11)] public DatabaseInfo Database { get; set; } = null!;
+}
 }

@@ -1,0 +1,22 @@
+namespace Pritador.Fusion.Infrastructure;
+
+/// <summary>
+/// ISO 8601 and HTTP (RFC 1123) text of dates.
+/// </summary>
+public static class DateTimeExtensions
+{
+    public static string ToIsoString(this DateTime value, IFormatProvider? provider = null)
+        => value.ToString("o", provider);
+
+    public static string ToIsoString(this DateTimeOffset value, IFormatProvider? provider = null)
+        => value.ToString("o", provider);
+
+    public static string ToIsoDateString(this DateTimeOffset value, IFormatProvider? provider = null)
+        => value.ToString("yyyy-MM-dd", provider);
+
+    public static string ToIsoTimeString(this DateTimeOffset value, IFormatProvider? provider = null)
+        => value.ToString("HH:mm:ss.fffzzz", provider);
+
+    public static string ToHttpString(this DateTimeOffset value, IFormatProvider? provider = null)
+        => value.ToString("r", provider);
+}

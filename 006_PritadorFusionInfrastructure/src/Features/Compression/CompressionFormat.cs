@@ -1,0 +1,8 @@
+namespace Pritador.Fusion.Infrastructure.Features.Compression;
+
+public enum CompressionFormat
+{
+    GZip,
+    Deflate,
+    Brotli
+}
