@@ -76,7 +76,7 @@ public static class ModuleExtensions
         // virtual entry is keyed by id and records only the kind.
         context.RegisterResourceHandler<T>(kind);
 
-        context.Services.AddSingleton(new VirtualResourceRegistration
+        context.Services.AddKeyedSingleton(id, new VirtualResourceRegistration
         {
             Kind = kind
         });

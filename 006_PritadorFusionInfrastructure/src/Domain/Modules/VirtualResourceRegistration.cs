@@ -1,8 +1,8 @@
 namespace Pritador.Fusion.Infrastructure.Domain.Modules;
 
 /// <summary>
-/// One singleton is added for each virtual handler, naming the kind of the resource handler
-/// registered with it.
+/// One singleton is added for each virtual handler, keyed by the handler's id, naming the kind of
+/// the resource handler registered with it.
 /// </summary>
 public class VirtualResourceRegistration
 {

@@ -88,7 +88,8 @@ public class ModuleRegistry : IModuleRegistry
         {
             // Throws if the module's own provider has no service registered for the component
             // type.
-            var result = module.ServiceProvider.GetRequiredService(component.ComponentType);
+            var result = module.ServiceProvider.GetKeyedService(component.ComponentType, component.Id)
+                         ?? module.ServiceProvider.GetRequiredService(component.ComponentType);
             _logger.LogTrace("Resolved module component <{0}:{1}> from module <{2}>", type, id, module.Id);
             // Returns null rather than throwing when the resolved service is not a T.
             return result as T;

@@ -1,5 +1,7 @@
 using Orleans;
 
+namespace Pritador.Fusion.Infrastructure.Serialization;
+
 /// <summary>
 /// Stands in for an Arrow record batch in Orleans messages, holding the batch as serialized bytes.
 /// </summary>
