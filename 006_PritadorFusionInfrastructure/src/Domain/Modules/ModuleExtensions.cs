@@ -17,7 +17,7 @@ public static class ModuleExtensions
     private static ImmutableHashSet<string> LicensableResourceKinds { get; set; } =
         ImmutableHashSet<string>.Empty;
 
-    public static bool IsResourceKindLicensable(string kind)
+    public static bool IsResourceKindLicensable(this string kind)
     {
         return LicensableResourceKinds.Contains(kind);
     }
@@ -76,7 +76,7 @@ public static class ModuleExtensions
         // virtual entry is keyed by id and records only the kind.
         context.RegisterResourceHandler<T>(kind);
 
-        context.Services.AddSingleton(new VirtualResourceRegistration
+        context.Services.AddKeyedSingleton(id, new VirtualResourceRegistration
         {
             Kind = kind
         });
