@@ -65,7 +65,7 @@ public static class AppHostBuilderExtensions
                     {
                         options.SiloName = config.Name;
                     })
-                    .Configure<ClusterOptions>(options =>
+                    .Configure<Orleans.Configuration.ClusterOptions>(options =>
                     {
                         options.ClusterId = config.Cluster.Id;
                         options.ServiceId = Constants.ServiceId;

@@ -1,7 +1,6 @@
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain;
-using Pritador.Fusion.Infrastructure.Licensing;
 using Pritador.Fusion.Service.Persistence;
 using Pritador.Fusion.Service.Services;
 using Microsoft.Extensions.Logging;

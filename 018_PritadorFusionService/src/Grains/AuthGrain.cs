@@ -12,6 +12,7 @@ using Pritador.Fusion.Service.Persistence;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
+using Orleans.Concurrency;
 
 namespace Pritador.Fusion.Service.Grains;
 

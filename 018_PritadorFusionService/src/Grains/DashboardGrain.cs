@@ -5,6 +5,7 @@ using Pritador.Fusion.Infrastructure.Domain.Dashboards;
 using Pritador.Fusion.Infrastructure.Domain.Licensing;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Streaming;
+using Microsoft.Extensions.Logging;
 using Pritador.Fusion.Service.Persistence;
 using Pritador.Fusion.Service.Services;
 using Orleans.Concurrency;

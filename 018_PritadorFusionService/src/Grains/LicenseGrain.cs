@@ -13,7 +13,6 @@ using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Streaming;
 using Pritador.Fusion.Service.Options;
 using Pritador.Fusion.Service.Persistence;
-using Pritador.Fusion.Service.Persistence.Models;
 using Pritador.Fusion.Service.Persistence.Sqlite;
 using Pritador.Fusion.Service.Services;
 using Pritador.Licensing;
@@ -21,6 +20,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Orleans.Concurrency;
 using Orleans.Runtime;
+using License = Pritador.Fusion.Infrastructure.Domain.Licensing.License;
+using LicenseStatus = Pritador.Fusion.Infrastructure.Domain.Licensing.LicenseStatus;
 
 namespace Pritador.Fusion.Service.Grains;
 
@@ -53,12 +54,12 @@ public class LicenseGrain(IOptionsMonitor<ServiceOptions> serviceOptions, ILicen
     public override async Task OnActivateAsync(CancellationToken cancellationToken)
     {
         // The stream must exist before RefreshAllocationsAsync, which broadcasts through it.
-        LicenseEventStream = GetStream<LicenseEvent>(BroadcastStreamId.Create(Constants.LicenseNamespace, Guid.Empty));
+        LicenseEventStream = this.GetStream<LicenseEvent>(BroadcastStreamId.Create(Constants.LicenseNamespace, Guid.Empty));
         await RefreshAllocationsAsync();
         await LicenseService.SetNextLicenseCheckAsync();
         // Zero due time makes the first demo check fire right after activation, then every
         // DemoCheckPeriod.
-        await RegisterOrUpdateReminder("CheckLicenseDeactivation", TimeSpan.Zero, LicenseConstants.DemoCheckPeriod);
+        await this.RegisterOrUpdateReminder("CheckLicenseDeactivation", TimeSpan.Zero, LicenseConstants.DemoCheckPeriod);
         await DispatchLicenseStatusAsync();
     }
 

@@ -27,7 +27,7 @@ public class PipelineGrain : Grain, IPipelineGrain
     {
         var id = this.GetPrimaryKey();
         // Loaded once per activation; later calls read this cached copy.
-        var pipeline = await pipelines.GetAsync(id);
+        var pipeline = await pipelines.GetAsync(id, cancellationToken);
         Pipeline = pipeline;
     }
 

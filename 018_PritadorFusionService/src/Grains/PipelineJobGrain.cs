@@ -355,7 +355,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             // Capture Orleans' current scheduler
             var orleansTaskScheduler = TaskScheduler.Current;
             // Get topology
-            var topology = await _pipelineRepository.GetAsync(Job.PipelineId);
+            var topology = await _pipelineRepository.GetAsync(Job.PipelineId, CancellationToken.None);
             // Don't start empty pipelines
             if (topology.Operators.Count == 0 || topology.Pipes.Count == 0)
             {
@@ -559,7 +559,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
 
     private async ValueTask GetAlertSummaryAsync()
     {
-        foreach (var summary in await _pipelineAlertRepository.GetAlertSummaryAsync(Job.Id))
+        foreach (var summary in await _pipelineAlertRepository.GetAlertSummaryAsync(Job.Id, CancellationToken.None))
         {
             Job.AlertSummary[summary.Severity] = summary;
         }

@@ -5,7 +5,6 @@ using Pritador.Fusion.Infrastructure.Domain.Pipelines;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Serialization;
 using Pritador.Fusion.Service.Persistence;
-using Pritador.Fusion.Service.Persistence.Queries;
 using Orleans;
 using Orleans.Concurrency;
 

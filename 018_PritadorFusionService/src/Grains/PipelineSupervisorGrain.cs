@@ -71,7 +71,7 @@ public class PipelineSupervisorGrain : Grain, IPipelineSupervisorGrain
 		options ??= new PipelineExecutionOptions();
 		// The lookup only checks that the pipeline exists; an unknown ID fails before any job
 		// entry is stored.
-		var pipeline = await _pipelines.GetAsync(pipelineId)
+		var pipeline = await _pipelines.GetAsync(pipelineId, cancellationToken)
 			?? throw new PipelineException($"Could not find pipeline with ID <{pipelineId}>");
 
 		var job = await StartJobAsync(pipelineId, options, cancellationToken);

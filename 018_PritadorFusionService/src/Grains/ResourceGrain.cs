@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Orleans.Concurrency;
 using Orleans.Placement;
 using Orleans.Runtime;
+using Polly;
 
 namespace Pritador.Fusion.Service.Grains;
 

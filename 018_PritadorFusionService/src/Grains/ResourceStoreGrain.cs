@@ -3,6 +3,7 @@ using Pritador.Fusion.Infrastructure.Domain.Licensing;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Service.Persistence;
+using Pritador.Fusion.Infrastructure;
 using Orleans.Runtime;
 
 namespace Pritador.Fusion.Service.Grains;

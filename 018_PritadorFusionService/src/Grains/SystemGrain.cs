@@ -5,10 +5,9 @@ using Pritador.Fusion.Infrastructure.Database;
 using Pritador.Fusion.Infrastructure.Domain.Backup;
 using Pritador.Fusion.Infrastructure.Domain.Schema;
 using Pritador.Fusion.Infrastructure.Domain.System;
-using Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
+using static Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Service.Health;
-using Pritador.Fusion.Service.Health.PipelineHealth;
 using Pritador.Fusion.Service.Options;
 using Pritador.Fusion.Service.Persistence;
 using Pritador.Fusion.Service.Persistence.Sqlite;
@@ -515,7 +514,7 @@ public class SystemGrain(
                 continue;
             
             // Job data
-            var jobData = new JobDataMap(new Dictionary<string, object>
+            var jobData = new JobDataMap((IDictionary<string, object>)new Dictionary<string, object>
             {
                 { "context", this },
                 { "schedule", schedule },

@@ -1,7 +1,7 @@
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Domain.System;
-using Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
+using static Pritador.Fusion.Infrastructure.Domain.System.SystemInformation;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Service.Options;
 using Pritador.Fusion.Service.Platform;

@@ -1,4 +1,3 @@
-using Pritador.Fusion.Infrastructure.Health;
 
 namespace Pritador.Fusion.Service.Health
 {

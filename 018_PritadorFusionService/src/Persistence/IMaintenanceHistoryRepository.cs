@@ -1,4 +1,3 @@
-using Pritador.Fusion.Infrastructure.Domain.PipelineInspector;
 using Pritador.Fusion.Infrastructure.Domain.System;
 
 namespace Pritador.Fusion.Service.Persistence

@@ -7,11 +7,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using Orleans;
+using Polly;
 using Pritador.Cryptography.X509;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Domain.Auth;
-using Pritador.Fusion.Infrastructure.Domain.Common;
 using Pritador.Fusion.Infrastructure.Domain.Licensing;
 using Pritador.Fusion.Infrastructure.Domain.System;
 using Pritador.Fusion.Infrastructure.Domain.User;
@@ -241,9 +241,9 @@ public class InstallService
                     }
 
                     var request = new LicenseActivationRequest(
-                        online: true,
-                        key: context.Config.License.Key,
-                        fingerprintOverride: null);
+                        Online: true,
+                        LicenseKey: context.Config.License.Key,
+                        ActivationData: null);
 
                     await grain.ActivateOnlineAsync(request);
                     break;
@@ -412,7 +412,7 @@ public class InstallService
             };
 
             var repo = new SqliteDbUserRepository(connectionFactory);
-            await repo.CreateUserAsync(principal);
+            await repo.CreateUserAsync(principal, CancellationToken.None);
         }
         catch (Exception ex)
         {

@@ -87,7 +87,7 @@ public class MockLicenseProvider : ILicenseProvider
         return default;
     }
 
-    public License? GetLicense()
+    public License GetLicense()
     {
         var option = Option.CurrentValue;
 

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Threading.Tasks;
 using Pritador.Fusion.Infrastructure.Database;
-using Pritador.Fusion.Infrastructure.Interop;
 using Pritador.Fusion.Service.Options;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
@@ -62,7 +61,7 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
                     .ExecuteNonQuery(throwOnError: true);
 
                 return true;
-            }, IsolationLevel.Serializable, taskScheduler: TaskSchedulers.Database);
+            }, IsolationLevel.Serializable, scheduler: TaskSchedulers.Database);
         }
 
         public SqliteDbConnectionFactory(IOptions<DatabasePersistenceOptions> options)

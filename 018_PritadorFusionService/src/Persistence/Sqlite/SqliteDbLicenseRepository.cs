@@ -21,6 +21,12 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
     {
         private readonly ILogger<SqliteDbLicenseRepository> _logger;
 
+        public SqliteDbLicenseRepository(SqliteDbConnectionFactory connectionFactory, ILogger<SqliteDbLicenseRepository> logger)
+            : base(connectionFactory.Connection)
+        {
+            _logger = logger;
+        }
+
         public async Task<LicenseAllocations> GetAllocationsAsync(
             CancellationToken cancellationToken = new())
         {

@@ -11,6 +11,11 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite;
 public class SqliteDbLinkRepository : DbRepositoryBase, ILinkRepository {
     private JsonSerializerOptions baseJsonSerializerOptions;
 
+    public SqliteDbLinkRepository(SqliteDbConnectionFactory connectionFactory, JsonSerializerOptions baseJsonSerializerOptions)
+        : base(connectionFactory.Connection) {
+        this.baseJsonSerializerOptions = baseJsonSerializerOptions;
+    }
+
     /// <summary>
     /// Builds a new options object on every access. It copies the base settings and adds the link
     /// data converter, so every read and write of link data goes through that converter.

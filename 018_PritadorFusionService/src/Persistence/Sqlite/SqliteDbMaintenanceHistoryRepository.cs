@@ -4,13 +4,18 @@ using System.Text;
 using System.Text.Json;
 using Pritador.Fusion.Infrastructure.Database;
 using Pritador.Fusion.Infrastructure.Domain.System;
-using Pritador.Fusion.Infrastructure.Domain.System.ScheduledMaintenanceConfiguration;
+using static Pritador.Fusion.Infrastructure.Domain.System.ScheduledMaintenanceConfiguration;
 using Pritador.Fusion.Service.Persistence.Database;
 
 namespace Pritador.Fusion.Service.Persistence.Sqlite;
 
 public class SqliteDbMaintenanceHistoryRepository : DbRepositoryBase, IMaintenanceHistoryRepository {
     private TimeProvider timeProvider;
+
+    public SqliteDbMaintenanceHistoryRepository(SqliteDbConnectionFactory connectionFactory, TimeProvider timeProvider)
+        : base(connectionFactory.Connection) {
+        this.timeProvider = timeProvider;
+    }
 
     public async Task AddHistoryAsync(MaintenanceHistory maintenanceHistory) {
         var results = maintenanceHistory.ActionResults;

@@ -96,7 +96,7 @@ where resource_id = @id;")
             ctx
                 .Command(@"delete from resource_configurations where resource_id = @id")
                 .Parameter("@id", id, DbType.String)
-                .ExecuteNonQuery(throwIfNoRowsAffected: true);
+                .ExecuteNonQuery();
 
             ctx
                 .Command(@"delete from resources where id = @id")
@@ -148,7 +148,7 @@ values (@id, @kind, @name, @version, @dateCreated, @dateLastModified)")
         // the current dictionary is written.
         ctx.Command(@"delete from resource_configurations where resource_id = @id")
             .Parameter("@id", resource.Id, DbType.String)
-            .ExecuteNonQuery(throwIfNoRowsAffected: true);
+            .ExecuteNonQuery();
 
         // Only the name is rewritten; kind, version and both dates keep the values they were
         // inserted with.

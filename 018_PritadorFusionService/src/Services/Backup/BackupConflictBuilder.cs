@@ -76,6 +76,6 @@ public class BackupConflictBuilder
     /// </summary>
     public EntityConflict Build(Guid id)
     {
-        return new EntityConflict(id, _message, _field, _severity, _resolution);
+        return new EntityConflict(id, _field, _message, _resolution, _severity);
     }
 }

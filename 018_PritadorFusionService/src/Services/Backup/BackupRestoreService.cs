@@ -7,11 +7,11 @@ using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Domain.Backup;
 using Pritador.Fusion.Infrastructure.Grains;
-using Pritador.Fusion.Infrastructure.Grains.Pipelines;
 using Pritador.Fusion.Service.Persistence;
 using Pritador.Fusion.Service.Services.Backup.Resolvers;
 using Pritador.Fusion.Service.Services.Backup;
 using Orleans;
+using Microsoft.Extensions.Logging;
 
 namespace Pritador.Fusion.Service.Services.Backup;
 

@@ -140,14 +140,14 @@ public class BackupSchemaExtractor(
     {
         // The indexes only give ids and names; each full entity is fetched separately below.
         var resourceIndex = await resourceRepository.GetAllAsync();
-        var pipelineIndex = await pipelineRepository.GetAllAsync();
+        var pipelineIndex = await pipelineRepository.GetAllAsync(CancellationToken.None);
         var dashboardIndex = await dashboardRepository.GetAllAsync();
         var jobs = await pipelineJobRepository.GetAllAsync();
 
         // get data to be exported
 
         var resources = Task.WhenAll(resourceIndex.Items.Select(x => resourceRepository.GetAsync(x.Id)));
-        var pipelines = Task.WhenAll(pipelineIndex.Items.Select(x => pipelineRepository.GetAsync(x.Id)));
+        var pipelines = Task.WhenAll(pipelineIndex.Items.Select(x => pipelineRepository.GetAsync(x.Id, CancellationToken.None)));
         var dashboards = Task.WhenAll(dashboardIndex.Items.Select(x => dashboardRepository.GetAsync(x.Id)));
 
         // After this all three tasks are complete, so reading Result below does not block.

@@ -4,16 +4,6 @@ using Pritador.ExpressionEngine;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Infrastructure.Streaming;
-using Pritador.Fusion.Pipeline.Cryptography;
-using Pritador.Fusion.Pipeline.Database;
-using Pritador.Fusion.Pipeline.FileSystem;
-using Pritador.Fusion.Pipeline.IndustrialAutomation;
-using Pritador.Fusion.Pipeline.Modbus;
-using Pritador.Fusion.Pipeline.Mqtt;
-using Pritador.Fusion.Pipeline.Network;
-using Pritador.Fusion.Pipeline.Opc;
-using Pritador.Fusion.Pipeline.Script;
-using Pritador.Fusion.Pipeline.Standard;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -167,16 +157,7 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
-        yield return typeof(StandardModule);
-        yield return typeof(DatabaseModule);
-        yield return typeof(IndustrialAutomationModule);
-        yield return typeof(OpcModule);
-        yield return typeof(NetworkModule);
-        yield return typeof(CryptographyModule);
-        yield return typeof(ModbusModule);
-        yield return typeof(MqttModule);
-        yield return typeof(ScriptModule);
-        yield return typeof(FileSystemModule);
+        yield break;
     }
 
     private sealed class ModuleRegistrationContext : IModuleRegistrationContext

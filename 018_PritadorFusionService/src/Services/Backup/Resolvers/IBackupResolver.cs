@@ -15,11 +15,11 @@ public interface IBackupResolver<T>
     /// Each entity arrives paired with a SchemaItem, the same type ExtractSchema returns.
     /// </summary>
     Task DetectConflictsAsync(BackupContext ctx,
-        IEnumerable<(T Entity, SchemaItem Schema)> entities,
+        IEnumerable<(T entity, SchemaItem schema)> entities,
         CancellationToken cancellationToken);
 
     Task ResolveConflictsAsync(BackupContext ctx,
-        IEnumerable<(T Entity, EntityConflictResolution Resolution)> entities,
+        IEnumerable<(T entity, EntityConflictResolution strategy)> entities,
         CancellationToken cancellationToken);
 
     /// <summary>
@@ -27,6 +27,6 @@ public interface IBackupResolver<T>
     /// strategy per entity.
     /// </summary>
     Task ImportAsync(BackupRestoreContext ctx,
-        IEnumerable<(T Entity, ImportConflictStrategy Strategy)> entities,
+        IEnumerable<(T entity, ImportConflictStrategy strategy)> entities,
         CancellationToken cancellationToken);
 }
