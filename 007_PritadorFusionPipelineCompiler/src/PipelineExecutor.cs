@@ -96,7 +96,7 @@ public class PipelineExecutor(ILoggerFactory loggerFactory, IGrainContext grainC
                 context.Error(ex.Message);
                 break;
             case OrleansException orleansException:
-                context.Log.LogError(orleansException.Message, orleansException);
+                context.Log.LogError(orleansException, orleansException.Message);
                 context.Warning("Failed to deliver cluster message. This may occur when the application is shutting down, or due to network conditions.");
                 break;
             // Cancellation is dropped without a message.

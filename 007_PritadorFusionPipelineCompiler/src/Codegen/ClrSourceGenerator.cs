@@ -150,22 +150,22 @@ public class ClrSourceGenerator : ISourceGenerator
 				if (Options.Debug)
 				{
 					Writer.WriteLine(
-						$"selector == {node.Selector} ? {varName}.ExecuteDebugAsync({varCtx}.Call(ctx.TopologyOperatorId), recordBatch ?? {EmptyRecordBatchName}, selector, cancellationToken) : Task.CompletedTask");
+						$"selector == {node.Selector} ? {varName}.ExecuteDebugAsync({varCtx}.Call(ctx.TopologyOperatorId, selector), recordBatch ?? {EmptyRecordBatchName}, selector, cancellationToken) : Task.CompletedTask");
 				}
 				else
 				{
-					Writer.WriteLine($"selector == {node.Selector} ? {varName}.ExecuteOperatorAsync({varCtx}.Call(ctx.TopologyOperatorId), recordBatch ?? {EmptyRecordBatchName}, cancellationToken) : Task.CompletedTask");
+					Writer.WriteLine($"selector == {node.Selector} ? {varName}.ExecuteOperatorAsync({varCtx}.Call(ctx.TopologyOperatorId, selector), recordBatch ?? {EmptyRecordBatchName}, cancellationToken) : Task.CompletedTask");
 				} 
 			}
 			else
 			{
 				if (Options.Debug)
 				{
-					Writer.WriteLine($"{varName}.ExecuteDebugAsync({varCtx}.Call(ctx.TopologyOperatorId), recordBatch ?? {EmptyRecordBatchName}, selector, cancellationToken)");
+					Writer.WriteLine($"{varName}.ExecuteDebugAsync({varCtx}.Call(ctx.TopologyOperatorId, selector), recordBatch ?? {EmptyRecordBatchName}, selector, cancellationToken)");
 				}
 				else
 				{
-					Writer.WriteLine($"{varName}.ExecuteOperatorAsync({varCtx}.Call(ctx.TopologyOperatorId), recordBatch ?? {EmptyRecordBatchName}, cancellationToken)");
+					Writer.WriteLine($"{varName}.ExecuteOperatorAsync({varCtx}.Call(ctx.TopologyOperatorId, selector), recordBatch ?? {EmptyRecordBatchName}, cancellationToken)");
 				}
 			}
 			

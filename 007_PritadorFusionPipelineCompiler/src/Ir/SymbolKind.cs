@@ -10,5 +10,6 @@ public enum SymbolKind
 	Function = 2,
 	Input = 3,
 	Output = 4,
-	Event = 5
+	Event = 5,
+	Operator = 6
 }

@@ -65,7 +65,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Passes
                     .Where(x => x.SourceId == op.Id)
                     .Select(x => 
                         GenerateNodeFromPipe(
-                            compilationContext.SymbolTable.FindSymbolByName<OperatorSymbol>(SymbolKind.Function, x.SinkId.ToString()),
+                            compilationContext.SymbolTable.FindSymbolByName<OperatorSymbol>(SymbolKind.Operator, x.SinkId.ToString()),
                             x.Selector
                         ))
                     .Cast<Call>()

@@ -41,9 +41,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Passes
             // in order to make recursion easier. For instance, an operator that invokes
             // itself.
             var entryPoint =
-                compilationContext.SymbolTable.FindSymbolByName<OperatorSymbol>(SymbolKind.Function, compilationContext.Topology.EntryPointId.ToString());
-            // The entry point is looked up as a Function symbol, while operators are added with
-            // their operator symbols and later found as Operator.
+                compilationContext.SymbolTable.FindSymbolByName<OperatorSymbol>(SymbolKind.Operator, compilationContext.Topology.EntryPointId.ToString());
             if (entryPoint == null)
             {
                 compilationContext.Log.LogError("Could not find entry point");

@@ -99,9 +99,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
                 }
                 case OrleansException orleansException:
                 {
-                    // The message is also the log template, so braces in it are read as
-                    // placeholders.
-                    context.Log.LogError(orleansException.Message, orleansException);
+                    context.Log.LogError(orleansException, orleansException.Message);
                     context.Warning("Failed to deliver cluster message. This may occur when the application is shutting down, or due to network conditions.");
                     break;
                 }

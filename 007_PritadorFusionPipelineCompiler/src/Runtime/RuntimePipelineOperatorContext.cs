@@ -26,6 +26,13 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             /// </summary>
             private IPipelineOperatorContext Parent { get; }
 
+            public CallOperatorContext(IPipelineOperatorContext parent, Guid sourceOperatorId, int selector)
+            {
+                Parent = parent;
+                SourceOperatorId = sourceOperatorId;
+                Selector = selector;
+            }
+
             public IPipelineContext PipelineContext => Parent.PipelineContext;
 
             public IPipelineScheduleContext PipelineScheduleContext => Parent.PipelineScheduleContext;

@@ -45,7 +45,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
         /// Returns default, a tuple of two nulls, when the resolved component is not a T, so
         /// callers must check op before use.
         /// </summary>
-        public async Task<(IPipelineOperatorContext context, T op)> InitAsync<T>(IPipelineContext pipelineContext, Guid operatorId, string kind,
+        public async Task<(IPipelineOperatorContext Context, T Instance)> InitAsync<T>(IPipelineContext pipelineContext, Guid operatorId, string kind,
             IDictionary<string, string> configuration, CancellationToken cancellationToken) where T : class, IPipelineOperator
         {
             var op = ModuleRegistry.ResolveComponent<IPipelineOperator>(ModuleComponentType.PipelineOperator, kind);
