@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Threading.Channels;
 
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
@@ -77,7 +78,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
         _typeRegistry.RegisterModuleTypes(_moduleRegistry);
         // Compile pipeline into CLR types
         var compiler = new PipelineCompiler(_typeRegistry, _loggerFactory);
-        var compilation = compiler.Compile(topology, options);
+        var compilation = compiler.Compile(topology, options, CancellationToken.None);
         // Generate C# source
         var codegen = new ClrSourceGenerator(new ClrSourceGenerator.GeneratorOptions()
         {
@@ -87,7 +88,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
         });
         await using var writer = new StringWriter();
 
-        await codegen.GenerateAsync(writer, compilation);
+        await codegen.GenerateAsync(writer, compilation, CancellationToken.None);
 
         // Read C# source, then load Assembly
         var sourceName = $"Pipeline_{topology.Id.ToString().Replace("-", "")}";
