@@ -745,7 +745,6 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
     /// <inheritdoc />
     public void Dispose()
     {
-        _loggerFactory?.Dispose();
 
         if (JobTask is not null)
         {
