@@ -165,12 +165,13 @@ public sealed class ClusterFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Signs in as the installed administrator and attaches the token to this call flow's
-    /// RequestContext, where AuthFilter reads it.
+    /// Signs in as the installed administrator and attaches the token to the caller's
+    /// RequestContext, where AuthFilter reads it on every later grain call of the test. It is not
+    /// async on purpose: a RequestContext value set inside an awaited method does not flow back.
     /// </summary>
-    public async Task<AccessToken> SignInAsync()
+    public AccessToken SignIn()
     {
-        var token = await Grains.GetGrain<IAuthGrain>(0).AuthenticateAsync(AdminUsername, AdminPassword)
+        var token = Grains.GetGrain<IAuthGrain>(0).AuthenticateAsync(AdminUsername, AdminPassword).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("The administrator could not sign in");
         RequestContext.Set("AccessToken", token);
         return token;

@@ -26,6 +26,7 @@ public sealed class PersistenceTests(ClusterFixture cluster)
     [Fact]
     public async Task Pipeline_StoredWhole_UpdatedCopiedAndDeleted()
     {
+        cluster.SignIn();
         var store = cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty);
         var topology = CreateTopology("stored");
 
@@ -62,6 +63,7 @@ public sealed class PersistenceTests(ClusterFixture cluster)
     [Fact]
     public async Task EmptyPipeline_RunsToCompletion_JobAndExecutionDateRecorded()
     {
+        cluster.SignIn();
         var store = cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty);
         var topology = new PipelineTopology.Builder().Id(Guid.NewGuid()).Metadata("name", "empty").Build();
         await store.AddAsync(topology, default);
