@@ -1,7 +1,7 @@
 namespace Pritador.Fusion.Infrastructure;
 
 /// <summary>
-/// ISO 8601 and HTTP (RFC 1123) text of dates.
+/// ISO 8601 and HTTP (RFC 1123) text of dates, and Unix day numbers.
 /// </summary>
 public static class DateTimeExtensions
 {
@@ -19,4 +19,10 @@ public static class DateTimeExtensions
 
     public static string ToHttpString(this DateTimeOffset value, IFormatProvider? provider = null)
         => value.ToString("r", provider);
+
+    /// <summary>
+    /// Whole days since 1970-01-01 UTC (Arrow date32).
+    /// </summary>
+    public static int ToUnixTimeDays(this DateTimeOffset value)
+        => (int)Math.Floor(value.ToUnixTimeSeconds() / 86400d);
 }
