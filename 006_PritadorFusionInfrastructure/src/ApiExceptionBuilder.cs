@@ -49,6 +49,12 @@ public class ApiExceptionBuilder
         return this;
     }
 
+    /// <summary>
+    /// Names the resource the error concerns (metadata "ResourceId").
+    /// </summary>
+    public ApiExceptionBuilder Resource(Domain.Resources.Resource resource)
+        => Metadata("ResourceId", resource.Id);
+
     public ApiExceptionBuilder Code(string value)
     {
         _code = value ?? throw new ArgumentNullException(nameof(value));
