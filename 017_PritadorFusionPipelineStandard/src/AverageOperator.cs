@@ -1,3 +1,4 @@
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Infrastructure.Pipeline.Annotations;
 using Apache.Arrow;

@@ -136,7 +136,7 @@ namespace Pritador.Fusion.Pipeline.Standard
             context.Error(message);
             // The error batch has a single string column, ErrorMessage, holding one row with the
             // message.
-            return new RecordBatch.Builder().Append("ErrorMessage", false, x => { x.String(v => v.Append(message)); }).Build();
+            return new RecordBatch.Builder().Append("ErrorMessage", false, x => x.String(v => v.Append(message))).Build();
         }
         
         

@@ -1,5 +1,6 @@
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Grains;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
 
 namespace Pritador.Fusion.Pipeline.Standard;

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-using static Pritador.Fusion.Infrastructure.PipelineOperator;
 
 namespace Pritador.Fusion.Pipeline.Standard;
 

@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Pritador.Fusion.Infrastructure.PipelineOperator;
 using Pritador.Arrow.Algorithms;
 
 namespace Pritador.Fusion.Pipeline.Standard;

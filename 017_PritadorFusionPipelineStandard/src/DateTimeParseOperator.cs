@@ -7,7 +7,6 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using static Pritador.Fusion.Infrastructure.PipelineOperator;
 using Pritador.Arrow.Algorithms;
 using Pritador.Arrow;
 using Apache.Arrow.Types;

@@ -17,7 +17,7 @@ public class GetSystemHealthOperator : BasePipelineOperator
             var information = await grainFactory.GetGrain<ISystemGrain>(Guid.Empty).GetSystemInformationAsync();
 
             // A missing node list gives a batch with the four columns and zero rows.
-            var nodes = information.Nodes ?? Array.Empty<Infrastructure.Domain.System.SystemInformation.Node>();
+            var nodes = information.Nodes ?? System.Array.Empty<Infrastructure.Domain.System.SystemInformation.Node>();
 
             var names = nodes.Select(x => x.Name);
             // Missing figures become 0, because the columns are declared non-nullable, so 0 can

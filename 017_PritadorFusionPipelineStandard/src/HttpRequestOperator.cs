@@ -3,6 +3,7 @@ using Apache.Arrow;
 using Pritador.Arrow;
 using Pritador.ExpressionEngine;
 using Pritador.Fusion.Infrastructure;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Extensions;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Pipeline.Standard.WebService;
@@ -61,7 +62,7 @@ public class HttpRequestOperator : BasePipelineOperator
 		_expressionEvaluatorFactory = expressionEvaluatorFactory;
 		// Starts empty so requests carry no headers when none are configured or before validation
 		// runs.
-		_headers = Array.Empty<Header>();
+		_headers = System.Array.Empty<Header>();
 	}
 
 	private HttpServiceResourceOptions _resourceOptions;

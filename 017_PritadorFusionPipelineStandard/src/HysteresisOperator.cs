@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Apache.Arrow;
 using Pritador.Arrow;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Pipeline.Standard.Hysteresis;
 
@@ -201,7 +202,7 @@ public class HysteresisOperator : BasePipelineOperator
         var visitor = new SubsetVisitor();
         // Keeps a one-row copy of the final row so a crossing at the start of the next batch can
         // still emit its predecessor.
-        state.LastRowFromPrevious = visitor.GetSubsetRecordBatch(data, data.Length - 1);
+        state.LastRowFromPrevious = visitor.GetSubsetRecordBatch(data, new[] { data.Length - 1 });
     }
 
     private static bool SlopePastThreshold(State state, double slope, double rateChangeThreshold)

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Threading.Channels;
 using Apache.Arrow;
 using Pritador.Arrow.Algorithms;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
 
 namespace Pritador.Fusion.Pipeline.Standard;

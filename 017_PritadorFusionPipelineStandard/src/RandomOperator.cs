@@ -1,5 +1,6 @@
 using System;
 using Apache.Arrow;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
 
 namespace Pritador.Fusion.Pipeline.Standard;

@@ -108,7 +108,7 @@ public class SmsOperator : BasePipelineOperator
                 var smsMessage = new SmsMessage
                 {
                     Text = message,
-                    Recipients = _options.SelectedIds ?? Array.Empty<Guid>()
+                    Recipients = _options.SelectedIds ?? System.Array.Empty<Guid>()
                 };
 
                 await smsClient.SendSmsAsync(smsMessage, cancellationToken);

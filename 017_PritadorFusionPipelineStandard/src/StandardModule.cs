@@ -102,7 +102,7 @@ public class StandardModule : BaseModule
     /// </summary>
     private static void RegisterResources(IModuleRegistrationContext context)
     {
-        context.RegisterResourceHandler<HttpServiceResourceHandler>("webservice/rest");
+        context.RegisterResourceHandler<ResourceHandlers.HttpServiceResourceHandler>("webservice/rest");
         context.RegisterResource<TwilioSmsClient>("sms/twilio");
         context.RegisterResource<HttpClientResource>("webservice/rest");
         context.RegisterResource<SmtpResource>("email/smtp");

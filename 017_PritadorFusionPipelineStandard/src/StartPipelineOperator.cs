@@ -39,7 +39,7 @@ public class StartPipelineOperator : BasePipelineOperator
             try
             {
                 // Get supervisor grain and execute the target pipeline
-                await grainFactory.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).ExecuteAsync(pipeline);
+                await grainFactory.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).ExecuteAsync(pipeline, new PipelineExecutionOptions(), default);
 
                 context.Log.LogTrace($"Scheduled pipeline <{pipeline}>");
             }

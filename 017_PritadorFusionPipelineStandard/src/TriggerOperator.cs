@@ -189,7 +189,7 @@ public class TriggerOperator : BasePipelineOperator
         }
 
         private void VisitPrimitiveArray<T, TArray>(TArray array)
-            where T : struct
+            where T : struct, IEquatable<T>
             where TArray : PrimitiveArray<T>
         {
             // GetValue is forced to a value, so a null element in either column throws here.

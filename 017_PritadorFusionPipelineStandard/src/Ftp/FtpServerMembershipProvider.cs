@@ -16,7 +16,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Ftp
         private FtpAuthenticationMode _authMode;
         private System.Collections.Generic.ICollection<FtpUser> _users;
 
-        public FtpServerMembershipProvider(FtpAuthenticationMode authMode, System.Collections.Generic.ICollection<FtpUser> users)
+        public FtpServerMembershipProvider(FtpAuthenticationMode authMode, System.Collections.Generic.ICollection<FtpUser> users = null)
         {
             _authMode = authMode;
             _users = users;

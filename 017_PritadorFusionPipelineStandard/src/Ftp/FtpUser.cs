@@ -7,6 +7,13 @@ public class FtpUser : ClaimsPrincipal
 	public string Name { get; }
 	public string Password { get; }
 
+	public FtpUser(string authType, string name, string? password)
+		: base(CreateIdentity(authType, name))
+	{
+		Name = name;
+		Password = password;
+	}
+
 	/// <summary>
 	/// The user name is stored as both the name claim and the role claim.
 	/// </summary>

@@ -97,7 +97,7 @@ public class MapOperator : BasePipelineOperator
 
         try
         {
-            data = data.Subset(skipSubset, takeSubset, SubsetDirection.Forward);
+            data = data.Subset(skipSubset, takeSubset, SubsetDirection.Top);
         }
         catch (ArgumentOutOfRangeException outOfRange)
         {

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Pritador.Fusion.Pipeline.Standard.Email;
 
 namespace Pritador.Fusion.Pipeline.Standard.Smtp;
 

@@ -72,11 +72,11 @@ public abstract class AppendBase: IWindowAppender
 
     protected static async Task EmitDataAsync(AppendContext context)
     {
-        // A null result is emitted on the Error selector.
+        // A null result is emitted on the NoData selector.
         var emitData = context.State.BuildRecordBatch();
         context.State.LastEmitTime = DateTime.UtcNow;
         // LastEmitTime is set before emitting, so the next time window counts from this release.
-        await context.PipelineContext.EmitAsync(emitData, emitData != null ? ConcatOperator.Selector.Success : ConcatOperator.Selector.Error);
+        await context.PipelineContext.EmitAsync(emitData, emitData != null ? ConcatOperator.Selector.Success : ConcatOperator.Selector.NoData);
         await context.StateContext.CommitAsync(context.State);
     }
 }

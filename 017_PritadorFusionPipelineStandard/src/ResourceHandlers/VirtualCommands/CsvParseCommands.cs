@@ -262,10 +262,10 @@ public static class CsvParseCommands
 
             // Warnings and errors from the operator are collected as they happen and returned even
             // when parsing succeeds.
-            result = await FromCsvOperator.ParseAsync(options, reader, emitMessage: (level, message) =>
+            result = await FromCsvOperator.ParseAsync(options, reader, alert: (level, message) =>
             {
                 messages.Add(new Message(level, message));
-            }, cancellationToken: token);
+            }, token: token);
         }
         catch (Exception e)
         {
