@@ -202,9 +202,8 @@ public class StoreForwardEngine<TCommand> : IDisposable
                 var firstRequest = batch[0];
 
                 var firstSequence = firstRequest.Sequence;
-                // This assumes the peeked records carry consecutive sequence numbers. For example,
-                // first 41 and readCount 5 give last 45, and Dequeue removes 41 through 45.
-                var lastSequence = firstSequence + (ulong)(readCount - 1);
+                // The last peeked record gives the end of the range, as sequences can have gaps.
+                var lastSequence = batch[readCount - 1].Sequence;
 
                 var snapshot = batch[..readCount];
                 // Enqueue runs before Dequeue, so if Enqueue throws, the records stay in memory
@@ -446,9 +445,16 @@ public class StoreForwardEngine<TCommand> : IDisposable
             // forward is retried on a later pass.
             readCount = cache.Peek(batch);
         }
+
+        // Peek gives 0 for nothing read and -1 on error.
+        if (readCount <= 0)
+        {
+            return;
+        }
     
         firstSequence = (long)batch[0].Sequence;
-        lastSequence = firstSequence + readCount - 1;
+        // Sequences can have gaps (a dropped ingest still takes a number), so the last record read gives the end.
+        lastSequence = (long)batch[readCount - 1].Sequence;
         
         // This blocks the dedicated processing thread until the forward completes.
         var success = ForwardAsync(batch[..readCount], cancellationToken).Result;

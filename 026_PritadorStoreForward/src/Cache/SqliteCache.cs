@@ -61,7 +61,7 @@ public partial class SqliteCache<TCommand>(
         // SetPragmas
         // WriteAheadLog
         using var cmd = CreateCommand(connection, "PRAGMA journal_mode=WAL;");
-        cmd.ExecuteNonQueryAsync();
+        cmd.ExecuteNonQuery();
         
         // Runs the migration steps if required.
         Migrate(connection);
@@ -147,13 +147,12 @@ public partial class SqliteCache<TCommand>(
 
         long cnt = 0;
         long size = 0;
-        using (var cmd = CreateCommand(conn, $"select sum(count), sum(len) from cache where sequence >= @start and sequence <= @end"))
+        using (var cmd = CreateCommand(conn, $"select coalesce(sum(count), 0), coalesce(sum(len), 0) from cache where sequence >= @start and sequence <= @end"))
         {
             cmd.Parameters.AddWithValue("@start", start);
             cmd.Parameters.AddWithValue("@end", end);
             using var reader = cmd.ExecuteReader();
-            // sum() over no matching rows yields null, and GetInt64 throws on null, so an empty
-            // range fails before the delete runs.
+            // coalesce turns the sums over an empty range into zeros.
             if (reader.Read())
             {
                 cnt = reader.GetInt64(0);
@@ -250,9 +249,43 @@ public partial class SqliteCache<TCommand>(
         }
         catch (Exception)
         {
-            // Any failure, including deserialization, is reported as zero records rather than the
-            // -1 described in the interface.
-            return 0;
+            // Any failure, including deserialization, is reported as -1, as the interface says.
+            return -1;
+        }
+    }
+
+    public int PeekWhile(StoreForwardRequest<TCommand>[] records, Predicate<StoreForwardRequest<TCommand>> predicate)
+    {
+        try
+        {
+            var conn = EnsureConnection();
+            if (Statistics.RecordCount == 0)
+                return 0;
+
+            using var cmd = CreateCommand(conn,
+                $"""
+                     select id, timestamp, sequence, count, len, batch, command
+                     from cache
+                     order by sequence
+                     limit {records.Length}
+                 """);
+
+            using var reader = cmd.ExecuteReader();
+            var rec = 0;
+            // Stops at the first record the predicate rejects, so the result is a contiguous prefix.
+            while (reader.Read())
+            {
+                var record = Reduce(reader);
+                if (!predicate(record))
+                    break;
+                records[rec++] = record;
+            }
+
+            return rec;
+        }
+        catch (Exception)
+        {
+            return -1;
         }
     }
 
