@@ -48,7 +48,7 @@ internal partial class DatabaseEngine : IDatabase
             var result = await Database.ExecuteStoredProcedureAsync(command.Options, cancellationToken);
             // A direct call skips the buffer, so it is reported as sent straight on. This
             // overwrites whatever Action the context set.
-            result.Action = StoreForwardAction.SentToEgress;
+            result.Action = StoreForwardAction.OK;
 
             return result;
         }

@@ -1,4 +1,3 @@
-using ExpressionEngine;
 using Polly;
 using Apache.Arrow;
 using Microsoft.Extensions.Logging;
@@ -116,7 +115,7 @@ internal partial class DatabaseEngine
     }
 
     /// <see cref="IDatabase.QueryParameterizedAsync"/>
-    public async Task<(RecordBatch resultBatch, int rowsAffected)> QueryParameterizedAsync(DbQueryCommand query, CancellationToken cancellationToken)
+    public async Task<(RecordBatch output, int rowsProcessed)> QueryParameterizedAsync(DbQueryCommand query, CancellationToken cancellationToken)
     {
         try
         {

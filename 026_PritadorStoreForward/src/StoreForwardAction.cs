@@ -11,4 +11,8 @@ public enum StoreForwardAction
     Drop = 3,
     Quarantine = 4,
     Bypass = 5,
+    /// <summary>
+    /// Sent straight on, without the caches.
+    /// </summary>
+    OK = 6,
 }

@@ -10,8 +10,7 @@ namespace Pritador.Fusion.Pipeline.Database.Commands;
 /// <summary>
 /// Common base for the serializable commands sent to a database context.
 /// </summary>
-[GenerateSerializer]
-public abstract class DbCommand
+public abstract partial class DbCommand
 {
 
 }

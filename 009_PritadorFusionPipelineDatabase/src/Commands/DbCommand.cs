@@ -12,6 +12,12 @@ namespace Pritador.Fusion.Pipeline.Database.Commands
     [GenerateSerializer]
     public abstract partial class DbCommand : IEquatable<DbCommand?>
     {
+        /// <summary>
+        /// Identifies one command; equality and hashing use it alone.
+        /// </summary>
+        [Id(0)]
+        public string ETag { get; set; } = Guid.NewGuid().ToString("N");
+
         /// <inheritdoc/>
         public override int GetHashCode()
         {

@@ -8,5 +8,9 @@ public enum ConflictResolutionMode : int
     None,
     Update,
     Insert,
-    UpdateOrInsert
+    UpdateOrInsert,
+    /// <summary>
+    /// Insert every row and let the table's own constraints reject a clash.
+    /// </summary>
+    UpdateOrThrow
 }

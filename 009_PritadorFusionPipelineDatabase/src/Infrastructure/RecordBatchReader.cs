@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.Common;
 using System.Linq.Expressions;
+using Microsoft.Extensions.Logging;
 
 
 namespace Pritador.Fusion.Pipeline.Database.Infrastructure;

@@ -91,6 +91,20 @@ namespace Pritador.Fusion.Pipeline.Database.Infrastructure
                     ProviderDataType = ProviderDataType
                 };
             }
+
+            /// <summary>
+            /// A timestamp parameter is expected to hold Unix epoch milliseconds; 0 becomes
+            /// 1970-01-01T00:00:00Z. Other types are left as they are.
+            /// </summary>
+            public void Normalize()
+            {
+                switch (Type)
+                {
+                    case ArrowTypeId.Timestamp:
+                        Value = DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(Value));
+                        break;
+                }
+            }
         }
     }
 }

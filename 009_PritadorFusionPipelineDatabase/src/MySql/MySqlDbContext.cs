@@ -76,7 +76,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
         }
     }
 
-    public Task<(RecordBatch RecordBatch, int RecordsAffected)> QueryAsync(
+    public Task<(RecordBatch Result, int RecordsAffected)> QueryAsync(
         DbQueryCommand query,
         DbQueryOptions options,
         CancellationToken cancellationToken)
@@ -164,7 +164,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
     }
 
 
-    public Task<(RecordBatch RecordBatch, int RecordsAffected)> QueryParameterizedAsync(DbQueryCommand query,
+    public Task<(RecordBatch Result, int RecordsAffected)> QueryParameterizedAsync(DbQueryCommand query,
         CancellationToken cancellationToken)
     {
         return ExecuteQueryAsync(command =>
@@ -177,7 +177,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
         }, null, cancellationToken);
     }
 
-    private async Task<(RecordBatch RecordBatch, int RecordsAffected)> ExecuteQueryAsync(
+    private async Task<(RecordBatch Result, int RecordsAffected)> ExecuteQueryAsync(
         Action<MySqlCommand> prepareAction,
         DbQueryOptions? options, CancellationToken cancellationToken)
     {

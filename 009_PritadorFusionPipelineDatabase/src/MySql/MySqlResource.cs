@@ -64,7 +64,7 @@ public class MySqlResource : IResource, IResourceService, Traits.IDatabase, ISto
 	/// </summary>
 	/// <remarks><see cref="Schema"/> of input and output is identical</remarks>
 	[Licensable]
-	public Task<(RecordBatch Data, int RowsAffected)> QueryParameterizedAsync(Commands.DbQueryCommand query, CancellationToken cancellationToken)
+	public Task<(RecordBatch output, int rowsProcessed)> QueryParameterizedAsync(Commands.DbQueryCommand query, CancellationToken cancellationToken)
 	{
 		return Engine.QueryParameterizedAsync(query, cancellationToken);
 	}

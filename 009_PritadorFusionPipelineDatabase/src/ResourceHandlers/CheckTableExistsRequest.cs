@@ -1,6 +1,7 @@
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Pipeline.Database.Infrastructure;
 using Orleans;
+using System.Text.Json.Serialization;
 
 namespace Pritador.Fusion.Pipeline.Database.ResourceHandlers
 {
@@ -12,6 +13,7 @@ namespace Pritador.Fusion.Pipeline.Database.ResourceHandlers
         /// between nodes.
         /// </summary>
         [Id(0)]
+        [JsonPropertyName("name")]
         public required DbIdentifier Name { get; set; }
     }
 }

@@ -70,7 +70,7 @@ namespace Pritador.Fusion.Pipeline.Database.SqlServer
         /// <param name="cancellationToken">The cancellation token</param>
         /// <returns>An arrow array batch that may be empty if no data matched the criteria.</returns>
         [Licensable]
-        public Task<(Apache.Arrow.RecordBatch recordBatch, int rows)> QueryParameterizedAsync(DbQueryCommand query, CancellationToken cancellationToken)
+        public Task<(Apache.Arrow.RecordBatch output, int rowsProcessed)> QueryParameterizedAsync(DbQueryCommand query, CancellationToken cancellationToken)
         {
             return Engine.QueryParameterizedAsync(query, cancellationToken);
         }

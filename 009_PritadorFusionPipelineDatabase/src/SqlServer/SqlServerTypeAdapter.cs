@@ -2,7 +2,6 @@ using Apache.Arrow;
 using Apache.Arrow.Types;
 using Pritador.Arrow.Algorithms;
 using Microsoft.Data.SqlClient;
-using Microsoft.SqlServer.Types;
 using System.Data;
 using System.Data.Common;
 
@@ -80,11 +79,11 @@ internal class SqlServerTypeAdapter : SqlTypeAdapter
             return new Time64Type(TimeUnit.Nanosecond);
         }
         
-        if (column.DataType == typeof(SqlGeometry))
+        if (column.DataTypeName.EndsWith("geometry"))
         {
             return BinaryType.Default;
         }
-        if (column.DataType == typeof(SqlGeography))
+        if (column.DataTypeName.EndsWith("geography"))
         {
             return BinaryType.Default;
         }

@@ -13,6 +13,7 @@ namespace Pritador.Fusion.Pipeline.Database.Traits;
 /// may run calls concurrently on the same grain, and an implementation must not rely on turn-based
 /// isolation for shared state.
 /// </summary>
+[Alias("Pritador.Fusion.Pipeline.Database.Traits.IDatabase")]
 public interface IDatabase : IResourceTrait
 {
     [AlwaysInterleave]
