@@ -706,7 +706,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
     {
         await using var connection = await EnsureConnectionAsync(cancellationToken);
         await using var command = connection.CreateCommand();
-        var parameters = request.Parameters ?? Array.Empty<StoredProcedureOptions.ParameterValue>();
+        var parameters = request.Parameters ?? System.Array.Empty<StoredProcedureOptions.ParameterValue>();
 
         command.CommandText = request.Name.ToString(Dialect);
         command.CommandType = CommandType.StoredProcedure;
@@ -735,7 +735,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
             var resultBatch = await reader.ToRecordBatchAsync(null, Logger, SqlAdapter, cancellationToken);
             // Output, InputOutput and return-value parameters are collected after the result
             // reader is consumed. Parameters with null values are left out of the batch.
-            var outParameters = command.Parameters.Where(x => x.Direction != ParameterDirection.Input);
+            var outParameters = command.Parameters.Where(x => x.Direction != System.Data.ParameterDirection.Input);
             if (outParameters.Any())
             {
                 var builder = new RecordBatch.Builder();

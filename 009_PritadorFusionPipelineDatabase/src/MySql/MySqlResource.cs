@@ -28,7 +28,7 @@ public class MySqlResource : IResource, IResourceService, Traits.IDatabase, ISto
 	{
 		// The engine is built once per resource instance and shared by all calls; ConfigureAsync
 		// must run before StartAsync.
-		Engine = new DatabaseEngine(loggerFactory, log, new(1, nameof(MySqlResource)));
+		Engine = new DatabaseEngine(loggerFactory, log, new ThreadPoolTaskScheduler(1, nameof(MySqlResource)));
 	}
 
 	/// <summary>

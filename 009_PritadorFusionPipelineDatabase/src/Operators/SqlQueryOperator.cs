@@ -3,6 +3,7 @@ using Pritador.ExpressionEngine;
 using Pritador.ExpressionEngine.Runtime;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Microsoft.Extensions.Logging;
 
 namespace Pritador.Fusion.Pipeline.Database.Operators;

@@ -73,7 +73,7 @@ public class SqlStoredProcedureOperator : SqlOperator
     public override async Task ExecuteAsync(IPipelineOperatorContext context, RecordBatch data, CancellationToken cancellationToken)
     {
         var options = context.Configuration<Options>();
-        var parameters = options.Parameters ?? Array.Empty<Options.Parameter>();
+        var parameters = options.Parameters ?? System.Array.Empty<Options.Parameter>();
         // Verification reports its own errors and warnings, so a false result just skips the call
         // without emitting anything.
         if (!VerifyConfiguration(context, parameters, data))

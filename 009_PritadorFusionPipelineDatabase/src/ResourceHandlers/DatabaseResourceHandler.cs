@@ -2,6 +2,7 @@ using Apache.Arrow;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Extensions;
+using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.Database.Commands;
 using Pritador.Fusion.Pipeline.Database.Infrastructure;
 using Pritador.Fusion.Pipeline.Database.ResourceHandlers.Commands;

@@ -565,7 +565,7 @@ public class SqlServerContext : IDbContext
         await using var command = connection.CreateCommand();
         command.CommandText = request.Name.ToString(Dialect);
         command.CommandType = CommandType.StoredProcedure;
-        AddParameters(command, request.Parameters ?? Array.Empty<StoredProcedureOptions.ParameterValue>());
+        AddParameters(command, request.Parameters ?? System.Array.Empty<StoredProcedureOptions.ParameterValue>());
 
         try
         {

@@ -24,6 +24,7 @@ using Pritador.Fusion.Pipeline.Database.Models;
 using Pritador.Fusion.Pipeline.Database.Operators;
 using Pritador.Fusion.Pipeline.Database.ResourceHandlers.Commands;
 using Apache.Arrow.Types;
+using DbCommand = System.Data.Common.DbCommand;
 
 /// <summary>
 /// Implements IDbContext over one SQLite file. Every operation opens its own connection, uses it

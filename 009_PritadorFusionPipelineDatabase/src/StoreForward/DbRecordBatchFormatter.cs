@@ -42,7 +42,7 @@ public sealed class DbRecordBatchFormatter : IMessagePackFormatter<RecordBatch>
             return null!;
         }
 
-        using var arrowReader = new ArrowStreamReader(new MemoryStream(bytes.Value.ToArray()));
+        using var arrowReader = new ArrowStreamReader(new MemoryStream(System.Buffers.BuffersExtensions.ToArray(bytes.Value)));
         return arrowReader.ReadNextRecordBatch();
     }
 }
