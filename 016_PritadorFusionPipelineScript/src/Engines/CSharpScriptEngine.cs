@@ -126,7 +126,7 @@ public class CSharpScriptEngine : IScriptEngine
         var compilation = CSharpCompilation.Create("CustomScript", 
             [compilationSyntax, globalUsingsSyntax], references, compilationOptions);
 
-        using Stream output = definition.Validate ? new NullStream() : new MemoryStream();
+        using Stream output = definition.Validate ? Stream.Null : new MemoryStream();
 
         var results = compilation.Emit(output);
 
