@@ -7,5 +7,9 @@ public enum IgnoreFirstLine
 {
 	Never,
 	Always,
-	IfFileExists
+	IfFileExists,
+	/// <summary>
+	/// The name FileWriteOperator tests for: the same as Never.
+	/// </summary>
+	No = Never
 }

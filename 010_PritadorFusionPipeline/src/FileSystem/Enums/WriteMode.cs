@@ -6,5 +6,9 @@ namespace Pritador.Fusion.Pipeline.FileSystem.Enums;
 public enum WriteMode
 {
 	Truncate,
-	Append
+	Append,
+	/// <summary>
+	/// The name FileWriteOperator tests for: the same mode as Truncate.
+	/// </summary>
+	Overwrite = Truncate
 }

@@ -24,7 +24,7 @@ public class PollingFilesystemWatcher : IFilesystemWatcher
         // reported as created.
         bool first = true;
         var resolvedDir = DirectoryTools.ResolvePath(connectionOptions.ConnectionString, options.Path);
-        var directoryPath = resolvedDir.AbsolutePath;
+        var directoryPath = resolvedDir.ResolvedPathName;
 
         while (!cancellationToken.IsCancellationRequested)
         {
