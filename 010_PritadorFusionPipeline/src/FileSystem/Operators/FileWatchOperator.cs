@@ -135,8 +135,8 @@ public class FileWatchOperator : BasePipelineOperator
                     .Append("Extension", false, b => b.String(sb => sb.Append(fileSystemChange.Extension)));
             
                 // Reading waits until the file is non-empty and openable, which can hold up later
-                // events.
-                if (options.ReadContents)
+                // events; a deleted file has no contents to wait for.
+                if (options.ReadContents && fileSystemChange.ChangeKind != FileChangeKind.Deleted)
                 {
                     var contentField = await ReadFileAsync(fileSystemChange.FileName, cancellationToken);
                     builder.Append("FileData", true, contentField);

@@ -140,7 +140,7 @@ public class PollingFilesystemWatcher : IFilesystemWatcher
     internal static FileChangeEvent CreateEvent(FileChangeKind kind, FileEntry file)
         => new FileChangeEvent()
         {
-            FileName = file.Name,
+            FileName = file.FullPath,
             Created = file.CreationTimeUtc,
             LastModified = file.LastWriteTimeUtc,
             Size = file.Length,
