@@ -1,4 +1,5 @@
 using Pritador.Fusion.Infrastructure;
+using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Streaming;
 using Pritador.Fusion.Pipeline.Network.Models;
@@ -12,6 +13,7 @@ namespace Pritador.Fusion.Pipeline.Network.Traits;
 /// <summary>
 /// Trait that operators resolve from a socket resource to listen and send over UDP.
 /// </summary>
+[ResourceTraitAlias("socket", "udp")]
 public interface INetworkSocket : IResourceTrait
 {
    /// <summary>
