@@ -9,7 +9,7 @@ public static class MqttSerialization
     /// Matching is exact and case-sensitive, so a name in another case or with spaces falls through
     /// to the default.
     /// </summary>
-    public static MqttQualityOfServiceLevel GetQosLevel(string qualityOfService)
+    public static MqttQualityOfServiceLevel GetQosLevel(this string? qualityOfService)
     {
         switch (qualityOfService)
         {

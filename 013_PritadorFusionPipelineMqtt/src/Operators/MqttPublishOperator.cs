@@ -217,7 +217,7 @@ public class MqttPublishOperator : BasePipelineOperator
         {
             if (options.Payload == null)
             {
-                return Array.Empty<byte>();
+                return System.Array.Empty<byte>();
             }
             return Convert.FromBase64String(options.Payload);
         }
