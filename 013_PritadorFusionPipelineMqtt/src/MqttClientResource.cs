@@ -123,10 +123,10 @@ public sealed class MqttClientResource(
             messageBuilder.WithSubscriptionIdentifier(request.SubscriptionIdentifier.Value);
         }
 
-        // User properties are added only when the protocol is below MQTT 5. A property with a null
-        // value is sent as an empty string.
+        // User properties exist only in MQTT 5. A property with a null value is sent as an empty
+        // string.
         if (request.UserProperties != null
-            && protocol < MqttProtocolVersion.V500)
+            && protocol == MqttProtocolVersion.V500)
         {
             foreach (KeyValuePair<string, string> property in request.UserProperties!)
             {

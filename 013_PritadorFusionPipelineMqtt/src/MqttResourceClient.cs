@@ -155,7 +155,8 @@ public class MqttResourceClient : IAsyncDisposable
                 // disposal ends the run.
                 await client.SubscribeAsync(subscribeOptions.Build(), ConfigurationCancellationTokenSource!.Token);
 
-                // Waits with no time limit; only cancellation of the token ends the wait.
+                // Waits with no time limit; a configuration change, disposal or a lost connection
+                // (OnDisconnected) cancels the token and ends the wait.
                 await Task.Delay(-1, ConfigurationCancellationTokenSource.Token);
             }
             finally
@@ -207,6 +208,9 @@ public class MqttResourceClient : IAsyncDisposable
         }
         
         PipelineAlertDispatcher.Error($"Disconnected from MQTT broker: {eventArgs.Reason}");
+
+        // End the current run so that the listen loop reconnects.
+        ConfigurationCancellationTokenSource?.Cancel();
         
         return Task.CompletedTask;
     }
