@@ -22,7 +22,7 @@ namespace Pritador.Fusion.Pipeline.Mqtt;
 public sealed class MqttClientResource(
     IBroadcastStreamFactory broadcastStreamFactory,
     MqttConnectionFactory connectionFactory,
-    ILogger<MqttClientResource> logger) : IResource, Traits.IMqttClient
+    ILogger<MqttClientResource> logger) : IResource, Traits.IMqttClient, IConnectable
 {
     /// <summary>
     /// Stays unset until ConfigureAsync runs, so PublishAsync and SubscribeAsync depend on
