@@ -163,7 +163,7 @@ public class ModbusClient : IDisposable
         // the tag up by the schema item's name.
         Func<Guid, ModbusItem> getTag = request.ResolutionStrategy switch
         {
-            ResolutionStrategy.byId => (Guid id) =>
+            ResolutionStrategy.LookupById => (Guid id) =>
             {
                 if (request.Schema?.TryGetValue(id, out var item) == true)
                 {

@@ -33,7 +33,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
             ResourceId = options.Resource;
             Request = new ModbusReadRequest
             {
-                Ids = options.Ids ?? Array.Empty<Guid>()
+                Ids = options.Ids ?? System.Array.Empty<Guid>()
             };
         }
 

@@ -71,7 +71,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
 
             // Probes the first holding register, written in the notation the configured addressing
             // mode expects.
-            var addr = cfg.Options.AddressingMode == AddressingMode.ZeroBased
+            var addr = cfg.Options.AddressingMode == AddressingMode.Modicon5Digit
                 ? "40001"
                 : "400001";
             var item = new ModbusItem { Id = Guid.NewGuid(), Address = addr, DataType = Apache.Arrow.Types.ArrowTypeId.Int16 };

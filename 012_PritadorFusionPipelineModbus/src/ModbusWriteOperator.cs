@@ -16,9 +16,9 @@ namespace Pritador.Fusion.Pipeline.Modbus
     /// </summary>
     public class ModbusWriteOperator : ModbusPipelineOperator
     {
-        private string[] TagNames { get; set; } = Array.Empty<string>();
+        private string[] TagNames { get; set; } = System.Array.Empty<string>();
         private IDictionary<Guid, ModbusItem> AliasLookup { get; } = new Dictionary<Guid, ModbusItem>();
-        private Guid[] ItemIds { get; set; } = Array.Empty<Guid>();
+        private Guid[] ItemIds { get; set; } = System.Array.Empty<Guid>();
 
         public enum Selector
         {
@@ -135,8 +135,8 @@ namespace Pritador.Fusion.Pipeline.Modbus
                     {
                         Ids = ItemIds,
                         ResolutionStrategy = options.MappingMode is MapMode.ByIndex
-                            ? ResolutionStrategy.ById
-                            : ResolutionStrategy.ByName,
+                            ? ResolutionStrategy.LookupById
+                            : ResolutionStrategy.LookupByAlias,
                         Schema = AliasLookup,
                         Values = values.ToArray()
                     };
