@@ -7,7 +7,7 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation;
     "Industrial Automation",
     description: "Provides functionality to control, log data, and otherwise interact with Industrial IoT (IIoT) devices such as sensors, robots, programmable logic controllers (PLC), human-machine interfaces (HMI), OPC twins, and industrial automation equipment.",
     author: "Pritador",
-    publisher: "Pritador"
+    company: "Pritador"
 )]
 public class IndustrialAutomationModule: BaseModule
 {

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AutomatedSolutions.ASCommStd;
 using AutomatedSolutions.ASCommStd.AB.Logix;
+using Item = AutomatedSolutions.ASCommStd.Item;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Connections;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
 
@@ -213,7 +214,7 @@ public class PlcClient: IDisposable
         // UpdateTag overwrites only the slots in use.
         var plcTags = PlcTagPool.Rent(request.TagIds.Length);
 
-        Func<Guid, PlcTag> finder = request.ResolutionStrategy == PlcTagResolutionStrategy.ById
+        Func<Guid, PlcTag> finder = request.ResolutionStrategy == ResolutionStrategy.LookupById
             ? (id) =>
             {
                 // In this scenario, the ID is always provided by the consumer based in its

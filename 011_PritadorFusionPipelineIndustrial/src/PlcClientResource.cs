@@ -2,7 +2,6 @@ using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
-using Pritador.Fusion.Infrastructure.Tasking;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;

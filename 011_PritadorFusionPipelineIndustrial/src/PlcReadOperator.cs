@@ -4,7 +4,6 @@ using Apache.Arrow.Types;
 using Pritador.Arrow;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
-using Pritador.Fusion.Infrastructure.Pipeline.Attributes;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;
 using Pritador.Arrow.Algorithms;

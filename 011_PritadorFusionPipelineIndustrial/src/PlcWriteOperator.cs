@@ -138,8 +138,8 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation {
                         {
                             Values = inputValues.ToArray(),
                             ResolutionStrategy = MapMode == MapMode.Id ?
-                                ResolutionStrategy.FileRelative :
-                                ResolutionStrategy.ControllerRelative,
+                                ResolutionStrategy.LookupById :
+                                ResolutionStrategy.LookupByAlias,
                             Schema = TagDefinitions,
                             TagIds = TagIds,
                         };
@@ -149,7 +149,7 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation {
                     // The Result column takes one row per returned result, while the Tag column
                     // takes one row per configured tag, so both columns line up only when the
                     // client returns one result per tag in order.
-                    var response = RecordBatch.CreateBuilder()
+                    var response = new RecordBatch.Builder()
                         .Append("Tag", false, builder => builder.String(x => x.AppendRange(TagNames)))
                         .Append("Result", false, builder => builder.Boolean(x => x.AppendRange(results.Select(result => result.Success))))
                         .Build();

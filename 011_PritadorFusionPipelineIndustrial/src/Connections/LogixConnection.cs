@@ -12,6 +12,15 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation.Connections;
 /// </summary>
 internal class LogixConnection : PlcConnection
 {
+    /// <summary>
+    /// Probe tag read by the connection test, as in ControlLogixConnection: a tag the controller
+    /// does not have is tolerated, so only an unreachable controller fails the test.
+    /// </summary>
+    private static readonly PlcTag[] TestConnectionTag =
+    [
+        new() { Address = "$__Fusion_DD50AF125", Type = PlcTagType.Auto, Length = 1 }
+    ];
+
     private LogixConnection(
         ASCommStd.AB.Legacy.Device device,
         ASCommStd.AB.Legacy.Net.Channel channel,
@@ -25,6 +34,11 @@ internal class LogixConnection : PlcConnection
             timeoutTransaction);
         var channel = new ASCommStd.AB.Legacy.Net.Channel(ASCommStd.AB.Legacy.Net.Driver.Socket);
         return new LogixConnection(device, channel, itemPool);
+    }
+
+    public override async Task TestConnectionAsync(CancellationToken cancellationToken)
+    {
+        await ReadAsync(TestConnectionTag, cancellationToken);
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public class TagDatabaseBuilder
 
     private static bool IsStructure(PlcTagDescriptor tag)
     {
-        return tag.TagType is PlcTagType.Structure or PlcTagType.PredefinedStructure;
+        return tag.TagType is PlcTagType.Struct;
     }
 
     /// <summary>

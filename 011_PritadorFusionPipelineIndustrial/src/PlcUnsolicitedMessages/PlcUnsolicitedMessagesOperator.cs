@@ -67,7 +67,7 @@ public class PlcUnsolicitedMessagesOperator : BasePipelineOperator
         public Options()
         {
             // Defaults to no tag filter, which subscribes to every message from the resource.
-            Tags = Array.Empty<Guid>();
+            Tags = System.Array.Empty<Guid>();
         }
 
         public Guid ResourceId { get; set; }

@@ -6,11 +6,11 @@ using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
-using Pritador.Fusion.Infrastructure.Resources;
 using Pritador.Fusion.Infrastructure.Streaming;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;
 using Pritador.Logix;
+using Pritador.Logix.Extensions;
 using Microsoft.Extensions.Logging;
 using Orleans.Runtime;
 
@@ -424,7 +424,7 @@ public sealed class UnsolicitedMessageListenerResource
                    // ResourceId filter that was not resolved matches no sender.
                    var isSourceMatch = filter.SourceType switch
                    {
-                       SourceType.IpAddress => !IPAddress.TryParse(filter.SourceValue, out var address) || sender.Equals(address),
+                       SourceType.Ip => !IPAddress.TryParse(filter.SourceValue, out var address) || sender.Equals(address),
                        SourceType.ResourceId => Guid.TryParse(filter.SourceValue, out var resourceId)
                            && ResolvedAddresses.TryGetValue(resourceId, out var resolved)
                            && sender.Equals(resolved),
