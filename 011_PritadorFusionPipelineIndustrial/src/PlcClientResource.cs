@@ -12,7 +12,7 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation;
 /// Resource wrapper that owns one long-lived PlcClient and forwards tag reads, writes and
 /// tag-database reads to it; TestConnectionAsync instead builds a throwaway client.
 /// </summary>
-public class PlcClientResource : IResource, IPlcClient
+public class PlcClientResource : IResource, IPlcClient, IConnectable
 {
     private PlcClient PlcClient { get; } = new PlcClient();
     private PlcResourceOptions Options { get; set; }

@@ -21,6 +21,7 @@ namespace AutomatedSolutions.ASCommStd.AB
         /// <summary>The first elements of a tag (all when elements is below 1), as type (its own type when null).</summary>
         public object[] Read(string name, Type? type, int elements)
         {
+            name ??= string.Empty;
             lock (_tags)
             {
                 if (!_tags.TryGetValue(name, out var tag))
@@ -37,6 +38,7 @@ namespace AutomatedSolutions.ASCommStd.AB
         /// <summary>Stores the values from element 0 on and returns them as stored.</summary>
         public object[] Write(string name, Type? type, object? value)
         {
+            name ??= string.Empty;
             var elements = StandInDevices.Elements(value);
             if (elements.Length == 0)
                 throw StandInDevices.Bad($"No value to write to <{name}>");
