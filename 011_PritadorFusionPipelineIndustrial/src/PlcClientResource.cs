@@ -2,7 +2,6 @@ using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
-using Pritador.Fusion.Infrastructure.Tasking;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;
@@ -13,7 +12,7 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation;
 /// Resource wrapper that owns one long-lived PlcClient and forwards tag reads, writes and
 /// tag-database reads to it; TestConnectionAsync instead builds a throwaway client.
 /// </summary>
-public class PlcClientResource : IResource, IPlcClient
+public class PlcClientResource : IResource, IPlcClient, IConnectable
 {
     private PlcClient PlcClient { get; } = new PlcClient();
     private PlcResourceOptions Options { get; set; }
