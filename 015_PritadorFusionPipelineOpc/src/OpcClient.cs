@@ -4,6 +4,7 @@ using Pritador.Fusion.Infrastructure.Traits;
 using Microsoft.Extensions.Logging;
 using System.Buffers;
 using NormeTra.UaBase;
+using Nito.AsyncEx;
 
 namespace Pritador.Fusion.Pipeline.Opc;
 

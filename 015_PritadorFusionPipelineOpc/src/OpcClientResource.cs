@@ -1,6 +1,5 @@
 using Pritador.Fusion.Infrastructure.Attributes;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
-using Pritador.Fusion.Infrastructure.Domain.Resources.Traits;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.Opc.Traits;
@@ -67,7 +66,7 @@ public class OpcClientResource : IResource, IOpcClientResource
         var resource = new Resource(Resource.Id,
             "Connection Test",
             OpcConstants.ResourceId,
-            ObjectState.Draft,
+            0,
             DateTime.UtcNow,
             DateTime.UtcNow,
             configuration);

@@ -1,6 +1,7 @@
 using Pritador.Arrow;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Pipeline;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
 
 namespace Pritador.Fusion.Pipeline.Opc;
 
@@ -10,6 +11,12 @@ namespace Pritador.Fusion.Pipeline.Opc;
 /// </summary>
 public abstract class OpcOperator : BasePipelineOperator
 {
+    public enum Selector
+    {
+        Success = 0,
+        Error = 1
+    }
+
     protected Guid Resource { get; set; }
 
     public override async Task InitializeAsync(IPipelineOperatorContext context)

@@ -18,8 +18,8 @@ public class OpcWriteOperator : OpcOperator
     /// ids.
     /// </summary>
     private IDictionary<string, OpcResourceOptions.Tag> Schema { get; } = new Dictionary<string, OpcResourceOptions.Tag>();
-    private string[] TagIds { get; set; } = Array.Empty<string>();
-    private string[] TagNames { get; set; } = Array.Empty<string>();
+    private string[] TagIds { get; set; } = System.Array.Empty<string>();
+    private string[] TagNames { get; set; } = System.Array.Empty<string>();
 
     public override async Task InitializeAsync(IPipelineOperatorContext context)
     {

@@ -31,6 +31,14 @@ public class ReferenceDescription
     public NodeClass NodeClass { get; init; }
 }
 
+/// <summary>
+/// The results of a browse of several nodes. Only named by a struct in 015's SessionExtensions;
+/// the stand-in's sessions browse one node at a time and never fill one.
+/// </summary>
+public class BrowseResultCollection
+{
+}
+
 public enum BrowseDirection
 {
     Forward = 0,
