@@ -12,7 +12,7 @@ namespace Pritador.Fusion.Pipeline.Opc;
 /// Adapts OpcClient to the resource framework. The long-lived client follows the resource's
 /// configuration.
 /// </summary>
-public class OpcClientResource : IResource, IOpcClientResource
+public class OpcClientResource : IResource, IOpcClientResource, IConnectable
 {
     private readonly ILoggerFactory loggerFactory;
 
