@@ -22,7 +22,7 @@ namespace Pritador.Fusion.Pipeline.Mqtt;
 public sealed class MqttClientResource(
     IBroadcastStreamFactory broadcastStreamFactory,
     MqttConnectionFactory connectionFactory,
-    ILogger<MqttClientResource> logger) : IResource, Traits.IMqttClient
+    ILogger<MqttClientResource> logger) : IResource, Traits.IMqttClient, IConnectable
 {
     /// <summary>
     /// Stays unset until ConfigureAsync runs, so PublishAsync and SubscribeAsync depend on
@@ -123,10 +123,10 @@ public sealed class MqttClientResource(
             messageBuilder.WithSubscriptionIdentifier(request.SubscriptionIdentifier.Value);
         }
 
-        // User properties are added only when the protocol is below MQTT 5. A property with a null
-        // value is sent as an empty string.
+        // User properties exist only in MQTT 5. A property with a null value is sent as an empty
+        // string.
         if (request.UserProperties != null
-            && protocol < MqttProtocolVersion.V500)
+            && protocol == MqttProtocolVersion.V500)
         {
             foreach (KeyValuePair<string, string> property in request.UserProperties!)
             {

@@ -24,7 +24,7 @@ public class PollingFilesystemWatcher : IFilesystemWatcher
         // reported as created.
         bool first = true;
         var resolvedDir = DirectoryTools.ResolvePath(connectionOptions.ConnectionString, options.Path);
-        var directoryPath = resolvedDir.AbsolutePath;
+        var directoryPath = resolvedDir.ResolvedPathName;
 
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -140,7 +140,7 @@ public class PollingFilesystemWatcher : IFilesystemWatcher
     internal static FileChangeEvent CreateEvent(FileChangeKind kind, FileEntry file)
         => new FileChangeEvent()
         {
-            FileName = file.Name,
+            FileName = file.FullPath,
             Created = file.CreationTimeUtc,
             LastModified = file.LastWriteTimeUtc,
             Size = file.Length,
