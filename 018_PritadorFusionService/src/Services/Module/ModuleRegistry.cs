@@ -157,6 +157,9 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(Pritador.Fusion.Pipeline.Cryptography.CryptographyModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Script.ScriptModule);
+        yield return typeof(Pritador.Fusion.Pipeline.FileSystem.FileSystemModule);
         yield break;
     }
 
