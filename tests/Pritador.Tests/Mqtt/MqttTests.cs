@@ -1,0 +1,138 @@
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using MQTTnet;
+using MQTTnet.Server;
+using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Grains;
+using Pritador.Fusion.Infrastructure.Traits;
+using Pritador.Tests.Host;
+using Pritador.Tests.Network;
+
+namespace Pritador.Tests.Mqtt;
+
+/// <summary>
+/// The "mqtt/client" resource and the std/mqtt operators in pipelines run by the host, against an
+/// in-process MQTTnet broker on loopback.
+/// </summary>
+[Collection(ClusterCollection.Name)]
+public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
+{
+    private readonly int _port = FreePort();
+    private readonly ConcurrentQueue<MqttApplicationMessage> _published = new();
+    private readonly ConcurrentQueue<string> _subscriptions = new();
+    private MqttServer _broker = null!;
+
+    public async Task InitializeAsync()
+    {
+        _broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
+            .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(_port).Build());
+        _broker.InterceptingPublishAsync += e => { _published.Enqueue(e.ApplicationMessage); return Task.CompletedTask; };
+        _broker.ClientSubscribedTopicAsync += e => { _subscriptions.Enqueue(e.TopicFilter.Topic); return Task.CompletedTask; };
+        await _broker.StartAsync();
+        cluster.SignIn();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _broker.StopAsync();
+        _broker.Dispose();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static Dictionary<string, string> Broker(int port) => new() { ["host"] = "127.0.0.1", ["port"] = port.ToString(), ["timeout"] = "5000" };
+
+    private MqttApplicationMessage[] On(string topic) => _published.Where(x => x.Topic == topic).ToArray();
+
+    private static string Text(MqttApplicationMessage message) => Encoding.UTF8.GetString(message.Payload.ToArray());
+
+    /// <summary>subscribe(topic) ─Success→ publish "Topic ContentType" of each received message to <paramref name="forwardTo"/>.</summary>
+    private static PipelineTopology Forwarder(Guid resource, string topic, string forwardTo)
+    {
+        Guid subscribe = Guid.NewGuid(), forward = Guid.NewGuid();
+        return new PipelineTopology.Builder().Id(Guid.NewGuid()).Metadata("name", "mqtt forward").EntryPoint(subscribe)
+            .WithOperator(o => o.Id(subscribe).Kind("std/mqtt/subscribe").Configure("Resource", resource)
+                .Configure("Topics:0:Name", topic).Configure("Topics:0:QualityOfService", "at-least-once"))
+            .WithOperator(o => o.Id(forward).Kind("std/mqtt/publish").Configure("Resource", resource).Configure("Topic", forwardTo)
+                .Configure("ContentType", "text/plain").Configure("Payload", "{{ input[\"Topic\"][0] }} {{ input[\"ContentType\"][0] }}"))
+            .WithPipe(p => p.Source(subscribe).Sink(forward).Selector(0))
+            .Build();
+    }
+
+    /// <summary>
+    /// publish(payload to topic, through <paramref name="resource"/>) ─Error→ publish the ReasonString to
+    /// "fusion/errors" through <paramref name="reporter"/>. (A pipeline without pipes never runs.)
+    /// </summary>
+    private static PipelineTopology Publisher(Guid resource, Guid reporter, string topic, string payload)
+    {
+        Guid publish = Guid.NewGuid(), report = Guid.NewGuid();
+        return new PipelineTopology.Builder().Id(Guid.NewGuid()).Metadata("name", "mqtt publish").EntryPoint(publish)
+            .WithOperator(o => o.Id(publish).Kind("std/mqtt/publish").Configure("Resource", resource).Configure("Topic", topic)
+                .Configure("ContentType", "text/plain").Configure("QualityOfService", "at-least-once").Configure("Payload", payload)
+                .Configure("UserProperties:site", "lab"))
+            .WithOperator(o => o.Id(report).Kind("std/mqtt/publish").Configure("Resource", reporter).Configure("Topic", "fusion/errors")
+                .Configure("ContentType", "text/plain").Configure("Payload", "{{ input[\"ReasonString\"][0] }}"))
+            .WithPipe(p => p.Source(publish).Sink(report).Selector(1))
+            .Build();
+    }
+
+    [Fact]
+    public async Task PublishPipeline_ReachesSubscribePipeline_WithTopicPayloadAndUserProperties()
+    {
+        var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
+        var subscriber = await HostRuns.StartAsync(cluster, Forwarder(resource, "fusion/in", "fusion/out"));
+        Assert.True(await HostRuns.UntilAsync(() => _subscriptions.Contains("fusion/in")), "the subscribe pipeline never subscribed");
+
+        var publisher = await HostRuns.StartAsync(cluster, Publisher(resource, resource, "fusion/in", "hello"));
+        Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(publisher));
+        Assert.True(await HostRuns.UntilAsync(() => On("fusion/out").Length > 0), "the subscribe pipeline emitted nothing");
+
+        var sent = Assert.Single(On("fusion/in"));
+        Assert.Equal(("hello", "text/plain", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce), (Text(sent), sent.ContentType, sent.QualityOfServiceLevel));
+        Assert.Equal(("site", "lab"), (sent.UserProperties.Single().Name, sent.UserProperties.Single().Value));
+        Assert.Equal("fusion/in text/plain", Text(Assert.Single(On("fusion/out"))));
+        Assert.Empty(On("fusion/errors"));
+
+        // The subscription survives a broker restart: its loop connects and subscribes again.
+        await _broker.StopAsync();
+        _subscriptions.Clear();
+        await _broker.StartAsync();
+        Assert.True(await HostRuns.UntilAsync(() => _subscriptions.Contains("fusion/in")), "the subscription did not come back");
+        await _broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(
+            new MqttApplicationMessageBuilder().WithTopic("fusion/in").WithPayload("again").WithContentType("text/x").Build()));
+        Assert.True(await HostRuns.UntilAsync(() => On("fusion/out").Any(x => Text(x) == "fusion/in text/x")));
+
+        await subscriber.CancelAsync();
+        Assert.Equal(PipelineJobStatus.Cancelled, await HostRuns.FinishedAsync(subscriber));
+    }
+
+    [Fact]
+    public async Task RefusedBroker_PublishRoutesTheReasonToError_AndTestConnectionReportsIt()
+    {
+        var refused = FreePort();
+        var good = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
+        var bad = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(refused));
+
+        var job = await HostRuns.StartAsync(cluster, Publisher(bad, good, "fusion/in", "lost"));
+
+        Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(job));
+        Assert.Empty(On("fusion/in"));
+        Assert.StartsWith("Failed to connect due to communication error", Text(Assert.Single(On("fusion/errors"))));
+
+        var connectable = cluster.Grains.GetGrain<IResourceGrain>(good).AsReference<IConnectable>();
+        Assert.True((await connectable.TestConnectionAsync(Broker(_port), default)).Success);
+        var failed = await connectable.TestConnectionAsync(Broker(refused), default);
+        Assert.False(failed.Success);
+        Assert.Equal("00002", failed.Errors.First().Code);
+    }
+}

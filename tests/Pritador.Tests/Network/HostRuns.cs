@@ -1,0 +1,54 @@
+using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
+using Pritador.Fusion.Infrastructure.Grains;
+using Pritador.Tests.Host;
+
+namespace Pritador.Tests.Network;
+
+/// <summary>
+/// Resources and pipelines through the host's grains, as a client creates and runs them (the
+/// caller has signed in).
+/// </summary>
+internal static class HostRuns
+{
+    public static async Task<Guid> CreateResourceAsync(ClusterFixture cluster, string kind, Dictionary<string, string> configuration)
+    {
+        var id = Guid.NewGuid();
+        await cluster.Grains.GetGrain<IResourceStoreGrain>(Guid.Empty)
+            .CreateAsync(new Resource(id, kind + " test", kind, 1, DateTime.UtcNow, DateTime.UtcNow, configuration));
+        return id;
+    }
+
+    public static async Task<IPipelineJobGrain> StartAsync(ClusterFixture cluster, PipelineTopology topology)
+    {
+        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
+        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty)
+            .ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
+        return cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id);
+    }
+
+    /// <summary>Polls until <paramref name="condition"/> holds, for at most 20 seconds.</summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                return false;
+            }
+
+            await Task.Delay(100);
+        }
+
+        return true;
+    }
+
+    public static Task<bool> UntilAsync(Func<bool> condition) => UntilAsync(() => Task.FromResult(condition()));
+
+    public static async Task<PipelineJobStatus> FinishedAsync(IPipelineJobGrain job)
+    {
+        await UntilAsync(async () => (await job.GetAsync()).Status is PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled);
+        return (await job.GetAsync()).Status;
+    }
+}
