@@ -157,7 +157,9 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(Pritador.Fusion.Pipeline.Network.NetworkModule);
         yield return typeof(Pritador.Fusion.Pipeline.Cryptography.CryptographyModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Mqtt.MqttModule);
         yield return typeof(Pritador.Fusion.Pipeline.Script.ScriptModule);
         yield return typeof(Pritador.Fusion.Pipeline.FileSystem.FileSystemModule);
         yield break;
