@@ -1,0 +1,116 @@
+using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Tests.Host;
+
+namespace Pritador.Tests.FileSystem;
+
+/// <summary>
+/// std/file/read, std/file/write and std/file/watch over a "filesystem/local" resource, in pipelines
+/// run by the host.
+/// </summary>
+[Collection(ClusterCollection.Name)]
+public sealed class FileSystemPipelineTests(ClusterFixture cluster)
+{
+    private const int ReadSuccess = 0, WriteSuccess = 0, WatchCreated = 2;
+
+    [Fact]
+    public async Task WrittenFile_IsReadBack()
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        File.WriteAllText(Path.Combine(folder, "in.txt"), "id\n1\n");
+
+        // in.txt → out/copy.txt (a template over the batch), then copy.txt read back → final.txt.
+        var flow = new ModuleFlow();
+        var read = flow.Add("std/file/read", ModuleFlow.Read(resource, "in.txt"));
+        var write = flow.Add("std/file/write", ModuleFlow.Write(resource, "{{ input[\"FileData\"].length }}-copy.txt"));
+        var readBack = flow.Add("std/file/read", ModuleFlow.Read(resource, "1-copy.txt"));
+        var final = flow.Add("std/file/write", ModuleFlow.Write(resource, "final.txt"));
+        flow.Pipe(read, write, ReadSuccess).Pipe(write, readBack, WriteSuccess).Pipe(readBack, final, ReadSuccess);
+
+        Assert.Equal(PipelineJobStatus.Completed, await flow.RunAsync(cluster));
+        Assert.Equal("id\n1\n", File.ReadAllText(Path.Combine(folder, "final.txt")));
+    }
+
+    [Fact]
+    public async Task Append_SkipsTheHeaderLineOnceTheFileExists_TruncateReplaces()
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        File.WriteAllText(Path.Combine(folder, "in.txt"), "id\n1\n");
+
+        async Task WriteAsync(string path, Dictionary<string, string> mode)
+        {
+            var flow = new ModuleFlow();
+            var read = flow.Add("std/file/read", ModuleFlow.Read(resource, "in.txt"));
+            var write = flow.Add("std/file/write", new Dictionary<string, string>(ModuleFlow.Write(resource, path).Concat(mode)));
+            flow.Pipe(read, write, ReadSuccess);
+            Assert.Equal(PipelineJobStatus.Completed, await flow.RunAsync(cluster));
+        }
+
+        var append = new Dictionary<string, string>
+        {
+            ["WriteMode"] = "Append", ["AppendOptions:IgnoreFirstLine"] = "IfFileExists",
+            ["AppendOptions:NewLineDelimiter"] = "\n", ["AppendOptions:TextEncoding"] = "utf-8"
+        };
+        await WriteAsync("log.txt", append);
+        await WriteAsync("log.txt", append);
+        Assert.Equal("id\n1\n1\n", File.ReadAllText(Path.Combine(folder, "log.txt")));
+
+        await WriteAsync("log.txt", new() { ["WriteMode"] = "Truncate" });
+        Assert.Equal("id\n1\n", File.ReadAllText(Path.Combine(folder, "log.txt")));
+    }
+
+    [Fact]
+    public async Task PathsOutsideTheBaseFolder_AreRefused()
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        File.WriteAllText(Path.Combine(folder, "in.txt"), "data");
+        var outside = Path.Combine(Path.GetDirectoryName(folder)!, Path.GetFileName(folder) + "-escape.txt");
+        var secret = Path.GetFileName(folder) + "-secret.txt";
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(folder)!, secret), "secret");
+
+        // Reading ../<folder>-secret.txt must not reach the writer; writing ../<folder>-escape.txt must fail.
+        var flow = new ModuleFlow();
+        var read = flow.Add("std/file/read", ModuleFlow.Read(resource, "in.txt"));
+        var escape = flow.Add("std/file/write", ModuleFlow.Write(resource, "../" + Path.GetFileName(outside)));
+        var readSecret = flow.Add("std/file/read", ModuleFlow.Read(resource, "../" + secret));
+        var leak = flow.Add("std/file/write", ModuleFlow.Write(resource, "leak.txt"));
+        flow.Pipe(read, escape, ReadSuccess).Pipe(read, readSecret, ReadSuccess).Pipe(readSecret, leak, ReadSuccess);
+
+        Assert.Equal(PipelineJobStatus.Completed, await flow.RunAsync(cluster));
+        Assert.False(File.Exists(outside));
+        Assert.False(File.Exists(Path.Combine(folder, "leak.txt")));
+    }
+
+    [Theory]
+    [InlineData("EventBased")]
+    [InlineData("Polling")]
+    public async Task Watch_SeesANewFileWithItsContent(string mode)
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        Directory.CreateDirectory(Path.Combine(folder, "inbox"));
+
+        var flow = new ModuleFlow();
+        var watch = flow.Add("std/file/watch", new Dictionary<string, string>
+        {
+            ["Resource"] = resource.ToString(), ["Path"] = "inbox", ["Filter"] = "*.csv", ["ReadContents"] = "true",
+            ["ObservationMode"] = mode, ["PollingMode:PollingIntervalMilliseconds"] = "200"
+        });
+        var write = flow.Add("std/file/write", ModuleFlow.Write(resource, "seen.txt"));
+        flow.Pipe(watch, write, WatchCreated);
+
+        var job = await ModuleFlow.StartAsync(cluster, flow.Build());
+        await ModuleFlow.WaitForAsync(job, x => x.Status == PipelineJobStatus.Running);
+        await Task.Delay(1000);
+        File.WriteAllText(Path.Combine(folder, "inbox", "a.csv"), "a,b\n1,2\n");
+
+        var seen = Path.Combine(folder, "seen.txt");
+        for (var i = 0; i < 100 && !File.Exists(seen); i++) await Task.Delay(100);
+        await job.CancelAsync();
+        await ModuleFlow.WaitForAsync(job, ModuleFlow.IsFinished);
+
+        Assert.Equal("a,b\n1,2\n", File.ReadAllText(seen));
+    }
+}
