@@ -80,15 +80,15 @@ namespace Pritador.Fusion.Pipeline.Standard
 
             if (Config == null)
             {
-                context.Error($"No incoming dataset to encode");
+                context.Error($"No incoming dataset to decode");
                 await context.EmitAsync(PipelineConstants.EmptyRecordBatch, Selector.Error);
                 return;
             }
             
-            var currentValueColumn = localData.Column(Config.Column) as BinaryArray;
+            var currentValueColumn = localData.Schema.FieldsLookup.Contains(outputColumn) ? localData.Column(outputColumn) as BinaryArray : null;
             if (currentValueColumn == null)
             {
-                context.Error($"No binary column <{Config.Column}> exists in the incoming dataset");
+                context.Error($"No binary column <{outputColumn}> exists in the incoming dataset");
                 await context.EmitAsync(PipelineConstants.EmptyRecordBatch, Selector.Error);
                 return;
             }

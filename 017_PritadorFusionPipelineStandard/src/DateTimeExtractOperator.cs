@@ -110,7 +110,7 @@ public class DateTimeExtractOperator
                     x => { var dt = TimeZoneInfo.ConvertTimeFromUtc(x.UtcDateTime, tz); return dt.Second; }))
                 .Append("Millisecond", nullable, timestampArray.Map<DateTimeOffset, int>(
                     x => { var dt = TimeZoneInfo.ConvertTimeFromUtc(x.UtcDateTime, tz); return dt.Millisecond; }))
-                .Append("Offset", nullable, timestampArray.Map<DateTimeOffset, double>(x => { return tz.BaseUtcOffset.TotalHours; }))
+                .Append("Offset", nullable, timestampArray.Map<DateTimeOffset, double>(x => { return tz.GetUtcOffset(x).TotalHours; }))
                 .Append("TimeZone", nullable, timestampArray.Map<DateTimeOffset, string>(x => tz.Id));
 
             // append the orignal timestamp to the new record batch

@@ -76,8 +76,8 @@ public class HttpRequestOperator : BasePipelineOperator
 	{
 		_options = context.Configuration<Options>();
 
-		// ContentColumn is required even when ContentSource is None or Template.
-		if (string.IsNullOrWhiteSpace(_options.ContentColumn))
+		// ContentColumn is required when the content comes from a column.
+		if (_options.ContentSource == HttpContentSource.Column && string.IsNullOrWhiteSpace(_options.ContentColumn))
 		{
 			context.FatalError("Content column option is not set");
 			return;

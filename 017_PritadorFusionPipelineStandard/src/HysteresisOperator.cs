@@ -106,8 +106,8 @@ public class HysteresisOperator : BasePipelineOperator
             //Set baseline values
             state.LastReadValue = new ValueHolder();
 
-            // This stored value is still zeroed here, so the loop's slope for row 1 is taken
-            // against that empty holder rather than against row 0.
+            // Row 0 is stored, so the loop's slope for row 1 is taken against it.
+            _setter.SetValue(dataColumn, 0, state.LastReadValue);
             Append(0, 0);
         }
         else
@@ -154,13 +154,6 @@ public class HysteresisOperator : BasePipelineOperator
                 }
 
                 Append(i, slope);
-
-                // Marks that the final row was already emitted, so the next batch does not re-emit
-                // it from the saved copy.
-                if (i == data.Length - 1)
-                {
-                    state.LastRowFromPreviousRecorded = true;
-                }
             }
 
             state.LastSlope = slope;
@@ -170,6 +163,10 @@ public class HysteresisOperator : BasePipelineOperator
             // against row i.
             _setter.SetValue(dataColumn, i, state.LastReadValue);
         }
+
+        // Marks whether the final row was already emitted, so the next batch does not re-emit it
+        // from the saved copy.
+        state.LastRowFromPreviousRecorded = lastAdded == data.Length - 1;
 
         var hValues = hysteresisColumn.Build();
         // State is only committed when some row was emitted; with no output the batch produces

@@ -194,10 +194,8 @@ public class JsonOperator : BasePipelineOperator
 
         switch (array)
         {
-            // Null booleans are written as false, not null.
             case BooleanArray baa: writer.WriteBooleanValue(baa.GetValue(index).GetValueOrDefault()); break;
-            // Numeric cases read raw Values and ignore the validity bitmap, so a null slot writes
-            // whatever value is stored underneath.
+            // Null cells never reach here (Write handles them), so raw Values are read.
             case Int8Array value: writer.WriteNumberValue(value.Values[index]); break;
             case Int16Array baa: writer.WriteNumberValue(baa.Values[index]); break;
             case Int32Array baa: writer.WriteNumberValue(baa.Values[index]); break;
@@ -209,13 +207,9 @@ public class JsonOperator : BasePipelineOperator
             case FloatArray baa: writer.WriteNumberValue(baa.Values[index]); break;
             case DoubleArray baa: writer.WriteNumberValue(baa.Values[index]); break;
             case TimestampArray baa: WriteDateTime(baa.GetTimestampUnchecked(index)); break;
-            // Null dates become DateTimeOffset.MinValue before formatting, so they appear as that
-            // date rather than null.
             case Date32Array baa: WriteDateTime(baa.GetDateTimeOffset(index) ?? DateTimeOffset.MinValue); break;
             case Date64Array baa: WriteDateTime(baa.GetDateTimeOffset(index) ?? DateTimeOffset.MinValue); break;
             case StringArray baa:
-                // Zero-length values are written as an empty string, so null and empty strings
-                // both come out as "".
                 if (baa.GetValueLength(index) == 0)
                 {
                     writer.WriteStringValue(string.Empty);
@@ -264,6 +258,17 @@ public class JsonOperator : BasePipelineOperator
 
             if (names.Count == 0 || names.Contains(field.Name))
             {
+                // A null cell is written as JSON null, or left out with IgnoreNulls.
+                if (array.IsNull(index))
+                {
+                    if (!Config.IgnoreNulls)
+                    {
+                        writer.WriteNull(field.Name);
+                    }
+
+                    continue;
+                }
+
                 WriteField(writer, field, array, index);
             }
         }

@@ -265,8 +265,9 @@ public class JsonParseOperator : BasePipelineOperator
                 return;
             }
             case StringArray.Builder baBuilder:
+                // A JSON string is decoded, so its quotes and escapes are removed.
                 baBuilder.Append(token.Type == JTokenType.String
-                    ? token.ToFlatString()[1..^1]
+                    ? System.Text.Json.JsonSerializer.Deserialize<string>(token.ToFlatString())
                     : token.ToFlatString());
                 return;
         }

@@ -68,10 +68,10 @@ public class ReadExcelOperator : BasePipelineOperator
 		new Regex(@"^\[.+\].+![$a-zA-Z]+\d+:[$a-zA-Z]+\d+|.+![$a-zA-Z]+\d+:[$a-zA-Z]+\d+|([$a-zA-Z]+)(\d+):(\1\d+|[$a-zA-Z]+\2)$");
 
 	/// <summary>
-	/// Numeric timestamps are added as days from this base, so a cell value of 2 becomes
-	/// 1900-01-03.
+	/// Numeric timestamps are added as days from this base (Excel's serial dates), so a cell value
+	/// of 2 becomes 1900-01-01.
 	/// </summary>
-	private static readonly DateTimeOffset ExcelEpoch = new DateTimeOffset(1900, 1, 1, 0, 0, 0, TimeSpan.Zero);
+	private static readonly DateTimeOffset ExcelEpoch = new DateTimeOffset(1899, 12, 30, 0, 0, 0, TimeSpan.Zero);
 
 	#region Operator Override
 
@@ -254,9 +254,8 @@ public class ReadExcelOperator : BasePipelineOperator
 					string? cellValue = DefaultValueForType(column.DataType);
 					try
 					{	
-						// A range shorter than maxLength reads no cells at all, so every row takes
-						// the default value.
-						if (cellCount >= maxLength)
+						// Rows past the end of a shorter range take the default value.
+						if (cell < cellCount)
 						{
 							var currentCell = currentRange.Cells().ElementAt(cell);
 							// The stored result is used unless recalculation is both needed and

@@ -127,11 +127,16 @@ public class ScheduleOperator : BasePipelineOperator
             await _scheduler.ScheduleJob(job, trigger, cancellationToken);
 
             // Keeps the call alive until cancellation, so the job keeps firing for this batch;
-            // Task.Delay throws OperationCanceledException on cancel, so the Shutdown below only
-            // runs if that exception is not thrown.
-            await Task.Delay(Timeout.Infinite, cancellationToken);
-
-            await _scheduler.Shutdown();
+            // on cancel the job is removed from the shared scheduler, which other instances
+            // still use.
+            try
+            {
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            }
+            finally
+            {
+                await _scheduler.DeleteJob(job.Key, CancellationToken.None);
+            }
         }
         catch (OperationCanceledException)
         {

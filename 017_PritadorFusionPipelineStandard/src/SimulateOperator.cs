@@ -227,11 +227,11 @@ public class SimulateOperator : BasePipelineOperator
         // 1. generate Sin
         var value = Math.Sin(2 * Math.PI * step * column.GetPeriod());
 
-        // 2. amplitude
-        value = column.ApplyAmplitude(value);
-
-        // 3. round to nearest w/ max outside bounds
+        // 2. round to nearest w/ max outside bounds (+1 or -1)
         value = value > 0 ? Math.Ceiling(value) : Math.Floor(value);
+
+        // 3. amplitude
+        value = column.ApplyAmplitude(value);
 
         // 4. v-offset
         value += column.VerticalOffset;

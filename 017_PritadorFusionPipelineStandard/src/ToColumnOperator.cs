@@ -56,11 +56,10 @@ public class ToColumnOperator : BasePipelineOperator
                 {
                     var length = array.GetValueLength(i);
 
-                    if (!allowNull)
+                    if (!allowNull && array.IsValid(i))
                     {
-                        // Subtracts the whole array's null count from every row's length, not a
-                        // per-row count.
-                        length -= array.NullCount;
+                        // The row's null elements are dropped, so they are not counted.
+                        length -= array.GetSlicedValues(i).NullCount;
                     }
 
                     yield return length;

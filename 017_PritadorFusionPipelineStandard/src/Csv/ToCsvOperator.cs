@@ -13,9 +13,7 @@ public class ToCsvOperator : BasePipelineOperator
 		public Options()
 		{
 			Delimiter = ",";
-			// These escape sequences are literal backslash text, unlike the real CR LF used when
-			// no configuration exists.
-			RowDelimiter = "\\r\\n";
+			RowDelimiter = "\r\n";
 			OutputColumn = "Data";
 		}
 

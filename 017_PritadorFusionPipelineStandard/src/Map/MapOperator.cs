@@ -99,7 +99,7 @@ public class MapOperator : BasePipelineOperator
         {
             data = data.Subset(skipSubset, takeSubset, SubsetDirection.Top);
         }
-        catch (ArgumentOutOfRangeException outOfRange)
+        catch (Exception outOfRange) when (outOfRange is ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             // The message uses data.Length before subsetting, because the assignment above did not
             // happen.

@@ -83,7 +83,11 @@ public class HttpClient : IDisposable
                     Uri = new Uri(options.BaseUri ?? string.Empty).ToString()
                 };
                     
-                cancellationTokenSource.CancelAfter(options.ConnectTimeout);
+                // 0 waits indefinitely.
+                if (options.ConnectTimeout > 0)
+                {
+                    cancellationTokenSource.CancelAfter(options.ConnectTimeout);
+                }
                     
                 await SendRequestAsync(client, request, _logger, HttpCompletionOption.ResponseHeadersRead,
                     cancellationTokenSource.Token);
@@ -149,7 +153,7 @@ public class HttpClient : IDisposable
                 }
             }
 
-            if (IsBodyRequired(request.Method))
+            if (IsBodyRequired(method.Method.ToLowerInvariant()))
             {
                 if (request.Content != null)
                 {
@@ -361,7 +365,16 @@ public class HttpClient : IDisposable
 
         if (IsAuthenticationKind(HttpServiceAuthenticationKinds.Basic))
         {
-            handler.Credentials = new NetworkCredential(options.Authentication.Credential, options.Authentication.Kind);
+            handler.Credentials = ParseCredential(options.Authentication.Credential);
+        }
+
+        if (options.Proxy?.Enabled ?? false)
+        {
+            handler.Proxy = new WebProxy(options.Proxy.Host, options.Proxy.Port)
+            {
+                Credentials = options.Proxy.Credential != null ? ParseCredential(options.Proxy.Credential) : null
+            };
+            handler.UseProxy = true;
         }
 
         if (options.Security?.AllowedProtocols != null)
@@ -398,8 +411,9 @@ public class HttpClient : IDisposable
 
         var client = new System.Net.Http.HttpClient(handler)
         {
-            Timeout = TimeSpan.FromMilliseconds(options.ResponseTimeout),
-            BaseAddress = new Uri(options.BaseUri)
+            // 0 waits indefinitely; without a base URI the request URIs are absolute.
+            Timeout = options.ResponseTimeout > 0 ? TimeSpan.FromMilliseconds(options.ResponseTimeout) : Timeout.InfiniteTimeSpan,
+            BaseAddress = options.BaseUri != null ? new Uri(options.BaseUri) : null
         };
             
         if (IsAuthenticationKind(HttpServiceAuthenticationKinds.Token))
@@ -419,6 +433,20 @@ public class HttpClient : IDisposable
         }
         
         return client;
+    }
+
+    /// <summary>
+    /// Reads a credential in its "Username=user\nPassword=my-passw0rd" form.
+    /// </summary>
+    private static NetworkCredential ParseCredential(string credential)
+    {
+        var fields = (credential ?? string.Empty)
+            .Split('\n')
+            .Select(line => line.TrimEnd('\r').Split('=', 2))
+            .Where(pair => pair.Length == 2)
+            .ToDictionary(pair => pair[0].Trim(), pair => pair[1], StringComparer.OrdinalIgnoreCase);
+
+        return new NetworkCredential(fields.GetValueOrDefault("Username"), fields.GetValueOrDefault("Password"));
     }
 
     private static HttpRequestOperator.HttpContentEncoding DetermineContentEncoding(HttpRequestOperator.HttpContentEncoding contentEncoding, string contentType)

@@ -5,12 +5,14 @@ namespace Pritador.Fusion.Pipeline.Standard.Sms.Twilio;
 
 /// <summary>
 /// accountSid goes into both the endpoint path and the Basic credentials; accountKey only into the
-/// credentials.
+/// credentials. baseUrl is the API's address (the public Twilio API unless set).
 /// </summary>
-public class TwilioClient(HttpClient http, string accountSid, string accountKey)
+public class TwilioClient(HttpClient http, string accountSid, string accountKey, string baseUrl = TwilioClient.DefaultBaseUrl)
 {
+    public const string DefaultBaseUrl = "https://api.twilio.com";
+
     private HttpClient Http { get; } = http;
-    private Uri? ApiUri { get; set; } = new("https://api.twilio.com/2010-04-01/Accounts/" + accountSid + "/Messages.json");
+    private Uri? ApiUri { get; set; } = new(baseUrl.TrimEnd('/') + "/2010-04-01/Accounts/" + accountSid + "/Messages.json");
     private string? AccountSid { get; set; } = accountSid;
     /// <summary>
     /// Built once and shared by every request, since the credentials never change for this

@@ -39,7 +39,7 @@ public class TwilioSmsClient(HttpClient httpClient) : IResource, ISmsClient
         MessageGroups = Options.MessageGroups.ToFrozenDictionary(x => x.Id, x => x);
         
         // ApiKey is used as the account SID and AuthToken as the key.
-        Client = new TwilioClient(http, Options.ApiKey, Options.AuthToken);
+        Client = new TwilioClient(http, Options.ApiKey, Options.AuthToken, Options.BaseUrl);
         return Task.CompletedTask;
     }
 
@@ -143,6 +143,7 @@ public class TwilioSmsClient(HttpClient httpClient) : IResource, ISmsClient
         public string FromNumber { get; set; } = string.Empty;
         public string AuthToken { get; set; } = string.Empty;
         public string ApiKey { get; set; } = string.Empty;
+        public string BaseUrl { get; set; } = TwilioClient.DefaultBaseUrl;
         public SmsRecipient[] PhoneNumbers { get; set; } = [];
         public MessageGroup[] MessageGroups { get; set; } = [];
     }
