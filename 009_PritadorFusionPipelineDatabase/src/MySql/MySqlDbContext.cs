@@ -76,7 +76,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
         }
     }
 
-    public Task<(RecordBatch RecordBatch, int RecordsAffected)> QueryAsync(
+    public Task<(RecordBatch Result, int RecordsAffected)> QueryAsync(
         DbQueryCommand query,
         DbQueryOptions options,
         CancellationToken cancellationToken)
@@ -164,7 +164,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
     }
 
 
-    public Task<(RecordBatch RecordBatch, int RecordsAffected)> QueryParameterizedAsync(DbQueryCommand query,
+    public Task<(RecordBatch Result, int RecordsAffected)> QueryParameterizedAsync(DbQueryCommand query,
         CancellationToken cancellationToken)
     {
         return ExecuteQueryAsync(command =>
@@ -177,7 +177,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
         }, null, cancellationToken);
     }
 
-    private async Task<(RecordBatch RecordBatch, int RecordsAffected)> ExecuteQueryAsync(
+    private async Task<(RecordBatch Result, int RecordsAffected)> ExecuteQueryAsync(
         Action<MySqlCommand> prepareAction,
         DbQueryOptions? options, CancellationToken cancellationToken)
     {
@@ -706,7 +706,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
     {
         await using var connection = await EnsureConnectionAsync(cancellationToken);
         await using var command = connection.CreateCommand();
-        var parameters = request.Parameters ?? Array.Empty<StoredProcedureOptions.ParameterValue>();
+        var parameters = request.Parameters ?? System.Array.Empty<StoredProcedureOptions.ParameterValue>();
 
         command.CommandText = request.Name.ToString(Dialect);
         command.CommandType = CommandType.StoredProcedure;
@@ -735,7 +735,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
             var resultBatch = await reader.ToRecordBatchAsync(null, Logger, SqlAdapter, cancellationToken);
             // Output, InputOutput and return-value parameters are collected after the result
             // reader is consumed. Parameters with null values are left out of the batch.
-            var outParameters = command.Parameters.Where(x => x.Direction != ParameterDirection.Input);
+            var outParameters = command.Parameters.Where(x => x.Direction != System.Data.ParameterDirection.Input);
             if (outParameters.Any())
             {
                 var builder = new RecordBatch.Builder();
