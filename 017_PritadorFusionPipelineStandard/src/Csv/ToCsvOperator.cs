@@ -15,6 +15,7 @@ public class ToCsvOperator : BasePipelineOperator
 			Delimiter = ",";
 			RowDelimiter = "\r\n";
 			OutputColumn = "Data";
+			Encoding = "utf-8";
 		}
 
 		public string OutputColumn { get; set; }
