@@ -57,7 +57,8 @@ public class JsonOperator : BasePipelineOperator
 
         // Config.Encoding also drives the "Encoding" column emitted with binary output, so the
         // same value must be both resolvable here and meaningful downstream.
-        if (!TextEncoding.TryGetEncoding(Config.Encoding, out var encoding))
+        // Without a setting, binary output is UTF-8.
+        if (!TextEncoding.TryGetEncoding(Config.Encoding ?? TextEncoding.Utf8, out var encoding))
         {
             context.FatalError("Unsupported text encoding");
             // After a fatal error Encoding stays unset; ExecuteAsync must not run or binary output

@@ -159,6 +159,7 @@ public class ModuleRegistry : IModuleRegistry
     {
         yield return typeof(Pritador.Fusion.Pipeline.Network.NetworkModule);
         yield return typeof(Pritador.Fusion.Pipeline.Mqtt.MqttModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Standard.StandardModule);
         yield break;
     }
 
