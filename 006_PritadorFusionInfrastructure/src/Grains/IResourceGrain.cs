@@ -27,4 +27,17 @@ public interface IResourceGrain : IGrainWithGuidKey
 
     [AlwaysInterleave]
     Task<string> CreateLinkAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Runs a command of the handler registered for the resource's kind and answers with the
+    /// handler's result as JSON.
+    /// </summary>
+    [AlwaysInterleave]
+    Task<string> CommandAsync(ResourceCommand command, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The items of a named stream the resource's handler offers, each as JSON.
+    /// </summary>
+    [AlwaysInterleave]
+    IAsyncEnumerable<string> StreamAsync(string streamName, CancellationToken cancellationToken = default);
 }

@@ -6,11 +6,15 @@ using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Service.Persistence;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Orleans.Concurrency;
 using Orleans.Placement;
 using Orleans.Runtime;
+using Orleans.Serialization;
 using Polly;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 namespace Pritador.Fusion.Service.Grains;
 
@@ -243,6 +247,48 @@ public class ResourceGrain(
         await LinkRepository.AddLinkAsync(link, cancellationToken);
 
         return id;
+    }
+
+    /// <inheritdoc />
+    [Authorize(Admin = true)]
+    public async Task<string> CommandAsync(ResourceCommand command, CancellationToken cancellationToken = default)
+    {
+        var answer = ResolveHandler().CommandAsync(CreateHandlerContext(command, cancellationToken), cancellationToken);
+
+        // The timeout is in milliseconds; 0 lets the command run until it completes.
+        var result = command.Timeout > 0
+            ? await answer.WaitAsync(TimeSpan.FromMilliseconds(command.Timeout), cancellationToken)
+            : await answer;
+
+        return JsonSerializer.Serialize(result, ServiceProvider.GetRequiredService<JsonSerializerOptions>());
+    }
+
+    /// <inheritdoc />
+    [Authorize(Admin = true)]
+    public async IAsyncEnumerable<string> StreamAsync(string streamName, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var options = ServiceProvider.GetRequiredService<JsonSerializerOptions>();
+
+        await foreach (var item in ResolveHandler().StreamAsync(CreateHandlerContext(null, cancellationToken), streamName))
+        {
+            yield return JsonSerializer.Serialize(item, options);
+        }
+    }
+
+    /// <summary>
+    /// The handler registered for the resource's kind; a virtual resource carries the kind its
+    /// handler was registered under.
+    /// </summary>
+    private IResourceHandler ResolveHandler()
+    {
+        return ModuleRegistry.ResolveComponent<IResourceHandler>(ModuleComponentType.ResourceHandler, Context.Resource.Kind)
+               ?? throw new ApiExceptionBuilder().Code("00003").Message("Unsupported resource kind").Build();
+    }
+
+    private DefaultResourceHandlerContext CreateHandlerContext(ResourceCommand command, CancellationToken cancellationToken)
+    {
+        return new DefaultResourceHandlerContext(Logger, GrainFactory, GrainContext, Context.Resource, command,
+            ServiceProvider.GetRequiredService<Serializer>(), cancellationToken);
     }
 
     /// <summary>

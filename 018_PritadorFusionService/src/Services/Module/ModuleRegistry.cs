@@ -4,6 +4,8 @@ using Pritador.ExpressionEngine;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Infrastructure.Streaming;
+using Pritador.Fusion.Pipeline.Database;
+using Pritador.Fusion.Pipeline.Standard;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -157,7 +159,8 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
-        yield break;
+        yield return typeof(StandardModule);
+        yield return typeof(DatabaseModule);
     }
 
     private sealed class ModuleRegistrationContext : IModuleRegistrationContext
