@@ -57,7 +57,11 @@ where resource_id = @id;")
             .Parameter("@id", id, DbType.String)
             .ExecuteReader(reader =>
             {
-                reader.Read();
+                // No row: the resource does not exist, which the grain reports as not found.
+                if (!reader.Read())
+                {
+                    return null;
+                }
 
                 var itemId = reader.GetGuid(0);
                 var itemKind = reader.GetString(1);
