@@ -157,6 +157,8 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(Pritador.Fusion.Pipeline.IndustrialAutomation.IndustrialAutomationModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Modbus.ModbusModule);
         yield break;
     }
 
