@@ -4,10 +4,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Pritador.Arrow;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
-using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Tests.Host;
+using Pritador.Tests.Network;
 
 namespace Pritador.Tests.Industrial;
 
@@ -51,53 +51,27 @@ public class IndustrialTestModule : BaseModule
 }
 
 /// <summary>
-/// Resources and pipelines through the running host's grains, as a client makes and runs them; the
-/// test operators above are added to the host's module registry.
+/// Pipelines run by the host (HostRuns), with the test operators above added to its module registry.
 /// </summary>
 public static class IndustrialPipelines
 {
-    public static async Task<Guid> CreateResourceAsync(ClusterFixture cluster, string kind, Dictionary<string, string> configuration)
+    /// <summary>Stores the topology and starts a job of it.</summary>
+    public static async Task<IPipelineJobGrain> StartAsync(ClusterFixture cluster, PipelineTopology topology)
     {
         var registry = cluster.Services.GetRequiredService<IModuleRegistry>();
         if (!registry.Modules.Any(x => x.Id == "industrial-tests"))
             await registry.RegisterModuleAsync<IndustrialTestModule>();
 
-        var id = Guid.NewGuid();
-        await cluster.Grains.GetGrain<IResourceStoreGrain>(Guid.Empty)
-            .CreateAsync(new Resource(id, kind, kind, 1, DateTime.UtcNow, DateTime.UtcNow, configuration));
-        return id;
+        return await HostRuns.StartAsync(cluster, topology);
     }
 
-    /// <summary>Stores the topology and starts a job of it.</summary>
-    public static async Task<Guid> StartAsync(ClusterFixture cluster, PipelineTopology topology)
-    {
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
-        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty)
-            .ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
-        return job.Id;
-    }
-
-    /// <summary>Waits (20 s at most) for the job to end; returns its status and alert messages.</summary>
-    public static async Task<(PipelineJobStatus Status, string[] Alerts)> WaitAsync(ClusterFixture cluster, Guid jobId)
-    {
-        var job = cluster.Grains.GetGrain<IPipelineJobGrain>(jobId);
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        PipelineJobStatus status;
-        while ((status = (await job.GetAsync()).Status) is not (PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled)
-               && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(100);
-        }
-
-        return (status, (await job.GetAlertsAsync()).Select(x => x.Message).ToArray());
-    }
-
+    /// <summary>Runs a job to its end: its status, alert messages and what the capture operators received.</summary>
     public static async Task<(PipelineJobStatus Status, string[] Alerts, (string Name, Dictionary<string, object?>[]? Rows)[] Captured)> RunAsync(
         ClusterFixture cluster, PipelineTopology topology)
     {
-        var jobId = await StartAsync(cluster, topology);
-        var (status, alerts) = await WaitAsync(cluster, jobId);
-        return (status, alerts, Captured(jobId));
+        var job = await StartAsync(cluster, topology);
+        var status = await HostRuns.FinishedAsync(job);
+        return (status, (await job.GetAlertsAsync()).Select(x => x.Message).ToArray(), Captured(job.GetPrimaryKey()));
     }
 
     public static (string Name, Dictionary<string, object?>[]? Rows)[] Captured(Guid jobId)

@@ -9,6 +9,7 @@ using Pritador.Fusion.Pipeline.IndustrialAutomation;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;
 using Pritador.Tests.Host;
+using Pritador.Tests.Network;
 using static Pritador.Tests.Industrial.IndustrialPipelines;
 
 namespace Pritador.Tests.Industrial;
@@ -26,7 +27,7 @@ public sealed class PlcTests(ClusterFixture cluster)
 
     /// <summary>A Logix L7x resource with tags Counts (DINT[3]), Temp (REAL) and Missing (INT, never written).</summary>
     private async Task<Guid> CreateControllerAsync(string kind = "plc/allenbradley", string model = "L7x")
-        => await CreateResourceAsync(cluster, kind, new()
+        => await HostRuns.CreateResourceAsync(cluster, kind, new()
         {
             ["connection:routePath"] = $"127.0.0.1,1,{Interlocked.Increment(ref _slot)}",
             ["connection:model"] = model,

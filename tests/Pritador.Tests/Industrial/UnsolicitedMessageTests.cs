@@ -8,6 +8,7 @@ using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Traits;
 using Pritador.Tests.Host;
+using Pritador.Tests.Network;
 using static Pritador.Tests.Cip.CipTestClient;
 using static Pritador.Tests.Industrial.IndustrialPipelines;
 
@@ -28,10 +29,11 @@ public sealed class UnsolicitedMessageTests(ClusterFixture cluster)
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var listener = await CreateResourceAsync(cluster, "iiot/cip/unsolicited", new() { ["port"] = port.ToString() });
+        var listener = await HostRuns.CreateResourceAsync(cluster, "iiot/cip/unsolicited", new() { ["port"] = port.ToString() });
 
-        var jobId = await StartAsync(cluster, Topology(null, ("iiot/unsolicitedmessage", new { ResourceId = listener })));
-        await WaitForAsync(() => Captured(jobId).Any(x => x.Name == "0"));
+        var job = await StartAsync(cluster, Topology(null, ("iiot/unsolicitedmessage", new { ResourceId = listener })));
+        var jobId = job.GetPrimaryKey();
+        Assert.True(await HostRuns.UntilAsync(() => Captured(jobId).Any(x => x.Name == "0")));
         var statistics = await cluster.Grains.GetGrain<IResourceGrain>(listener).AsReference<IPlcUnsolicitedMessageListener>().GetStatisticsAsync();
         Assert.Equal((true, (ushort)port), (statistics.IsListening, statistics.Port));
 
@@ -56,11 +58,10 @@ public sealed class UnsolicitedMessageTests(ClusterFixture cluster)
         Assert.Equal(0x10, await WriteTagAsync("Short", CipDataType.DInt, 2, [1, 0, 0, 0]));
         Assert.Equal(0, await WriteTagAsync("Temp", CipDataType.Real, 1, BitConverter.GetBytes(21.5f)));
 
-        await WaitForAsync(() => Captured(jobId).Count(x => x.Name == "2") >= 2);
-        await cluster.Grains.GetGrain<IPipelineJobGrain>(jobId).CancelAsync();
-        var (status, _) = await WaitAsync(cluster, jobId);
+        Assert.True(await HostRuns.UntilAsync(() => Captured(jobId).Count(x => x.Name == "2") >= 2));
+        await job.CancelAsync();
 
-        Assert.Equal(PipelineJobStatus.Cancelled, status);
+        Assert.Equal(PipelineJobStatus.Cancelled, await HostRuns.FinishedAsync(job));
         // Listening (0) first, one MessageReceived (2) row per write, then Done (1) once cancelled.
         Assert.Equal(["0", "2", "2", "1"], Captured(jobId).Select(x => x.Name));
         var rows = Captured(jobId).Where(x => x.Name == "2").Select(x => Assert.Single(x.Rows!)).ToArray();
@@ -71,15 +72,5 @@ public sealed class UnsolicitedMessageTests(ClusterFixture cluster)
                 Assert.Equal(new object[] { 1, -2, 300000 }, (object[])r["Counts"]!);
             },
             r => Assert.Equal(("Temp", 21.5f), (r["TagName"], ((object[])r["Temp"]!)[0])));
-    }
-
-    private static async Task WaitForAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(100);
-        }
     }
 }

@@ -4,6 +4,7 @@ using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Tests.Host;
+using Pritador.Tests.Network;
 using static Pritador.Tests.Industrial.IndustrialPipelines;
 
 namespace Pritador.Tests.Modbus;
@@ -34,7 +35,7 @@ public sealed class ModbusTests(ClusterFixture cluster)
     public async Task TestConnection_ReadsTheFirstHoldingRegister_AndReportsAnUnreachableSlave()
     {
         cluster.SignIn();
-        var connectable = cluster.Grains.GetGrain<IResourceGrain>(await CreateResourceAsync(cluster, "iiot/modbus", Configuration()))
+        var connectable = cluster.Grains.GetGrain<IResourceGrain>(await HostRuns.CreateResourceAsync(cluster, "iiot/modbus", Configuration()))
             .AsReference<IConnectable>();
 
         Assert.True((await connectable.TestConnectionAsync(Configuration(), default)).Success);
@@ -50,7 +51,7 @@ public sealed class ModbusTests(ClusterFixture cluster)
     public async Task Write_ThenRead_RoundTripsCoilsAndHoldingRegisters(string mappingMode)
     {
         cluster.SignIn();
-        var slave = await CreateResourceAsync(cluster, "iiot/modbus", Configuration());
+        var slave = await HostRuns.CreateResourceAsync(cluster, "iiot/modbus", Configuration());
         var batch = new RecordBatch.Builder()
             .Append("Coil", false, c => c.Boolean(a => a.Append(true)))
             .Append("Count", false, c => c.Int32(a => a.Append(-123456)))
@@ -70,7 +71,7 @@ public sealed class ModbusTests(ClusterFixture cluster)
     public async Task Read_OfAnAddressBelowTheFirstRegister_GoesToReadError()
     {
         cluster.SignIn();
-        var slave = await CreateResourceAsync(cluster, "iiot/modbus", Configuration());
+        var slave = await HostRuns.CreateResourceAsync(cluster, "iiot/modbus", Configuration());
 
         var (status, _, captured) = await RunAsync(cluster, Topology(null, ("modbus/read", new { Resource = slave, Ids = new[] { Count, Before } })));
 

@@ -159,6 +159,8 @@ public class ModuleRegistry : IModuleRegistry
     {
         yield return typeof(Pritador.Fusion.Pipeline.IndustrialAutomation.IndustrialAutomationModule);
         yield return typeof(Pritador.Fusion.Pipeline.Modbus.ModbusModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Network.NetworkModule);
+        yield return typeof(Pritador.Fusion.Pipeline.Mqtt.MqttModule);
         yield break;
     }
 
