@@ -1,7 +1,11 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using FluentFTP;
 using FluentFTP.Exceptions;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
+using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Tests.Host;
 
 namespace Pritador.Tests.Standard;
@@ -65,6 +69,26 @@ public sealed class IoOperatorTests(ClusterFixture cluster)
         Assert.Equal("GET", Assert.Single(server.Requests).Method);
         Assert.Equal(["Id", "7"], job.Rows("unreachable"));
         Assert.True(job.Alerted(PipelineAlertSeverity.Error, "There was a problem completing the HTTP request"));
+    }
+
+    [Fact]
+    public async Task Http_resource_commands_send_a_request_and_test_connections()
+    {
+        using var server = new LocalPeers.Http(r => (200, "text/plain", r.Method + " " + r.PathAndQuery));
+        var service = await StandardPipeline.CreateResourceAsync(cluster, "webservice/rest", $"BaseUri={server.Url}");
+        var grain = cluster.Grains.GetGrain<IResourceGrain>(service);
+        async Task<JsonNode> CommandAsync(string name, Dictionary<string, string> parameters) =>
+            JsonNode.Parse(await grain.CommandAsync(new ResourceCommand { Name = name, Parameters = parameters }))!;
+
+        var sent = await CommandAsync("sendRequest", new() { ["HttpRequest:Uri"] = server.Url + "ping", ["HttpRequest:Method"] = "get" });
+        Assert.Equal(200, (int)sent["httpResponse"]!["statusCode"]!);
+        Assert.Equal("GET /ping", (string)sent["httpResponse"]!["contentText"]!);
+
+        Assert.True((bool)(await CommandAsync("testConnection", new() { ["ConnectionOptions:BaseUri"] = server.Url }))["success"]!);
+        Assert.Equal("OPTIONS", server.Requests.Last().Method);
+        var refused = await Assert.ThrowsAsync<ApiException>(() => CommandAsync("testConnection",
+            new() { ["ConnectionOptions:BaseUri"] = $"http://127.0.0.1:{LocalPeers.FreePort()}/" }));
+        Assert.Contains("Connection refused", refused.Message);
     }
 
     [Fact]
