@@ -369,6 +369,9 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             // Create job context
             JobContext = new RuntimePipelineContext(Job.Id, topology.Id, GrainFactory, alertDispatcher, _logger, CancellationTokenSource.Token);
             var grainContext = GrainContext;
+            // The alert queue subscribes before the job starts and runs until the job's final
+            // status, so alerts raised at the start and the end of a run are stored as well.
+            var alerts = ProcessAlertsAsync(GrainCancellationTokenSource.Token);
 
             // Set status
             await UpdateAsync(job => job.Start());
@@ -392,9 +395,9 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             }).ContinueWith((task, _) => OnJobComplete(task), null, CancellationToken.None, TaskContinuationOptions.None, orleansTaskScheduler);
 
             // JobTask joins three tasks: the pipeline run with its completion handler, the alert
-            // loop and the debug event loop. All three stop on the same linked token, so awaiting
-            // JobTask waits until the run has been finalized and both loops have drained.
-            JobTask = Task.WhenAll(task.Unwrap(), ProcessAlertsAsync(CancellationTokenSource.Token), ProcessDebugEventsAsync(CancellationTokenSource.Token));
+            // loop and the debug event loop, so awaiting JobTask waits until the run has been
+            // finalized and both loops have drained.
+            JobTask = Task.WhenAll(task.Unwrap(), alerts, ProcessDebugEventsAsync(CancellationTokenSource.Token));
 
             return true;
         }
@@ -491,10 +494,14 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             await foreach (var @event in JobEventStream.SubscribeAsync(cancellationToken).ConfigureAwait(false))
             {
                 // Only alert events are persisted. Status-change events published on the same
-                // stream by UpdateAsync are skipped here.
+                // stream by UpdateAsync are skipped here, up to the final one, which ends the run.
                 if (@event is AlertPipelineJobEvent alertEvent)
                 {
                     await DispatchAlertAsync(alertEvent.Alert, cancellationToken);
+                }
+                else if (@event is StatusChangedPipelineJobEvent { Status: PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled })
+                {
+                    break;
                 }
             }
         }

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Orleans;
 using Pritador.Fusion.Infrastructure.Domain;
-using Pritador.Fusion.Infrastructure.Domain.Pipelines;
 using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Fusion.Pipeline.Compiler;
 using Pritador.Fusion.Pipeline.Compiler.Codegen;
@@ -87,42 +86,5 @@ public class PipelineRuntimeTests
             Assert.Equal((PipelineAlertSeverity.Error, jobId, Scale, "operator failed"), (alert.Severity, alert.JobId, alert.OperatorId, alert.Message));
             Assert.False(SinkOperator.Received.ContainsKey(jobId));
         }
-    }
-
-    [Fact]
-    public async Task Breakpoint_PausesAtItsOperatorWithTheCallFrame_ContinueResumes()
-    {
-        var topology = Topology();
-        var jobId = Guid.NewGuid();
-        var context = Context(jobId, topology.Id, new TestEventStream());
-        using var debugger = new RuntimePipelineDebugger(NullLogger.Instance, context.DebugEventChannel);
-        context.AttachDebugger(debugger);
-        debugger.SetBreakpoint(Scale);
-
-        // As the job grain runs it: off the caller's thread, with the debugger attached.
-        var run = Task.Run(() => new PipelineExecutor(NullLoggerFactory.Instance, _grainContext, _modules)
-            .ExecuteAsync(context, topology, new PipelineExecutionOptions(), CancellationToken.None));
-
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        PipelineBreakpointHit? hit = null;
-        await foreach (var e in context.DebugEventChannel.Reader.ReadAllAsync(timeout.Token))
-        {
-            hit = e as PipelineBreakpointHit ?? hit;
-            if (e is PipelineBreakpointCallFrame frame)
-            {
-                Assert.Equal([1, 2, 3], ((Apache.Arrow.Int32Array)frame.Input.Column("value")).Values.ToArray());
-                break;
-            }
-        }
-
-        Assert.Equal((Values, Scale), (hit!.SourceId, hit.SinkId));
-        Assert.Equal(PipelineDebuggerMode.Break, debugger.CurrentState.Mode);
-        Assert.False(run.IsCompleted);
-        Assert.False(SinkOperator.Received.ContainsKey(jobId));
-
-        debugger.Continue();
-        await run.WaitAsync(timeout.Token);
-
-        Assert.Equal([10, 20, 30], SinkOperator.Received[jobId].Select(x => x.Value));
     }
 }

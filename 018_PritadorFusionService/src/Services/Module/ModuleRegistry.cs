@@ -157,6 +157,7 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(Pritador.Fusion.Pipeline.Standard.StandardModule);
         yield return typeof(Pritador.Fusion.Pipeline.Network.NetworkModule);
         yield return typeof(Pritador.Fusion.Pipeline.Mqtt.MqttModule);
         yield break;
