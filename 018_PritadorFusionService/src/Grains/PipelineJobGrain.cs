@@ -35,6 +35,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
     private Task? JobTask { get; set; }
+    private Task? AlertTask { get; set; }
     private readonly Infrastructure.Pipeline.IJobLifecycleService _jobLifecycleService;
     private readonly PipelineTypeRegistry _typeRegistry;
     private readonly IModuleRegistry _moduleRegistry;
@@ -126,6 +127,13 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
     /// <inheritdoc />
     public override async Task OnDeactivateAsync(DeactivationReason reason, CancellationToken cancellationToken)
     {
+        // After a finished run, the alert queue still stores what the run raised last: it ends
+        // at the final status, so it is awaited before the grain token stops it.
+        if (JobTask is null && AlertTask is not null)
+        {
+            await AlertTask.WaitAsync(cancellationToken).ContinueWith(_ => { }, CancellationToken.None);
+        }
+
         // Cancelling the grain token cancels the linked per-run token as well, so the running
         // pipeline and both event loops stop before JobTask is awaited.
         await GrainCancellationTokenSource.CancelAsync();
@@ -371,7 +379,7 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             var grainContext = GrainContext;
             // The alert queue subscribes before the job starts and runs until the job's final
             // status, so alerts raised at the start and the end of a run are stored as well.
-            var alerts = ProcessAlertsAsync(GrainCancellationTokenSource.Token);
+            var alerts = AlertTask = ProcessAlertsAsync(GrainCancellationTokenSource.Token);
 
             // Set status
             await UpdateAsync(job => job.Start());

@@ -62,11 +62,28 @@ public static class PipelineRun
         return current;
     }
 
-    /// <summary>Runs the topology to its end; returns the finished job and the alerts it stored.</summary>
-    public static async Task<(PipelineJob Job, ICollection<PipelineAlert> Alerts)> RunAsync(this ClusterFixture cluster, PipelineTopology topology)
+    /// <summary>
+    /// The job's stored alerts, once there are at least <paramref name="count"/> (or the timeout
+    /// passed): the job grain stores what its run raised just after it reports the final status.
+    /// </summary>
+    public static async Task<ICollection<PipelineAlert>> AlertsAsync(this IPipelineJobGrain job, int count, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var alerts = await job.GetAlertsAsync();
+        while (alerts.Count < count && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(100);
+            alerts = await job.GetAlertsAsync();
+        }
+
+        return alerts;
+    }
+
+    /// <summary>Runs the topology to its end; returns the finished job and its stored alerts (see AlertsAsync).</summary>
+    public static async Task<(PipelineJob Job, ICollection<PipelineAlert> Alerts)> RunAsync(this ClusterFixture cluster, PipelineTopology topology, int alerts = 0)
     {
         var job = await cluster.StartAsync(topology);
         var finished = await job.WaitForAsync(IsFinished);
-        return (finished, await job.GetAlertsAsync());
+        return (finished, await job.AlertsAsync(alerts));
     }
 }

@@ -34,7 +34,7 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
 
         var (job, alerts) = await cluster.RunAsync(PipelineRun.Chain(
             ("std/literal", Literal("42")),
-            ("std/log", Log("value is {{ input[\"value\"][0] }}"))));
+            ("std/log", Log("value is {{ input[\"value\"][0] }}"))), alerts: 1);
 
         Assert.Equal(PipelineJobStatus.Completed, job.Status);
         var alert = Assert.Single(alerts);
@@ -63,12 +63,13 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
         cluster.SignIn();
 
         // A literal operator without columns fails to initialize.
-        var (job, alerts) = await cluster.RunAsync(PipelineRun.Chain(("std/literal", null), ("std/log", Log("x"))));
+        var (job, alerts) = await cluster.RunAsync(PipelineRun.Chain(("std/literal", null), ("std/log", Log("x"))), alerts: 1);
 
         Assert.Equal(PipelineJobStatus.Faulted, job.Status);
         var alert = Assert.Single(alerts);
         Assert.Equal((PipelineAlertSeverity.Error, job.Id), (alert.Severity, alert.JobId));
-        Assert.Equal(1, job.AlertSummary[PipelineAlertSeverity.Error].Count);
+        var summary = (await cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id).GetAsync()).AlertSummary;
+        Assert.Equal(1, summary[PipelineAlertSeverity.Error].Count);
     }
 
     [Fact]
@@ -101,11 +102,11 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
     }
 
     [Fact]
-    public async Task Breakpoint_PausesAtItsOperatorWithTheCallFrame_ContinueResumes()
+    public async Task Debugger_StepsAndPausesAtABreakpointWithTheCallFrame_ContinueResumes()
     {
         cluster.SignIn();
-        var topology = PipelineRun.Chain(("std/literal", Literal("7")), ("std/log", Log("{{ input[\"value\"][0] }}")));
-        var log = topology.Operators[1].Id;
+        var topology = PipelineRun.Chain(("std/literal", Literal("7")), ("std/forward", null), ("std/log", Log("{{ input[\"value\"][0] }}")));
+        var (forward, log) = (topology.Operators[1].Id, topology.Operators[2].Id);
 
         // A debug run breaks before its entry operator.
         var job = await cluster.StartAsync(topology, debug: true);
@@ -119,11 +120,12 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
                 events.Writer.TryWrite(e);
         });
 
-        async Task<T> NextAsync<T>() where T : PipelineDebugEvent
+        // Events of the pause at the entry may come before or after the subscription: match on what is awaited.
+        async Task<T> NextAsync<T>(Func<T, bool> match) where T : PipelineDebugEvent
         {
             while (true)
-                if (await events.Reader.ReadAsync(stop.Token) is T match)
-                    return match;
+                if (await events.Reader.ReadAsync(stop.Token) is T e && match(e))
+                    return e;
         }
 
         // Saving the state publishes a snapshot: once one arrives, the subscription is in place.
@@ -133,14 +135,18 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
             await Task.Delay(100);
         }
 
+        // A step pauses again at the next operator called.
+        await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.Step, Guid.Empty));
+        var stepped = await NextAsync<PipelineBreakpointHit>(x => x.SinkId == forward);
+        Assert.Equal((Guid.Empty, topology.Operators[0].Id, forward), (stepped.BreakpointId, stepped.SourceId, stepped.SinkId));
+
         await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.Set, log));
-        var set = await NextAsync<PipelineBreakpointSet>();
+        var set = await NextAsync<PipelineBreakpointSet>(x => x.OperatorId == log);
         await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.Continue, Guid.Empty));
 
-        var hit = await NextAsync<PipelineBreakpointHit>();
-        var frame = await NextAsync<PipelineBreakpointCallFrame>();
-        Assert.Equal((set.BreakpointId, topology.Operators[0].Id, log), (hit.BreakpointId, hit.SourceId, hit.SinkId));
-        Assert.Equal(set.BreakpointId, frame.BreakpointId);
+        var hit = await NextAsync<PipelineBreakpointHit>(x => x.BreakpointId == set.BreakpointId);
+        var frame = await NextAsync<PipelineBreakpointCallFrame>(x => x.BreakpointId == set.BreakpointId);
+        Assert.Equal((forward, log), (hit.SourceId, hit.SinkId));
         Assert.Equal(7, ((Int32Array)frame.Input.Column("value")).GetValue(0));
         Assert.Equal(PipelineJobStatus.Running, (await job.GetAsync()).Status);
         Assert.Empty(await job.GetAlertsAsync());
@@ -148,7 +154,7 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
         await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.Continue, Guid.Empty));
 
         Assert.Equal(PipelineJobStatus.Completed, (await job.WaitForAsync(PipelineRun.IsFinished)).Status);
-        Assert.Equal("7", Assert.Single(await job.GetAlertsAsync()).Message);
+        Assert.Equal("7", Assert.Single(await job.AlertsAsync(1)).Message);
         stop.Cancel();
     }
 }
