@@ -73,7 +73,7 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
     }
 
     [Fact]
-    public async Task RunningJob_IsActive_WritesItsMemory_AndCancelStopsIt()
+    public async Task RunningJob_IsActive_WritesItsMemory_CancelStopsIt_DeleteRemovesIt()
     {
         cluster.SignIn();
         var job = await cluster.StartAsync(PipelineRun.Chain(
@@ -97,7 +97,8 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
 
         Assert.Equal(PipelineJobStatus.Cancelled, cancelled.Status);
         Assert.Equal(PipelineJobStatus.Cancelled, (await job.GetAsync()).Status);
-        await Supervisor.HideInactiveJobsAsync();
+        // Deleting the job takes it off the supervisor's list.
+        await job.DeleteAsync();
         Assert.DoesNotContain(await Supervisor.GetActiveJobsAsync(default), x => x.Id == running.Id);
     }
 
