@@ -4,6 +4,16 @@ using Pritador.ExpressionEngine;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Infrastructure.Streaming;
+using Pritador.Fusion.Pipeline.Cryptography;
+using Pritador.Fusion.Pipeline.Database;
+using Pritador.Fusion.Pipeline.FileSystem;
+using Pritador.Fusion.Pipeline.IndustrialAutomation;
+using Pritador.Fusion.Pipeline.Modbus;
+using Pritador.Fusion.Pipeline.Mqtt;
+using Pritador.Fusion.Pipeline.Network;
+using Pritador.Fusion.Pipeline.Opc;
+using Pritador.Fusion.Pipeline.Script;
+using Pritador.Fusion.Pipeline.Standard;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -157,10 +167,16 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
-        yield return typeof(Pritador.Fusion.Pipeline.Standard.StandardModule);
-        yield return typeof(Pritador.Fusion.Pipeline.Network.NetworkModule);
-        yield return typeof(Pritador.Fusion.Pipeline.Mqtt.MqttModule);
-        yield break;
+        yield return typeof(StandardModule);
+        yield return typeof(DatabaseModule);
+        yield return typeof(IndustrialAutomationModule);
+        yield return typeof(OpcModule);
+        yield return typeof(NetworkModule);
+        yield return typeof(CryptographyModule);
+        yield return typeof(ModbusModule);
+        yield return typeof(MqttModule);
+        yield return typeof(ScriptModule);
+        yield return typeof(FileSystemModule);
     }
 
     private sealed class ModuleRegistrationContext : IModuleRegistrationContext
