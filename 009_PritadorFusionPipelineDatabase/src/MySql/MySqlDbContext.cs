@@ -100,6 +100,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
             foreach (var insertCommand in commands)
                 switch (insertCommand.InsertOptions.ConflictResolutionMode)
                 {
+                    case ConflictResolutionMode.None:
                     case ConflictResolutionMode.Insert:
                         BuildInsertCommand(queryBuilder, batch, insertCommand.InsertOptions.DestinationTable,
                             insertCommand);
@@ -287,7 +288,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
                 var insertCommand = batch.CreateBatchCommand();
                 insertCommand.CommandText = builder.Clear()
                     .InsertInto(command.InsertOptions.DestinationTable, columns.Select(x => x.Field.Name))
-                    .Select(columns.Select(x => x.Field.Name), "T")
+                    .Select(columns.Select(x => x.Field.Name), "T", wrapped: false)
                     .From(tempTable, "T")
                     .LeftJoin(command.InsertOptions.DestinationTable, "S",
                         command.InsertOptions.KeyColumns,
@@ -403,7 +404,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
                 await FetchStoredProcedureParametersAsync(options.QualifiedName, command, cancellationToken);
             var columns = new List<TableColumn>();
             columns.AddRange(parameters.Select(x =>
-                new TableColumn(options.QualifiedName.Name, false, x)));
+                new TableColumn(x.Name, false, x)));
 
             return columns;
         }
@@ -569,7 +570,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
                 Scale = scale,
                 MaxCharacterLength = reader.GetInt64OrNull("char_max_len"),
                 ArrowTypeId =
-                    SqlAdapter.GetArrowTypeId(providerDataType, scale, precision)
+                    SqlAdapter.GetArrowTypeId(providerDataType, precision, scale)
             };
             columns.Add(col);
         }
@@ -632,7 +633,7 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
                 Precision = precision,
                 Scale = scale,
                 MaxCharacterLength = reader.GetInt64OrNull("char_max_len"),
-                ArrowTypeId = SqlAdapter.GetArrowTypeId(dataTypeStr, scale, precision)
+                ArrowTypeId = SqlAdapter.GetArrowTypeId(dataTypeStr, precision, scale)
             };
 
 
@@ -733,6 +734,8 @@ public class MySqlDbContext : IDbContext, IAsyncDisposable
             cancellationToken.ThrowIfCancellationRequested();
             RecordBatch? parameterBatch = null;
             var resultBatch = await reader.ToRecordBatchAsync(null, Logger, SqlAdapter, cancellationToken);
+            // Output values arrive after the last result set, so the reader is closed first.
+            await reader.CloseAsync();
             // Output, InputOutput and return-value parameters are collected after the result
             // reader is consumed. Parameters with null values are left out of the batch.
             var outParameters = command.Parameters.Where(x => x.Direction != System.Data.ParameterDirection.Input);
