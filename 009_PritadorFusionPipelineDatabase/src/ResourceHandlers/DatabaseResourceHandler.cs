@@ -76,13 +76,12 @@ public class DatabaseResourceHandler : BaseResourceHandler
             // get a schema listing of the source database
             var schemaInfo = await db.FetchSchemaAsync(cancellationToken);
 
-            // Compares against QualifiedName with exact string equality, so a name that differs
-            // only in casing or quoting reports false.
+            // Compares against QualifiedName part by part, ignoring case.
             return new CheckTableExistsResponse
             {
                 Success = true,
 
-                Exists = schemaInfo.Tables.Any(x => x.QualifiedName == request.Name)
+                Exists = schemaInfo.Tables.Any(x => x.QualifiedName.Equals(request.Name))
             };
         }
         catch (DbContextException ex)

@@ -121,7 +121,7 @@ public class SqliteDbContext : IDbContext
             using var command = connection.CreateCommand();
             // Views are listed together with tables. Any other type found later maps to
             // TableType.Unknown.
-            command.CommandText = "select * from sqlite_master where (type == \"table\" OR type = \"view\");";
+            command.CommandText = "select * from sqlite_master where (type == 'table' OR type = 'view');";
             command.CommandTimeout = this.CalculateCommandTimeout();
             var result = new List<TableInfo>();
             using SqliteDataReader reader = command.ExecuteReader();
@@ -569,7 +569,16 @@ public class SqliteDbContext : IDbContext
 
     public Task<string?> FetchSqlDefinitionAsync(FetchSqlDefinitionRequest request, CancellationToken cancellationToken)
     {
-        return Task.FromException<string?>(new NotImplementedException());
+        return Task.Factory.StartNew(() =>
+        {
+            // SQLite keeps the CREATE statement of each table, view, index and trigger in sqlite_master.
+            using var connection = this.EnsureConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = "select sql from sqlite_master where name = @name";
+            command.CommandTimeout = this.CalculateCommandTimeout();
+            command.Parameters.AddWithValue("@name", request.Name.Name);
+            return command.ExecuteScalar() as string;
+        }, cancellationToken, TaskCreationOptions.None, Scheduler);
     }
 
     static DbContextException ConvertException(SqliteException ex)

@@ -103,4 +103,35 @@ internal static class DatabaseKit
         protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
             => targetMethod!.Name == "get_Resource" ? _resource : throw new NotSupportedException(targetMethod.Name);
     }
+
+    /// <summary>
+    /// A resource command context: the resource, the command and the resource itself as every
+    /// trait, which is what the resource grain hands a handler; any other member throws.
+    /// </summary>
+    public class CommandContext : DispatchProxy
+    {
+        private Resource _resource = null!;
+        private ResourceCommand _command = null!;
+        private object _traits = null!;
+
+        public static IResourceCommandContext Create(Resource resource, object traits, string name,
+            IDictionary<string, string>? parameters = null)
+        {
+            var context = DispatchProxy.Create<IResourceCommandContext, CommandContext>();
+            var self = (CommandContext)(object)context;
+            self._resource = resource;
+            self._traits = traits;
+            self._command = new ResourceCommand { Name = name, Parameters = parameters ?? new Dictionary<string, string>() };
+            return context;
+        }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod!.Name switch
+        {
+            "get_Resource" => _resource,
+            "get_Command" => _command,
+            "get_Logger" => NullLogger.Instance,
+            "GetResourceTrait" => _traits,
+            _ => throw new NotSupportedException(targetMethod.Name)
+        };
+    }
 }
