@@ -129,7 +129,8 @@ internal partial class DatabaseEngine
 
             throw ApiExceptionFactory.CreateNew(builder => builder
                 .Message(x.GetDisplayableMessage())
-                .Code("00000"));
+                .Code("00000")
+                .WithException(x));
         }
         catch (Exception x)
         {
@@ -214,8 +215,8 @@ internal partial class DatabaseEngine
             {
                 Log.LogError(x, "Encountered a SQL error while executing an insert query.");
 
-                // Only this path attaches the inner exception. The other wrappers pass on the
-                // message only.
+                // The insert and query paths attach the inner exception, so operators can route
+                // by its error code.
                 throw ApiExceptionFactory.CreateNew(builder => builder
                     .Message(x.GetDisplayableMessage())
                     .Code("00000")

@@ -28,8 +28,7 @@ public class SqlInsertOperator : SqlOperator
             return;
         }
 
-        // DestinationTable takes precedence over Table for the name check, but schema
-        // synchronization below always uses Table.
+        // DestinationTable takes precedence over Table, which older configurations carry alone.
         var tableName = _options.DestinationTable?.Name ?? _options.Table;
 
         if (_options.Timeout <= 0)
@@ -91,7 +90,7 @@ public class SqlInsertOperator : SqlOperator
                     InsertOptions = new InsertOptions()
                     {
                         BypassStoreForward = _options.BypassStoreForward,
-                        DestinationTable = _options.DestinationTable,
+                        DestinationTable = _options.DestinationTable ?? new DbIdentifier(_options.Table),
                         ConflictResolutionMode = _options.ConflictResolutionMode,
                         KeyColumns = _options.KeyColumns,
                         Timeout = _options.Timeout

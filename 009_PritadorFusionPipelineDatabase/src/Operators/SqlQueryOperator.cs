@@ -114,8 +114,9 @@ public class SqlQueryOperator : SqlOperator
             {
                 context.Error(ex, ex.GetDisplayableMessage());
             }
-            catch (DbContextException ex)
+            catch (Exception exception) when ((exception as DbContextException ?? exception.InnerException as DbContextException) is { } ex)
             {
+                // The resource hands a database error on inside an ApiException.
                 context.Log.LogError(ex, $"Failed to query database. Error Code [{ex.ErrorCode}]");
 
                 context.Error(ex.GetDisplayableMessage());

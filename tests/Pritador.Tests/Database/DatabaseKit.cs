@@ -79,6 +79,15 @@ internal static class DatabaseKit
     }
 
     /// <summary>
+    /// A batch sent as base64 Arrow file bytes, as the handler commands answer.
+    /// </summary>
+    public static RecordBatch FromBase64(string base64)
+    {
+        using var reader = new Apache.Arrow.Ipc.ArrowFileReader(new MemoryStream(Convert.FromBase64String(base64)));
+        return reader.ReadNextRecordBatch();
+    }
+
+    /// <summary>
     /// The rows of a batch as "value|value" lines, nulls as "null".
     /// </summary>
     public static string[] Lines(RecordBatch batch) => Enumerable.Range(0, batch.Length)

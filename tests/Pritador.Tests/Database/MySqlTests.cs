@@ -5,6 +5,7 @@ using MySqlConnector;
 using Pritador.Fusion.Pipeline.Database.Commands;
 using Pritador.Fusion.Pipeline.Database.Infrastructure;
 using Pritador.Fusion.Pipeline.Database.MySql;
+using Pritador.Fusion.Pipeline.Database.ResourceHandlers;
 using Pritador.Fusion.Pipeline.Database.ResourceHandlers.Commands;
 using Pritador.StoreForward;
 using static Pritador.Tests.Database.DatabaseKit;
@@ -59,7 +60,7 @@ public class MySqlTests
     }
 
     [Fact]
-    public async Task Stored_procedure_returns_its_rows_and_output_parameter_and_describes_itself()
+    public async Task Stored_procedure_returns_its_rows_and_output_parameter_and_the_handler_describes_and_tries_it()
     {
         var mysql = await NewMySqlAsync();
         var table = NewTableName();
@@ -87,14 +88,27 @@ public class MySqlTests
         Assert.Equal(["1|a", "2|b"], Lines(result.Dataset!));
         Assert.Equal(["3"], Lines(result.Parameters!));
 
-        var definition = await mysql.FetchStoredProcedureDefinitionAsync(new FetchStoredProcedureRequest { Name = name }, CancellationToken.None);
+        // The handler commands that describe and try a procedure.
+        var model = NewResource("database/mysql", new Dictionary<string, string>());
+        var handler = new DatabaseResourceHandler(Logs.CreateLogger<DatabaseResourceHandler>());
+        var names = new Dictionary<string, string> { ["name:name"] = procedure, ["name:schema"] = "pritador_test" };
+        var definition = (FetchStoredProcedureResponse)await handler.CommandAsync(CommandContext.Create(model, mysql, "fetchStoredProcedure", names), CancellationToken.None);
         Assert.Equal([("upto", ParameterDirection.Input, ArrowTypeId.Int32), ("total", ParameterDirection.Output, ArrowTypeId.Int32)],
             definition.Parameters.Select(x => (x.Name, x.Direction, x.ArrowTypeId!.Value)));
 
-        var columns = await mysql.FetchTableColumnsAsync(new FetchTableColumnOptions(name), CancellationToken.None);
+        var trial = (TestStoredProcedureResponse)await handler.CommandAsync(CommandContext.Create(model, mysql, "testStoredProcedure",
+            new Dictionary<string, string>(names)
+            {
+                ["parameters:0:name"] = "upto", ["parameters:0:direction"] = "Input", ["parameters:0:type"] = "Int32", ["parameters:0:value"] = "1",
+                ["parameters:1:name"] = "total", ["parameters:1:direction"] = "Output", ["parameters:1:type"] = "Int32",
+            }), CancellationToken.None);
+        Assert.Equal(["1|a"], Lines(FromBase64(trial.DatasetResult!)));
+        Assert.Equal(["3"], Lines(FromBase64(trial.ParameterResult!)));
+
+        var columns = (FetchTableColumnsResponse)await handler.CommandAsync(CommandContext.Create(model, mysql, "fetchTableColumns", names), CancellationToken.None);
         Assert.Equal(["upto", "total"], columns.Columns.Select(x => x.Name));
 
-        var sql = await mysql.FetchSqlDefinitionAsync(new FetchSqlDefinitionRequest { Name = name }, CancellationToken.None);
+        var sql = (FetchSqlDefinitionResponse)await handler.CommandAsync(CommandContext.Create(model, mysql, "fetchSqlDefinition", names), CancellationToken.None);
         Assert.Contains("select count(*) into total", sql.Result);
     }
 }

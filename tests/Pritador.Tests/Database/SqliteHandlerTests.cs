@@ -58,8 +58,7 @@ public class SqliteHandlerTests
             new Dictionary<string, string> { ["query"] = "select * from no_such_table" }), CancellationToken.None);
 
         Assert.True((bool)ok.Success);
-        using var reader = new Apache.Arrow.Ipc.ArrowFileReader(new MemoryStream(Convert.FromBase64String((string)ok.Response)));
-        Assert.Equal(["a", "b"], Lines(reader.ReadNextRecordBatch()));
+        Assert.Equal(["a", "b"], Lines(FromBase64((string)ok.Response)));
         Assert.False((bool)bad.Success);
         Assert.Contains("no such table", (string)bad.StatusMessage);
     }
