@@ -63,6 +63,37 @@ public class StoreForwardTests
         }
     }
 
+    [Fact]
+    public async Task Inserts_held_in_memory_move_to_the_sqlite_cache_when_stale_and_are_sent_when_the_server_is_back()
+    {
+        var port = FreePort();
+        var table = NewTableName();
+        var model = NewResource("database/mysql", new Dictionary<string, string>
+        {
+            ["ConnectionString"] = new MySqlConnectionStringBuilder(MySqlConnectionString) { Port = (uint)port, Pooling = false }.ConnectionString,
+            ["storeForward:MemoryStore:MaximumStorageDuration"] = "300",
+        });
+        var mysql = await ConfigureAsync(new MySqlResource(Logs, Logs.CreateLogger<MySqlResource>()), model);
+        await mysql.StartAsync();
+        try
+        {
+            await mysql.InsertAsync(new[] { Insert(table, Rows((1, "a"), (2, "b"))) }, true, CancellationToken.None);
+            Assert.Equal(2, (await mysql.GetStoreForwardStateAsync()).MemoryCacheRecordCount);
+
+            await WaitUntilAsync(async () => await mysql.GetStoreForwardStateAsync() is { MemoryCacheRecordCount: 0, PersistentCacheRecordCount: 2 });
+
+            await using (new TcpForwarder(port, ServerPort))
+            {
+                await WaitUntilAsync(async () => (await mysql.GetStoreForwardStateAsync()).PersistentCacheRecordCount == 0);
+                Assert.Equal(["1|a", "2|b"], await ReadTableAsync(table));
+            }
+        }
+        finally
+        {
+            await mysql.StopAsync();
+        }
+    }
+
     private static async Task<string[]> ReadTableAsync(string table)
     {
         await using var connection = new MySqlConnection(MySqlConnectionString);
