@@ -4,6 +4,7 @@ using Pritador.ExpressionEngine;
 using Pritador.Fusion.Infrastructure.Domain.Modules;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Infrastructure.Streaming;
+using Pritador.Fusion.Pipeline.Database;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -157,6 +158,7 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(DatabaseModule);
         yield break;
     }
 
