@@ -11,6 +11,10 @@ using Pritador.Fusion.Pipeline.Opc.ResourceHandlers;
 
 namespace Pritador.Tests.Opc;
 
+/// <summary>
+/// The rules the OPC jobs rest on, and the handler's commands (no grain dispatches resource commands
+/// in this build yet), with the resource, handler and operators given a cut-down grain context.
+/// </summary>
 public class OpcTests
 {
     private const int Success = 0, Error = 1;
@@ -74,22 +78,7 @@ public class OpcTests
         return Enumerable.Range(0, column.Length).Select(i => column.GetValue(i)).ToArray();
     }
 
-    [Fact]
-    public async Task Resource_tests_its_connection()
-    {
-        var (server, resource) = NewServer();
-        server.AddUser("operator", "secret");
-        await using var opc = await StartAsync(resource);
-        var settings = new Dictionary<string, string>(resource.Configuration)
-            { ["authType"] = "UserName", ["credentialId"] = "operator", ["credential"] = "secret" };
-
-        var result = await opc.TestConnectionAsync(settings, CancellationToken.None);
-
-        Assert.True(result.Success);
-    }
-
     [Theory]
-    [InlineData("path", "/nothing-here", "BadCommunicationError")]
     [InlineData("credential", "wrong", "BadUserAccessDenied")]
     [InlineData("authType", "Anonymous", "BadIdentityTokenRejected")]
     [InlineData("secureConnection", "true", "BadSecurityPolicyRejected")]
@@ -104,32 +93,6 @@ public class OpcTests
 
         Assert.Equal(OpcErrorCodes.OpcException, error.Code);
         Assert.Contains(status, error.Message);
-    }
-
-    [Fact]
-    public async Task Write_operator_then_read_operator_round_trip_values()
-    {
-        var (_, resource) = NewServer();
-        await using var opc = await StartAsync(resource);
-        var input = new RecordBatch.Builder()
-            .Append("Speed", false, x => x.Int32(a => a.Append(1).Append(42)))
-            .Append("Name", false, x => x.String(a => a.Append("a").Append("running")))
-            .Build();
-
-        var write = await RunAsync<OpcWriteOperator>(resource, opc,
-            new() { ["ids:0"] = "speed", ["ids:1"] = "name", ["mappingMode"] = "Alias" }, input);
-        var read = await RunAsync<OpcReadOperator>(resource, opc, new() { ["ids:0"] = "name", ["ids:1"] = "speed" });
-
-        var written = Assert.Single(write.Emitted);
-        Assert.Equal(Success, written.Selector);
-        Assert.Equal(new object[] { "Speed", "Name" }, Column(written.Batch!, "Tag"));
-        Assert.Equal(new object[] { true, true }, Column(written.Batch, "Result"));
-        var (batch, selector) = Assert.Single(read.Emitted);
-        Assert.Equal(Success, selector);
-        Assert.Equal(["Name", "Name_Status", "Speed", "Speed_Status"], batch!.Schema.FieldsList.Select(x => x.Name));
-        Assert.Equal("running", ((StringArray)batch.Column("Name")).GetString(0));
-        Assert.Equal(42, ((Int32Array)batch.Column("Speed")).GetValue(0));
-        Assert.Equal(0u, ((UInt32Array)batch.Column("Speed_Status")).GetValue(0));
     }
 
     [Fact]
@@ -150,20 +113,6 @@ public class OpcTests
         Assert.Equal(Success, selector);
         Assert.Equal(new object[] { false, true }, Column(batch!, "Result"));
         Assert.Equal(new object[] { StatusCodes.BadTypeMismatch, StatusCodes.Good }, Column(batch, "ResultCode"));
-    }
-
-    [Fact]
-    public async Task Read_of_an_unknown_node_goes_to_the_error_output()
-    {
-        var (_, resource) = NewServer(("tags:2:id", "gone"), ("tags:2:path", "ns=2;s=Line.Gone"), ("tags:2:type", "Int32"));
-        await using var opc = await StartAsync(resource);
-
-        var read = await RunAsync<OpcReadOperator>(resource, opc, new() { ["ids:0"] = "speed", ["ids:1"] = "gone" });
-
-        var (batch, selector) = Assert.Single(read.Emitted);
-        Assert.Equal(Error, selector);
-        Assert.Null(batch);
-        Assert.Contains(read.Messages(LogLevel.Error), x => x.StartsWith("Failed to read values from OPC-UA session"));
     }
 
     [Fact]

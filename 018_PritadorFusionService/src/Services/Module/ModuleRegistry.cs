@@ -157,6 +157,7 @@ public class ModuleRegistry : IModuleRegistry
 
     private IEnumerable<Type> GetAllLoadableTypes()
     {
+        yield return typeof(Pritador.Fusion.Pipeline.Opc.OpcModule);
         yield break;
     }
 
