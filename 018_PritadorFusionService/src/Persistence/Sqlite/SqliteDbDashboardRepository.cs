@@ -40,7 +40,7 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
 
         public Task<Dashboard> GetAsync(Guid dashboardId, CancellationToken cancellationToken = new()) => ExecuteAsync(
             ctx => ctx.Command(
-                    "select id, date_created, date_last_modified, description, name\nfrom dashboards\nwhere id = @id;\n\nselect dashboard_id, key, value\nfrom dashboard_configurations\nwhere dashboard_id = @id;\n\nselect id, dashboard_id, kind, title\nfrom dashboard_widgets\nwhere dashboard_id = @id;\n\nselect dwl.id, dashboard_widget_id, breakpoint, x, y, width, height\nfrom dashboard_widget_layouts dwl\nleft join dashboard_widgets dw on dw.id == dwl.dashboard_widget_id\nwhere dw.dashboard_id = @id;\n\nselect dashboard_id, dashboard_widget_id, key, value\nfrom dashboard_widget_configurations dwc\nleft join dashboard_widgets dw on dw.id == dwc.dashboard_widget_id\nwhere dw.dashboard_id = @id;")
+                    "select id, date_created, date_last_modified, description, name, pipeline_id\nfrom dashboards\nwhere id = @id;\n\nselect dashboard_id, key, value\nfrom dashboard_configurations\nwhere dashboard_id = @id;\n\nselect id, dashboard_id, kind, title\nfrom dashboard_widgets\nwhere dashboard_id = @id;\n\nselect dwl.id, dashboard_widget_id, breakpoint, x, y, width, height\nfrom dashboard_widget_layouts dwl\nleft join dashboard_widgets dw on dw.id == dwl.dashboard_widget_id\nwhere dw.dashboard_id = @id;\n\nselect dashboard_id, dashboard_widget_id, key, value\nfrom dashboard_widget_configurations dwc\nleft join dashboard_widgets dw on dw.id == dwc.dashboard_widget_id\nwhere dw.dashboard_id = @id;")
                 .Parameter("@id", dashboardId, DbType.String)
                 .ExecuteReader(reader =>
                 {
@@ -55,6 +55,7 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
                         DateLastModified = reader.GetDateTime(2),
                         Description = reader.GetString(3),
                         Name = reader.GetString(4),
+                        PipelineId = !reader.IsDBNull(5) ? reader.GetGuid(5) : Guid.Empty,
                         Configuration = new Dictionary<string, string>(),
                         Widgets = new List<Widget>()
                     };
@@ -219,11 +220,12 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
                 // child insert has succeeded.
                 ctx
                     .Command(
-                        "update dashboards\nset date_last_modified = @dateLastModified, name = @name, description = @description\nwhere id = @dashboardId")
+                        "update dashboards\nset date_last_modified = @dateLastModified, name = @name, description = @description, pipeline_id = @pipelineId\nwhere id = @dashboardId")
                     .Parameter("@dashboardId", dashboard.Id, DbType.String)
                     .Parameter("@dateLastModified", dashboard.DateLastModified, DbType.String)
                     .Parameter("@name", dashboard.Name, DbType.String)
                     .Parameter("@description", dashboard.Description, DbType.String)
+                    .Parameter("@pipelineId", dashboard.PipelineId, DbType.String)
                     .ExecuteNonQuery();
 
                 return true;
@@ -238,12 +240,13 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
         public Task AddAsync(Dashboard dashboard, CancellationToken cancellationToken = new()) => ExecuteAsync(
             ctx => ctx
                 .Command(
-                    "insert into dashboards (id, date_created, date_last_modified, description, name)\nvalues (@id, @dateCreated, @dateLastModified, @description, @name);")
+                    "insert into dashboards (id, date_created, date_last_modified, description, name, pipeline_id)\nvalues (@id, @dateCreated, @dateLastModified, @description, @name, @pipelineId);")
                 .Parameter("@id", dashboard.Id, DbType.String)
                 .Parameter("@dateCreated", dashboard.DateCreated, DbType.String)
                 .Parameter("@dateLastModified", dashboard.DateLastModified, DbType.String)
                 .Parameter("@description", dashboard.Description, DbType.String)
                 .Parameter("@name", dashboard.Name, DbType.String)
+                .Parameter("@pipelineId", dashboard.PipelineId, DbType.String)
                 .ExecuteNonQuery(),
             IsolationLevel.Serializable,
             cancellationToken);
