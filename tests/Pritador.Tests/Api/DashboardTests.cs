@@ -44,10 +44,10 @@ public sealed class DashboardTests(ClusterFixture cluster)
     }
 
     /// <summary>A pipeline a client stores: a dataset repeated by a timer into the dashboard output operator.</summary>
-    internal static PipelineTopology FeedPipeline(string name, Guid dashboardId, int count = 0)
+    internal static PipelineTopology FeedPipeline(string name, Guid dashboardId, int count = 0, Guid id = default)
     {
         Guid data = Guid.NewGuid(), timer = Guid.NewGuid(), output = Guid.NewGuid();
-        return new PipelineTopology.Builder().Id(Guid.NewGuid()).Metadata("name", name).EntryPoint(data)
+        return new PipelineTopology.Builder().Id(id == default ? Guid.NewGuid() : id).Metadata("name", name).EntryPoint(data)
             .WithOperator(o => o.Id(data).Kind("std/dataset").Configure("Columns:0:Name", "Level")
                 .Configure("Columns:0:ArrowTypeId", "Int32").Configure("Columns:0:Values:0", "42"))
             .WithOperator(o => o.Id(timer).Kind("std/timer").Configure("IntervalMilliseconds", 100).Configure("Count", count))
