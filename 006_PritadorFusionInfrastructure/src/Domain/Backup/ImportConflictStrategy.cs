@@ -10,6 +10,6 @@ public enum ImportConflictStrategy
     CreateNew,
     Create = CreateNew,
     Inherit = Unspecified,
-    Ignore,
-    Rename
+    Rename = CreateNew,
+    Ignore = 3
 }
