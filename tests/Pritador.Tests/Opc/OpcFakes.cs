@@ -9,28 +9,25 @@ using Pritador.Tests.Infrastructure;
 namespace Pritador.Tests.Opc;
 
 /// <summary>
-/// The grain side of a resource, cut down to what an "opc/ua/client" resource, its handler and its
-/// operators ask of it: the resource record, its traits (the resource object itself), the operator's
-/// flat configuration, and what the operator emits and logs.
+/// The grain side of a resource, cut down to what an "opc/ua/client" resource and its operators ask
+/// of it: the resource record, its traits (the resource object itself), the operator's flat
+/// configuration, and what the operator emits and logs.
 /// </summary>
 public class OpcGrainContext : DispatchProxy
 {
     public Resource Resource { get; private set; } = null!;
     public object ResourceObject { get; private set; } = null!;
     public IDictionary<string, string> Configuration { get; private set; } = new Dictionary<string, string>();
-    public ResourceCommand Command { get; private set; } = null!;
     public List<(RecordBatch? Batch, int Selector)> Emitted { get; } = [];
     public LogOnlyContext Log { get; private set; } = null!;
 
-    public static T Create<T>(Resource resource, object resourceObject, IDictionary<string, string>? configuration = null,
-        ResourceCommand? command = null)
+    public static T Create<T>(Resource resource, object resourceObject, IDictionary<string, string>? configuration = null)
     {
         var proxy = DispatchProxy.Create<T, OpcGrainContext>()!;
         var context = (OpcGrainContext)(object)proxy;
         context.Resource = resource;
         context.ResourceObject = resourceObject;
         context.Configuration = configuration ?? context.Configuration;
-        context.Command = command!;
         context.Log = LogOnlyContext.Create().Log;
         return proxy;
     }
@@ -38,8 +35,7 @@ public class OpcGrainContext : DispatchProxy
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod!.Name switch
     {
         "get_Resource" => Resource,
-        "get_Command" => Command,
-        "get_Log" or "get_Logger" => Log,
+        "get_Log" => Log,
         // As the resource grain does: the resource object itself is installed as each trait.
         "RegisterTrait" => targetMethod.GetGenericArguments()[0].IsInstanceOfType(ResourceObject)
             ? null

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using NormeTra.UaBase;
 using Orleans.Runtime;
 using Pritador.Fusion.Infrastructure;
@@ -97,6 +98,12 @@ public sealed class OpcHostTests(ClusterFixture cluster)
         return result.Results.Select(x => x.Value).ToArray();
     }
 
+    private async Task<JsonNode> CommandAsync(Guid resource, string name, params (string Key, string Value)[] parameters)
+    {
+        var command = new ResourceCommand { Name = name, Parameters = parameters.ToDictionary(x => x.Key, x => x.Value) };
+        return JsonNode.Parse(await cluster.Grains.GetGrain<IResourceGrain>(resource).CommandAsync(command))!;
+    }
+
     [Fact]
     public async Task Resource_tests_its_connection_through_its_grain()
     {
@@ -145,5 +152,45 @@ public sealed class OpcHostTests(ClusterFixture cluster)
         Assert.Contains(cluster.Logs.Entries, x => x.Level == Microsoft.Extensions.Logging.LogLevel.Error
                                                    && x.Message.StartsWith("Failed to read values from OPC-UA session"));
         Assert.Equal([0], await ReadAsync(copy, "speed"));
+    }
+
+    [Fact]
+    public async Task Handler_tests_connection_browses_writes_and_reads()
+    {
+        cluster.SignIn();
+        StartServer().AddVariable(NodeId.Parse("ns=2;s=Line.Started"), "Started", new Variant(DateTime.UtcNow), NodeId.Parse("ns=2;s=Line"));
+        var resource = await CreateResourceAsync(Settings());
+        (string, string)[] tags = [("tags:0:id", "t"), ("tags:0:path", "ns=2;s=Line.Started"), ("tags:0:type", "Timestamp"),
+            ("tags:1:id", "s"), ("tags:1:path", "ns=2;s=Line.Speed"), ("tags:1:type", "Int32")];
+
+        var connection = await CommandAsync(resource, "testConnection", ("server", "127.0.0.1"), ("port", "4842"), ("path", _path));
+        var root = await CommandAsync(resource, "browse");
+        var line = await CommandAsync(resource, "browse", ("path", "ns=2;s=Line"));
+        var write = await CommandAsync(resource, "write", [..tags, ("tags:0:value", "0"), ("tags:1:value", "7")]);
+        var read = await CommandAsync(resource, "read", [..tags, ("tags:2:id", "x"), ("tags:2:path", "ns=2;s=Line"), ("tags:2:type", "Int32")]);
+
+        Assert.True((bool)connection["success"]!);
+        Assert.Equal(["Line:false", "Copy:false"], root["tags"]!.AsArray().Select(x => $"{x!["displayName"]}:{x["isLeaf"]}"));
+        Assert.Equal(["ns=2;s=Line.Speed:Int32:true", "ns=2;s=Line.Name:String:true", "ns=2;s=Line.Started:DateTime:true"],
+            line["tags"]!.AsArray().Select(x => $"{x!["id"]}:{x["type"]!["type"]}:{x["isLeaf"]}"));
+        Assert.Equal([true, true], write["tags"]!.AsArray().Select(x => (bool)x!["success"]!));
+        var values = read["tags"]!.AsArray();
+        Assert.Equal(DateTimeOffset.UnixEpoch, (DateTimeOffset)values[0]!["value"]!);
+        Assert.Equal(7, (int)values[1]!["value"]!);
+        Assert.Equal((false, "Does not have a value attribute"), ((bool)values[2]!["success"]!, (string)values[2]!["message"]!));
+    }
+
+    [Fact]
+    public async Task Handler_reports_a_bad_node_id_and_a_browse_of_an_unknown_node()
+    {
+        cluster.SignIn();
+        StartServer();
+        var resource = await CreateResourceAsync(Settings());
+
+        var read = await CommandAsync(resource, "read", ("tags:0:id", "s"), ("tags:0:path", "Line.Speed"), ("tags:0:type", "Int32"));
+        var browse = await Assert.ThrowsAsync<ApiException>(() => CommandAsync(resource, "browse", ("path", "ns=2;s=Nothing")));
+
+        Assert.False((bool)read["success"]!);
+        Assert.Contains("BadNodeIdUnknown", browse.Message);
     }
 }

@@ -7,13 +7,11 @@ using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Fusion.Pipeline.Opc;
-using Pritador.Fusion.Pipeline.Opc.ResourceHandlers;
 
 namespace Pritador.Tests.Opc;
 
 /// <summary>
-/// The rules the OPC jobs rest on, and the handler's commands (no grain dispatches resource commands
-/// in this build yet), with the resource, handler and operators given a cut-down grain context.
+/// Rules the OPC jobs rest on, with the resource and operators given a cut-down grain context.
 /// </summary>
 public class OpcTests
 {
@@ -64,14 +62,6 @@ public class OpcTests
         return (OpcGrainContext)(object)context;
     }
 
-    private static Task<object> CommandAsync(Resource resource, OpcClientResource opc, string name,
-        params (string Key, string Value)[] parameters)
-    {
-        var command = new ResourceCommand { Name = name, Parameters = parameters.ToDictionary(x => x.Key, x => x.Value) };
-        return new OpcResourceHandler(NullLogger<OpcResourceHandler>.Instance)
-            .CommandAsync(OpcGrainContext.Create<IResourceCommandContext>(resource, opc, command: command), CancellationToken.None);
-    }
-
     private static object?[] Column(RecordBatch batch, string name)
     {
         var column = batch.Column(name);
@@ -113,54 +103,5 @@ public class OpcTests
         Assert.Equal(Success, selector);
         Assert.Equal(new object[] { false, true }, Column(batch!, "Result"));
         Assert.Equal(new object[] { StatusCodes.BadTypeMismatch, StatusCodes.Good }, Column(batch, "ResultCode"));
-    }
-
-    [Fact]
-    public async Task Handler_tests_connection_browses_writes_and_reads()
-    {
-        var (_, resource) = NewServer();
-        await using var opc = await StartAsync(resource);
-        var configuration = resource.Configuration;
-
-        var connection = (TestConnectionResponse)await CommandAsync(resource, opc, "testConnection",
-            ("server", "LOCALHOST"), ("port", "4841"), ("path", configuration["path"] + "/"));
-        var root = (OpcBrowseResponse)await CommandAsync(resource, opc, "browse");
-        var line = (OpcBrowseResponse)await CommandAsync(resource, opc, "browse", ("path", "ns=2;s=Line"));
-        var write = (OpcTagResponse)await CommandAsync(resource, opc, "write",
-            ("tags:0:id", "t"), ("tags:0:path", "ns=2;s=Line.Started"), ("tags:0:type", "Timestamp"), ("tags:0:value", "0"),
-            ("tags:1:id", "s"), ("tags:1:path", "ns=2;s=Line.Speed"), ("tags:1:type", "Int32"), ("tags:1:value", "7"));
-        var read = (OpcTagResponse)await CommandAsync(resource, opc, "read",
-            ("tags:0:id", "t"), ("tags:0:path", "ns=2;s=Line.Started"), ("tags:0:type", "Timestamp"),
-            ("tags:1:id", "s"), ("tags:1:path", "ns=2;s=Line.Speed"), ("tags:1:type", "Int32"),
-            ("tags:2:id", "x"), ("tags:2:path", "ns=2;s=Line"), ("tags:2:type", "Int32"));
-
-        Assert.True(connection.Success);
-        var folder = Assert.Single(root.Tags);
-        Assert.Equal(("ns=2;s=Line", "Line", false), (folder.Id, folder.DisplayName, folder.IsLeaf));
-        Assert.Equal(["Speed:Int32:Int32", "Name:String:String", "Started:Timestamp:DateTime"],
-            line.Tags.Select(x => $"{x.DisplayName}:{x.Type.ArrowTypeId}:{x.Type.Type}"));
-        Assert.All(line.Tags, x => Assert.True(x.IsLeaf));
-        Assert.True(write.Success);
-        Assert.All(write.Tags, x => Assert.True(x.Success));
-        var values = read.Tags.ToList();
-        Assert.Equal(DateTimeOffset.UnixEpoch, values[0].Value);
-        Assert.Equal(7, values[1].Value);
-        Assert.False(values[2].Success);
-        Assert.Equal("Does not have a value attribute", values[2].Message);
-    }
-
-    [Fact]
-    public async Task Handler_reports_a_bad_node_id_and_a_browse_of_an_unknown_node()
-    {
-        var (_, resource) = NewServer();
-        await using var opc = await StartAsync(resource);
-
-        var read = (OpcTagResponse)await CommandAsync(resource, opc, "read",
-            ("tags:0:id", "t"), ("tags:0:path", "Line.Speed"), ("tags:0:type", "Int32"));
-        var browse = CommandAsync(resource, opc, "browse", ("path", "ns=2;s=Nothing"));
-
-        Assert.False(read.Success);
-        var error = await Assert.ThrowsAsync<ApiException>(() => browse);
-        Assert.Contains("BadNodeIdUnknown", error.Message);
     }
 }
