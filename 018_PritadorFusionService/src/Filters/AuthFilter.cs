@@ -50,7 +50,9 @@ namespace Pritador.Fusion.Service.Filters
 
             AccessToken? accessToken = (AccessToken?)RequestContext.Get("AccessToken");
 
-            if(accessToken is null)
+            // Calls from inside the silo (grains, system targets, its hosted client) carry no token;
+            // a client on the gateway without one is refused below.
+            if(accessToken is null && !IsGatewayClient(context.SourceId))
             {
                 await context.Invoke();
                 return;
@@ -75,7 +77,10 @@ namespace Pritador.Fusion.Service.Filters
             }
         }
 
-        private void Authorize(AccessToken accessToken, AuthorizeAttribute authorizeAttribute)
+        private static bool IsGatewayClient(GrainId? source) =>
+            source is { } id && GrainTypePrefix.IsClient(id) && !id.Key.ToString().StartsWith("hosted-");
+
+        private void Authorize(AccessToken? accessToken, AuthorizeAttribute authorizeAttribute)
         {
             bool IsTimestampValid()
             {
@@ -92,7 +97,7 @@ namespace Pritador.Fusion.Service.Filters
                 return authorizeAttribute == null || authorizeAttribute.Admin == false || accessToken.Admin;
             }
 
-            if (!IsTimestampValid())
+            if (accessToken is null || !IsTimestampValid())
                 throw UnauthorizedException();
 
             if (!HasAccess())

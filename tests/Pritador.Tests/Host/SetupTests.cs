@@ -82,6 +82,7 @@ public sealed class SetupTests(ClusterFixture cluster)
     [Fact]
     public async Task SecondStart_KeepsTheData_MigrationsRepeatSafely()
     {
+        cluster.SignIn();
         await cluster.Grains.GetGrain<ISystemFlagsGrain>(Guid.Empty)
             .SetAsync(new SystemFlag("tests.restart", "kept", DateTime.UtcNow).AsImmutable(), default);
         await cluster.Services.GetRequiredService<IGrainStateRepository>()

@@ -89,6 +89,7 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
     [Fact]
     public async Task PublishPipeline_ReachesSubscribePipeline_WithTopicPayloadAndUserProperties()
     {
+        cluster.SignIn();
         var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
         var subscriber = await HostRuns.StartAsync(cluster, Forwarder(resource, "fusion/in", "fusion/out"));
         Assert.True(await HostRuns.UntilAsync(() => _subscriptions.Contains("fusion/in")), "the subscribe pipeline never subscribed");
@@ -119,6 +120,7 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
     [Fact]
     public async Task RefusedBroker_PublishRoutesTheReasonToError_AndTestConnectionReportsIt()
     {
+        cluster.SignIn();
         var refused = FreePort();
         var good = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
         var bad = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(refused));
