@@ -162,6 +162,30 @@ public sealed class SystemTests(ClusterFixture cluster)
     }
 
     [Fact]
+    public async Task ScheduledMaintenance_RunsWhenItsTriggerFires_AndRecordsTheRunUnderItsSchedule()
+    {
+        cluster.SignIn();
+        // Every second (a new Schedule is "* * * ? * * *").
+        var everySecond = new ScheduleItem
+        {
+            Id = Guid.NewGuid(), Name = "tick", Enabled = true, CutOffDays = 30, Actions = [MaintenanceType.Alerts], Schedule = new Schedule { Timezone = "UTC" }
+        };
+
+        await System.SaveMaintenanceConfigurationAsync(new ScheduledMaintenanceConfiguration { Enabled = true, Schedules = [everySecond] });
+        try
+        {
+            ICollection<MaintenanceHistory> runs = [];
+            Assert.True(await HostRuns.UntilAsync(async () => (runs = (await System.FetchMaintenanceScheduleHistoryAsync(everySecond.Id, 1))!).Count > 0));
+            var run = runs.Single();
+            Assert.Equal(("tick", MaintenanceType.Alerts, true), (run.Configuration.Name, run.ActionResults.Single().Action, run.ActionResults.Single().Success));
+        }
+        finally
+        {
+            await System.SaveMaintenanceConfigurationAsync(new ScheduledMaintenanceConfiguration { Enabled = true });
+        }
+    }
+
+    [Fact]
     public async Task RunMaintenanceNow_RunsEachActionOnce_DeletesWhatIsOlderThanTheCutoff_AndRecordsHistory()
     {
         cluster.SignIn();
