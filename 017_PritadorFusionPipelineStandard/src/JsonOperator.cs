@@ -57,7 +57,8 @@ public class JsonOperator : BasePipelineOperator
 
         // Config.Encoding also drives the "Encoding" column emitted with binary output, so the
         // same value must be both resolvable here and meaningful downstream.
-        if (!TextEncoding.TryGetEncoding(Config.Encoding, out var encoding))
+        // Without a setting, binary output is UTF-8.
+        if (!TextEncoding.TryGetEncoding(Config.Encoding ?? TextEncoding.Utf8, out var encoding))
         {
             context.FatalError("Unsupported text encoding");
             // After a fatal error Encoding stays unset; ExecuteAsync must not run or binary output
@@ -194,10 +195,8 @@ public class JsonOperator : BasePipelineOperator
 
         switch (array)
         {
-            // Null booleans are written as false, not null.
             case BooleanArray baa: writer.WriteBooleanValue(baa.GetValue(index).GetValueOrDefault()); break;
-            // Numeric cases read raw Values and ignore the validity bitmap, so a null slot writes
-            // whatever value is stored underneath.
+            // Null cells never reach here (Write handles them), so raw Values are read.
             case Int8Array value: writer.WriteNumberValue(value.Values[index]); break;
             case Int16Array baa: writer.WriteNumberValue(baa.Values[index]); break;
             case Int32Array baa: writer.WriteNumberValue(baa.Values[index]); break;
@@ -209,13 +208,9 @@ public class JsonOperator : BasePipelineOperator
             case FloatArray baa: writer.WriteNumberValue(baa.Values[index]); break;
             case DoubleArray baa: writer.WriteNumberValue(baa.Values[index]); break;
             case TimestampArray baa: WriteDateTime(baa.GetTimestampUnchecked(index)); break;
-            // Null dates become DateTimeOffset.MinValue before formatting, so they appear as that
-            // date rather than null.
             case Date32Array baa: WriteDateTime(baa.GetDateTimeOffset(index) ?? DateTimeOffset.MinValue); break;
             case Date64Array baa: WriteDateTime(baa.GetDateTimeOffset(index) ?? DateTimeOffset.MinValue); break;
             case StringArray baa:
-                // Zero-length values are written as an empty string, so null and empty strings
-                // both come out as "".
                 if (baa.GetValueLength(index) == 0)
                 {
                     writer.WriteStringValue(string.Empty);
@@ -264,6 +259,17 @@ public class JsonOperator : BasePipelineOperator
 
             if (names.Count == 0 || names.Contains(field.Name))
             {
+                // A null cell is written as JSON null, or left out with IgnoreNulls.
+                if (array.IsNull(index))
+                {
+                    if (!Config.IgnoreNulls)
+                    {
+                        writer.WriteNull(field.Name);
+                    }
+
+                    continue;
+                }
+
                 WriteField(writer, field, array, index);
             }
         }
