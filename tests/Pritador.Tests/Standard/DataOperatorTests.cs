@@ -119,6 +119,7 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
     [Fact]
     public async Task Filter_and_control_flow_operators()
     {
+        cluster.SignIn();
         var started = new StandardPipeline().Dataset("data", "V:Int32:1");
         await started.StartAsync(cluster);
 
@@ -200,6 +201,7 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
     [Fact]
     public async Task Source_memory_and_output_operators()
     {
+        cluster.SignIn();
         var since = DateTime.UtcNow.AddSeconds(-1);
         var job = await new StandardPipeline()
             .Dataset("data", "V:Int32:7")

@@ -100,7 +100,17 @@ public sealed class StandardPipeline
 
     public sealed class Job(ClusterFixture cluster, Guid id)
     {
-        private IPipelineJobGrain Grain => cluster.Grains.GetGrain<IPipelineJobGrain>(id);
+        // The token of the sign-in that started the job, attached again to each of its calls.
+        private readonly object? _token = Orleans.Runtime.RequestContext.Get("AccessToken");
+
+        private IPipelineJobGrain Grain
+        {
+            get
+            {
+                Orleans.Runtime.RequestContext.Set("AccessToken", _token!);
+                return cluster.Grains.GetGrain<IPipelineJobGrain>(id);
+            }
+        }
 
         public PipelineJobStatus Status { get; private set; }
 
