@@ -1,4 +1,5 @@
 using Pritador.Fusion.IndustrialAutomation.ResourceHandlers;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Traits;
 using Pritador.Fusion.Pipeline.IndustrialAutomation.Models;
@@ -21,7 +22,24 @@ public class PlcResourceHandler : BaseResourceHandler
     }
 
     /// <summary>
-    /// The command parameters are the connection settings to test ("connection:routePath", ...).
+    /// A PlcException (e.g. a controller that does not answer) has no Orleans codec, so it could
+    /// not reach the caller: it is reported as the API error the connection test gives.
+    /// </summary>
+    public override async Task<object> CommandAsync(IResourceCommandContext context, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await base.CommandAsync(context, cancellationToken);
+        }
+        catch (PlcException ex)
+        {
+            throw ApiExceptionFactory.CreateNew(x => x.Code("00000").Message(ex.Message));
+        }
+    }
+
+    /// <summary>
+    /// The command parameters are the connection settings to test, at the root ("routePath",
+    /// "model", ...), as the resource binds them.
     /// </summary>
     private static async Task<TestConnectionResult> TestConnectionAsync(IResourceCommandContext context, CancellationToken cancellationToken)
     {

@@ -35,7 +35,8 @@ public class MqttResourceHandler : BaseResourceHandler
             };
         }
 
-        // Every value is flattened to a string and nulls become empty strings, so the connectable
+        // Every value is flattened to a string and nulls become empty strings (false for the auth
+        // flags, which the trait's binder can't read from an empty string), so the connectable
         // trait never sees a null entry. Nested auth settings use "auth:" prefixed keys.
         var configuration = new Dictionary<string, string>
         {
@@ -46,9 +47,9 @@ public class MqttResourceHandler : BaseResourceHandler
             { "tls", request.Options.Tls ?? string.Empty },
             { "auth:username", request.Options.Auth?.Username ?? string.Empty },
             { "auth:password", request.Options.Auth?.Password ?? string.Empty },
-            { "auth:allowUntrustedCertificates", request.Options.Auth?.AllowUntrustedCertificates.ToString() ?? string.Empty },
-            { "auth:ignoreCertificateChainErrors", request.Options.Auth?.IgnoreCertificateChainErrors.ToString() ?? string.Empty },
-            { "auth:ignoreCertificateRevocationErrors", request.Options.Auth?.IgnoreCertificateRevocationErrors.ToString() ?? string.Empty },
+            { "auth:allowUntrustedCertificates", (request.Options.Auth?.AllowUntrustedCertificates ?? false).ToString() },
+            { "auth:ignoreCertificateChainErrors", (request.Options.Auth?.IgnoreCertificateChainErrors ?? false).ToString() },
+            { "auth:ignoreCertificateRevocationErrors", (request.Options.Auth?.IgnoreCertificateRevocationErrors ?? false).ToString() },
         };
         var result = await trait.TestConnectionAsync(configuration, cancellationToken);
 

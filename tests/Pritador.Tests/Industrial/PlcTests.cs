@@ -127,4 +127,32 @@ public sealed class PlcTests(ClusterFixture cluster)
             [("Counts", PlcTagType.Int32, "DINT", "3"), ("Temp", PlcTagType.Float, "REAL", "")],
             scope.Tags.Select(t => (t.Name, t.TagType, t.ProviderTagType, string.Join(",", t.Dimensions ?? []))));
     }
+
+    [Fact]
+    public async Task Handler_TestsConnection_WritesReads_AndReadsTheTagDatabase_ThroughTheCommandDispatch()
+    {
+        cluster.SignIn();
+        var plc = await CreateControllerAsync();
+        (string, string)[] Tags(params string[] tags) => tags.SelectMany((t, i) => new[] { ($"tags:{i}:id", Guid.NewGuid().ToString()),
+            ($"tags:{i}:name", t.Split(':')[0]), ($"tags:{i}:type", t.Split(':')[1]), ($"tags:{i}:length", t.Split(':')[2]) }).ToArray();
+
+        var connection = await HostRuns.CommandAsync(cluster, plc, "testConnection", ("routePath", "127.0.0.1,1,0"), ("model", "L7x"));
+        var write = await HostRuns.CommandAsync(cluster, plc, "write",
+            [..Tags("Counts:Int32:2", "Temp:Float:1"), ("tags:0:value:0", "5"), ("tags:0:value:1", "-6"), ("tags:1:value:0", "1.5")]);
+        var read = await HostRuns.CommandAsync(cluster, plc, "read", Tags("Counts:Int32:2", "Temp:Float:1", "Missing:Int16:1"));
+        var database = await HostRuns.CommandAsync(cluster, plc, "readTagDatabase", ("transactionTimeout", "10000"));
+
+        Assert.True((bool)connection["success"]!);
+        Assert.Equal([true, true], write["tags"]!.AsArray().Select(x => (bool)x!["success"]!));
+        Assert.Equal(["Counts:true:[5,-6]", "Temp:true:[1.5]", "Missing:false:"],
+            read["tags"]!.AsArray().Select(x => $"{x!["name"]}:{x["success"]}:{x["value"]?.ToJsonString()}"));
+        Assert.Equal("Tag <Missing> does not exist", (string)read["tags"]![2]!["errorMessage"]!);
+        Assert.Equal(["Counts:DINT", "Temp:REAL"],
+            database["tagDatabase"]!["scopes"]![0]!["tags"]!.AsArray().Select(x => $"{x!["name"]}:{x["providerType"]}"));
+
+        // A controller that does not answer: the handler's error reaches the caller as the API error.
+        var unreachable = await HostRuns.CreateResourceAsync(cluster, "plc/allenbradley", new() { ["connection:routePath"] = "plc.invalid,1,0", ["connection:model"] = "L7x" });
+        var error = await Assert.ThrowsAsync<ApiException>(() => HostRuns.CommandAsync(cluster, unreachable, "read", Tags("Counts:Int32:1")));
+        Assert.Contains("plc.invalid", error.Message);
+    }
 }

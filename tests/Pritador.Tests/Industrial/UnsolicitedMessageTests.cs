@@ -73,4 +73,23 @@ public sealed class UnsolicitedMessageTests(ClusterFixture cluster)
             },
             r => Assert.Equal(("Temp", 21.5f), (r["TagName"], ((object[])r["Temp"]!)[0])));
     }
+
+    [Fact]
+    public async Task Handler_GetStatistics_ReportsTheListener_AndOneWhosePortIsTaken()
+    {
+        cluster.SignIn();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var first = await HostRuns.CreateResourceAsync(cluster, "iiot/cip/unsolicited", new() { ["port"] = port.ToString() });
+        var second = await HostRuns.CreateResourceAsync(cluster, "iiot/cip/unsolicited", new() { ["port"] = port.ToString() });
+
+        var statistics = await HostRuns.CommandAsync(cluster, first, "getStatistics");
+
+        Assert.Equal((true, port), ((bool)statistics["listening"]!, (int)statistics["port"]!));
+        Assert.True(await HostRuns.UntilAsync(async () => !(bool)(await HostRuns.CommandAsync(cluster, second, "getStatistics"))["listening"]!),
+            "the second listener reports listening on a port the first one holds");
+        await cluster.Grains.GetGrain<IResourceGrain>(second).DeleteAsync();
+    }
 }

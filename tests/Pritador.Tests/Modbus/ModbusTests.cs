@@ -80,4 +80,46 @@ public sealed class ModbusTests(ClusterFixture cluster)
         Assert.DoesNotContain(captured, x => x.Name == "0");
         Assert.Null(Assert.Single(captured, x => x.Name == "1").Rows);
     }
+
+    [Fact]
+    public async Task Handler_TestsConnection_WritesReads_AndRunsFunctionTests_ThroughTheCommandDispatch()
+    {
+        cluster.SignIn();
+        var configuration = Configuration();
+        var slave = await HostRuns.CreateResourceAsync(cluster, "iiot/modbus", configuration);
+        Task<System.Text.Json.Nodes.JsonNode> CommandAsync(string name, params (string, string)[] parameters) => HostRuns.CommandAsync(cluster, slave, name, parameters);
+        (string, string)[] Items(params string[] items) => items.SelectMany((x, i) => new[] { ($"items:{i}:id", Guid.NewGuid().ToString()),
+            ($"items:{i}:address", x.Split(':')[0]), ($"items:{i}:dataType", x.Split(':')[1]) }).ToArray();
+        (string, string)[] Test(string function, string value = "") => [("function", function), ("dataType", "Int32"), ("address", "40100"), ("length", "2"), ("value", value)];
+
+        var connection = await CommandAsync("testConnection", configuration.Where(x => !x.Key.StartsWith("tags")).Select(x => ("resourceConfig:" + x.Key, x.Value)).ToArray());
+        var write = await CommandAsync("write", [..Items("00010:Boolean", "40020:Int32"), ("items:0:value", "true"), ("items:1:value", "-1234")]);
+        var read = await CommandAsync("read", Items("00010:Boolean", "40020:Int32"));
+        var writeTest = await CommandAsync("functionTest", Test("WriteMultipleHoldingRegisters", "77"));
+        var readTest = await CommandAsync("functionTest", Test("ReadHoldingRegisters"));
+        var badValue = await CommandAsync("functionTest", Test("WriteSingleHoldingRegister", "seven"));
+
+        Assert.True((bool)connection["success"]!);
+        Assert.True((bool)write["success"]!);
+        Assert.Equal(["00010:True:true", "40020:-1234:true"], read["results"]!.AsArray().Select(x => $"{x!["address"]}:{x["value"]}:{x["success"]}"));
+        Assert.True((bool)writeTest["isOk"]!);
+        Assert.Equal(["40100:77", "40102:77"], readTest["tagResults"]!.AsArray().Select(x => $"{x!["address"]}:{x["value"]}"));
+        Assert.Equal("Value 'seven' could not be parsed as 'Int32'", (string)Assert.Single(badValue["results"]!.AsArray())!["value"]!);
+    }
+
+    [Fact]
+    public async Task Handler_ReportsAnUnreachableSlave_AndAnEmptyConnectionTest()
+    {
+        cluster.SignIn();
+        var slave = await HostRuns.CreateResourceAsync(cluster, "iiot/modbus", Configuration("slave.invalid"));
+
+        var read = await HostRuns.CommandAsync(cluster, slave, "read", ("items:0:id", Guid.NewGuid().ToString()), ("items:0:address", "40020"), ("items:0:dataType", "Int32"));
+        var test = await HostRuns.CommandAsync(cluster, slave, "functionTest", ("function", "ReadCoil"), ("dataType", "Boolean"), ("address", "10"), ("length", "1"));
+        var empty = await HostRuns.CommandAsync(cluster, slave, "testConnection");
+
+        Assert.Equal((false, "Modbus device failed to respond"), ((bool)read["success"]!, (string)read["errorMessage"]!));
+        Assert.False((bool)test["isOk"]!);
+        Assert.Equal("Modbus device failed to respond", (string)test["results"]!.AsArray().Single(x => (string)x!["key"]! == "Status")!["value"]!);
+        Assert.Equal("Invalid configuration", (string)Assert.Single(empty["errors"]!.AsArray())!);
+    }
 }

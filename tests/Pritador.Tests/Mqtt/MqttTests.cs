@@ -135,4 +135,21 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
         Assert.False(failed.Success);
         Assert.Equal("00002", failed.Errors.First().Code);
     }
+
+    [Fact]
+    public async Task Handler_TestConnection_AnswersThroughTheCommandDispatch()
+    {
+        var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
+        Task<System.Text.Json.Nodes.JsonNode> TestAsync(params (string, string)[] options) => HostRuns.CommandAsync(cluster, resource, "testConnection", options);
+
+        var ok = await TestAsync(("options:host", "127.0.0.1"), ("options:port", _port.ToString()), ("options:timeout", "5000"));
+        var refused = await TestAsync(("options:host", "127.0.0.1"), ("options:port", FreePort().ToString()), ("options:timeout", "5000"),
+            ("options:auth:username", "user"), ("options:auth:password", "secret"));
+        var empty = await TestAsync();
+
+        Assert.Equal((true, ""), ((bool)ok["success"]!, (string)ok["error"]!));
+        Assert.False((bool)refused["success"]!);
+        Assert.StartsWith("[00002]: Failed to connect due to communication error", (string)refused["error"]!);
+        Assert.Equal((false, "Configuration is empty"), ((bool)empty["success"]!, (string)empty["error"]!));
+    }
 }

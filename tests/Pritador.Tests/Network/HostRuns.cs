@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
@@ -18,6 +19,11 @@ internal static class HostRuns
             .CreateAsync(new Resource(id, kind + " test", kind, 1, DateTime.UtcNow, DateTime.UtcNow, configuration));
         return id;
     }
+
+    /// <summary>Runs a command of the resource's handler through the resource grain; its answer as JSON.</summary>
+    public static async Task<JsonNode> CommandAsync(ClusterFixture cluster, Guid resource, string name, params (string Key, string Value)[] parameters)
+        => JsonNode.Parse(await cluster.Grains.GetGrain<IResourceGrain>(resource).CommandAsync(
+            new ResourceCommand { Name = name, Parameters = parameters.ToDictionary(x => x.Key, x => x.Value) }))!;
 
     public static async Task<IPipelineJobGrain> StartAsync(ClusterFixture cluster, PipelineTopology topology)
     {

@@ -2,7 +2,8 @@ namespace Pritador.Fusion.Infrastructure.Domain.Resources;
 
 /// <summary>
 /// A resource handler whose commands are registered by name; CommandAsync runs the one named by
-/// Command.Name, binding its request from the command parameters (flat "a:b" keys).
+/// Command.Name, binding its request from the command parameters (flat "a:b" keys); a command
+/// without parameters gets an empty request.
 /// </summary>
 public abstract class BaseResourceHandler : IResourceHandler
 {
@@ -12,7 +13,7 @@ public abstract class BaseResourceHandler : IResourceHandler
         Func<IResourceCommandContext, TRequest, CancellationToken, Task<TResponse>> command)
     {
         _commands[name] = async (context, cancellationToken) =>
-            (await command(context, context.Command.Parameters.GetConfiguration<TRequest>()!, cancellationToken))!;
+            (await command(context, context.Command.Parameters.GetConfiguration<TRequest>() ?? Activator.CreateInstance<TRequest>(), cancellationToken))!;
     }
 
     protected void RegisterCommand<TResponse>(string name,
