@@ -1,4 +1,8 @@
+using System.Text.Json.Nodes;
+using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
+using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Tests.Host;
 
 namespace Pritador.Tests.FileSystem;
@@ -112,5 +116,23 @@ public sealed class FileSystemPipelineTests(ClusterFixture cluster)
         await ModuleFlow.WaitForAsync(job, ModuleFlow.IsFinished);
 
         Assert.Equal("a,b\n1,2\n", File.ReadAllText(seen));
+    }
+
+    [Fact]
+    public async Task ResolveFilePath_AnswersThroughTheResourceGrain_AndRefusesPathsOutside()
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        File.WriteAllText(Path.Combine(folder, "in.txt"), "12345");
+        var grain = cluster.Grains.GetGrain<IResourceGrain>(resource);
+        ResourceCommand Resolve(string fileName) => new() { Name = "resolveFilePath", Parameters = new Dictionary<string, string> { ["fileName"] = fileName } };
+
+        var found = JsonNode.Parse(await grain.CommandAsync(Resolve("in.txt")))!;
+        var missing = JsonNode.Parse(await grain.CommandAsync(Resolve("sub/none.txt")))!;
+
+        Assert.Equal((Path.Combine(folder, "in.txt"), true, 5L, true), ((string)found["fullPath"]!, (bool)found["fileExists"]!, (long)found["length"]!, (bool)found["directoryExists"]!));
+        Assert.Equal((false, false), ((bool)missing["fileExists"]!, (bool)missing["directoryExists"]!));
+        var refused = await Assert.ThrowsAsync<ApiException>(() => grain.CommandAsync(Resolve("../in.txt")));
+        Assert.Contains("Relative file paths are not allowed", refused.Message);
     }
 }

@@ -1,4 +1,7 @@
+using System.Text.Json.Nodes;
 using Pritador.Fusion.Infrastructure.Domain;
+using Pritador.Fusion.Infrastructure.Domain.Resources;
+using Pritador.Fusion.Infrastructure.Grains;
 using Pritador.Tests.FileSystem;
 using Pritador.Tests.Host;
 
@@ -64,5 +67,24 @@ public sealed class ScriptPipelineTests(ClusterFixture cluster)
         Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "error.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "output.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "completed.txt")));
+    }
+
+    [Fact]
+    public async Task VirtualScriptHandler_Validate_ReturnsTheDiagnosticsOfAScriptWithAnError()
+    {
+        cluster.SignIn();
+        var handler = cluster.Grains.GetGrain<IResourceGrain>(Guid.Parse("0d624bc0-1c9c-4a55-977d-7ef63b6fc500"));
+        ResourceCommand Validate(string source) => new()
+        {
+            Name = "validate", Parameters = new Dictionary<string, string> { ["script:engine"] = "csharp", ["script:source"] = source }
+        };
+
+        var valid = JsonNode.Parse(await handler.CommandAsync(Validate(Upper)))!;
+        var invalid = JsonNode.Parse(await handler.CommandAsync(Validate(Upper.Replace("text.Length", "text.Lenght"))))!;
+
+        Assert.True((bool)valid["isSuccess"]!);
+        Assert.False((bool)invalid["isSuccess"]!);
+        var error = Assert.Single(invalid["diagnostics"]!.AsArray(), x => x!["message"]!.ToString().Contains("Lenght"))!;
+        Assert.Equal((6, 109), ((int)error["line"]!, (int)error["column"]!));
     }
 }
