@@ -571,10 +571,11 @@ public class SqliteDbContext : IDbContext
     {
         return Task.Factory.StartNew(() =>
         {
-            // SQLite keeps the CREATE statement of each table, view, index and trigger in sqlite_master.
+            // SQLite keeps the CREATE statement of each table, view, index and trigger in sqlite_master;
+            // its names match without regard to case.
             using var connection = this.EnsureConnection();
             using var command = connection.CreateCommand();
-            command.CommandText = "select sql from sqlite_master where name = @name";
+            command.CommandText = "select sql from sqlite_master where name = @name collate nocase";
             command.CommandTimeout = this.CalculateCommandTimeout();
             command.Parameters.AddWithValue("@name", request.Name.Name);
             return command.ExecuteScalar() as string;

@@ -1,8 +1,11 @@
 using System.Collections.Immutable;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Apache.Arrow;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using MySqlConnector;
 using Pritador.Arrow;
 using Pritador.Fusion.Infrastructure.Domain.Resources;
 using Pritador.Fusion.Infrastructure.Grains;
@@ -114,33 +117,90 @@ internal static class DatabaseKit
     }
 
     /// <summary>
-    /// A resource command context: the resource, the command and the resource itself as every
-    /// trait, which is what the resource grain hands a handler; any other member throws.
+    /// The port of the MariaDB test server.
     /// </summary>
-    public class CommandContext : DispatchProxy
-    {
-        private Resource _resource = null!;
-        private ResourceCommand _command = null!;
-        private object _traits = null!;
+    public static int ServerPort => new MySqlConnectionStringBuilder(MySqlConnectionString).Port is var p and > 0 ? (int)p : 3306;
 
-        public static IResourceCommandContext Create(Resource resource, object traits, string name,
-            IDictionary<string, string>? parameters = null)
+    /// <summary>
+    /// The test database behind a loopback port where nothing listens until a TcpForwarder opens it.
+    /// </summary>
+    public static string MySqlBehindPort(int port) =>
+        new MySqlConnectionStringBuilder(MySqlConnectionString) { Port = (uint)port, Pooling = false }.ConnectionString;
+
+    public static async Task<string[]> ReadMySqlTableAsync(string table)
+    {
+        await using var connection = new MySqlConnection(MySqlConnectionString);
+        await connection.OpenAsync();
+        await using var command = new MySqlCommand($"select concat(Id, '|', Name) from {table} order by Id", connection);
+        await using var reader = await command.ExecuteReaderAsync();
+        var lines = new List<string>();
+        while (await reader.ReadAsync())
+            lines.Add(reader.GetString(0));
+        return lines.ToArray();
+    }
+
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!await condition())
         {
-            var context = DispatchProxy.Create<IResourceCommandContext, CommandContext>();
-            var self = (CommandContext)(object)context;
-            self._resource = resource;
-            self._traits = traits;
-            self._command = new ResourceCommand { Name = name, Parameters = parameters ?? new Dictionary<string, string>() };
-            return context;
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(100);
+        }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Relays a loopback port to the database server while it lives; disposing it cuts every
+    /// connection, which takes the server "down" for the resource.
+    /// </summary>
+    public sealed class TcpForwarder : IAsyncDisposable
+    {
+        private readonly TcpListener _listener;
+        private readonly CancellationTokenSource _stop = new();
+        private readonly List<TcpClient> _clients = [];
+
+        public TcpForwarder(int port, int targetPort)
+        {
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            _ = AcceptAsync(targetPort);
         }
 
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod!.Name switch
+        private async Task AcceptAsync(int targetPort)
         {
-            "get_Resource" => _resource,
-            "get_Command" => _command,
-            "get_Logger" => NullLogger.Instance,
-            "GetResourceTrait" => _traits,
-            _ => throw new NotSupportedException(targetMethod.Name)
-        };
+            while (!_stop.IsCancellationRequested)
+            {
+                try
+                {
+                    var client = await _listener.AcceptTcpClientAsync(_stop.Token);
+                    var server = new TcpClient();
+                    await server.ConnectAsync(IPAddress.Loopback, targetPort);
+                    lock (_clients) _clients.AddRange([client, server]);
+                    _ = client.GetStream().CopyToAsync(server.GetStream(), _stop.Token);
+                    _ = server.GetStream().CopyToAsync(client.GetStream(), _stop.Token);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+            }
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            _stop.Cancel();
+            _listener.Stop();
+            lock (_clients) _clients.ForEach(x => x.Dispose());
+            return ValueTask.CompletedTask;
+        }
     }
 }

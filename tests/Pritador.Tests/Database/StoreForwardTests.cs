@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Pritador.Fusion.Pipeline.Database.MySql;
@@ -13,8 +11,6 @@ namespace Pritador.Tests.Database;
 /// </summary>
 public class StoreForwardTests
 {
-    private static readonly int ServerPort = new MySqlConnectionStringBuilder(MySqlConnectionString).Port is var p and > 0 ? (int)p : 3306;
-
     [Fact]
     public async Task Inserts_wait_in_the_sqlite_cache_while_the_server_is_down_and_are_sent_when_it_is_back()
     {
@@ -22,7 +18,7 @@ public class StoreForwardTests
         var table = NewTableName();
         var model = NewResource("database/mysql", new Dictionary<string, string>
         {
-            ["ConnectionString"] = new MySqlConnectionStringBuilder(MySqlConnectionString) { Port = (uint)port, Pooling = false }.ConnectionString,
+            ["ConnectionString"] = MySqlBehindPort(port),
             // Straight to the persistent (SQLite) cache.
             ["storeForward:MemoryStore:Enabled"] = "false",
         });
@@ -42,7 +38,7 @@ public class StoreForwardTests
             await using (new TcpForwarder(port, ServerPort))
             {
                 await WaitUntilAsync(async () => (await mysql.GetStoreForwardStateAsync()).PersistentCacheRecordCount == 0);
-                Assert.Equal(["1|a", "2|b", "3|c"], await ReadTableAsync(table));
+                Assert.Equal(["1|a", "2|b", "3|c"], await ReadMySqlTableAsync(table));
                 Assert.Equal(3, (await mysql.GetStoreForwardStateAsync()).ForwardRecordsOut);
             }
 
@@ -54,7 +50,7 @@ public class StoreForwardTests
             await using (new TcpForwarder(port, ServerPort))
             {
                 await WaitUntilAsync(async () => (await mysql.GetStoreForwardStateAsync()).PersistentCacheRecordCount == 0);
-                Assert.Equal(["1|a", "2|b", "3|c", "5|e"], await ReadTableAsync(table));
+                Assert.Equal(["1|a", "2|b", "3|c", "5|e"], await ReadMySqlTableAsync(table));
             }
         }
         finally
@@ -70,7 +66,7 @@ public class StoreForwardTests
         var table = NewTableName();
         var model = NewResource("database/mysql", new Dictionary<string, string>
         {
-            ["ConnectionString"] = new MySqlConnectionStringBuilder(MySqlConnectionString) { Port = (uint)port, Pooling = false }.ConnectionString,
+            ["ConnectionString"] = MySqlBehindPort(port),
             ["storeForward:MemoryStore:MaximumStorageDuration"] = "300",
         });
         var mysql = await ConfigureAsync(new MySqlResource(Logs, Logs.CreateLogger<MySqlResource>()), model);
@@ -85,89 +81,12 @@ public class StoreForwardTests
             await using (new TcpForwarder(port, ServerPort))
             {
                 await WaitUntilAsync(async () => (await mysql.GetStoreForwardStateAsync()).PersistentCacheRecordCount == 0);
-                Assert.Equal(["1|a", "2|b"], await ReadTableAsync(table));
+                Assert.Equal(["1|a", "2|b"], await ReadMySqlTableAsync(table));
             }
         }
         finally
         {
             await mysql.StopAsync();
-        }
-    }
-
-    private static async Task<string[]> ReadTableAsync(string table)
-    {
-        await using var connection = new MySqlConnection(MySqlConnectionString);
-        await connection.OpenAsync();
-        await using var command = new MySqlCommand($"select concat(Id, '|', Name) from {table} order by Id", connection);
-        await using var reader = await command.ExecuteReaderAsync();
-        var lines = new List<string>();
-        while (await reader.ReadAsync())
-            lines.Add(reader.GetString(0));
-        return lines.ToArray();
-    }
-
-    private static async Task WaitUntilAsync(Func<Task<bool>> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(100);
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>
-    /// Relays a loopback port to the database server while it lives; disposing it cuts every
-    /// connection, which takes the server "down" for the resource.
-    /// </summary>
-    private sealed class TcpForwarder : IAsyncDisposable
-    {
-        private readonly TcpListener _listener;
-        private readonly CancellationTokenSource _stop = new();
-        private readonly List<TcpClient> _clients = [];
-
-        public TcpForwarder(int port, int targetPort)
-        {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            _ = AcceptAsync(targetPort);
-        }
-
-        private async Task AcceptAsync(int targetPort)
-        {
-            while (!_stop.IsCancellationRequested)
-            {
-                try
-                {
-                    var client = await _listener.AcceptTcpClientAsync(_stop.Token);
-                    var server = new TcpClient();
-                    await server.ConnectAsync(IPAddress.Loopback, targetPort);
-                    lock (_clients) _clients.AddRange([client, server]);
-                    _ = client.GetStream().CopyToAsync(server.GetStream(), _stop.Token);
-                    _ = server.GetStream().CopyToAsync(client.GetStream(), _stop.Token);
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-            }
-        }
-
-        public ValueTask DisposeAsync()
-        {
-            _stop.Cancel();
-            _listener.Stop();
-            lock (_clients) _clients.ForEach(x => x.Dispose());
-            return ValueTask.CompletedTask;
         }
     }
 }
