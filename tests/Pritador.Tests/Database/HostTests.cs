@@ -209,4 +209,25 @@ public sealed class HostTests(ClusterFixture cluster)
             Assert.Equal(["1|a", "2|b"], await ReadMySqlTableAsync(table));
         }
     }
+
+    [Fact]
+    public async Task Query_operator_routes_a_failing_query_to_its_command_invalid_output()
+    {
+        cluster.SignIn();
+        var sqlite = await CreateSqliteAsync();
+        var invalid = NewTableName();
+        Guid q = Guid.NewGuid(), bad = Guid.NewGuid(), routed = Guid.NewGuid();
+
+        // query(src) → query(no such table) ─CommandInvalid→ insert(the batch it was given)
+        await RunAsync(p => p.EntryPoint(q)
+            .WithOperator(Query(q, sqlite, "select Code, Label from src order by Code"))
+            .WithOperator(Query(bad, sqlite, "select * from missing"))
+            .WithOperator(InsertInto(routed, sqlite, invalid))
+            .WithPipe(x => x.Source(q).Sink(bad).Selector(0))
+            .WithPipe(x => x.Source(bad).Sink(routed).Selector((int)SqlQueryOperator.Selectors.CommandInvalid)));
+
+        string[] rows = [];
+        await UntilAsync(async () => (rows = await TestQueryAsync(sqlite, $"select Code, Label from {invalid}")).Length == 2);
+        Assert.Equal(["1|a", "2|b"], rows);
+    }
 }
