@@ -13,10 +13,9 @@ public class ToCsvOperator : BasePipelineOperator
 		public Options()
 		{
 			Delimiter = ",";
-			// These escape sequences are literal backslash text, unlike the real CR LF used when
-			// no configuration exists.
-			RowDelimiter = "\\r\\n";
+			RowDelimiter = "\r\n";
 			OutputColumn = "Data";
+			Encoding = "utf-8";
 		}
 
 		public string OutputColumn { get; set; }
