@@ -141,6 +141,7 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
     [Fact]
     public async Task Handler_TestConnection_AnswersThroughTheCommandDispatch()
     {
+        cluster.SignIn();
         var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
         Task<System.Text.Json.Nodes.JsonNode> TestAsync(params (string, string)[] options) => HostRuns.CommandAsync(cluster, resource, "testConnection", options);
 

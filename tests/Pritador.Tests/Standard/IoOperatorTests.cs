@@ -74,6 +74,7 @@ public sealed class IoOperatorTests(ClusterFixture cluster)
     [Fact]
     public async Task Http_resource_commands_send_a_request_and_test_connections()
     {
+        cluster.SignIn();
         using var server = new LocalPeers.Http(r => (200, "text/plain", r.Method + " " + r.PathAndQuery));
         var service = await StandardPipeline.CreateResourceAsync(cluster, "webservice/rest", $"BaseUri={server.Url}");
         var grain = cluster.Grains.GetGrain<IResourceGrain>(service);
