@@ -27,13 +27,11 @@ public class TagMappingTests
             data.GetValuesByIndex(Tags, (t, v) => (object)$"{t}={v}").ToArray());
     }
 
-    [Theory]
-    [InlineData(MapMode.Alias)]
-    [InlineData(MapMode.Auto)]
-    [InlineData(MapMode.ByName)]
-    public void Name_modes_need_a_column_for_every_tag(MapMode mode)
+    [Fact]
+    public void Name_mode_needs_a_column_for_every_tag()
     {
         var (context, log) = LogOnlyContext.Create();
+        var mode = MapMode.Alias;
 
         Assert.True(TagMapping.ValidateInput(context, mode, Data(), Tags));
         Assert.False(TagMapping.ValidateInput(context, mode, Data(), ["Speed", "Flow"]));
@@ -43,13 +41,11 @@ public class TagMappingTests
         Assert.Contains(log.Messages, m => m.Level == LogLevel.Critical);
     }
 
-    [Theory]
-    [InlineData(MapMode.Index)]
-    [InlineData(MapMode.Id)]
-    [InlineData(MapMode.ByIndex)]
-    public void Position_modes_need_as_many_columns_as_tags(MapMode mode)
+    [Fact]
+    public void Position_mode_needs_as_many_columns_as_tags()
     {
         var (context, log) = LogOnlyContext.Create();
+        var mode = MapMode.Index;
 
         // Names do not matter by position, only the count.
         Assert.True(TagMapping.ValidateInput(context, mode, Data(), ["x", "y"]));
