@@ -11,6 +11,8 @@ namespace Pritador.Tests.Database;
 /// The insert conflict modes of the SQLite and MySQL (MariaDB) resources: rows 1|a, 2|b are in the
 /// table, then 1|A, 3|C arrive keyed on Id.
 /// </summary>
+// Shares AppInfo.DataDirectory with the host tests, which clear it.
+[Collection(Pritador.Tests.Host.ClusterCollection.Name)]
 public class ConflictModeTests
 {
     private static async Task<IDatabase> NewDatabaseAsync(string kind) => kind == "sqlite"

@@ -9,6 +9,8 @@ namespace Pritador.Tests.Database;
 /// Store-and-forward of the MySQL resource: the server sits behind a loopback port that is opened
 /// and closed to take it up and down.
 /// </summary>
+// Shares AppInfo.DataDirectory with the host tests, which clear it.
+[Collection(Pritador.Tests.Host.ClusterCollection.Name)]
 public class StoreForwardTests
 {
     [Fact]

@@ -13,6 +13,8 @@ namespace Pritador.Tests.Opc;
 /// <summary>
 /// Rules the OPC jobs rest on, with the resource and operators given a cut-down grain context.
 /// </summary>
+// Shares AppInfo.DataDirectory with the host tests, which clear it.
+[Collection(Pritador.Tests.Host.ClusterCollection.Name)]
 public class OpcTests
 {
     private const int Success = 0, Error = 1;

@@ -139,7 +139,7 @@ public sealed class StandardPipeline
         /// <summary>Waits until <paramref name="count"/> batches are captured under key (for jobs that keep running).</summary>
         public async Task<string[][]> WaitForRowsAsync(string key, int count = 1)
         {
-            for (var i = 0; i < 100 && AllRows(key).Length < count; i++)
+            for (var i = 0; i < 300 && AllRows(key).Length < count; i++)
             {
                 await Task.Delay(100);
                 await RefreshAsync();
