@@ -256,37 +256,15 @@ public partial class SqliteCache<TCommand>(
 
     public int PeekWhile(StoreForwardRequest<TCommand>[] records, Predicate<StoreForwardRequest<TCommand>> predicate)
     {
-        try
+        var count = Peek(records);
+        // Stops at the first record the predicate rejects, so the result is a contiguous prefix.
+        for (var rec = 0; rec < count; rec++)
         {
-            var conn = EnsureConnection();
-            if (Statistics.RecordCount == 0)
-                return 0;
-
-            using var cmd = CreateCommand(conn,
-                $"""
-                     select id, timestamp, sequence, count, len, batch, command
-                     from cache
-                     order by sequence
-                     limit {records.Length}
-                 """);
-
-            using var reader = cmd.ExecuteReader();
-            var rec = 0;
-            // Stops at the first record the predicate rejects, so the result is a contiguous prefix.
-            while (reader.Read())
-            {
-                var record = Reduce(reader);
-                if (!predicate(record))
-                    break;
-                records[rec++] = record;
-            }
-
-            return rec;
+            if (!predicate(records[rec]))
+                return rec;
         }
-        catch (Exception)
-        {
-            return -1;
-        }
+
+        return count;
     }
 
     public void Dispose()
