@@ -62,7 +62,7 @@ public sealed class BackupTests(ClusterFixture cluster)
         var feedId = Guid.NewGuid();
         var (resource, dashboardId, pipeline) = await CreateEntitiesAsync("backup", feedId);
         var feed = DashboardTests.FeedPipeline("backup feed", dashboardId, count: 1, id: feedId);
-        var job = await HostRuns.StartAsync(cluster, feed);
+        var job = await cluster.StartAsync(feed);
         Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(job));
         var jobId = (await job.GetAsync()).Id;
 

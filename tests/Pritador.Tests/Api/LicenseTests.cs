@@ -127,7 +127,7 @@ public sealed class LicenseTests(ClusterFixture cluster)
                 .Configure("DestinationAddress", "127.0.0.1").Configure("DestinationPort", ((IPEndPoint)sink.Client.LocalEndPoint!).Port))
             .WithPipe(p => p.Source(receive).Sink(send).Selector(0))
             .Build();
-        var job = await HostRuns.StartAsync(cluster, listen);
+        var job = await cluster.StartAsync(listen);
         Assert.True(await HostRuns.UntilAsync(async () => (await job.GetAsync()).Status == PipelineJobStatus.Running));
 
         // The reminder tick Orleans delivers once every DemoCheckPeriod.

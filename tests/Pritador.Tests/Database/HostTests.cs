@@ -56,11 +56,8 @@ public sealed class HostTests(ClusterFixture cluster)
         var builder = new PipelineTopology.Builder().Id(Guid.NewGuid()).Metadata("name", "database");
         build(builder);
         var topology = builder.Build();
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
-        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
-        var grain = cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id);
-        await UntilAsync(async () => (await grain.GetAsync()).Status is PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled);
-        return (await grain.GetAsync()).Status;
+        var job = await cluster.StartAsync(topology);
+        return (await job.WaitForAsync(PipelineRun.IsFinished, 20)).Status;
     }
 
     private static async Task UntilAsync(Func<Task<bool>> condition)

@@ -105,15 +105,15 @@ public sealed class FileSystemPipelineTests(ClusterFixture cluster)
         var write = flow.Add("std/file/write", ModuleFlow.Write(resource, "seen.txt"));
         flow.Pipe(watch, write, WatchCreated);
 
-        var job = await ModuleFlow.StartAsync(cluster, flow.Build());
-        await ModuleFlow.WaitForAsync(job, x => x.Status == PipelineJobStatus.Running);
+        var job = await cluster.StartAsync(flow.Build());
+        await job.WaitForAsync(x => x.Status == PipelineJobStatus.Running);
         await Task.Delay(1000);
         File.WriteAllText(Path.Combine(folder, "inbox", "a.csv"), "a,b\n1,2\n");
 
         var seen = Path.Combine(folder, "seen.txt");
         for (var i = 0; i < 100 && !File.Exists(seen); i++) await Task.Delay(100);
         await job.CancelAsync();
-        await ModuleFlow.WaitForAsync(job, ModuleFlow.IsFinished);
+        await job.WaitForAsync(PipelineRun.IsFinished);
 
         Assert.Equal("a,b\n1,2\n", File.ReadAllText(seen));
     }

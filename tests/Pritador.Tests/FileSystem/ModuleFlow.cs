@@ -35,34 +35,9 @@ public sealed class ModuleFlow
 
     public PipelineTopology Build() => _builder.Build();
 
-    /// <summary>Stores the topology and has the supervisor start a job for it.</summary>
-    public static async Task<IPipelineJobGrain> StartAsync(ClusterFixture cluster, PipelineTopology topology)
-    {
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
-        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
-        return cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id);
-    }
-
-    /// <summary>Polls the job until <paramref name="condition"/> holds, for at most 30 seconds.</summary>
-    public static async Task<PipelineJob> WaitForAsync(IPipelineJobGrain job, Func<PipelineJob, bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        var current = await job.GetAsync();
-        while (!condition(current) && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(100);
-            current = await job.GetAsync();
-        }
-
-        return current;
-    }
-
-    public static bool IsFinished(PipelineJob job)
-        => job.Status is PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled;
-
     /// <summary>Runs the pipeline to its end and gives the job's final status.</summary>
     public async Task<PipelineJobStatus> RunAsync(ClusterFixture cluster)
-        => (await WaitForAsync(await StartAsync(cluster, Build()), IsFinished)).Status;
+        => (await (await cluster.StartAsync(Build())).WaitForAsync(PipelineRun.IsFinished)).Status;
 
     /// <summary>Creates the folder and a local file-system resource whose base folder it is.</summary>
     public static async Task<(Guid Resource, string Folder)> CreateFolderResourceAsync(ClusterFixture cluster)

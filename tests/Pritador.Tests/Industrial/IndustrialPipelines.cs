@@ -62,7 +62,7 @@ public static class IndustrialPipelines
         if (!registry.Modules.Any(x => x.Id == "industrial-tests"))
             await registry.RegisterModuleAsync<IndustrialTestModule>();
 
-        return await HostRuns.StartAsync(cluster, topology);
+        return await cluster.StartAsync(topology);
     }
 
     /// <summary>Runs a job to its end: its status, alert messages and what the capture operators received.</summary>

@@ -91,10 +91,10 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
     {
         cluster.SignIn();
         var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
-        var subscriber = await HostRuns.StartAsync(cluster, Forwarder(resource, "fusion/in", "fusion/out"));
+        var subscriber = await cluster.StartAsync(Forwarder(resource, "fusion/in", "fusion/out"));
         Assert.True(await HostRuns.UntilAsync(() => _subscriptions.Contains("fusion/in")), "the subscribe pipeline never subscribed");
 
-        var publisher = await HostRuns.StartAsync(cluster, Publisher(resource, resource, "fusion/in", "hello"));
+        var publisher = await cluster.StartAsync(Publisher(resource, resource, "fusion/in", "hello"));
         Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(publisher));
         Assert.True(await HostRuns.UntilAsync(() => On("fusion/out").Length > 0), "the subscribe pipeline emitted nothing");
 
@@ -125,7 +125,7 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
         var good = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
         var bad = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(refused));
 
-        var job = await HostRuns.StartAsync(cluster, Publisher(bad, good, "fusion/in", "lost"));
+        var job = await cluster.StartAsync(Publisher(bad, good, "fusion/in", "lost"));
 
         Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(job));
         Assert.Empty(On("fusion/in"));

@@ -25,14 +25,6 @@ internal static class HostRuns
         => JsonNode.Parse(await cluster.Grains.GetGrain<IResourceGrain>(resource).CommandAsync(
             new ResourceCommand { Name = name, Parameters = parameters.ToDictionary(x => x.Key, x => x.Value) }))!;
 
-    public static async Task<IPipelineJobGrain> StartAsync(ClusterFixture cluster, PipelineTopology topology)
-    {
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
-        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty)
-            .ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
-        return cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id);
-    }
-
     /// <summary>Polls until <paramref name="condition"/> holds, for at most 20 seconds.</summary>
     public static async Task<bool> UntilAsync(Func<Task<bool>> condition)
     {
@@ -53,8 +45,5 @@ internal static class HostRuns
     public static Task<bool> UntilAsync(Func<bool> condition) => UntilAsync(() => Task.FromResult(condition()));
 
     public static async Task<PipelineJobStatus> FinishedAsync(IPipelineJobGrain job)
-    {
-        await UntilAsync(async () => (await job.GetAsync()).Status is PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled);
-        return (await job.GetAsync()).Status;
-    }
+        => (await job.WaitForAsync(PipelineRun.IsFinished, 20)).Status;
 }

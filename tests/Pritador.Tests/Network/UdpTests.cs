@@ -51,9 +51,9 @@ public sealed class UdpTests(ClusterFixture cluster)
         var sinkPort = ((IPEndPoint)sink.Client.LocalEndPoint!).Port;
 
         // first ─relay→ second ─relay→ sink: the second pipeline receives what the first one sent.
-        var downstream = await HostRuns.StartAsync(cluster, Relay(socket, second, sinkPort));
+        var downstream = await cluster.StartAsync(Relay(socket, second, sinkPort));
         Assert.True(await HostRuns.UntilAsync(() => Listening(second)));
-        var upstream = await HostRuns.StartAsync(cluster, Relay(socket, first, second));
+        var upstream = await cluster.StartAsync(Relay(socket, first, second));
         Assert.True(await HostRuns.UntilAsync(() => Listening(first)));
 
         using var peer = new UdpClient();
@@ -75,7 +75,7 @@ public sealed class UdpTests(ClusterFixture cluster)
         var socket = await HostRuns.CreateResourceAsync(cluster, "network/socket", new() { ["allowedProtocols:0"] = "Tcp" });
         var port = FreePort();
 
-        var job = await HostRuns.StartAsync(cluster, Relay(socket, port, port));
+        var job = await cluster.StartAsync(Relay(socket, port, port));
 
         Assert.True(await HostRuns.UntilAsync(async () => (await job.GetAlertsAsync())
             .Any(x => x.Severity == PipelineAlertSeverity.Error && x.Message == "Socket resource does not allow UDP protocol")));

@@ -79,15 +79,8 @@ public sealed class OpcHostTests(ClusterFixture cluster)
             })
             .WithPipe(p => p.Source(read).Sink(write).Selector(0))
             .Build();
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, default);
-        var started = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty)
-            .ExecuteAsync(topology.Id, new PipelineExecutionOptions(), default);
-        var job = cluster.Grains.GetGrain<IPipelineJobGrain>(started.Id);
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < deadline; await Task.Delay(100))
-        {
-            if ((await job.GetAsync()).Status is PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled)
-                break;
-        }
+        var job = await cluster.StartAsync(topology);
+        await job.WaitForAsync(PipelineRun.IsFinished, 20);
         return job;
     }
 

@@ -85,10 +85,8 @@ public sealed class StandardPipeline
     {
         cluster.SignIn();
         var topology = _builder.Id(Id).Build();
-        await cluster.Grains.GetGrain<IPipelineStoreGrain>(Guid.Empty).AddAsync(topology, CancellationToken.None);
-        var job = await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty)
-            .ExecuteAsync(topology.Id, new PipelineExecutionOptions(), CancellationToken.None);
-        return new Job(cluster, job.Id);
+        var job = await cluster.StartAsync(topology);
+        return new Job(cluster, job.GetPrimaryKey());
     }
 
     public async Task<Job> RunAsync(ClusterFixture cluster)
