@@ -1,16 +1,18 @@
 using Apache.Arrow;
-using Apache.Arrow.Ipc;
 using MessagePack;
 using MessagePack.Formatters;
+using Pritador.Fusion.Infrastructure.Serialization;
 
 namespace Pritador.Fusion.Pipeline.Database.StoreForward;
 
 /// <summary>
-/// Writes a record batch as the bytes of an Arrow IPC stream (nil for null), so database commands
-/// can be kept in the store-and-forward cache and read back.
+/// Writes a record batch as the bytes of an Arrow IPC stream (nil for null), the same bytes a grain
+/// call carries, so database commands can be kept in the store-and-forward cache and read back.
 /// </summary>
 public sealed class DbRecordBatchFormatter : IMessagePackFormatter<RecordBatch>
 {
+    private static readonly RecordBatchSurrogateConverter Converter = new();
+
     public void Serialize(ref MessagePackWriter writer, RecordBatch value, MessagePackSerializerOptions options)
     {
         if (value is null)
@@ -19,14 +21,7 @@ public sealed class DbRecordBatchFormatter : IMessagePackFormatter<RecordBatch>
             return;
         }
 
-        using var buffer = new MemoryStream();
-        using (var arrowWriter = new ArrowStreamWriter(buffer, value.Schema, leaveOpen: true))
-        {
-            arrowWriter.WriteRecordBatch(value);
-            arrowWriter.WriteEnd();
-        }
-
-        writer.Write(buffer.GetBuffer().AsSpan(0, (int)buffer.Length));
+        writer.Write(Converter.ConvertToSurrogate(value).Content);
     }
 
     public RecordBatch Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
@@ -42,7 +37,6 @@ public sealed class DbRecordBatchFormatter : IMessagePackFormatter<RecordBatch>
             return null!;
         }
 
-        using var arrowReader = new ArrowStreamReader(new MemoryStream(System.Buffers.BuffersExtensions.ToArray(bytes.Value)));
-        return arrowReader.ReadNextRecordBatch();
+        return Converter.ConvertFromSurrogate(new RecordBatchSurrogate { Content = System.Buffers.BuffersExtensions.ToArray(bytes.Value) });
     }
 }
