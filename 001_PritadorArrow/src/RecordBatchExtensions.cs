@@ -62,6 +62,14 @@ public static class RecordBatchExtensions
     }
 
     /// <summary>
+    /// A record batch is an IArrowArray too: without this exact form, <c>batch.Subset(index, length)</c>
+    /// would bind to the per-array algorithm, which cannot read a batch. The whole batch comes back as
+    /// the same instance, as it does for an array.
+    /// </summary>
+    public static RecordBatch Subset(this RecordBatch data, int index, int length)
+        => index == 0 && length == data.Length ? data : data.Subset(index, length, SubsetDirection.Top);
+
+    /// <summary>
     /// Both index and length are taken as row counts: skip index rows, then take length rows.
     /// </summary>
     public static RecordBatch Subset(this RecordBatch data, int index, int length, SubsetDirection direction = SubsetDirection.Top)

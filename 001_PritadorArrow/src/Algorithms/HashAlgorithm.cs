@@ -28,7 +28,6 @@ public static class HashAlgorithm {
     public static int ToHashCode<T>(this T array) where T : class, IArrowArray {
         // Dispatch on the runtime type to the typed overloads below; other types hash as 0.
         return array switch {
-            RecordBatch x => ToHashCode(x),
             Int64Array x => ToHashCode(x),
             Int32Array x => ToHashCode(x),
             Int16Array x => ToHashCode(x),

@@ -76,10 +76,6 @@ public static class SubsetAlgorithm
         if (offset == 0 && length == array.Length)
             return array;
 
-        // A record batch is an IArrowArray too, but has no array data of its own: slice its columns.
-        if (array is RecordBatch batch)
-            return RecordBatchExtensions.Subset(batch, offset, length) as TArray;
-
         var builder = array.BuilderOf();
 
         // Values are copied one at a time into a new builder, so the result does not share buffers
