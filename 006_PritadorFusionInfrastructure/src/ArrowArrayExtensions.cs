@@ -1,4 +1,5 @@
 using Apache.Arrow;
+using Pritador.ExpressionEngine;
 using Pritador.ExpressionEngine.Runtime;
 using Pritador.Fusion.Infrastructure.Expressions;
 
@@ -51,8 +52,7 @@ public static class ArrowArrayExtensions
     public static IArrowArray MapExpression(this IArrowArray rowIndexes, string expression, RecordBatch data)
     {
         var evaluator = ExpressionEvaluator.Create(expression);
-        // The name expressions and templates read the pipeline's batch by.
-        evaluator.Environment.Set("input", data);
+        evaluator.Environment.SetInput(data);
 
         return rowIndexes.MapExpression(evaluator);
     }
