@@ -18,11 +18,9 @@ public class DefaultResourceContext : IResourceContext, IAsyncDisposable
     public Resource Resource { get; }
 
     /// <summary>
-    /// The expression body builds a new Lazy on every read, so each access creates its own
-    /// dispatcher from the allocations as they are at that moment.
+    /// Created on first use; it finds the calling job's event stream per alert, so one serves all.
     /// </summary>
-    public Lazy<PipelineAlertDispatcher> AlertDispatcher =>
-        new(CreateAlertDispatcher);
+    public Lazy<PipelineAlertDispatcher> AlertDispatcher { get; }
 
     public IGrainBase GrainBase { get; }
 
@@ -56,6 +54,7 @@ public class DefaultResourceContext : IResourceContext, IAsyncDisposable
         GrainContext = context;
         GrainFactory = grainFactory;
         GrainBase = grainBase;
+        AlertDispatcher = new(CreateAlertDispatcher);
         Controller = controller;
         Resource = resource;
         IsLicensed = false;
