@@ -10,6 +10,9 @@ public static class DbDataReaderExtensions
     public static DateTime? GetDateTimeOrNull(this DbDataReader reader, int ordinal)
         => reader.IsDBNull(ordinal) ? null : reader.GetDateTime(ordinal);
 
+    public static Guid? GetGuidOrNull(this DbDataReader reader, int ordinal)
+        => reader.IsDBNull(ordinal) ? null : reader.GetGuid(ordinal);
+
     public static string? GetStringOrNull(this DbDataReader reader, int ordinal)
         => reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
 }

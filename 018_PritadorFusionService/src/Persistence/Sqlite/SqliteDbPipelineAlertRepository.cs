@@ -44,7 +44,7 @@ order by timestamp, rowid")
                 (PipelineAlertSeverity)reader.GetInt32(1),
                 reader.GetGuid(2),
                 reader.GetGuid(3),
-                reader.IsDBNull(4) ? null : reader.GetGuid(4),
+                reader.GetGuidOrNull(4),
                 reader.GetString(5))), IsolationLevel.Serializable, cancellationToken);
     }
 

@@ -61,7 +61,7 @@ select id, source_id, sink_id, selector from pipeline_pipes where pipeline_id = 
 
                 var builder = new PipelineTopology.Builder()
                     .Id(reader.GetGuid(0))
-                    .TagId(reader.IsDBNull(1) ? null : reader.GetGuid(1))
+                    .TagId(reader.GetGuidOrNull(1))
                     .EntryPoint(reader.GetGuid(2))
                     .DateCreated(reader.GetDateTime(3))
                     .DateLastModified(reader.GetDateTime(4))
@@ -82,14 +82,15 @@ select id, source_id, sink_id, selector from pipeline_pipes where pipeline_id = 
                 var settings = new List<(Guid OperatorId, string Scope, string Key, string Value)>();
                 while (reader.Read())
                     settings.Add((reader.GetGuid(0), reader.GetString(1), reader.GetString(2), reader.GetStringOrNull(3)));
+                var settingsByOperator = settings.ToLookup(x => (x.OperatorId, x.Scope));
 
                 foreach (var (operatorId, kind) in operators)
                 {
                     builder.WithOperator(op => op
                         .Id(operatorId)
                         .Kind(kind)
-                        .Configuration(settings.Where(x => x.OperatorId == operatorId && x.Scope == "configuration").ToDictionary(x => x.Key, x => x.Value))
-                        .Metadata(settings.Where(x => x.OperatorId == operatorId && x.Scope == "metadata").ToDictionary(x => x.Key, x => x.Value)));
+                        .Configuration(settingsByOperator[(operatorId, "configuration")].ToDictionary(x => x.Key, x => x.Value))
+                        .Metadata(settingsByOperator[(operatorId, "metadata")].ToDictionary(x => x.Key, x => x.Value)));
                 }
 
                 reader.NextResult();
