@@ -3,7 +3,6 @@
 // jsonata (MIT licence; version in the csproj), run inside the Jint JavaScript interpreter. The build
 // fetches that package's bundle with npm into obj/ and embeds it with its licence. Only the members that
 // Pritador.Fusion.Pipeline.Standard calls are written, from those callers.
-using Acornima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Runtime;
@@ -30,37 +29,36 @@ public sealed class JsonataQuery
         }
         """;
 
-    private static readonly Lazy<Prepared<Script>> Bundle = new(() =>
+    // One engine holds the bundle, loaded once; queries compile and evaluate in it one at a time.
+    private static readonly Lazy<Engine> SharedEngine = new(() =>
     {
         using var stream = typeof(JsonataQuery).Assembly.GetManifestResourceStream("jsonata.min.js")!;
         using var reader = new StreamReader(stream);
-        return Engine.PrepareScript(reader.ReadToEnd() + "\n" + Glue);
+        var engine = new Engine();
+        engine.Execute(reader.ReadToEnd() + "\n" + Glue);
+        return engine;
     });
 
-    private readonly Engine _engine = new();
     private readonly JsValue _expression;
 
     /// <summary>Compiles the query; throws when it is not valid JSONata.</summary>
     public JsonataQuery(string queryText)
     {
-        _engine.Execute(Bundle.Value);
         _expression = Call("__compile", queryText);
     }
 
     /// <summary>Evaluates the query over the JSON text; throws on invalid JSON or an evaluation error.</summary>
-    public string Eval(string dataJson)
-    {
-        lock (_engine)
-        {
-            return Call("__eval", _expression, dataJson).AsString();
-        }
-    }
+    public string Eval(string dataJson) => Call("__eval", _expression, dataJson).AsString();
 
-    private JsValue Call(string function, params JsValue[] arguments)
+    private static JsValue Call(string function, params JsValue[] arguments)
     {
+        var engine = SharedEngine.Value;
         try
         {
-            return _engine.Invoke(function, arguments).UnwrapIfPromise();
+            lock (engine)
+            {
+                return engine.Invoke(function, arguments).UnwrapIfPromise();
+            }
         }
         catch (PromiseRejectedException e)
         {
