@@ -31,16 +31,18 @@ public class PipelineAlertDispatcher
     public void Fatal(string message) => Alert(message, PipelineAlertSeverity.Fatal);
     
     /// <summary>
-    /// async void: callers cannot await the dispatch or observe its completion.
+    /// async void: callers cannot await the dispatch or observe its completion. The job comes from
+    /// the pipeline request context, else from <paramref name="fallback"/>.
     /// </summary>
     public async void Alert(
         string message,
         PipelineAlertSeverity severity,
-        Guid? operatorId = default)
+        Guid? operatorId = default,
+        PipelineContextId? fallback = default)
     {
-        var id = (PipelineContextId?)Orleans.Runtime.RequestContext.Get(Constants.PipelineRequestContext);
+        var id = (PipelineContextId?)Orleans.Runtime.RequestContext.Get(Constants.PipelineRequestContext) ?? fallback;
 
-        // Without a pipeline request context, the alert is dropped silently.
+        // Without a pipeline context, the alert is dropped silently.
         if(id == null)
         {
             return;

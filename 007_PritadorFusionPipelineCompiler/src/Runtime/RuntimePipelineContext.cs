@@ -1,6 +1,5 @@
 using System.Threading.Channels;
 
-using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Domain.Pipelines;
 using Pritador.Fusion.Infrastructure.Grains;
@@ -94,21 +93,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
         {
             // The dispatcher takes the job from the request context, which only operator calls
             // set; alerts raised outside them (initialization, job start and end) get this job's.
-            if (RequestContext.Get(Constants.PipelineRequestContext) is not null)
-            {
-                AlertDispatcher.Alert(message, level, topologyOperatorId);
-                return;
-            }
-
-            RequestContext.Set(Constants.PipelineRequestContext, new PipelineContextId(JobId, TopologyId, topologyOperatorId));
-            try
-            {
-                AlertDispatcher.Alert(message, level, topologyOperatorId);
-            }
-            finally
-            {
-                RequestContext.Remove(Constants.PipelineRequestContext);
-            }
+            AlertDispatcher.Alert(message, level, topologyOperatorId, new PipelineContextId(JobId, TopologyId, topologyOperatorId));
         }
     }
 }
