@@ -42,8 +42,7 @@ internal class LogixConnection : PlcConnection
     }
 
     /// <summary>
-    /// Only the name, label and id are set; element count and data type stay at whatever the item
-    /// already holds, so a reused pooled item keeps its earlier values.
+    /// Only the name, label, element count and id are set.
     /// </summary>
     protected override void ConfigureItems(ASCommStd.Item[] items, IReadOnlyList<PlcTag> tags)
     {
@@ -59,6 +58,7 @@ internal class LogixConnection : PlcConnection
             logixItem = (AB.Legacy.Item)items[i];
             logixItem.Label = tag.Address;
             logixItem.HWTagName = tag.Address;
+            logixItem.Elements = tag.Length;
             logixItem.Tag = tag.Id;
         }
     }

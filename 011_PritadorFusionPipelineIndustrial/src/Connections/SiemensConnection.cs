@@ -41,8 +41,7 @@ internal class SiemensConnection : PlcConnection
     }
 
     /// <summary>
-    /// Slots are reused in the same way as the Logix connections. Element count is not set, so a
-    /// reused item keeps its previous value.
+    /// Slots are reused in the same way as the Logix connections.
     /// </summary>
     protected override void ConfigureItems(AutomatedSolutions.ASCommStd.Item[] items, IReadOnlyList<PlcTag> tags)
     {
@@ -59,6 +58,7 @@ internal class SiemensConnection : PlcConnection
             siemensItem.Label = tag.Address;
             siemensItem.HWTagName = tag.Address;
             siemensItem.HWDataType = tag.Type.ToSiemens();
+            siemensItem.Elements = tag.Length;
             siemensItem.Tag = tag.Id;
         }
     }

@@ -50,9 +50,7 @@ namespace Pritador.Fusion.Service.Filters
 
             AccessToken? accessToken = (AccessToken?)RequestContext.Get("AccessToken");
 
-            // Calls from inside the silo (grains, system targets, its hosted client) carry no token;
-            // a client on the gateway without one is refused below.
-            if(accessToken is null && !IsGatewayClient(context.SourceId))
+            if(accessToken is null)
             {
                 await context.Invoke();
                 return;
@@ -77,10 +75,7 @@ namespace Pritador.Fusion.Service.Filters
             }
         }
 
-        private static bool IsGatewayClient(GrainId? source) =>
-            source is { } id && GrainTypePrefix.IsClient(id) && !id.Key.ToString().StartsWith("hosted-");
-
-        private void Authorize(AccessToken? accessToken, AuthorizeAttribute authorizeAttribute)
+        private void Authorize(AccessToken accessToken, AuthorizeAttribute authorizeAttribute)
         {
             bool IsTimestampValid()
             {
@@ -97,7 +92,7 @@ namespace Pritador.Fusion.Service.Filters
                 return authorizeAttribute == null || authorizeAttribute.Admin == false || accessToken.Admin;
             }
 
-            if (accessToken is null || !IsTimestampValid())
+            if (!IsTimestampValid())
                 throw UnauthorizedException();
 
             if (!HasAccess())

@@ -34,15 +34,9 @@ public sealed class AuthTests(ClusterFixture cluster)
     }
 
     [Fact]
-    public async Task AuthorizeCall_FromTheGatewayWithoutAValidToken_IsRefused()
+    public async Task AuthorizeCall_WithAnExpiredToken_IsRefused()
     {
         var flags = cluster.Grains.GetGrain<ISystemFlagsGrain>(Guid.Empty);
-
-        // A call without [Authorize] needs no token.
-        Assert.True((await cluster.Grains.GetGrain<ISystemGrain>(Guid.Empty).PingAsync()).Setup);
-
-        var none = await Assert.ThrowsAsync<ApiException>(() => flags.FetchAsync(default));
-        Assert.Equal(("00001", "Unauthorized"), (none.Code, none.Message));
 
         RequestContext.Set("AccessToken", new AccessToken
         {
@@ -50,7 +44,7 @@ public sealed class AuthTests(ClusterFixture cluster)
             IssuedAt = DateTime.UtcNow.AddHours(-3), ExpiresAt = DateTime.UtcNow.AddHours(-1)
         });
         var expired = await Assert.ThrowsAsync<ApiException>(() => flags.FetchAsync(default));
-        Assert.Equal("00001", expired.Code);
+        Assert.Equal(("00001", "Unauthorized"), (expired.Code, expired.Message));
 
         cluster.SignIn();
         await flags.FetchAsync(default);

@@ -25,15 +25,19 @@ public sealed class PlcTests(ClusterFixture cluster)
 
     private static int _slot;
 
-    /// <summary>A Logix L7x resource with tags Counts (DINT[3]), Temp (REAL) and Missing (INT, never written).</summary>
-    private async Task<Guid> CreateControllerAsync(string kind = "plc/allenbradley", string model = "L7x")
+    /// <summary>
+    /// A resource (Logix L7x unless told) with tags Counts (DINT[3]), Temp (REAL) and Missing (INT, never written);
+    /// a Siemens CPU has them at the addresses given.
+    /// </summary>
+    private async Task<Guid> CreateControllerAsync(string kind = "plc/allenbradley", string model = "L7x",
+        string countsAddress = "Counts", string tempAddress = "Temp")
         => await HostRuns.CreateResourceAsync(cluster, kind, new()
         {
             ["connection:routePath"] = $"127.0.0.1,1,{Interlocked.Increment(ref _slot)}",
             ["connection:model"] = model,
-            ["tags:0:id"] = Counts.ToString(), ["tags:0:name"] = "Counts", ["tags:0:address"] = "Counts",
+            ["tags:0:id"] = Counts.ToString(), ["tags:0:name"] = "Counts", ["tags:0:address"] = countsAddress,
             ["tags:0:type"] = "Int32", ["tags:0:length"] = "3", ["tags:0:dimensions:0"] = "3",
-            ["tags:1:id"] = Temp.ToString(), ["tags:1:name"] = "Temp", ["tags:1:address"] = "Temp",
+            ["tags:1:id"] = Temp.ToString(), ["tags:1:name"] = "Temp", ["tags:1:address"] = tempAddress,
             ["tags:1:type"] = "Float", ["tags:1:length"] = "1",
             ["tags:2:id"] = Missing.ToString(), ["tags:2:name"] = "Missing", ["tags:2:address"] = "Missing",
             ["tags:2:type"] = "Int16", ["tags:2:length"] = "1",
@@ -80,12 +84,16 @@ public sealed class PlcTests(ClusterFixture cluster)
     }
 
     [Theory]
-    [InlineData(null)]
-    [InlineData("Auto")]
-    public async Task Write_ThenRead_RoundTripsTagValues(string? mappingMode)
+    [InlineData("plc/allenbradley", "L7x", null)]
+    [InlineData("plc/allenbradley", "L7x", "Auto")]
+    [InlineData("plc/allenbradley", "L8x", null)]
+    [InlineData("plc/siemens", "S7_1500", null)]
+    public async Task Write_ThenRead_RoundTripsTagValues(string kind, string model, string? mappingMode)
     {
         cluster.SignIn();
-        var plc = await CreateControllerAsync();
+        var plc = kind == "plc/siemens"
+            ? await CreateControllerAsync(kind, model, "DB1.DBD0", "DB1.DBD12")
+            : await CreateControllerAsync(kind, model);
 
         var (status, alerts, captured) = await RunAsync(cluster, Topology(CountsAndTemp(7, -8, 900000),
             ("plc/write", new { Resource = plc, Ids = new[] { Counts, Temp }, MappingMode = mappingMode }),
