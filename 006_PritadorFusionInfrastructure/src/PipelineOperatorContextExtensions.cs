@@ -5,7 +5,8 @@ namespace Pritador.Fusion.Infrastructure;
 
 /// <summary>
 /// Operator messages go to the context's log, which raises them as alerts of the pipeline job
-/// (Info, Warning, Error, and Critical for a fatal error). Arguments fill {0}-style placeholders.
+/// (Info, Warning, Error, and Critical for a fatal error, after which the runtime runs the operator no
+/// more in that job). Arguments fill {0}-style placeholders.
 /// </summary>
 public static class PipelineOperatorContextExtensions
 {

@@ -64,6 +64,10 @@ public class PipelineExecutor(ILoggerFactory loggerFactory, IGrainContext grainC
 
     private async Task ExecuteAsync(Guid sourceOperatorId, int selector, IPipelineOperator op, IPipelineOperatorContext context, RecordBatch recordBatch,
         CancellationToken cancellationToken) {
+        // An operator that raised a fatal error runs no more in this job.
+        if (context.Log is RuntimePipelineLogger { FatalErrorRaised: true })
+            return;
+
         try {
             // The request context and a debug frame are set before the operator runs, so a
             // breakpoint sees the incoming batch.

@@ -27,6 +27,9 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             int selector,
             CancellationToken cancellationToken)
         {
+            if (operatorContext.Log is RuntimePipelineLogger { FatalErrorRaised: true })
+                return;
+
             // Returns at once when no debugger is attached, so the same path serves debug and
             // normal runs.
             await operatorContext.PipelineContext.DebugAsync(
@@ -48,6 +51,10 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             RecordBatch data,
             CancellationToken cancellationToken)
         {
+            // An operator that raised a fatal error runs no more in this job.
+            if (operatorContext.Log is RuntimePipelineLogger { FatalErrorRaised: true })
+                return;
+
             try
             {
                 // Set before ExecuteAsync so that grain calls made by the operator carry this job

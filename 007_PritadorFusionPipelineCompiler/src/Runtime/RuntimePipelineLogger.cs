@@ -20,6 +20,11 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             _logger = logger;
         }
 
+        /// <summary>
+        /// Set once the operator raised a fatal error (a Critical message): the runtime runs it no more.
+        /// </summary>
+        public bool FatalErrorRaised { get; private set; }
+
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
             // The formatter is given no exception, so alert text never includes exception details.
@@ -32,6 +37,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             switch (logLevel)
             {
                 case LogLevel.Critical:
+                    FatalErrorRaised = true;
                     _context.Alert(PipelineAlertSeverity.Critical, message);
                     break;
 

@@ -13,7 +13,9 @@ public sealed class CryptographyPipelineTests(ClusterFixture cluster)
 {
     private const int Success = 0, Error = 1;
 
-    private async Task<string> RunAsync(string cipher, string decryptSecret)
+    private async Task<string> RunAsync(string cipher, string decryptSecret) => (await RunWithAlertsAsync(cipher, decryptSecret, 0)).Folder;
+
+    private async Task<(string Folder, ICollection<PipelineAlert> Alerts)> RunWithAlertsAsync(string cipher, string decryptSecret, int alerts)
     {
         cluster.SignIn();
         var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
@@ -33,10 +35,11 @@ public sealed class CryptographyPipelineTests(ClusterFixture cluster)
         var opened = flow.Add("std/file/write", ModuleFlow.Write(resource, "opened.txt", "Opened"));
         var error = flow.Add("std/file/write", ModuleFlow.Write(resource, "error.txt", "ErrorMessage"));
         flow.Pipe(read, encrypt, 0).Pipe(encrypt, sealedFile, Success).Pipe(encrypt, decrypt, Success)
-            .Pipe(decrypt, opened, Success).Pipe(decrypt, error, Error);
+            .Pipe(decrypt, opened, Success).Pipe(decrypt, error, Error).Pipe(encrypt, error, Error);
 
-        Assert.Equal(PipelineJobStatus.Completed, await flow.RunAsync(cluster));
-        return folder;
+        var (job, stored) = await cluster.RunAsync(flow.Build(), alerts);
+        Assert.Equal(PipelineJobStatus.Completed, job.Status);
+        return (folder, stored);
     }
 
     [Theory]
@@ -62,5 +65,16 @@ public sealed class CryptographyPipelineTests(ClusterFixture cluster)
 
         Assert.Contains("tag", File.ReadAllText(Path.Combine(folder, "error.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "opened.txt")));
+    }
+
+    [Fact]
+    public async Task UnknownCipher_RaisesAFatalAlert_AndTheOperatorRunsNoMore()
+    {
+        var (folder, alerts) = await RunWithAlertsAsync("rot13", "s3cret", 2);
+
+        // Encrypt and decrypt each raise it once, at initialization.
+        Assert.Equal(2, alerts.Count(x => x is { Severity: PipelineAlertSeverity.Critical, Message: "Unrecognized or unsupported encryption cipher" }));
+        // Neither output got a batch: only the input file is there.
+        Assert.Equal(["in.txt"], Directory.GetFiles(folder).Select(Path.GetFileName));
     }
 }
