@@ -28,6 +28,9 @@ public sealed class NodeId : IEquatable<NodeId>
     /// <summary>The numeric identifier, or null for a string identifier.</summary>
     internal uint? Numeric => _identifier as uint?;
 
+    /// <summary>The identifier alone, as text: the name of a variable that a write creates.</summary>
+    internal string Identifier => Convert.ToString(_identifier, CultureInfo.InvariantCulture)!;
+
     /// <summary>
     /// Parses "i=…" or "s=…", optionally preceded by "ns=N;". Any other text throws a StatusException
     /// with BadNodeIdInvalid.

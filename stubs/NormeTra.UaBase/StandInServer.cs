@@ -1,7 +1,9 @@
 // Stand-in for an OPC UA server, part of the NormeTra.UaBase stand-in (the SDK is not served here).
 // A plain in-memory server, one per endpoint URL within the process: a NormeTra.UaClient Session opened
-// on that URL browses, reads, writes and calls on it. Security mode None only; anonymous or user name
-// sign-in. Nodes get in through the small seeding calls below.
+// on that URL browses, reads, writes and calls on it. On this machine (localhost, 127.0.0.1, ::1) the
+// first connect starts the server for its URL; other hosts have none. Security mode None only;
+// anonymous or user name sign-in. Nodes get in through the small seeding calls below, or by a write
+// to a node id the server does not hold, which creates that variable under the Objects folder.
 using System.Collections.Concurrent;
 
 namespace NormeTra.UaBase;
@@ -17,9 +19,13 @@ public static class StandInServer
     public static AddressSpace Start(string endpointUrl) =>
         Endpoints.GetOrAdd(Key(endpointUrl), _ => new AddressSpace());
 
-    /// <summary>The server listening on the URL, or null when none was started there.</summary>
+    /// <summary>
+    /// The server listening on the URL. On this machine one is started at the first connect; another
+    /// host where none was started gives null.
+    /// </summary>
     internal static AddressSpace? Find(string endpointUrl) =>
-        Endpoints.TryGetValue(Key(endpointUrl), out var server) ? server : null;
+        Endpoints.TryGetValue(Key(endpointUrl), out var server) ? server
+        : new Uri(endpointUrl).IsLoopback ? Start(endpointUrl) : null;
 
     private static string Key(string endpointUrl)
     {
@@ -32,7 +38,8 @@ public static class StandInServer
 
 /// <summary>
 /// The nodes of one stand-in server: the Objects folder (i=84) and the objects and variables added
-/// under it. A variable's data type is the built-in type of its first value; writes must fit it.
+/// under it. A variable's data type is the built-in type of its first value; writes must fit it. A
+/// write of a value to a node id it lacks adds that variable under the Objects folder.
 /// </summary>
 public sealed class AddressSpace
 {
@@ -148,6 +155,12 @@ public sealed class AddressSpace
         lock (_lock)
         {
             var node = Get(item.NodeId);
+            var value = item.Value?.WrappedValue ?? default;
+            if (node == null && item.NodeId != null && item.AttributeId == Attributes.Value && value.DataType != BuiltInType.Null)
+            {
+                AddVariable(item.NodeId, item.NodeId.Identifier, value);
+                node = Get(item.NodeId);
+            }
             if (node == null)
                 return StatusCodes.BadNodeIdUnknown;
             if (node.NodeClass != NodeClass.Variable)
@@ -155,7 +168,6 @@ public sealed class AddressSpace
             if (item.AttributeId != Attributes.Value)
                 return StatusCodes.BadNotWritable;
 
-            var value = item.Value?.WrappedValue ?? default;
             if (!IsSubtype(new NodeId((uint)value.DataType, 0), node.DataType!))
                 return StatusCodes.BadTypeMismatch;
 

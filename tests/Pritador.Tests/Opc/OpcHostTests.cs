@@ -15,8 +15,9 @@ namespace Pritador.Tests.Opc;
 
 /// <summary>
 /// "opc/ua/client" resources and the opc/read and opc/write operators in pipelines run by the host,
-/// against a stand-in OPC UA server in the test process. The resources are allocated to the
-/// (demo) licence, as a client does, since their trait methods are licensable.
+/// against a stand-in OPC UA server in the test process: seeded by the test, or started by the
+/// program's own session. The resources are allocated to the (demo) licence, as a client does,
+/// since their trait methods are licensable.
 /// </summary>
 [Collection(ClusterCollection.Name)]
 public sealed class OpcHostTests(ClusterFixture cluster)
@@ -108,7 +109,7 @@ public sealed class OpcHostTests(ClusterFixture cluster)
 
         var result = await connectable.TestConnectionAsync(settings, default);
         var refused = await Assert.ThrowsAsync<ApiException>(() =>
-            connectable.TestConnectionAsync(new Dictionary<string, string>(settings) { ["path"] = "/none" }, default));
+            connectable.TestConnectionAsync(new Dictionary<string, string>(settings) { ["server"] = "opc.invalid" }, default));
 
         Assert.True(result.Success);
         Assert.Equal(OpcErrorCodes.OpcException, refused.Code);
@@ -148,29 +149,31 @@ public sealed class OpcHostTests(ClusterFixture cluster)
     }
 
     [Fact]
-    public async Task Handler_tests_connection_browses_writes_and_reads()
+    public async Task Handler_on_this_machine_connects_writes_new_variables_reads_and_browses_them()
     {
+        // No server is started here: the session's first connect starts one on its URL.
         cluster.SignIn();
-        StartServer().AddVariable(NodeId.Parse("ns=2;s=Line.Started"), "Started", new Variant(DateTime.UtcNow), NodeId.Parse("ns=2;s=Line"));
         var resource = await CreateResourceAsync(Settings());
         (string, string)[] tags = [("tags:0:id", "t"), ("tags:0:path", "ns=2;s=Line.Started"), ("tags:0:type", "Timestamp"),
             ("tags:1:id", "s"), ("tags:1:path", "ns=2;s=Line.Speed"), ("tags:1:type", "Int32")];
 
-        var connection = await CommandAsync(resource, "testConnection", ("server", "127.0.0.1"), ("port", "4842"), ("path", _path));
-        var root = await CommandAsync(resource, "browse");
-        var line = await CommandAsync(resource, "browse", ("path", "ns=2;s=Line"));
+        var connection = await CommandAsync(resource, "testConnection", ("server", "localhost"), ("port", "4842"), ("path", _path));
         var write = await CommandAsync(resource, "write", [..tags, ("tags:0:value", "0"), ("tags:1:value", "7")]);
-        var read = await CommandAsync(resource, "read", [..tags, ("tags:2:id", "x"), ("tags:2:path", "ns=2;s=Line"), ("tags:2:type", "Int32")]);
+        var again = await CommandAsync(resource, "write", ("tags:0:id", "s"), ("tags:0:path", "ns=2;s=Line.Speed"), ("tags:0:type", "String"),
+            ("tags:0:value", "fast"));
+        var read = await CommandAsync(resource, "read", [..tags, ("tags:2:id", "x"), ("tags:2:path", "i=84"), ("tags:2:type", "Int32")]);
+        var root = await CommandAsync(resource, "browse");
 
         Assert.True((bool)connection["success"]!);
-        Assert.Equal(["Line:false", "Copy:false"], root["tags"]!.AsArray().Select(x => $"{x!["displayName"]}:{x["isLeaf"]}"));
-        Assert.Equal(["ns=2;s=Line.Speed:Int32:true", "ns=2;s=Line.Name:String:true", "ns=2;s=Line.Started:DateTime:true"],
-            line["tags"]!.AsArray().Select(x => $"{x!["id"]}:{x["type"]!["type"]}:{x["isLeaf"]}"));
         Assert.Equal([true, true], write["tags"]!.AsArray().Select(x => (bool)x!["success"]!));
+        // A variable keeps the type of its first value.
+        Assert.Contains("BadTypeMismatch", (string)again["tags"]![0]!["message"]!);
         var values = read["tags"]!.AsArray();
         Assert.Equal(DateTimeOffset.UnixEpoch, (DateTimeOffset)values[0]!["value"]!);
         Assert.Equal(7, (int)values[1]!["value"]!);
         Assert.Equal((false, "Does not have a value attribute"), ((bool)values[2]!["success"]!, (string)values[2]!["message"]!));
+        Assert.Equal(["ns=2;s=Line.Started:Line.Started:DateTime:true", "ns=2;s=Line.Speed:Line.Speed:Int32:true"],
+            root["tags"]!.AsArray().Select(x => $"{x!["id"]}:{x["displayName"]}:{x["type"]!["type"]}:{x["isLeaf"]}"));
     }
 
     [Fact]
