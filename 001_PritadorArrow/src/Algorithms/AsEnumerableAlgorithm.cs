@@ -81,11 +81,11 @@ namespace Pritador.Arrow.Algorithms
         public static IEnumerable<DateTime> AsEnumerable(this Date32Array array) => AsEnumerable(array, idx => array.GetDateTime(idx) ?? DateTime.MinValue)!;
         public static IEnumerable<DateTime> AsEnumerable(this Date64Array array) => AsEnumerable(array, idx => array.GetDateTime(idx) ?? DateTime.MinValue)!;
         /// <summary>
-        /// Null timestamps become MinValue converted to DateTimeOffset, which takes the local
+        /// Null timestamps become DateTimeOffset.MinValue, which has a zero
         /// offset.
         /// </summary>
         public static IEnumerable<DateTimeOffset> AsEnumerable(this TimestampArray array) => AsEnumerable(array, idx => array.GetTimestamp(idx)
-            ?? (DateTimeOffset)DateTime.MinValue)!;
+            ?? DateTimeOffset.MinValue)!;
         /// <summary>
         /// Null strings read as empty strings.
         /// </summary>
