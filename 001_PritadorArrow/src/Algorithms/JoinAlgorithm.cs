@@ -46,7 +46,7 @@ public static class JoinAlgorithm {
             builders[left.ColumnCount + i] = right.Column(i).BuilderOf();
 
         // Only the first condition is used; with no conditions, rows are paired by position.
-        JoinCondition? condition = conditions?.First();
+        JoinCondition? condition = conditions?.FirstOrDefault();
 
         IEnumerable<JoinIndex> InnerJoin() => Index(condition, left, right, keepNull: false);
 
@@ -54,7 +54,7 @@ public static class JoinAlgorithm {
 
         // The sides are swapped to run the left-outer walk from the right, then the pair is
         // swapped back so Left still indexes the left batch.
-        IEnumerable<JoinIndex> RightOuterJoin() => Index(condition, right, left, keepNull: true).Select(idx => new JoinIndex(idx.Right, idx.Left));
+        IEnumerable<JoinIndex> RightOuterJoin() => Index(Mirror(condition), right, left, keepNull: true).Select(idx => new JoinIndex(idx.Right, idx.Left));
 
         IEnumerable<JoinIndex> FullOuterJoin() {
             IEnumerable<JoinIndex> uf = LeftOuterJoin(); // u: unique
@@ -132,6 +132,21 @@ public static class JoinAlgorithm {
 
         return builder.Build();
     }
+
+    /// <summary>
+    /// Swaps the column names and mirrors the relation so the condition applies with the sides exchanged.
+    /// </summary>
+    private static JoinCondition? Mirror(JoinCondition? condition) => condition is null ? null : new JoinCondition {
+        Relation = condition.Relation switch {
+            JoinRelation.GreaterThan        => JoinRelation.LessThan,
+            JoinRelation.GreaterThanEqualTo => JoinRelation.LessThanEqualTo,
+            JoinRelation.LessThan           => JoinRelation.GreaterThan,
+            JoinRelation.LessThanEqualTo    => JoinRelation.GreaterThanEqualTo,
+            var other                       => other,
+        },
+        LeftColumnName = condition.RightColumnName,
+        RightColumnName = condition.LeftColumnName,
+    };
 
     /// <summary>
     /// インデックスを生成する
