@@ -101,28 +101,40 @@ public static class SortAlgorithm
 
     private static void QuickSort(RecordBatch array, int[] indexMap, int left, int right, IList<SortColumn> properties)
     {
-        // A range of zero or one element is already sorted, which ends the recursion.
-        if (left >= right)
-            return;
+        // A range of zero or one element is already sorted, which ends the loop.
+        while (left < right)
+        {
+            var pivot = Partition(array, indexMap, left, right, properties);
 
-        var pivot = Partition(array, indexMap, left, right, properties);
-
-        QuickSort(array, indexMap, left, pivot - 1, properties);
-        QuickSort(array, indexMap, pivot + 1, right, properties);
+            if (pivot - left < right - pivot)
+            {
+                QuickSort(array, indexMap, left, pivot - 1, properties);
+                left = pivot + 1;
+            }
+            else
+            {
+                QuickSort(array, indexMap, pivot + 1, right, properties);
+                right = pivot - 1;
+            }
+        }
     }
 
     private static int Partition(RecordBatch array, int[] indexMap, int left, int right, IList<SortColumn> properties)
     {
-        // The last element of the range is the pivot (Lomuto scheme). The sort is not stable, so
-        // rows that compare equal may come out in any order.
+        // The middle element of the range is moved to the end and used as the pivot (Lomuto
+        // scheme). The sort is not stable, so rows that compare equal may come out in any order.
+        Swap(indexMap, left + (right - left) / 2, right);
         var pivotIndex = indexMap[right];
         var i = left - 1;
+        var takeEqual = false;
 
         for (var j = left; j < right; j++)
         {
-            // Elements equal to the pivot go to the left side, so after the loop, positions left
-            // to i all compare less than or equal to the pivot.
-            if (Compare(array, indexMap[j], pivotIndex, properties) <= 0)
+            // Elements less than the pivot go to the left side and elements equal to it alternate
+            // sides, so after the loop, positions left to i all compare less than or equal to the
+            // pivot.
+            var cmp = Compare(array, indexMap[j], pivotIndex, properties);
+            if (cmp < 0 || (cmp == 0 && (takeEqual = !takeEqual)))
                 Swap(indexMap, ++i, j);
         }
 
