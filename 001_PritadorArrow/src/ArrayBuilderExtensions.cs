@@ -87,8 +87,13 @@ public static class ArrayBuilderExtensions
             case ListArray.Builder:
                 builder.Cast<ListArray.Builder>().AppendNull();
                 break;
-            // Time32, Time64 and other builders not listed here end up in this branch, though
-            // Build accepts Time32 and Time64.
+            case Time32Array.Builder:
+                builder.Cast<Time32Array.Builder>().AppendNull();
+                break;
+            case Time64Array.Builder:
+                builder.Cast<Time64Array.Builder>().AppendNull();
+                break;
+            // Builders not listed here end up in this branch.
             default:
                 throw new NotImplementedException();
         }
