@@ -97,6 +97,11 @@ public static class ArrayExtensions
     public static object GetValue(this ListArray array, int index)
     {
         var values = array.GetSlicedValues(index);
+        if (values is null)
+        {
+            return null!;
+        }
+
         var result = new object?[values.Length];
         for (var i = 0; i < result.Length; i++)
         {
@@ -161,13 +166,13 @@ public static class ArrayExtensions
             Int8Array int8Array => int8Array.GetValue(index),
             FloatArray floatArray => floatArray.GetValue(index),
             DoubleArray doubleArray => doubleArray.GetValue(index),
-            StringArray stringArray => GetStringSafe(stringArray, index),
+            StringArray stringArray => stringArray.IsNull(index) ? null : GetStringSafe(stringArray, index),
             TimestampArray timestampArray => timestampArray.GetDateTimeOffset(index),
             Time32Array time32Array => time32Array.GetValue(index),
             Time64Array time64Array => time64Array.GetValue(index),
             Date32Array date32Array => date32Array.GetDateTimeOffset(index),
             Date64Array date64Array => date64Array.GetDateTimeOffset(index),
-            BinaryArray binaryArray => binaryArray.GetBytes(index).ToArray(),
+            BinaryArray binaryArray => binaryArray.IsNull(index) ? null : binaryArray.GetBytes(index).ToArray(),
             ListArray listArray => listArray.GetValue(index),
             Decimal128Array decimal128Array => decimal128Array.GetValue(index),
             Decimal256Array decimal256Array => decimal256Array.GetValue(index),
