@@ -1018,9 +1018,12 @@ namespace Pritador.Arrow
                         (b, v) => AppendObjectAlgorithm.Append(b, v), (x, i) => x.IsNull(i) ? null : x.GetDateTimeOffset(i)!.Value.ToString(CultureInfo.InvariantCulture), DefaultValue);
                     break;
 
+                case ArrowTypeId.Timestamp:
+                    // Timestamp-to-timestamp keeps the column as it is, including its null cells.
+                    _rbBuilder.Append(_columnName, array.NullCount > 0, array);
+                    break;
+
                 default:
-                    // Timestamp-to-timestamp is not handled here. If nulls must be filled, a
-                    // timestamp column cast to its own type throws.
                     throw new InvalidCastException();
             }
         }
