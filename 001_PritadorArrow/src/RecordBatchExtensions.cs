@@ -113,7 +113,12 @@ public static class RecordBatchExtensions
             // Visitor column index i lines up with schema field i, since columns were added in the
             // same order.
             var valueVisitor = new FieldValueVisitor(table, colIdx);
-            recordBatch.Column(colIdx).Accept(valueVisitor);
+            var column = recordBatch.Column(colIdx);
+            column.Accept(valueVisitor);
+            for (var rowIdx = 0; rowIdx < column.Length; rowIdx++)
+            {
+                if (column.IsNull(rowIdx)) table.Rows[rowIdx][colIdx] = DBNull.Value;
+            }
         }
         
         return table;
@@ -223,7 +228,7 @@ public static class RecordBatchExtensions
             {
                 // The bytes are copied into a new array, so the cell does not point at the Arrow
                 // buffer.
-                Set(i, array.GetBytes(i).ToArray());
+                Set(i, array.IsNull(i) ? null : array.GetBytes(i).ToArray());
             }
         }
 
