@@ -63,6 +63,7 @@ public class ValueVisitor
     /// <summary>
     /// ToArray copies the bytes, so Result does not refer to the array's memory.
     /// </summary>
-    public void Visit(BinaryArray array) => this.Result = array.GetBytes(this.RowIndex).ToArray();
+    public void Visit(BinaryArray array) =>
+        this.Result = array.IsNull(this.RowIndex) ? null : array.GetBytes(this.RowIndex).ToArray();
     public void Visit(IArrowArray array) => throw new NotSupportedException();
 }
