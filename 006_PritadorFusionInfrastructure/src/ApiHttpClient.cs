@@ -158,26 +158,36 @@ public class ApiHttpClient : IDisposable
         else
         {
             var failureStream = await response.Content.ReadAsStreamAsync();
-            // Length separates an empty error body from one carrying a serialized ApiException.
+            // Length separates an empty error body from one that may carry a serialized ApiException.
             if (failureStream.Length > 0)
             {
                 // A non-empty error body is read as ApiException JSON with Code, Message and
                 // Errors.
-                var result = ParseJson<ApiException>(failureStream)!;
+                ApiException? result = null;
+                try
+                {
+                    result = ParseJson<ApiException>(failureStream);
+                }
+                catch (JsonException)
+                {
+                }
 
-                // Rebuilt from code, message and errors only, so any metadata in the body is
-                // dropped.
-                var errors = result.Errors ?? Array.Empty<ApiError>();
+                if (result?.Code != null)
+                {
+                    // Rebuilt from code, message and errors only, so any metadata in the body is
+                    // dropped.
+                    var errors = result.Errors ?? Array.Empty<ApiError>();
 
-                throw ApiExceptionFactory.CreateNew(x => x
-                    .Code(result.Code)
-                    .Message(result.Message)
-                    .Errors(errors));
+                    throw ApiExceptionFactory.CreateNew(x => x
+                        .Code(result.Code)
+                        .Message(result.Message)
+                        .Errors(errors));
+                }
             }
-            else
+
             {
-                // An empty-bodied 401 gets its own code; other empty failures become Unknown with
-                // the status code kept in metadata.
+                // A 401 without a readable error body gets its own code; other such failures
+                // become Unknown with the status code kept in metadata.
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                     throw ApiExceptionFactory.CreateNew(x => x
                         .Code(ApiErrorCodes.Unauthorized)
