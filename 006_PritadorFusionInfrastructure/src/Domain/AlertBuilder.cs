@@ -106,7 +106,7 @@ namespace Pritador.Fusion.Infrastructure.Domain
         }
 
         /// <summary>
-        /// Status is derived from acknowledgement: acknowledged alerts are Closed, others Open.
+        /// Status is derived from acknowledgement: acknowledged alerts are Acknowledged, others Unacknowledged.
         /// </summary>
         public Alert Build()
         {
@@ -123,7 +123,7 @@ namespace Pritador.Fusion.Infrastructure.Domain
                 Title = _title!,
                 Message = _message ?? _title!,
                 Metadata = _metadata,
-                Status = _dateAcknowledged.HasValue ? AlertStatus.Closed : AlertStatus.Open
+                Status = _dateAcknowledged.HasValue ? AlertStatus.Acknowledged : AlertStatus.Unacknowledged
             };
         }
     }
