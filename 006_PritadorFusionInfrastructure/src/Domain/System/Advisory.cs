@@ -18,7 +18,7 @@ public class Advisory : Record
     public AdvisoryImpact Impact { get; set; } = AdvisoryImpact.Information;
 
     [Id(2)]
-    public AdvisoryCategory Category { get; set; } = AdvisoryCategory.Operation;
+    public AdvisoryCategory Category { get; set; } = AdvisoryCategory.Information;
 
     /// <summary>
     /// Both dates start as construction time in UTC; nothing here refreshes them on change.
