@@ -118,11 +118,10 @@ public static class Operation
     {
         var lhs = Expression.Parameter(typeof(T), "lhs");
 
-        // The body is built eagerly, so an operation the type does not support throws here rather
-        // than on first use.
-        var body = expr(lhs);
-
+        // The body is built on first use, so an operation the type does not support throws then
+        // rather than here.
         return new Lazy<Func<T, TResult>>(() => {
+            var body = expr(lhs);
             var lambda = Expression.Lambda<Func<T, TResult>>(body, lhs);
 
             return lambda.Compile();
@@ -142,11 +141,12 @@ public static class Operation
         //
         if(coerce)
         {
-            // With coerce set, both operands are converted to TResult before the combinator runs,
-            // so a byte or char operand that was already widened to int becomes TResult; a
+            // With coerce set, both operands are converted to TResult (or to int when TResult is
+            // byte or sbyte) before the combinator runs; a
             // conversion that does not exist throws when this method runs, not on first call.
-            left = (typeof(TLeft) == typeof(TResult)) ? left : Expression.Convert(left, typeof(TResult));
-            right = (typeof(TRight) == typeof(TResult)) ? right : Expression.Convert(right, typeof(TResult));
+            var target = Upcast<TResult>(Expression.Default(typeof(TResult))).Type;
+            left = (left.Type == target) ? left : Expression.Convert(left, target);
+            right = (right.Type == target) ? right : Expression.Convert(right, target);
         }
 
         // Compilation is deferred until Value is first read, so building the delegate is paid only
