@@ -99,9 +99,13 @@ public class XsvSerializer<T>
 
         var escapeSequence = SerializerOptions.EscapeSequence;
         var builder = new StringBuilder(value.Length);
-        // The value is wrapped in the escape sequence only when it already contains that sequence;
-        // each double quote is replaced by the sequence.
-        var escape = value.IndexOf(escapeSequence) >= 0;
+        // The value is wrapped in the escape sequence when it contains that sequence, the field
+        // delimiter or a line break; each double quote is preceded by the sequence.
+        var fieldDelimiter = SerializerOptions.FieldDelimiter ?? XsvSerializerOptions.Default.FieldDelimiter;
+        var escape = value.IndexOf(escapeSequence) >= 0
+            || value.IndexOf(fieldDelimiter) >= 0
+            || value.IndexOf('\n') >= 0
+            || value.IndexOf('\r') >= 0;
 
         if(escape)
         {
@@ -113,7 +117,7 @@ public class XsvSerializer<T>
             var current = value[i];
             if(current == '"')
             {
-                builder.Append(escapeSequence);
+                builder.Append(escapeSequence).Append(current);
             }
             else
             {
