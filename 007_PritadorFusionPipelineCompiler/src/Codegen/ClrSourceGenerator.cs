@@ -220,15 +220,15 @@ public class ClrSourceGenerator : ISourceGenerator
 				var val = "\"" + EncodeString(kv.Value) + "\"";
 				
 				if (Options.VerboseSourceOutput)
-					Writer.WriteLine("// " + kv.Key + " = " + kv.Value);
+					Writer.WriteLine("// " + kv.Key.ReplaceLineEndings(" ") + " = " + kv.Value.ReplaceLineEndings(" "));
 				
 				Writer.WriteLine($"{varConfig}.Add({key}, {val});");
 			}
 			
 			var id = $"Guid.Parse(\"{node.Operator.Value.Id}\")";
 			
-			// Kind is inserted without escaping, unlike configuration keys and values.
-			Writer.WriteLine($"var ({varContext}, {varName}) = await factory.InitAsync<{lookupType}>(context, {id}, \"{node.Operator.Value.Kind}\", {varConfig}, cancellationToken);");
+			// Kind is escaped like configuration keys and values.
+			Writer.WriteLine($"var ({varContext}, {varName}) = await factory.InitAsync<{lookupType.ToString().Replace('+', '.')}>(context, {id}, \"{EncodeString(node.Operator.Value.Kind ?? "")}\", {varConfig}, cancellationToken);");
 			Writer.WriteLine();
 		}
 	}
