@@ -29,6 +29,8 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
 
         private AsyncManualResetEvent ContinueEvent { get; }
 
+        private CancellationTokenSource DisposeSource { get; }
+
         public RuntimePipelineDebugger(
             ILogger log,
             Channel<PipelineDebugEvent> events)
@@ -37,6 +39,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             Lock = new SemaphoreSlim(1, 1);
             Events = events;
             ContinueEvent = new AsyncManualResetEvent();
+            DisposeSource = new CancellationTokenSource();
 
             State = new PipelineDebuggerState();
             // Starts in break-on-next mode, so the first frame after attaching always pauses.
@@ -47,15 +50,18 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
 
         public async Task DebugAsync(PipelineCallFrame frame, CancellationToken cancellationToken)
         {
+            var lockTaken = false;
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, DisposeSource.Token);
             try
             {
                 // Serialises frames, so while one is paused every other caller queues here.
-                await Lock.WaitAsync(cancellationToken);
+                await Lock.WaitAsync(linked.Token);
+                lockTaken = true;
 
                 var breakpoint = BreakpointsMatching(frame).FirstOrDefault();
 
                 if (State.ShouldBreak || breakpoint != null)
-                    await BreakAsync(frame, breakpoint, cancellationToken);
+                    await BreakAsync(frame, breakpoint, linked.Token);
             }
             catch (OperationCanceledException)
             {
@@ -63,14 +69,22 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             }
             finally
             {
-                // Runs even after cancellation, so the mode never stays at Break once the frame
-                // leaves.
-                SetMode(PipelineDebuggerMode.Running);
-
                 // Guards against releasing a lock that was never taken when WaitAsync itself was
                 // cancelled.
-                if (Lock.CurrentCount == 0)
-                    Lock.Release();
+                if (lockTaken)
+                {
+                    // Runs even after cancellation, so the mode never stays at Break once the frame
+                    // leaves.
+                    SetMode(PipelineDebuggerMode.Running);
+
+                    try
+                    {
+                        Lock.Release();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
+                }
             }
         }
 
@@ -230,6 +244,7 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
             try
             {
                 ContinueEvent.Set();
+                DisposeSource.Cancel();
                 Events.Writer.TryComplete();
             }
             catch (Exception)
