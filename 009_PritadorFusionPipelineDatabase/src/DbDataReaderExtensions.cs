@@ -68,7 +68,7 @@ public static class DbDataReaderExtensions
             case ArrowTypeId.Time32:
                 return column.AsTime();
             case ArrowTypeId.Time64:
-                return column.AsDateTime2();
+                return column.AsTime();
             case ArrowTypeId.Timestamp:
                 return column.AsDateTime2();
             default:
