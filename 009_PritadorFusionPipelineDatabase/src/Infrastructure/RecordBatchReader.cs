@@ -96,7 +96,7 @@ public class RecordBatchReader
                             switch (field.DataType.TypeId)
                             {
                                 case ArrowTypeId.UInt8:
-                                    builder.Cast<BinaryArray.Builder>().Append(valueBytes[0]);
+                                    builder.Cast<UInt8Array.Builder>().Append(valueBytes[0]);
                                     break;
                                 case ArrowTypeId.UInt16:
                                     builder.Cast<UInt16Array.Builder>().Append(BinaryPrimitives.ReadUInt16BigEndian(valueBytes));
