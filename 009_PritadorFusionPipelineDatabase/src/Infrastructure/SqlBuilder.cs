@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace Pritador.Fusion.Pipeline.Database.Infrastructure;
@@ -141,8 +142,8 @@ public class SqlBuilder
 
 
     /// <summary>
-    /// Numbers are appended with StringBuilder's default formatting, so the current culture decides
-    /// the decimal separator.
+    /// Integers are appended with StringBuilder's default formatting; doubles are written with the
+    /// invariant culture, so the decimal separator is always a dot.
     /// </summary>
     public SqlBuilder Value(long value)
     {
@@ -152,7 +153,7 @@ public class SqlBuilder
 
     public SqlBuilder Value(double value)
     {
-        Builder.Append(value);
+        Builder.Append(value.ToString(CultureInfo.InvariantCulture));
         return this;
     }
 
