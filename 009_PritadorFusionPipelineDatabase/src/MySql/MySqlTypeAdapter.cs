@@ -82,7 +82,7 @@ internal class MySqlTypeAdapter : SqlTypeAdapter
 			ArrowTypeId.Float => "FLOAT",
 			ArrowTypeId.Double => "DOUBLE",
 			ArrowTypeId.String => "TEXT",
-			ArrowTypeId.Binary => "BINARY",
+			ArrowTypeId.Binary => "LONGBLOB",
 			ArrowTypeId.FixedSizedBinary => "BINARY",
 			ArrowTypeId.Date32 => "DATE",
 			ArrowTypeId.Date64 => "DATETIME",
