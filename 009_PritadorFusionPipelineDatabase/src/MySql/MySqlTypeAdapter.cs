@@ -108,7 +108,7 @@ internal class MySqlTypeAdapter : SqlTypeAdapter
 
 	/// <summary>
 	/// Parameter type for each Arrow type. This mapping differs from GetProviderType, for example
-	/// Time64 maps to DateTime here but to TIME in DDL.
+	/// UInt8 maps to UByte here but to SMALLINT in DDL.
 	/// </summary>
 	public MySqlDbType ToSqlDbType(ArrowTypeId arrowType)
 	{
@@ -130,7 +130,7 @@ internal class MySqlTypeAdapter : SqlTypeAdapter
 			ArrowTypeId.Date32 => MySqlDbType.Date,
 			ArrowTypeId.Date64 => MySqlDbType.DateTime,
 			ArrowTypeId.Time32 => MySqlDbType.Time,
-			ArrowTypeId.Time64 => MySqlDbType.DateTime,
+			ArrowTypeId.Time64 => MySqlDbType.Time,
 			ArrowTypeId.Timestamp => MySqlDbType.DateTime,
 			ArrowTypeId.Decimal128 => MySqlDbType.Decimal,
 			_ => throw new($"Arrow Type ({arrowType}) not yet supported")

@@ -128,6 +128,7 @@ internal class SqlServerTypeAdapter : SqlTypeAdapter
                 // When no precision or scale is given, 18 and 0 are used.
                 return ArrowTypeFromNumeric(precision ?? 18, scale ?? 0);
             case "float":
+                return ArrowTypeId.Double;
             case "real":
                 return ArrowTypeId.Float;
             case "bit":
@@ -171,11 +172,11 @@ internal class SqlServerTypeAdapter : SqlTypeAdapter
             ArrowTypeId.UInt32 or ArrowTypeId.Int64 => "bigint",
             ArrowTypeId.Double or ArrowTypeId.Float => "float",
             ArrowTypeId.String => "NVARCHAR(MAX)",
-            ArrowTypeId.Binary or ArrowTypeId.FixedSizedBinary => "binary",
+            ArrowTypeId.Binary or ArrowTypeId.FixedSizedBinary => "varbinary(max)",
             ArrowTypeId.Date32 => "date",
             ArrowTypeId.Timestamp or ArrowTypeId.Date64 => "datetime2",
             ArrowTypeId.Time32 => "time",
-            ArrowTypeId.Time64 => "datetime2",
+            ArrowTypeId.Time64 => "time",
             ArrowTypeId.Decimal128 => "decimal",
             _ => throw new Exception($"Arrow Type ({arrowType}) not yet supported")
         };
