@@ -216,7 +216,7 @@ public class SqliteDbContext : IDbContext
 
     private Task<(RecordBatch, int)> ExecuteQueryAsync(Action<DbCommand> prepare, DbQueryOptions? options, CancellationToken cancellationToken)
     {
-        return Task.Factory.StartNew(() =>
+        return Task.Factory.StartNew(async () =>
         {
             try
             {
@@ -233,10 +233,10 @@ public class SqliteDbContext : IDbContext
                     ? CommandBehavior.SequentialAccess
                     : CommandBehavior.Default;
                 using var reader = command.ExecuteReader(commandBehaviour);
-                // This blocks on the scheduler's worker thread. The reader and connection must
+                // This awaits without blocking the scheduler's worker thread. The reader and connection must
                 // stay open until the batch is fully built, and the using declarations keep them
                 // open until the method returns.
-                var result = reader.ToRecordBatchAsync(options, Logger, SqlAdapter, cancellationToken).Result;
+                var result = await reader.ToRecordBatchAsync(options, Logger, SqlAdapter, cancellationToken);
                 var affected = reader.NormalizeRecordsAffected();
                 return (result, affected);
             }
@@ -265,7 +265,7 @@ public class SqliteDbContext : IDbContext
                 throw new DbContextException(DbContextErrorCode.Unknown, e);
             }
 
-        }, cancellationToken, TaskCreationOptions.None, Scheduler);
+        }, cancellationToken, TaskCreationOptions.None, Scheduler).Unwrap();
     }
 
     public Task<(RecordBatch, int)> QueryAsync(DbQueryCommand query, DbQueryOptions? options, CancellationToken cancellationToken)
