@@ -295,9 +295,15 @@ public class AzureBlobStorageResource : IResource, IFileSystem
 			
 			try
 			{
-				// The blob must already exist: a missing blob makes the fetch fail and no write
-				// happens.
+				// A missing blob is created before the write.
 				await blob.FetchAttributesAsync(cancellationToken);
+			}
+			catch (StorageException e) when (e.RequestInformation?.HttpStatusCode == 404)
+			{
+				// Block blobs are created by the upload; append blobs must be created first.
+				if (appendBlob != null)
+					await appendBlob.CreateOrReplaceAsync(accessCondition, requestOptions, operationContext,
+						cancellationToken);
 			}
 			catch (StorageException e)
 			{
