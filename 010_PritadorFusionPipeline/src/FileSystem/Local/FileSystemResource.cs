@@ -186,11 +186,10 @@ public class FileSystemResource : IResource, IFileSystem
 
             switch (ex)
             {
-                // A timeout or caller cancellation returns an empty array rather than an error, so
-                // callers cannot tell it from an empty file.
+                // A timeout or caller cancellation is passed on to the caller as a cancellation.
                 case TaskCanceledException:
                     // Connection operation timeout
-                    return [];
+                    throw;
                 case SecurityException:
                 case UnauthorizedAccessException:
                     throw CreateApiException("00000", msg);
@@ -247,11 +246,10 @@ public class FileSystemResource : IResource, IFileSystem
             
             switch (ex)
             {
-                // A timeout is logged but swallowed, so the caller sees success even if bytes were
-                // not all written.
+                // A timeout is logged and passed on to the caller as a cancellation.
                 case TaskCanceledException:
                     // Connection operation timeout
-                    return;
+                    throw;
                 case SecurityException:
                 case UnauthorizedAccessException:
                     throw CreateApiException("00000", msg);
