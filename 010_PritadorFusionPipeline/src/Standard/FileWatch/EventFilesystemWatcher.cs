@@ -96,11 +96,17 @@ public class EventFilesystemWatcher : IFilesystemWatcher
                     finalEv.Created = fileInfo.CreationTimeUtc;
                     finalEv.LastModified = fileInfo.LastWriteTimeUtc;
                     // Length throws if the file vanished between the event and this read; the
-                    // exception escapes the async void handler.
+                    // event is then dropped.
                     finalEv.Size = fileInfo.Length;
                 }
             }
             await _channel.Writer.WriteAsync(finalEv);
+        }
+        catch (FileNotFoundException)
+        {
+        }
+        catch (ChannelClosedException)
+        {
         }
         finally
         {
