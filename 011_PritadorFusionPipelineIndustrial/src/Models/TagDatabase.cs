@@ -23,5 +23,5 @@ public partial class TagDatabase
     /// Has no Id, so it is never serialized; it is recomputed from Scopes on every enumeration.
     /// </summary>
     public IEnumerable<TagDefinition> AllTagDefinitions =>
-        Scopes.SelectMany(scope => scope.Tags);
+        Scopes.SelectMany(scope => scope.Tags).OfType<TagDefinition>();
 }
