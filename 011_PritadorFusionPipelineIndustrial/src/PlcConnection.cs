@@ -104,21 +104,21 @@ public abstract class PlcConnection : IDisposable
 
     private PlcResult[] CollectResults(IReadOnlyList<PlcTag> tags, IList<Item> items, List<Result> plcResults)
     {
-        // Results are sized by items, not plcResults; a result list shorter than the items throws
-        // an index error.
+        // Results are sized by items, not plcResults; items without a matching result are reported
+        // as failures.
         var returnItems = new PlcResult[items.Count];
 
         for (var i = 0; i < items.Count; i++)
         {
             var tag = tags[i];
             var item = items[i];
-            var result = plcResults[i];
+            var hasResult = i < plcResults.Count;
 
             returnItems[i] = new PlcResult
             {
                 Value = (object[])item.Values,
-                Success = result.IsOK,
-                ErrorMessage = result.IsOK ? string.Empty : result.EvArgs.Message,
+                Success = hasResult && plcResults[i].IsOK,
+                ErrorMessage = !hasResult ? "No result was returned for this item." : plcResults[i].IsOK ? string.Empty : plcResults[i].EvArgs.Message,
                 TagId = tag.Id,
                 TagName = tag.GetTagName(),
                 Dimensions = tag.Dimensions
