@@ -21,12 +21,12 @@ public abstract partial class PlcPipelineOperator : BasePipelineOperator
                 context.Error("Timeout exceeded waiting for response from PLC");
                 break;
             case PlcErrorCode.WriteError:
-                // string.Join treats a null AffectedTags as empty, so exceptions built without
+                // A null AffectedTags is treated as empty, so exceptions built without
                 // tags give an empty list.
-                context.Error("One or more tags failed to write: {0}", string.Join(", ", ex.AffectedTags));
+                context.Error("One or more tags failed to write: {0}", string.Join(", ", ex.AffectedTags ?? Enumerable.Empty<string>()));
                 break;
             case PlcErrorCode.ReadError:
-                context.Error("One or more tags failed to read: {0}", string.Join(", ", ex.AffectedTags));
+                context.Error("One or more tags failed to read: {0}", string.Join(", ", ex.AffectedTags ?? Enumerable.Empty<string>()));
                 break;
             case PlcErrorCode.NetworkUnreachable:
                 context.Error("Network is unreachable");
