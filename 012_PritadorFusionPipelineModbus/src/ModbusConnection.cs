@@ -221,7 +221,7 @@ public class ModbusConnection : IDisposable
                 _ => throw new NotImplementedException($"Did not expect tag type '{item.DataType}'")
             };
         }
-        catch (InvalidCastException)
+        catch (Exception e) when (e is InvalidCastException or FormatException or OverflowException)
         {
             return null;
         }
