@@ -66,7 +66,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
                 options.Ids ?? [])
                 .ToArray();
 
-            if (options.MappingMode is MapMode.ByIndex)
+            if ((options.MappingMode ?? MapMode.ByIndex) is MapMode.ByIndex)
             {
                 ItemIds = items.Select(x => x.Id).ToArray();
             }
@@ -89,7 +89,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
 
             // In ByIndex mode the expected column names are the tag ids as strings; otherwise they
             // are the tag names, so input columns must be named after the tags.
-            TagNames = (options.MappingMode is MapMode.ByIndex
+            TagNames = ((options.MappingMode ?? MapMode.ByIndex) is MapMode.ByIndex
                 ? ItemIds.Select(x => x.ToString())
                 : AliasLookup.Values.Select(x => x.GetTagName())).ToArray();
         }
@@ -134,7 +134,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
                     var request = new ModbusWriteRequest
                     {
                         Ids = ItemIds,
-                        ResolutionStrategy = options.MappingMode is MapMode.ByIndex
+                        ResolutionStrategy = mapMode is MapMode.ByIndex
                             ? ResolutionStrategy.LookupById
                             : ResolutionStrategy.LookupByAlias,
                         Schema = AliasLookup,
