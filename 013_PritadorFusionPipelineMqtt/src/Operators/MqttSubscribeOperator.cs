@@ -80,9 +80,8 @@ public class MqttSubscribeOperator : BasePipelineOperator
         try
         {
             var mqttClient = context.GetResourceTrait<IMqttClient>(options.Resource);
-            // All configured filters are sent, including ones with blank names that failed the
-            // validity check above.
-            var topicFilters = options.Topics ?? Enumerable.Empty<TopicFilter>();
+            // Only filters that pass the validity check above are sent.
+            var topicFilters = (options.Topics ?? Enumerable.Empty<TopicFilter>()).Where(IsValidTopic);
             var streamId = await mqttClient.SubscribeAsync(new()
             {
                 TopicFilters = topicFilters.Select(x => new MqttTopicFilter
