@@ -193,7 +193,7 @@ public class SocketResource : IResource, INetworkSocket
          };
       }
 
-      using var udp = new UdpClient();
+      using var udp = new UdpClient(sendRequest.DestinationEndpoint?.AddressFamily ?? AddressFamily.InterNetwork);
 
       try
       {
