@@ -40,43 +40,50 @@ public static class SessionExtensions
         // A null node starts the browse from NodeId 84 in namespace 0.
         var nodeId = node ?? new NodeId(84, 0);
 
-        // The registration is disposed when this method returns, which is before the returned task
-        // completes.
-        using var registration = session.HandleCancellationToken(requestSettings, token);
+        // The registration is disposed when the returned task completes.
+        var registration = session.HandleCancellationToken(requestSettings, token);
         var asyncResult = session.BeginBrowse(nodeId, browseContext, requestSettings, null, null);
         static Func<IAsyncResult, IReadOnlyList<ReferenceDescription>> func(Session session) => 
             f => session.EndBrowse(f, out _);
-        return Task.Factory.FromAsync(asyncResult, func(session));
+        var task = Task.Factory.FromAsync(asyncResult, func(session));
+        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return task;
     }
 
     public static Task ConnectAsync(this Session session, SecuritySelection securitySelection,
         RequestSettings requestSettings, Uri uri, CancellationToken token)
     {
-        using var registration = session.HandleCancellationToken(requestSettings, token);
+        var registration = session.HandleCancellationToken(requestSettings, token);
         var beginConnect = session.BeginConnect(uri.ToString(), securitySelection, null,
             RetryInitialConnect.NoRetries, requestSettings, null, session);
 
-        return Task.Factory.FromAsync(beginConnect, session.EndConnect);
+        var task = Task.Factory.FromAsync(beginConnect, session.EndConnect);
+        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return task;
     }
 
     public static Task DisconnectAsync(this Session session, RequestSettings requestSettings, 
         CancellationToken token)
     {
-        using var registration = session.HandleCancellationToken(requestSettings, token);
+        var registration = session.HandleCancellationToken(requestSettings, token);
         var beginDisconnect = session.BeginDisconnect(SubscriptionCleanupPolicy.DeleteSubscriptions, requestSettings, 
             null, null);
 
-        return Task.Factory.FromAsync(beginDisconnect, session.EndDisconnect);
+        var task = Task.Factory.FromAsync(beginDisconnect, session.EndDisconnect);
+        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return task;
     }
 
     public static Task<IReadOnlyList<DataValue>> ReadAsync(this Session session, RequestSettings requestSettings, 
         IList<ReadValueId> nodes, CancellationToken token)
     {
-        using var registration = session.HandleCancellationToken(requestSettings, token);
+        var registration = session.HandleCancellationToken(requestSettings, token);
         var asyncResult = session.BeginRead(nodes, 0, TimestampsToReturn.Both, requestSettings, null, session);
 
         var reader = new Func<IAsyncResult, IReadOnlyList<DataValue>>(res => session.EndRead(res));
-        return Task.Factory.FromAsync(asyncResult, reader);
+        var task = Task.Factory.FromAsync(asyncResult, reader);
+        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return task;
     }
 
     public static async Task<IEnumerable<Models.OpcWriteResultItem>> WriteAsync(this Session session,
