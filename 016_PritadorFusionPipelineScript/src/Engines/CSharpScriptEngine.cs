@@ -145,7 +145,7 @@ public class CSharpScriptEngine : IScriptEngine
             return new(success: false, entryPoint: null, diagnostics);
         }
 
-        Type type = Assembly.Load(((MemoryStream)output).GetBuffer()).GetType(DefaultClassName, true, true);
+        Type? type = Assembly.Load(((MemoryStream)output).GetBuffer()).GetType(DefaultClassName, false, true);
         var entryPoint = type?.GetMethod(DefaultEntryPoint, BindingFlags.Static | BindingFlags.Public)
                               ?.CreateDelegate<ScriptDelegate>();
 
