@@ -206,7 +206,7 @@ public class BinaryEncodeOperator : BasePipelineOperator
                 // type.
                 var matchesColumnType = column.Data.DataType.TypeId == columnOption.DataType;
                 var matchesListType = column is ListArray lst && lst.Values.Data.DataType.TypeId == columnOption.DataType;
-                if (!((!isList && matchesColumnType) || (isList && matchesListType)))
+                if (columnOption.DataType != null && !((!isList && matchesColumnType) || (isList && matchesListType)))
                 {
                     await context.EmitAsync(CreateError(context, $"Column <{columnOption.Name}> with type <{column.Data.DataType.TypeId}> is not the expected type <{columnOption.DataType}>."), Selector.Error);
                     return;
@@ -429,6 +429,10 @@ public class BinaryEncodeOperator : BasePipelineOperator
                 {
                     EmitLengthPrefixList(chunk.Length, columnLengthEncoding);
                     stream.Write(chunk);
+                    if (columnLengthEncoding == LengthEncoding.SuffixNull)
+                    {
+                        stream.WriteByte(0);
+                    }
                 }
             }
         }
@@ -471,8 +475,8 @@ public class BinaryEncodeOperator : BasePipelineOperator
                 EncodeValue(value, encoder);
             }
 
-            // The zero terminator is added only for fixed-width values. String and binary arrays
-            // get no terminator.
+            // This array-level zero terminator is added only for fixed-width values. String and
+            // binary arrays get no terminator after the whole array.
             if (lengthEncoding == LengthEncoding.SuffixNull)
             {
                 EncodeValue((byte)0, static (span, _) => span[0] = 0);
