@@ -31,6 +31,7 @@ namespace Pritador.Fusion.Pipeline.Standard
             if(options == null)
             {
                context.FatalError("Not configured.");
+               return;
             }
 
             // ToDictionary throws if two configured entries share a name, so each column may be
