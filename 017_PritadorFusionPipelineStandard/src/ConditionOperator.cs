@@ -28,6 +28,7 @@ namespace Pritador.Fusion.Pipeline.Standard
             if (_options.Sets == null || _options.Sets.Any() == false)
             {
                 context.FatalError("Conditions are required.");
+                return Task.CompletedTask;
             }
 
             if (_options.Sets.Any(x => string.IsNullOrWhiteSpace(x.Column)))
