@@ -135,7 +135,9 @@ public class DateTimeParseOperator
         };
 
         // translate to utc
-        if (result.Offset == TimeSpan.Zero)
+        if (result.Offset == TimeSpan.Zero
+            && options.Format == "auto"
+            && DateTime.Parse(value, DefaultCultureInfo, DateTimeStyles.RoundtripKind).Kind == DateTimeKind.Unspecified)
         {
             var offset = timezone.GetUtcOffset(result.DateTime);
             result = new DateTimeOffset(result.DateTime, offset);
