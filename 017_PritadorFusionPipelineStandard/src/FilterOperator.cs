@@ -266,19 +266,22 @@ public class FilterOperator : BasePipelineOperator
         {
             // The value is read only after the null check in Compare, so the null-forgiving Value
             // access only sees non-null cells.
-            _result = CompareInvariant(index => array.GetDateTimeOffset(index)!.Value, DateTimeOffset.Parse,
+            _result = CompareInvariant(index => array.GetDateTimeOffset(index)!.Value,
+                (s, p) => DateTimeOffset.Parse(s, p, DateTimeStyles.AssumeUniversal),
                 (x, y) => x > y, (x, y) => x < y, (x, y) => x.Equals(y));
         }
 
         public void Visit(Date64Array array)
         {
-            _result = CompareInvariant(index => array.GetDateTimeOffset(index)!.Value, DateTimeOffset.Parse,
+            _result = CompareInvariant(index => array.GetDateTimeOffset(index)!.Value,
+                (s, p) => DateTimeOffset.Parse(s, p, DateTimeStyles.AssumeUniversal),
                 (x, y) => x > y, (x, y) => x < y, (x, y) => x == y);
         }
 
         public void Visit(TimestampArray array)
         {
-            _result = CompareInvariant(index => array.GetTimestamp(index)!.Value, DateTimeOffset.Parse,
+            _result = CompareInvariant(index => array.GetTimestamp(index)!.Value,
+                (s, p) => DateTimeOffset.Parse(s, p, DateTimeStyles.AssumeUniversal),
                 (x, y) => x > y, (x, y) => x < y, (x, y) => x == y);
         }
         
@@ -308,15 +311,15 @@ public class FilterOperator : BasePipelineOperator
             context.FatalError("Not configured.");
         }
 
-        // At least one group must have conditions. A group with a null Conditions list still
-        // reaches SelectMany below.
+        // At least one group must have conditions. A group with a null Conditions list is
+        // treated as having no conditions.
         if (options.ConditionGroups is not { Count: > 0 } || 
             options.ConditionGroups.All(x => x.Conditions is not { Count: > 0 }))
         {
             context.FatalError("ConditionGroups are required.");
         }
 
-        var columns = options.ConditionGroups.SelectMany(x => x.Conditions.Select(y => y.Column));
+        var columns = options.ConditionGroups.SelectMany(x => (x.Conditions ?? Enumerable.Empty<Condition>()).Select(y => y.Column));
 
         // If any condition column is absent, nothing is filtered and a null batch goes out on the
         // MissingConditionColumn selector instead of Success.
@@ -334,7 +337,7 @@ public class FilterOperator : BasePipelineOperator
         {
             // Each condition is bound to its column here, once per batch. Row indexes passed later
             // refer to this batch.
-            var helpers = conditionGroup.Conditions.Select(x => new ConditionHelper(x, data.Column(x.Column)));
+            var helpers = (conditionGroup.Conditions ?? Enumerable.Empty<Condition>()).Select(x => new ConditionHelper(x, data.Column(x.Column)));
 
             conditionGroups.Add(new ConditionBase(conditionGroup.LogicalOperator, helpers));
         }
