@@ -87,11 +87,10 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         public void Visit(Int8Array array)
         {
             var builder = new Int8Array.Builder();
-            // Null cells come out as 0 rather than null, so the copy loses its null markers even
-            // when the field stays marked nullable.
+            // Null cells are copied as null cells, so the copy keeps its null markers.
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -99,8 +98,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new Int16Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -108,8 +107,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new Int32Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -117,8 +116,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new Int64Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -126,8 +125,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new UInt8Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -135,8 +134,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new UInt16Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -144,8 +143,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new UInt32Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -153,8 +152,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new UInt64Array.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -162,8 +161,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new FloatArray.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -171,18 +170,18 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new DoubleArray.Builder();
             AppendData(
-            i => array.GetValue(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetValue(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
         public void Visit(Date32Array array)
         {
             var builder = new Date32Array.Builder();
-            // A null date comes out as the default DateTimeOffset, not as a null cell.
+            // A null date is copied as a null cell.
             AppendData(
-            i => array.GetDateTimeOffset(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetDateTimeOffset(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -190,8 +189,8 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
         {
             var builder = new Date64Array.Builder();
             AppendData(
-            i => array.GetDateTimeOffset(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetDateTimeOffset(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
@@ -201,18 +200,18 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             // carry over to the copy.
             var builder = new TimestampArray.Builder((Apache.Arrow.Types.TimestampType)array.Data.DataType);
             AppendData(
-            i => array.GetTimestamp(i).GetValueOrDefault(),
-            value => builder.Append(value),
+            i => array.GetTimestamp(i),
+            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
         public void Visit(StringArray array)
         {
             var builder = new StringArray.Builder();
-            // String cells are read with UTF-8 decoding.
+            // String cells are read with UTF-8 decoding; null cells are copied as null cells.
             AppendData(
-            i => array.GetStringSafe(i, System.Text.Encoding.UTF8),
-            value => builder.Append(value),
+            i => array.IsNull(i) ? null : array.GetStringSafe(i, System.Text.Encoding.UTF8),
+            value => { if (value != null) builder.Append(value); else builder.AppendNull(); },
             () => builder.Build());
         }
 
