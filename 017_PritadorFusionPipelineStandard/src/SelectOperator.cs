@@ -124,8 +124,8 @@ public class SelectOperator : BasePipelineOperator
 
     private RecordBatch AppendDistinctData(RecordBatch data)
     {
-        // Keyed by source name; if the same source appears twice, ToDictionary throws.
-        var appendHelpers = _orderedColumns!.ToDictionary(col => col.Source!, col => new AppendHelper(data.Column(col.Source!)));
+        // Keyed by source name; a source selected more than once shares a single helper.
+        var appendHelpers = _orderedColumns!.Select(col => col.Source!).Distinct().ToDictionary(source => source, source => new AppendHelper(data.Column(source)));
 
         var columns = _orderedColumns!.Select(x => data.Column(x.Source!)).ToArray();
         var foundSet = new HashSet<int>();
