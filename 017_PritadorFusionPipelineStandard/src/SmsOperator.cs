@@ -51,10 +51,9 @@ public class SmsOperator : BasePipelineOperator
             return Task.CompletedTask;
         }
 
-        // A null SelectedIds does not match here and continues, sending to an empty recipient
-        // list. An empty array returns before Template is set, so Template! in
+        // A null or empty SelectedIds returns before Template is set, so Template! in
         // GenerateMessageAsync fails and is caught there, and nothing is sent.
-        if (_options.SelectedIds?.Length == 0)
+        if (_options.SelectedIds == null || _options.SelectedIds.Length == 0)
         {
             context.Error($"No phone numbers selected");
             return Task.CompletedTask;
