@@ -65,7 +65,7 @@ public class WriteExcelOperator : BasePipelineOperator
                 await context.EmitAsync(result, Selector.Success);
             }
         }
-        catch (NotImplementedException ex)
+        catch (Exception ex)
         {
             context.Error(ex, ex.Message);
             await context.EmitAsync(data, Selector.Error);
