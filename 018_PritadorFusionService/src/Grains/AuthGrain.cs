@@ -208,9 +208,10 @@ public class AuthGrain : Orleans.Grain, Infrastructure.Grains.IAuthGrain
 		logger.LogInformation("Administrator account not found. Creating administrator account.");
 
 		var now = timeProvider.GetUtcNow();
-		// The default password is stored hashed; the flag set afterwards stops this branch from
+		// A random initial password is stored hashed; the flag set afterwards stops this branch from
 		// running again.
-		var encodedAdminPassword = secretEncoder.Encode(AdminDefaultPassword);
+		string adminPassword = GenerateRandomTemporaryPassword(16);
+		var encodedAdminPassword = secretEncoder.Encode(adminPassword);
 
 		User user = new()
 		{
@@ -223,7 +224,7 @@ public class AuthGrain : Orleans.Grain, Infrastructure.Grains.IAuthGrain
 		};
 		await CreateUserAsync(user, cancellationToken);
 
-		logger.LogInformation("Created administrator account <{AdminAccount}>", AdminUser);
+		logger.LogWarning("Created administrator account <{AdminAccount}> with initial password {InitialPassword}; change it after first login", AdminUser, adminPassword);
 
 		// The flag is written only after the user was created, so a failure in between lets the
 		// next initialization try again.
