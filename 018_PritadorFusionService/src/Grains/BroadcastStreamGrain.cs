@@ -67,9 +67,9 @@ public class BroadcastStreamGrain(
         foreach ((Guid subscriptionId, BroadcastSubscription subscription) in Subscriptions)
         {
             TimeSpan silence = timeProvider.GetUtcNow().UtcDateTime - subscription.LastReceivedTime;
-            // Matches the dequeue heartbeat window: a subscriber that has not called DequeueAsync
-            // within half the response timeout counts as expired.
-            TimeSpan tooLargeSilence = messagingOptions.Value.ResponseTimeout * 0.50d;
+            // Exceeds the dequeue heartbeat window: a subscriber that has not called DequeueAsync
+            // within the full response timeout counts as expired.
+            TimeSpan tooLargeSilence = messagingOptions.Value.ResponseTimeout;
 
             bool isSilenceTooLarge = silence >= tooLargeSilence;
             if (isSilenceTooLarge)
