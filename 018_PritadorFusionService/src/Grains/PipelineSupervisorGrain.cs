@@ -281,7 +281,7 @@ public class PipelineSupervisorGrain : Grain, IPipelineSupervisorGrain
 		{
 			await Task.WhenAll(tasks);
 		}
-		catch (AggregateException ex)
+		catch (Exception ex)
 		{
 			_logger!.LogError(ex, "Resume failed for one or more job(s)");
 		}
