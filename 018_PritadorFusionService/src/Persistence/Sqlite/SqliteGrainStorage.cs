@@ -29,8 +29,11 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
             Version = typeof(SqliteGrainStorage).Assembly.GetName().Version.ToString();
         }
 
-        public Task ClearStateAsync<T>(string stateName, GrainId grainId, IGrainState<T> grainState)
-            => Repository.ClearStateAsync(grainId.ToString(), stateName, default);
+        public async Task ClearStateAsync<T>(string stateName, GrainId grainId, IGrainState<T> grainState)
+        {
+            await Repository.ClearStateAsync(grainId.ToString(), stateName, default);
+            grainState.ETag = null;
+        }
 
         /// <summary>
         /// When no row exists the grain state is left untouched, so the grain keeps its default
@@ -69,6 +72,7 @@ namespace Pritador.Fusion.Service.Persistence.Sqlite
             };
 
             await Repository.WriteStateAsync(state, default);
+            grainState.ETag = etag;
         }
 
         /// <summary>
