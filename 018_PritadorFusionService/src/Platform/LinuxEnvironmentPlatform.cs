@@ -19,9 +19,9 @@ namespace Pritador.Fusion.Service.Platform
             var meminfo = await System.IO.File.ReadAllLinesAsync("/proc/meminfo", cancellationToken);
 
             var totalPhysicalMemory = GetValue(meminfo, "MemTotal");
-            // MemFree excludes reclaimable page cache, so this is lower than the memory the kernel
-            // could actually hand out.
-            var availablePhysicalMemory = GetValue(meminfo, "MemFree");
+            // MemAvailable includes reclaimable page cache; MemFree is used when the kernel does
+            // not report it.
+            var availablePhysicalMemory = GetValue(meminfo, "MemAvailable") ?? GetValue(meminfo, "MemFree");
 
             var totalVirtualMemory = GetValue(meminfo, "SwapTotal");
             var availableVirtualMemory = GetValue(meminfo, "SwapFree");
