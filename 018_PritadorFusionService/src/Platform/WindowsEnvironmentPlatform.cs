@@ -75,13 +75,20 @@ namespace Pritador.Fusion.Service.Platform
 
                 using (var searcher = new ManagementObjectSearcher(query))
                 {
-                    // Each CIM_Processor row overwrites the earlier value, so the last processor's
-                    // LoadPercentage wins. That value is 0..100, not a fraction, and it replaces
-                    // the _Total figure.
+                    // The CIM_Processor LoadPercentage values (0..100) are averaged, scaled to a
+                    // 0..1 fraction and used only when the _Total figure is unavailable.
+                    double loadSum = 0;
+                    int loadCount = 0;
                     foreach (var managementBaseObject in searcher.Get())
                     {
                         var cpuUsage = Convert.ToDouble(managementBaseObject["LoadPercentage"]);
-                        processorPerformanceLoad = cpuUsage;
+                        loadSum += cpuUsage;
+                        loadCount++;
+                    }
+
+                    if (processorPerformanceLoad == null && loadCount > 0)
+                    {
+                        processorPerformanceLoad = loadSum / loadCount * 0.01;
                     }
 
                     // Only the first operating system instance is read, and it is disposed in the
