@@ -123,8 +123,8 @@ public class InstallService
             //
             // Generate configuration
             //
-            var clusterOptions = CreateClusterConfiguration(config);
-            var apiOptions = CreateApiConfiguration(config);
+            var clusterOptions = CreateClusterConfiguration(context.Config);
+            var apiOptions = CreateApiConfiguration(context.Config);
 
             //
             // Bootstrap database
@@ -481,7 +481,7 @@ public class InstallService
                 SaveCert(DefaultServerCertificateStore, stream => server.ExportCertificateStore(
                     stream,
                     friendlyName: DefaultCertificateStoreFriendlyName,
-                    password: null));
+                    password: certOptions.Password));
             });
 
             _logger.LogInformation("Generated X.509 certificate <{Subject}>", ca.Certificate?.SubjectDN);
