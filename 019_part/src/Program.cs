@@ -18,7 +18,7 @@ while (AppInfo.RestartRequested)
         AppInfo.RestartRequested = false;
         using (IHost host = BuildHost(args))
         {
-            host.Run();
+            host.Start();
             host.WaitForShutdown();
         }
     }
