@@ -29,9 +29,8 @@ public class Schema : SchemaNode
     public IEnumerable<SchemaField> Flatten(SchemaAssembly assembly)
     {
         // Depth-first: each field is yielded before the fields of its object type. Evaluation is
-        // lazy, so a schema that refers to itself directly or indirectly recurses without end once
-        // enumerated.
-        IEnumerable<SchemaField> Flatten(IEnumerable<SchemaField> fields)
+        // lazy; a named schema already being expanded on the current path is not expanded again.
+        IEnumerable<SchemaField> Flatten(IEnumerable<SchemaField> fields, ImmutableHashSet<Schema> path)
         {
             foreach (var field in fields)
             {
@@ -44,7 +43,7 @@ public class Schema : SchemaNode
                         // An anonymous type must already have its NodeRef set to a Schema, or this
                         // cast fails.
                         var  anonymousType = (Schema) field.TypeId.NodeRef!;
-                        foreach (var itemField in Flatten(anonymousType.Fields))
+                        foreach (var itemField in Flatten(anonymousType.Fields, path))
                         {
                             yield return itemField;
                         }
@@ -54,9 +53,9 @@ public class Schema : SchemaNode
                         // Named types are matched by name ignoring case across the whole assembly;
                         // the first match wins and an unknown name adds nothing.
                         var importedType = assembly.Schemas.FirstOrDefault(x => x.Name.Equals(field.TypeId.Name, StringComparison.InvariantCultureIgnoreCase));
-                        if (importedType is not null)
+                        if (importedType is not null && !path.Contains(importedType))
                         {
-                            foreach (var itemField in Flatten(importedType.Fields))
+                            foreach (var itemField in Flatten(importedType.Fields, path.Add(importedType)))
                             {
                                 yield return itemField;
                             }
@@ -66,7 +65,7 @@ public class Schema : SchemaNode
             }
         }
 
-        return Flatten(Fields);
+        return Flatten(Fields, ImmutableHashSet.Create(this));
     }
     
     public override void Accept(SchemaNodeVisitor visitor) => visitor.Visit(this);

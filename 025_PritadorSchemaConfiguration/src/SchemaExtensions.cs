@@ -15,6 +15,9 @@ namespace Pritador.Schema.Configuration
             // The stack holds the current key path; every push for a field is undone before the
             // next field.
             var stack = new Stack<string>();
+            // Named schemas being expanded on the current path; a schema that refers back to one of
+            // them is not expanded again.
+            var path = new HashSet<Schema> { schema };
             return Walk(schema.Fields);
 
             IEnumerable<(SchemaField, string)> Walk(IEnumerable<SchemaField> fields)
@@ -44,8 +47,12 @@ namespace Pritador.Schema.Configuration
                             continue;
                         }
 
-                        foreach (var next in Walk(nested.Fields))
-                            yield return next;
+                        if (path.Add(nested))
+                        {
+                            foreach (var next in Walk(nested.Fields))
+                                yield return next;
+                            path.Remove(nested);
+                        }
                     }
 
                     // The stack enumerates from the top, so it is reversed to join outermost

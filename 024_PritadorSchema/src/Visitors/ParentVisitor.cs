@@ -76,6 +76,8 @@ public class ParentVisitor : SchemaNodeVisitor
 
     public override void Visit(SchemaTypeId node)
     {
+        // A type that refers back to a schema being walked is not walked again.
+        if (Parents.Contains(node)) return;
         node.Parent = Parent;
         VisitChildren(node, node.Children);
     }
