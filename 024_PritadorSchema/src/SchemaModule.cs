@@ -44,6 +44,14 @@ public class SchemaModule
     /// </summary>
     private static SchemaModule Parse(SchemaParser parser, string content, string filename = "")
     {
+        var seen = new HashSet<string>();
+        if (!string.IsNullOrWhiteSpace(filename))
+            seen.Add(Path.GetFullPath(filename));
+        return Parse(parser, content, filename, seen);
+    }
+
+    private static SchemaModule Parse(SchemaParser parser, string content, string filename, HashSet<string> seen)
+    {
         var nodes   = new List<SchemaNode>();
         var file    = parser.Parse(content);
         foreach (var node in file.Nodes)
@@ -54,9 +62,10 @@ public class SchemaModule
                 {
                     var import         = node as SchemaImport;
                     var importFilename = ResolveImportFilename(filename, import!.Name);
-                    // Imports are loaded recursively with no record of files already seen; a cycle
-                    // of imports recurses without end, and a file imported twice is added twice.
-                    var module         = FromFile(importFilename);
+                    // Imports are loaded recursively; each file is loaded once per parse.
+                    if (!seen.Add(Path.GetFullPath(importFilename)))
+                        break;
+                    var module         = Parse(new SchemaParser(), File.ReadAllText(importFilename), importFilename, seen);
                     nodes.AddRange(module.Nodes);
                     break;
                 }
@@ -67,7 +76,7 @@ public class SchemaModule
             }
         }
         
-        // Parents are assigned here for the synchronous path only; the async path skips this step.
+        // Parents are assigned here; the async path does the same.
         ParentVisitor.Apply(nodes);
         return new SchemaModule(nodes);
     }
@@ -95,9 +104,17 @@ public class SchemaModule
     }
     
     /// <summary>
-    /// Mirrors the synchronous parse but does not assign parents.
+    /// Mirrors the synchronous parse, including assigning parents.
     /// </summary>
-    private static async ValueTask<SchemaModule> ParseAsync(SchemaParser parser, string content, string filename = "")
+    private static ValueTask<SchemaModule> ParseAsync(SchemaParser parser, string content, string filename = "")
+    {
+        var seen = new HashSet<string>();
+        if (!string.IsNullOrWhiteSpace(filename))
+            seen.Add(Path.GetFullPath(filename));
+        return ParseAsync(parser, content, filename, seen);
+    }
+
+    private static async ValueTask<SchemaModule> ParseAsync(SchemaParser parser, string content, string filename, HashSet<string> seen)
     {
         var nodes = new List<SchemaNode>();
         
@@ -110,7 +127,10 @@ public class SchemaModule
                 {
                     var import         = node as SchemaImport;
                     var importFilename = ResolveImportFilename(filename, import!.Name);
-                    var module         = await FromFileAsync(importFilename);
+                    // Imports are loaded recursively; each file is loaded once per parse.
+                    if (!seen.Add(Path.GetFullPath(importFilename)))
+                        break;
+                    var module         = await ParseAsync(new SchemaParser(), await File.ReadAllTextAsync(importFilename), importFilename, seen);
                     nodes.AddRange(module.Nodes);
                     break;
                 }
@@ -121,6 +141,7 @@ public class SchemaModule
             }
         }
         
+        ParentVisitor.Apply(nodes);
         return new SchemaModule(nodes);
     }
     
