@@ -39,8 +39,8 @@ namespace Pritador.StoreForward.Options
             PersistentStore.Enabled = true;
             // 128 MiB = 134,217,728.
             PersistentStore.MaximumCapacity = 1024 * 1024 * 128;
-            // 1000 * 60 * 24 * 14 = 20,160,000.
-            PersistentStore.MaximumStorageDuration = 1000 * 60 * 24 * 14;
+            // 1000 * 60 * 60 * 24 * 14 = 1,209,600,000.
+            PersistentStore.MaximumStorageDuration = 1000 * 60 * 60 * 24 * 14;
         }
     }
 
