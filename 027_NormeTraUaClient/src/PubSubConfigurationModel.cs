@@ -299,8 +299,8 @@ public class PubSubConfigurationModel : FileModel
             // send the request.
             List<Variant> inputArguments = [
                 state.TransportProfileUri,
-                state.NumReqWriterGroupIds,
-		        state.NumReqDataSetWriterIds
+                new Variant(state.NumReqWriterGroupIds),
+		        new Variant(state.NumReqDataSetWriterIds)
             ];
 
             state.Session!.BeginCall(
@@ -351,8 +351,8 @@ public class PubSubConfigurationModel : FileModel
             // send the request.
             List<Variant> inputArguments = [
                 state.TransportProfileUri,
-                state.NumReqWriterGroupIds,
-		        state.NumReqDataSetWriterIds
+                new Variant(state.NumReqWriterGroupIds),
+		        new Variant(state.NumReqDataSetWriterIds)
             ];
 
             state.Session.BeginCall(
@@ -429,11 +429,10 @@ public class PubSubConfigurationModel : FileModel
         public DateTime Deadline;
         public string? TransportProfileUri;
         /// <summary>
-        /// The ushort counts are widened and stored as uint, and that is the type they are sent
-        /// with.
+        /// The counts are stored as ushort, and that is the type they are sent with.
         /// </summary>
-        public uint NumReqWriterGroupIds;
-        public uint NumReqDataSetWriterIds;
+        public ushort NumReqWriterGroupIds;
+        public ushort NumReqDataSetWriterIds;
         public PubSubConfigurationReserveIdsResult? Result;
     }
 
