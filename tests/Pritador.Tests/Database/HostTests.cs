@@ -85,7 +85,7 @@ public sealed class HostTests(ClusterFixture cluster)
 
         // query(sqlite src) → insert(mariadb, new table) → query(that table) → insert(sqlite, new table)
         var status = await RunAsync(p => p.EntryPoint(q1)
-            .WithOperator(Query(q1, sqlite, "select Code, Label from src order by Code"))
+            .WithOperator(Query(q1, sqlite, "select Code, Label from src union all select 3, null order by Code"))
             .WithOperator(InsertInto(i1, mysql, inMysql))
             .WithOperator(Query(q2, mysql, $"select Code, Label from {inMysql} order by Code"))
             .WithOperator(InsertInto(i2, sqlite, inSqlite))
@@ -95,8 +95,8 @@ public sealed class HostTests(ClusterFixture cluster)
 
         Assert.Equal(PipelineJobStatus.Completed, status);
         string[] rows = [];
-        await UntilAsync(async () => (rows = await TestQueryAsync(sqlite, $"select Code, Label from {inSqlite} order by Code")).Length == 2);
-        Assert.Equal(["1|a", "2|b"], rows);
+        await UntilAsync(async () => (rows = await TestQueryAsync(sqlite, $"select Code, Label from {inSqlite} order by Code")).Length == 3);
+        Assert.Equal(["1|a", "2|b", "3|null"], rows);
     }
 
     [Fact]

@@ -66,6 +66,7 @@ public class SqlServerTests
     [Theory]
     [InlineData("money", null, null, ArrowTypeId.Decimal128)]
     [InlineData("decimal", 50, 2, ArrowTypeId.Double)]
+    [InlineData("float", null, null, ArrowTypeId.Double)]
     [InlineData("bit", null, null, ArrowTypeId.Boolean)]
     [InlineData("tinyint", null, null, ArrowTypeId.UInt8)]
     [InlineData("rowversion", null, null, ArrowTypeId.UInt64)]

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Grains;
 
@@ -84,5 +85,31 @@ public sealed class PersistenceTests(ClusterFixture cluster)
         // Finished jobs leave the active list and are removed with the history.
         await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).HideInactiveJobsAsync();
         Assert.DoesNotContain(await cluster.Grains.GetGrain<IPipelineSupervisorGrain>(Guid.Empty).GetActiveJobsAsync(default), x => x.Id == job.Id);
+    }
+
+    [Fact]
+    public async Task GrainStorage_WritesAStateBackToAnEarlierValue_AndAfterAClear()
+    {
+        var storage = cluster.Services.GetRequiredService<Orleans.Storage.IGrainStorage>();
+        var grain = Orleans.Runtime.GrainId.Create("tests", Guid.NewGuid().ToString("N"));
+        async Task<string?> ReadAsync()
+        {
+            var fresh = new Orleans.GrainState<string>();
+            await storage.ReadStateAsync("state", grain, fresh);
+            return fresh.State;
+        }
+
+        var state = new Orleans.GrainState<string> { State = "A" };
+        await storage.WriteStateAsync("state", grain, state);
+        await storage.ReadStateAsync("state", grain, state);
+        state.State = "B";
+        await storage.WriteStateAsync("state", grain, state);
+        state.State = "A";
+        await storage.WriteStateAsync("state", grain, state);
+        Assert.Equal("A", await ReadAsync());
+
+        await storage.ClearStateAsync("state", grain, state);
+        await storage.WriteStateAsync("state", grain, state);
+        Assert.Equal("A", await ReadAsync());
     }
 }

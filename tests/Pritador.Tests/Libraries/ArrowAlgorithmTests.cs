@@ -34,6 +34,8 @@ public class ArrowAlgorithmTests
         Assert.Equal(new[] { "a", "b", "c", "d" }, Names(Sample().Sort(new[] { new SortColumn("name", SortDirection.Ascending) })));
         var sorted = Batch(Enumerable.Range(0, 500).ToArray(), new double[500], new string[500]);
         Assert.Equal(Enumerable.Range(0, 500), Ids(sorted.Sort(new[] { new SortColumn("id", SortDirection.Ascending) })));
+        var large = Batch(Enumerable.Range(0, 200_000).ToArray(), new double[200_000], new string[200_000]);
+        Assert.Equal(Enumerable.Range(0, 200_000), Ids(large.Sort(new[] { new SortColumn("id", SortDirection.Ascending) })));
         Assert.Throws<KeyNotFoundException>(() => Sample().Sort(new[] { new SortColumn("missing", SortDirection.Ascending) }));
     }
 
@@ -59,6 +61,8 @@ public class ArrowAlgorithmTests
         var right = Batch(new[] { 7 }, new[] { 2.0 }, new[] { "t" });
         var joined = Sample().Join(JoinType.Inner, right, new[] { new JoinCondition { LeftColumnName = "value", RightColumnName = "value", Relation = JoinRelation.GreaterThan } });
         Assert.Equal(new[] { "c", "b" }, Names(joined));
+        var rightOuter = Sample().Join(JoinType.RightOuter, right, new[] { new JoinCondition { LeftColumnName = "value", RightColumnName = "value", Relation = JoinRelation.GreaterThan } });
+        Assert.Equal(new[] { "c", "b" }, Names(rightOuter));
     }
 
     [Fact]

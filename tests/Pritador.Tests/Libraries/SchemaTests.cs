@@ -103,4 +103,18 @@ public sealed class SchemaTests : IDisposable
         Assert.Throws<FormatException>(() => SchemaModule.Parse("schema Broken { name string }"));
         Assert.Throws<FileNotFoundException>(() => SchemaModule.Parse("import 'nowhere'", Path.Combine(_dir, "x.schema")));
     }
+
+    [Fact]
+    public async Task Schemas_and_imports_that_refer_back_to_themselves_are_expanded_once()
+    {
+        var tree = new SchemaAssembly(new[] { SchemaModule.Parse("schema Tree {\n name: string\n child: Tree\n}") });
+        Assert.Equal(new[] { "name", "child" }, tree.Schemas.Single().Flatten(tree).Select(f => f.Name));
+        Assert.Equal(new[] { "name", "child" }, tree.Schemas.Single().ToRegexPatterns(tree).Select(x => x.pattern));
+
+        File.WriteAllText(Path.Combine(_dir, "a.schema"), "import 'b'\nschema A { name: string }");
+        File.WriteAllText(Path.Combine(_dir, "b.schema"), "import 'a'\nschema B { name: string }");
+        Assert.Equal(new[] { "B", "A" }, SchemaModule.FromFile(Path.Combine(_dir, "a.schema")).Nodes.Cast<Pritador.Schema.Schema>().Select(x => x.Name));
+        var module = await SchemaModule.FromFileAsync(Path.Combine(_dir, "a.schema"));
+        Assert.Equal(new[] { "B", "A" }, module.Nodes.Cast<Pritador.Schema.Schema>().Select(x => x.Name));
+    }
 }

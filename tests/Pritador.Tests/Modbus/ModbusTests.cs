@@ -98,6 +98,7 @@ public sealed class ModbusTests(ClusterFixture cluster)
         var writeTest = await CommandAsync("functionTest", Test("WriteMultipleHoldingRegisters", "77"));
         var readTest = await CommandAsync("functionTest", Test("ReadHoldingRegisters"));
         var badValue = await CommandAsync("functionTest", Test("WriteSingleHoldingRegister", "seven"));
+        var badWrite = await CommandAsync("write", [..Items("40020:Int32"), ("items:0:value", "abc")]);
 
         Assert.True((bool)connection["success"]!);
         Assert.True((bool)write["success"]!);
@@ -105,6 +106,7 @@ public sealed class ModbusTests(ClusterFixture cluster)
         Assert.True((bool)writeTest["isOk"]!);
         Assert.Equal(["40100:77", "40102:77"], readTest["tagResults"]!.AsArray().Select(x => $"{x!["address"]}:{x["value"]}"));
         Assert.Equal("Value 'seven' could not be parsed as 'Int32'", (string)Assert.Single(badValue["results"]!.AsArray())!["value"]!);
+        Assert.False((bool)Assert.Single(badWrite["results"]!.AsArray())!["success"]!);
     }
 
     [Fact]

@@ -47,6 +47,10 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
             .Op("toarray", "std/toarray", "Columns:0:SourceColumn=V", "Columns:0:DestinationColumn=Vs")
             .Op("tocolumn", "std/tocolumn", "Columns:0:SourceColumn=Vs", "Columns:0:DestinationColumn=V")
             .Op("stamp", "std/timestamp", "Column=At")
+            .Dataset("utc", "T:String:2024-07-01T12:00:00Z")
+            .Op("parseutc", "std/datetime/parse", "Column=T", "Format=auto", "TimeZoneId=Europe/Berlin")
+            .Op("extractutc", "std/datetime/extract", "Column=T", "TimeZoneId=Europe/Berlin")
+            .Pipe("data", "utc", 0).Pipe("utc", "parseutc", 0).Pipe("parseutc", "extractutc", 0).Capture("extractutc", "utcparts", 0)
             .Pipe("data", "parse", 0).Pipe("parse", "extract", 0).Pipe("data", "text", 0).Pipe("text", "toarray", 0)
             .Pipe("toarray", "tocolumn", 0).Pipe("tocolumn", "stamp", 0)
             .Capture("extract", "parts", 0)
@@ -57,6 +61,7 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
         Assert.Equal(["Year,Month,Day,Hour,Minute,Second,Millisecond,Offset,TimeZone,Timestamp",
             "2024,7,1,12,0,0,0,2,Europe/Berlin,2024-07-01T10:00:00.0000000+00:00",
             "2024,1,1,12,0,0,0,1,Europe/Berlin,2024-01-01T11:00:00.0000000+00:00"], job.Rows("parts"));
+        Assert.Equal("2024,7,1,14,0,0,0,2,Europe/Berlin,2024-07-01T12:00:00.0000000+00:00", job.Rows("utcparts")[1]);
         Assert.Equal(["T,K,V", "2024-07-01 12:00,a,1", "2024-07-01 12:00,b,2", "2024-01-01 12:00,c,3"], job.Rows("text"));
         var list = job.Rows("list");
         Assert.Equal("V,At", list[0]);
