@@ -304,11 +304,10 @@ public class FilterOperator : BasePipelineOperator
     public override async Task ExecuteAsync(IPipelineOperatorContext context, RecordBatch data, CancellationToken cancellationToken)
     {
         var options = context.Configuration<Options>();
-        // FatalError is assumed to stop execution. Otherwise the option access below would
-        // dereference null.
         if (options == null)
         {
             context.FatalError("Not configured.");
+            return;
         }
 
         // At least one group must have conditions. A group with a null Conditions list is
@@ -317,6 +316,7 @@ public class FilterOperator : BasePipelineOperator
             options.ConditionGroups.All(x => x.Conditions is not { Count: > 0 }))
         {
             context.FatalError("ConditionGroups are required.");
+            return;
         }
 
         var columns = options.ConditionGroups.SelectMany(x => (x.Conditions ?? Enumerable.Empty<Condition>()).Select(y => y.Column));

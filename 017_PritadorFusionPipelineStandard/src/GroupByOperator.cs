@@ -33,11 +33,13 @@ public class GroupByOperator : BasePipelineOperator
 		if (_options.Columns == null || !_options.Columns.Any())
 		{
 			context.FatalError("No group columns selected");
+			return Task.CompletedTask;
 		}
 
 		if (_options.Columns.Any(string.IsNullOrWhiteSpace))
 		{
 			context.FatalError($"Invalid Column Name/s");
+			return Task.CompletedTask;
 		}
 
 		_groupColumns = _options.Columns.ToArray();

@@ -52,10 +52,10 @@ public class SelectOperator : BasePipelineOperator
     {
         _options = context.Configuration<Options>();
 
-        // FatalError does not return here, so the checks below still run.
         if (_options.Columns == null || !_options.Columns.Any())
         {
             context.FatalError("Invalid configuration.");
+            return Task.CompletedTask;
         }
 
         // Entries with an empty Source are dropped, but the duplicate check below still counts
