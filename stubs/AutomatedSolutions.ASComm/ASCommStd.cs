@@ -1,5 +1,5 @@
 // A stand-in for the ASComm.NET Std driver library (AutomatedSolutions.ASCommStd): only the members
-// the PLC (011) and Modbus (012) parts call. It talks to no hardware: each device, found by its
+// the PLC (Pritador.Fusion.Pipeline.IndustrialAutomation) and Modbus (Pritador.Fusion.Pipeline.Modbus) parts call. It talks to no hardware: each device, found by its
 // family and route path, is a plain in-memory device on this machine (see StandInDevices.cs), so
 // what a write stores a read returns. Only loopback hosts (127.x, ::1, localhost) answer; any other
 // host fails as an unreachable device does, with a ChannelException.

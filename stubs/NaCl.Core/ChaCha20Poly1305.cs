@@ -1,4 +1,4 @@
-// A stand-in for the NaCl.Core library (not served here): only the members 008's EncryptOperator and
+// A stand-in for the NaCl.Core library (not served here): only the members Pritador.Fusion.Pipeline.Cryptography's EncryptOperator and
 // DecryptOperator call. ChaCha20-Poly1305 (RFC 8439, 12-byte nonce) is handed to the BCL's
 // System.Security.Cryptography.ChaCha20Poly1305; the ciphertext and the 16-byte tag are kept apart,
 // as the callers lay them out (nonce, ciphertext, tag).

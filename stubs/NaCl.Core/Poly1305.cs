@@ -1,4 +1,4 @@
-// A stand-in for the NaCl.Core library (not served here): the Poly1305 tag size 008's operators read.
+// A stand-in for the NaCl.Core library (not served here): the Poly1305 tag size Pritador.Fusion.Pipeline.Cryptography's operators read.
 namespace NaCl.Core;
 
 public static class Poly1305

@@ -1,4 +1,4 @@
-// A stand-in for the NaCl.Core library (not served here): only the members 008's EncryptOperator and
+// A stand-in for the NaCl.Core library (not served here): only the members Pritador.Fusion.Pipeline.Cryptography's EncryptOperator and
 // DecryptOperator call. XChaCha20-Poly1305 (IETF, 24-byte nonce) is handed to Geralt (libsodium),
 // which writes ciphertext followed by the 16-byte tag; the two are split into the caller's buffers.
 

@@ -32,7 +32,7 @@ public class ReferenceDescription
 }
 
 /// <summary>
-/// The results of a browse of several nodes. Only named by a struct in 015's SessionExtensions;
+/// The results of a browse of several nodes. Only named by a struct in Pritador.Fusion.Pipeline.Opc's SessionExtensions;
 /// the stand-in's sessions browse one node at a time and never fill one.
 /// </summary>
 public class BrowseResultCollection

@@ -1,4 +1,4 @@
-// Stand-in for the file-object bases of the NormeTra.UaClient SDK assembly, which 027_NormeTraUaClient's
+// Stand-in for the file-object bases of the NormeTra.UaClient SDK assembly, which NormeTra.UaClient's
 // PubSubConfiguration* files derive from (the SDK is not served here). Built into NormeTra.UaClient.
 // Only the members those files call, written from them. Files are opened and closed with the
 // standard FileType Open/Close methods; the stand-in server serves no methods, so opening fails there.

@@ -1,6 +1,6 @@
-// Stand-in for the part of the NormeTra.UaClient SDK assembly that 027_NormeTraUaClient does not hold
-// (the SDK is not served here). Built into NormeTra.UaClient beside 027's own files. Only the members
-// that 027 and Pritador.Fusion.Pipeline.Opc call, written from those callers. A Session talks to the
+// Stand-in for the part of the NormeTra.UaClient SDK assembly that NormeTra.UaClient does not hold
+// (the SDK is not served here). Built into NormeTra.UaClient beside that project's own files. Only the members
+// that NormeTra.UaClient and Pritador.Fusion.Pipeline.Opc call, written from those callers. A Session talks to the
 // in-memory stand-in server (NormeTra.UaBase.StandInServer) of its endpoint URL; on this machine its
 // first connect starts that server.
 using NormeTra.UaBase;

@@ -27,7 +27,7 @@ public sealed class ClusterCollection : ICollectionFixture<ClusterFixture>
 }
 
 /// <summary>
-/// The program's host (UseClusterHost) in-process, configured as 019's Program does: the shipped
+/// The program's host (UseClusterHost) in-process, configured as Pritador.Fusion.Cluster's Program does: the shipped
 /// appsettings.json, then Config/cluster.json from the data directory. It starts from an empty
 /// data directory, installs through ISystemGrain.InstallAsync, and rebuilds the host on the
 /// restart that install requests, so tests get a set-up host. Grains are called through an Orleans

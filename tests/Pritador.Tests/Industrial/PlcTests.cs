@@ -15,7 +15,7 @@ using static Pritador.Tests.Industrial.IndustrialPipelines;
 namespace Pritador.Tests.Industrial;
 
 /// <summary>
-/// PLC resources (011) over the ASComm stand-in's in-memory controllers, through the host: each
+/// PLC resources (Pritador.Fusion.Pipeline.IndustrialAutomation) over the ASComm stand-in's in-memory controllers, through the host: each
 /// test uses its own loopback route path, so it has its own controller.
 /// </summary>
 [Collection(ClusterCollection.Name)]
