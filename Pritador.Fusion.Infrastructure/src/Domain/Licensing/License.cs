@@ -1,124 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Orleans;
 
-namespace Pritador.Fusion.Infrastructure.Domain.Licensing;
-
-/// <summary>
-/// These records are marked Immutable for Orleans serialization, so instances may be passed without
-/// copying. Keep every property init-only.
-/// </summary>
-[GenerateSerializer]
-[Immutable]
-public record Licensee
+namespace Pritador.Fusion.Infrastructure.Domain.Licensing
 {
-    [Id(0)]
-    public string Name { get; init; }
-    
-    [Id(1)]
-    public string Company { get; init; }
-
-    public Licensee(string Name, string Company)
+    [Immutable]
+    [GenerateSerializer]
+    public class LicenseIssue
     {
-        this.Name = Name;
-        this.Company = Company;
+        [Id(0)]
+        public string Message { get; set; }
     }
-
-    public void Deconstruct(out string Name, out string Company)
-    {
-        Name = this.Name;
-        Company = this.Company;
-    }
-}
-
-[GenerateSerializer]
-[Immutable]
-public record LicenseMeter
-{
-    [Id(0)]
-    public string Name { get; init; }
-
-    [Id(1)]
-    public int Allowed { get; init; }
 
     /// <summary>
-    /// Neither count is validated, so Used may exceed Allowed and either may be negative.
+    /// Orleans serialization matches members by their [Id] numbers, so existing ids must stay
+    /// stable; new members take the next unused number.
     /// </summary>
-    [Id(2)]
-    public int Used { get; init; }
-
-    public LicenseMeter(string Name, int Allowed, int Used)
+    [Immutable]
+    [GenerateSerializer]
+    public class License
     {
-        this.Name = Name;
-        this.Allowed = Allowed;
-        this.Used = Used;
+        [Id(0)]
+        public string LicenseKey { get; set; }
+
+        [Id(1)]
+        public string ProductId { get; set; }
+
+        [Id(2)]
+        public DateTime DateExpires { get; set; }
+
+        [Id(3)]
+        public DateTime TrialDateExpires { get; set; }
+
+        [Id(4)]
+        public DateTime DemoDateExpires { get; set; }
+
+        [Id(5)]
+        public IList<string> Features { get; set; }
+
+        [Id(6)]
+        public bool Online { get; set; }
+
+        [Id(7)]
+        public LicenseStatus Status { get; set; }
+
+        [Id(8)]
+        public LicenseType LicenseType { get; set; }
+
+        [Id(9)]
+        public Licensee LicensedTo { get; set; }
+
+        [Id(10)]
+        public IList<LicenseMeter> Meters { get; set; }
+
+        [Id(11)]
+        public IDictionary<string, string> Metadata { get; set; }
+
+        [Id(12)]
+        public IList<LicenseIssue> Issues { get; set; }
+
+        [Id(13)]
+        public HashSet<Guid> LicensedEntities { get; set; }
+
+        /// <summary>
+        /// Case-insensitive lookup by meter name; returns null when Meters is null or no meter
+        /// matches. Name must be non-null on every meter or the comparison throws.
+        /// </summary>
+        public LicenseMeter Meter(string key)
+        {
+            // Only the first matching meter is returned if two names differ only by case.
+            return Meters?.FirstOrDefault(x => x.Name.Equals(key, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
-    public void Deconstruct(out string Name, out int Allowed, out int Used)
+    [Immutable]
+    [GenerateSerializer]
+    public class LicenseAllocation
     {
-        Name = this.Name;
-        Allowed = this.Allowed;
-        Used = this.Used;
+        [Id(0)]
+        public string EntityType { get; set; }
+
+        [Id(1)]
+        public Guid EntityId { get; set; }
     }
-}
 
-[GenerateSerializer]
-[Immutable]
-public record LicenseActivationRequest
-{
-    [Id(0)]
-    public bool Online { get; init; }
+    [Immutable]
+    [GenerateSerializer]
+    public class SetLicenseAllocationsRequest
+    {
+        [Id(0)]
+        public IReadOnlyCollection<LicenseAllocation> Allocations { get; set; }
+    }
 
-    [Id(1)]
-    public string? LicenseKey { get; init; }
-
-    [Id(2)]
-    public string? ActivationData { get; init; }
+    [Immutable]
+    [GenerateSerializer]
+    public class GetLicenseAllocationsResponse
+    {
+        [Id(0)]
+        public IReadOnlyCollection<Guid> Allocations { get; set; }
+    }
 
     /// <summary>
-    /// ActivationData is null when it is omitted.
+    /// Counts reports per entity type how many allocations are used against how many are allowed.
     /// </summary>
-    public LicenseActivationRequest(bool Online, string LicenseKey, string? ActivationData = null)
+    [Immutable]
+    [GenerateSerializer]
+    public class SetLicenseAllocationsResponse
     {
-        this.Online = Online;
-        this.LicenseKey = LicenseKey;
-        this.ActivationData = ActivationData;
-    }
+        /// <summary>
+        /// Nested type, so its serialized type identity includes the enclosing
+        /// SetLicenseAllocationsResponse.
+        /// </summary>
+        [Immutable]
+        [GenerateSerializer]
+        public class AllocationCount
+        {
+            [Id(0)]
+            public string EntityType { get; set; }
+            [Id(1)]
+            public int Used { get; set; }
+            [Id(2)]
+            public int Allowed { get; set; }
+        }
 
-    public void Deconstruct(out bool Online, out string? LicenseKey, out string? ActivationData)
-    {
-        Online = this.Online;
-        LicenseKey = this.LicenseKey;
-        ActivationData = this.ActivationData;
-    }
-}
+        [Id(0)]
+        public bool Success { get; set; }
 
-[GenerateSerializer]
-[Immutable]
-public record LicenseActivationResponse
-{
-    [Id(0)]
-    public bool Success { get; init; }
-    
-    [Id(1)]
-    public License? License { get; init; }
-    
-    [Id(2)]
-    public string? Error { get; init; }
-
-    /// <summary>
-    /// Success, License and Error are set independently, and nothing ties Success to whether
-    /// License or Error is present.
-    /// </summary>
-    public LicenseActivationResponse(bool Success, License? License, string? Error = null)
-    {
-        this.Success = Success;
-        this.License = License;
-        this.Error = Error;
-    }
-
-    public void Deconstruct(out bool Success, out License? License, out string? Error)
-    {
-        Success = this.Success;
-        License = this.License;
-        Error = this.Error;
+        [Id(1)]
+        public IReadOnlyCollection<AllocationCount> Counts { get; set; }
     }
 }
