@@ -5,7 +5,7 @@ using Pritador.Tests.Host;
 namespace Pritador.Tests.Standard;
 
 /// <summary>
-/// The data operators of the std module (issue 9), each group in one pipeline run by the host,
+/// The data operators of the std module, each group in one pipeline run by the host,
 /// asserting the rows it produced.
 /// </summary>
 [Collection(ClusterCollection.Name)]

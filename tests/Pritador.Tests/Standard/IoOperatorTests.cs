@@ -11,7 +11,7 @@ using Pritador.Tests.Host;
 namespace Pritador.Tests.Standard;
 
 /// <summary>
-/// The I/O operators of the std module (issue 10) in pipelines run by the host, each against a
+/// The I/O operators of the std module in pipelines run by the host, each against a
 /// peer on loopback.
 /// </summary>
 [Collection(ClusterCollection.Name)]
