@@ -185,19 +185,17 @@ public class ApiHttpClient : IDisposable
                 }
             }
 
-            {
-                // A 401 without a readable error body gets its own code; other such failures
-                // become Unknown with the status code kept in metadata.
-                if (response.StatusCode == HttpStatusCode.Unauthorized)
-                    throw ApiExceptionFactory.CreateNew(x => x
-                        .Code(ApiErrorCodes.Unauthorized)
-                        .Message("Unauthorized"));
-
+            // A 401 without a readable error body gets its own code; other such failures
+            // become Unknown with the status code kept in metadata.
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
                 throw ApiExceptionFactory.CreateNew(x => x
-                    .Code(ApiErrorCodes.Unknown)
-                    .Message($"An unrecognized or unexpected error occurred")
-                    .Metadata("statusCode", response.StatusCode));
-            }
+                    .Code(ApiErrorCodes.Unauthorized)
+                    .Message("Unauthorized"));
+
+            throw ApiExceptionFactory.CreateNew(x => x
+                .Code(ApiErrorCodes.Unknown)
+                .Message($"An unrecognized or unexpected error occurred")
+                .Metadata("statusCode", response.StatusCode));
         }
     }
 
