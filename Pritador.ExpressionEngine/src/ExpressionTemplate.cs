@@ -67,18 +67,18 @@ public partial class ExpressionTemplate
 
         for (var i = 0; i < Parameters.Length; i++)
         {
-            var p1 = i - 1 < 0 ? null : Parameters[i - 1];
-            var p2 = Parameters[i];
+            var previous = i - 1 < 0 ? null : Parameters[i - 1];
+            var current = Parameters[i];
             // Literal text starts after the previous match, or at 0 for the first, e.g. a previous
             // match at 5 of length 6 gives 11.
-            var valueStart = p1 == null ? 0 : p1.StartIndex + p1.Length;
-            builder.Append(Template, valueStart, p2.StartIndex - valueStart);
+            var valueStart = previous == null ? 0 : previous.StartIndex + previous.Length;
+            builder.Append(Template, valueStart, current.StartIndex - valueStart);
             // Without a resolver no parameter names can be made, so every placeholder, "@"
             // included, is written as text.
-            var parameterMode = ParameterResolver == null ? ExpressionParameterMode.Text : p2.Mode;
+            var parameterMode = ParameterResolver == null ? ExpressionParameterMode.Text : current.Mode;
             // Every placeholder is evaluated before the mode is checked, so even ones that end up
             // as text are run.
-            var value = await EvaluateAsync(p2, cancellationToken);
+            var value = await EvaluateAsync(current, cancellationToken);
 
             switch (parameterMode)
             {
@@ -97,12 +97,12 @@ public partial class ExpressionTemplate
                     // no gaps left by text ones.
                     var expressionValueKey = ParameterResolver.GetParameterKey(paramIndex);
                     var generatedValueKey = ParameterResolver.GetParameterName(paramIndex);
-                    var parmaterExpression = new ExpressionTemplateResult.Expression(value, expressionValueKey);
+                    var parameterExpression = new ExpressionTemplateResult.Expression(value, expressionValueKey);
 
                     // The generated name goes into the output instead of the value; the value is
                     // kept in the result under its key.
                     builder.Append(generatedValueKey);
-                    expressions.Add(parmaterExpression);
+                    expressions.Add(parameterExpression);
                     paramIndex++;
                     break;
 

@@ -120,12 +120,10 @@ public class ExpressionVirtualMachine
     {
         // The right operand is on top, so it is popped first. binaryOp receives (left, right). For
         // example, 7 and then 2 pushed with Sub gives 7 - 2 = 5.
-        var a = Pop().Expect<NumberValue>();
-        var b = Pop().Expect<NumberValue>();
+        var right = Pop().Expect<NumberValue>();
+        var left = Pop().Expect<NumberValue>();
         // Doubles never throw on division: x/0 gives Infinity, and 0/0 or x%0 gives NaN.
-        var r = new NumberValue(binaryOp(b.Value, a.Value));
-
-        Push(r);
+        Push(new NumberValue(binaryOp(left.Value, right.Value)));
     }
 
     void Add()

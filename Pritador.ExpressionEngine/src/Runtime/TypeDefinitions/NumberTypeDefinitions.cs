@@ -56,19 +56,19 @@ public class NumberTypeDefinitions
     /// </summary>
     private static Value SetBit(ExpressionRuntimeContext ctx, Value value)
     {
-        var ignored = (ulong)value.Expect<NumberValue>().Value;
-        var number = ctx.Pop<NumberValue>().Value;
+        var number = (ulong)value.Expect<NumberValue>().Value;
+        var setValue = ctx.Pop<NumberValue>().Value;
 
         var bit = GetBitValue(ctx);
         var bitValue = 1UL << bit;
 
         // Zero clears the bit; any other value sets it: 6 with bit 1 and 0 gives 4, with bit 0 and
         // 1 gives 7.
-        if(number == 0)
+        if(setValue == 0)
         {
-            return new NumberValue(ignored & ~bitValue);
+            return new NumberValue(number & ~bitValue);
         }
         
-        return new NumberValue(ignored | bitValue);
+        return new NumberValue(number | bitValue);
     }
 }
