@@ -44,12 +44,12 @@ namespace Pritador.Arrow
         /// </summary>
         private T? TryParseDefault<T>(TryParse<T> parse) where T : struct
         {
-            T parsedFreqCode;
+            T parsed;
             // The overloads used here parse with the current culture. For example, "1.5" may fail
             // to parse as a double under a culture that uses a comma as the decimal separator, and
             // the result then falls back to null.
-            if (!string.IsNullOrEmpty(DefaultValue) && parse(DefaultValue!, out parsedFreqCode))
-                return parsedFreqCode;
+            if (!string.IsNullOrEmpty(DefaultValue) && parse(DefaultValue!, out parsed))
+                return parsed;
 
             return null;
         }

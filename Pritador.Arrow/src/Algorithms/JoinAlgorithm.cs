@@ -57,12 +57,12 @@ public static class JoinAlgorithm {
         IEnumerable<JoinIndex> RightOuterJoin() => Index(Mirror(condition), right, left, keepNull: true).Select(idx => new JoinIndex(idx.Right, idx.Left));
 
         IEnumerable<JoinIndex> FullOuterJoin() {
-            IEnumerable<JoinIndex> uf = LeftOuterJoin(); // u: unique
-            IEnumerable<JoinIndex> ub = RightOuterJoin();
+            IEnumerable<JoinIndex> leftOuter = LeftOuterJoin();
+            IEnumerable<JoinIndex> rightOuter = RightOuterJoin();
 
             // Distinct removes matched pairs that both walks produce, since the record compares by
             // value; unmatched rows from each side stay.
-            return uf.Concat(ub).Distinct();
+            return leftOuter.Concat(rightOuter).Distinct();
         }
 
         // null/null以外はdistinct
