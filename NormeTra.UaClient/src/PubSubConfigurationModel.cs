@@ -183,10 +183,10 @@ public class PubSubConfigurationModel : FileModel
         var state = (CloseAndUpdateAsyncState)result.AsyncState!;
         try
         {
-            List<StatusCode>? diagnosticInfos;
+            List<StatusCode>? inputArgumentResults;
             List<Variant>? outputArguments;
 
-            var itemResult = state.Session!.EndCall(result, out diagnosticInfos, out outputArguments);
+            var itemResult = state.Session!.EndCall(result, out inputArgumentResults, out outputArguments);
 
             // The session is checked after EndCall, so a reply from a replaced session is thrown
             // away even when it succeeded.
@@ -374,10 +374,10 @@ public class PubSubConfigurationModel : FileModel
         var state = (ReserveIdsAsyncState)result.AsyncState!;
         try
         {
-            List<StatusCode>? diagnosticInfos;
+            List<StatusCode>? inputArgumentResults;
             List<Variant>? outputArguments;
 
-            var itemResult = state.Session!.EndCall(result, out diagnosticInfos, out outputArguments);
+            var itemResult = state.Session!.EndCall(result, out inputArgumentResults, out outputArguments);
 
             // Drops the reply if the model's session was replaced while the call was running.
             if (state.Session != Session)

@@ -124,7 +124,7 @@ public class EthernetIpServerProtocol
             Data = new Byte[] { 0, 0, 0, 0 }
         };
 
-        WriteCommand(0, 0);
+        WriteCommand(Nop.CommandCode, 0);
         CipSerializer.Serialize(ref nop, ref writer);
         Dispatch(ref writer);
         
@@ -135,7 +135,7 @@ public class EthernetIpServerProtocol
     {
         if (Remaining.Length > 0) return; // wait to read all data
 
-        var reader = new CipReader(RequestBuffer.Span[HeaderLength..(Int32)(HeaderLength + CurrentCommand.Length)]);
+        var reader = new CipReader(RequestBuffer.Span[HeaderLength..(HeaderLength + CurrentCommand.Length)]);
         var writer = new CipWriter(ResponseBuffer.Span[HeaderLength..]);
 
         if (CurrentCommand.Status != 0) // Indicates an error occured with the command processing.
@@ -181,7 +181,7 @@ public class EthernetIpServerProtocol
             Options = 0
         };
 
-        WriteCommand(101, 0);
+        WriteCommand(RegisterSession.CommandCode, 0);
         CipSerializer.Serialize(ref response, ref writer);
         Dispatch(ref writer);
     }
@@ -227,12 +227,12 @@ public class EthernetIpServerProtocol
         CipSerializer.Serialize(ref response, ref writer);
         Dispatch(ref writer);
     }
-    private void HandleRequestReply(ref CipReader codec, ref CipWriter writer)
+    private void HandleRequestReply(ref CipReader reader, ref CipWriter writer)
     {
         #region DEAL WITH HEADER
 
         RequestReplyData.Request header = new();
-        CipSerializer.Deserialize(ref header, ref codec);
+        CipSerializer.Deserialize(ref header, ref reader);
         
         #endregion
         #region DEAL WITH PACKET ITEMS
@@ -351,7 +351,7 @@ public class EthernetIpServerProtocol
         Command command = default;
         CipSerializer.Deserialize(ref command, ref reader);
 
-        Remaining = RequestBuffer.Slice(HeaderLength, (Int32)command.Length);
+        Remaining = RequestBuffer.Slice(HeaderLength, command.Length);
         SenderContext = command.SenderContext;
 
         return command;
