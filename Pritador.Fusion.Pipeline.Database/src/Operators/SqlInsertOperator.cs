@@ -174,16 +174,16 @@ public class SqlInsertOperator : SqlOperator
 
         // Distinct removes repeated key names so each missing column is listed once. An empty key
         // list always passes.
-        var keyColumns = (options.KeyColumns ?? [])
+        var missingKeyColumns = (options.KeyColumns ?? [])
             .Select(x => x.Name)
             .Distinct()
             .Where(x => recordBatch.Schema.GetFieldByName(x) is null)
             .ToArray();
 
-        if (keyColumns.Length == 0)
+        if (missingKeyColumns.Length == 0)
             return true;
 
-        context.Warning($"The following comparison columns were not found in the incoming dataset [{string.Join(",", keyColumns)}]");
+        context.Warning($"The following comparison columns were not found in the incoming dataset [{string.Join(",", missingKeyColumns)}]");
 
         return false;
     }

@@ -106,9 +106,9 @@ public class SqlQueryOperator : SqlOperator
                     Timeout = Options.CommandTimeout,
                     Parameters = parameters
                 };
-                var (resultBinary, _) = await database.QueryParameterizedAsync(command, cancellationToken);
+                var (resultBatch, _) = await database.QueryParameterizedAsync(command, cancellationToken);
 
-                await context.EmitAsync(resultBinary, Selectors.Success);
+                await context.EmitAsync(resultBatch, Selectors.Success);
             }
             catch (ExpressionException ex)
             {

@@ -176,12 +176,12 @@ public class SqliteDbContext : IDbContext
                 var typeString = reader.GetString("type");
 
                 // get if not null
-                var canBeNull = reader.GetBoolean("notnull");
+                var notNull = reader.GetBoolean("notnull");
 
                 var column = new TableColumn
                 {
                     Name = name,
-                    Nullable = !canBeNull,
+                    Nullable = !notNull,
                     ProviderDataType = typeString,
                     ArrowTypeId = SqlAdapter.GetArrowTypeId(typeString, null, null)
                 };
@@ -210,8 +210,7 @@ public class SqliteDbContext : IDbContext
     {
         // A missing configuration, or a timeout of zero or less, falls back to the default. For
         // example, null or 0 gives 5 seconds and 30 gives 30.
-        var configuredTimeout = this.Configuration?.Timeout is > 0 ? this.Configuration.Timeout : DefaultCommandTimeoutSeconds;
-        return configuredTimeout;
+        return this.Configuration?.Timeout is > 0 ? this.Configuration.Timeout : DefaultCommandTimeoutSeconds;
     }
 
     private Task<(RecordBatch, int)> ExecuteQueryAsync(Action<DbCommand> prepare, DbQueryOptions? options, CancellationToken cancellationToken)
@@ -466,7 +465,7 @@ public class SqliteDbContext : IDbContext
     {
         // Mode 0 means a plain insert straight into the destination. Any other mode goes through
         // the temp-table staging path.
-        if (options.ConflictResolutionMode != 0)
+        if (options.ConflictResolutionMode != ConflictResolutionMode.None)
             return this.InsertUpdateAsync(recordBatch, options, cancellationToken);
 
         return Task.Factory.StartNew(() =>
