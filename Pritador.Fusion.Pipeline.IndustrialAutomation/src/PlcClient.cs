@@ -151,9 +151,9 @@ public class PlcClient: IDisposable
             // slow with getting members of a struct.
             var originalTimeout = connection.TransactionTimeout;
             connection.TransactionTimeout = options.TransactionTimeout;
-            var device = await connection.ReadTagDatabaseAsync(cancellationToken);
+            var tagDatabase = await connection.ReadTagDatabaseAsync(cancellationToken);
             connection.TransactionTimeout = originalTimeout;
-            return device;
+            return tagDatabase;
         }, cancellationToken);
     }
 

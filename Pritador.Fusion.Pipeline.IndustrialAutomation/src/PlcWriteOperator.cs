@@ -83,10 +83,10 @@ namespace Pritador.Fusion.Pipeline.IndustrialAutomation {
                 {
                     // Each tag gets a fresh identifier on every initialization, so the identifiers
                     // in TagDefinitions are not stable across restarts.
-                    var tagIndex = Guid.NewGuid();
-                    TagDefinitions[tagIndex] = new PlcTag
+                    var tagId = Guid.NewGuid();
+                    TagDefinitions[tagId] = new PlcTag
                     {
-                        Id = tagIndex,
+                        Id = tagId,
                         Name = tag.Name,
                         Address = tag.Address
                     };

@@ -106,7 +106,7 @@ public class ModbusClient : IDisposable
         {
             // Rented arrays may be longer than requested, so only the first count entries are
             // passed on.
-            var items = FindReadITems(readRequest, out var count);
+            var items = FindReadItems(readRequest, out var count);
             try
             {
                 // This needs to happen within the semaphore for performance reasons (i.e. `IDevice.ReadAsync` is not
@@ -140,7 +140,7 @@ public class ModbusClient : IDisposable
 
     }
 
-    private ModbusItem[] FindReadITems(ModbusReadRequest request, out int count)
+    private ModbusItem[] FindReadItems(ModbusReadRequest request, out int count)
     {
         count = request.Ids.Length;
         var items = ModbusItemPool.Rent(request.Ids.Length);

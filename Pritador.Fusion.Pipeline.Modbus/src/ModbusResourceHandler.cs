@@ -177,10 +177,10 @@ public class ModbusResourceHandler : BaseResourceHandler
             {
                 throw new ArgumentNullException("String length must be set for string tags");
             }
-            var temp = request.StringLength.GetValueOrDefault();
+            var characterCount = request.StringLength.GetValueOrDefault();
             // Rounds an odd string length up to even so it fills whole 16-bit registers: 5 becomes
             // 6, 6 stays 6.
-            dataSize = temp + (temp & 1); 
+            dataSize = characterCount + (characterCount & 1); 
         }
         else
         {

@@ -48,9 +48,9 @@ public class PipelineAlertDispatcher
             return;
         }
 
-        var (sessionId, pipelineId, contextOperatorId) = id.Value;
+        var (jobId, pipelineId, contextOperatorId) = id.Value;
         // An explicit operator id takes precedence over the one carried in the request context.
-        var alert = new PipelineAlert(DateTimeOffset.UtcNow, severity, sessionId, pipelineId, operatorId ?? contextOperatorId, message);
+        var alert = new PipelineAlert(DateTimeOffset.UtcNow, severity, jobId, pipelineId, operatorId ?? contextOperatorId, message);
         await DispatchAsync(alert);
     }
 

@@ -68,7 +68,6 @@ namespace Pritador.Fusion.Pipeline.Compiler.Passes
                             compilationContext.SymbolTable.FindSymbolByName<OperatorSymbol>(SymbolKind.Operator, x.SinkId.ToString()),
                             x.Selector
                         ))
-                    .Cast<Call>()
                     .ToList();
 
                 // wrap multiple calls in a fan out

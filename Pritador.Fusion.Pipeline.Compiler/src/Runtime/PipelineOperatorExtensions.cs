@@ -110,10 +110,10 @@ namespace Pritador.Fusion.Pipeline.Compiler.Runtime
                     context.Warning("Failed to deliver cluster message. This may occur when the application is shutting down, or due to network conditions.");
                     break;
                 }
-                case PipelineException batchEx:
+                case PipelineException pipelineException:
                 {
-                    // Rethrowing with "throw batchEx" resets the stack trace to this frame.
-                    throw batchEx;
+                    // Rethrowing with "throw pipelineException" resets the stack trace to this frame.
+                    throw pipelineException;
                 }
                 default:
                 {

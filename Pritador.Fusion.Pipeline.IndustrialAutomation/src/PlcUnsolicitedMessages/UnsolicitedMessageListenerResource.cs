@@ -55,7 +55,7 @@ public sealed class UnsolicitedMessageListenerResource
     /// Created by the injected broadcast stream factory; each subscription publishes its matches to
     /// its own stream from here.
     /// </summary>
-    private readonly IBroadcastStreamFactory bsf;
+    private readonly IBroadcastStreamFactory broadcastStreamFactory;
     private readonly ILogger<UnsolicitedMessageListenerResource> log;
     private readonly ILoggerFactory loggerFactory;
 
@@ -72,7 +72,7 @@ public sealed class UnsolicitedMessageListenerResource
         ILoggerFactory loggerFactory
     )
     {
-        bsf = broadcastStreamFactory;
+        this.broadcastStreamFactory = broadcastStreamFactory;
         this.log = log;
         this.loggerFactory = loggerFactory;
 
@@ -170,7 +170,7 @@ public sealed class UnsolicitedMessageListenerResource
         GrainCancellationToken cancellationToken
     )
     {
-        var cid = cancellationToken.CancellationToken;
+        var token = cancellationToken.CancellationToken;
         // Each subscription gets its own stream with a fresh GUID, so two subscriptions never
         // share a stream even when their filters are identical.
         var streamId = BroadcastStreamId.Create("Message", Guid.NewGuid());
@@ -178,8 +178,8 @@ public sealed class UnsolicitedMessageListenerResource
         // The long-running task is not awaited; the stream ID is returned at once and messages
         // start flowing once ListenAsync subscribes to the listener.
         _ = Task.Factory.StartNew(
-            () => ListenAsync(subscriptionConfig, streamId, cid),
-            cid,
+            () => ListenAsync(subscriptionConfig, streamId, token),
+            token,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default
         );
@@ -193,7 +193,7 @@ public sealed class UnsolicitedMessageListenerResource
         CancellationToken cancellationToken
     )
     {
-        var stream = bsf.GetStream<UnsolicitedMessage>(broadcastStreamId);
+        var stream = broadcastStreamFactory.GetStream<UnsolicitedMessage>(broadcastStreamId);
         var subscription = Listener.Subscribe();
 
         try
