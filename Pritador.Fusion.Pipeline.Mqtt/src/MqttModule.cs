@@ -20,8 +20,8 @@ public class MqttModule : BaseModule
         context.RegisterPipelineOperator<MqttPublishOperator>("std/mqtt/publish");
         context.RegisterPipelineOperator<MqttSubscribeOperator>("std/mqtt/subscribe");
 
-        context.RegisterResourceHandler<MqttResourceHandler>("mqtt/client");
-        context.RegisterResource<MqttClientResource>("mqtt/client");
+        context.RegisterResourceHandler<MqttResourceHandler>(MqttConstants.MqttClientResource);
+        context.RegisterResource<MqttClientResource>(MqttConstants.MqttClientResource);
         
         return Task.CompletedTask;
     }

@@ -21,7 +21,7 @@ namespace Pritador.Fusion.Pipeline.Network
             // renaming one breaks existing pipelines.
             context.RegisterPipelineOperator<SendUdpOperator>("network/udp/send");
             context.RegisterPipelineOperator<ReceiveUdpOperator>("network/udp/receive");
-            context.RegisterResource<SocketResource>("network/socket");
+            context.RegisterResource<SocketResource>(NetworkConstants.SocketResource);
             return Task.CompletedTask;
         }
     }

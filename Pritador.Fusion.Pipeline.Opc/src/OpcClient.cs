@@ -118,20 +118,20 @@ public class OpcClient : IDisposable
                 var tagCount = readRequest.TagIds.Length;
                 // Rent can return a larger array holding tags from earlier calls. Only the first
                 // tagCount entries are filled and passed on.
-                var tagIds = _tagPool.Rent(tagCount);
+                var tags = _tagPool.Rent(tagCount);
                 try
                 {
                     // Reads always resolve by id, with tags from the request schema taking
                     // precedence over the configured ones.
-                    ConfigureTags(tagIds, readRequest.TagIds, readRequest.Schema, ResolutionStrategy.LookupById);
+                    ConfigureTags(tags, readRequest.TagIds, readRequest.Schema, ResolutionStrategy.LookupById);
 
-                    return await session.ReadAsync(new ArraySegment<OpcResourceOptions.Tag>(tagIds, 0, tagCount), token);
+                    return await session.ReadAsync(new ArraySegment<OpcResourceOptions.Tag>(tags, 0, tagCount), token);
                 }
                 finally
                 {
                     // Pooled tag objects are reused across calls, so the session must not keep a
                     // reference to them after the call returns.
-                    _tagPool.Return(tagIds);
+                    _tagPool.Return(tags);
                 }
             },
             cancellationToken);
@@ -142,28 +142,28 @@ public class OpcClient : IDisposable
         return await InvokeSessionAsync(
             async (session, token) =>
             {
-                var tokenCount = writeRequest.TagIds.Length;
-                var tokens = _tagPool.Rent(tokenCount);
-                var variants = _variantPool.Rent(tokenCount);
+                var tagCount = writeRequest.TagIds.Length;
+                var tags = _tagPool.Rent(tagCount);
+                var variants = _variantPool.Rent(tagCount);
                 try
                 {
                     // Values must line up index for index with TagIds. Each value is converted
                     // with the resolved tag's type.
-                    ConfigureTags(tokens, writeRequest.TagIds, writeRequest.Schema, writeRequest.ResolutionStrategy);
+                    ConfigureTags(tags, writeRequest.TagIds, writeRequest.Schema, writeRequest.ResolutionStrategy);
 
-                    for (var i = 0; i < tokenCount; i++)
+                    for (var i = 0; i < tagCount; i++)
                     {
                         var value = writeRequest.Values[i];
-                        var tag = tokens[i];
+                        var tag = tags[i];
                         variants[i] = tag.ToVariant(value);
                     }
 
-                    return await session.WriteAsync(new ArraySegment<OpcResourceOptions.Tag>(tokens, 0, tokenCount),
-                        new ArraySegment<Variant>(variants, 0, tokenCount), token);
+                    return await session.WriteAsync(new ArraySegment<OpcResourceOptions.Tag>(tags, 0, tagCount),
+                        new ArraySegment<Variant>(variants, 0, tagCount), token);
                 }
                 finally
                 {
-                    _tagPool.Return(tokens);
+                    _tagPool.Return(tags);
                     _variantPool.Return(variants);
                 }
             },

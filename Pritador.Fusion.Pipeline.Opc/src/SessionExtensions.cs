@@ -110,8 +110,8 @@ public static class SessionExtensions
 
         using var registration = session.HandleCancellationToken(requestSettings, token);
         var asyncResult = session.BeginWrite(writeValues, requestSettings, null, session);
-        var results = new Func<IAsyncResult, List<StatusCode>>(res => session.EndWrite(res));
-        var writeResult = await Task.Factory.FromAsync(asyncResult, results);
+        var endWrite = new Func<IAsyncResult, List<StatusCode>>(res => session.EndWrite(res));
+        var writeResult = await Task.Factory.FromAsync(asyncResult, endWrite);
         // Results are paired with tags by index, so the server's status order must match the write
         // order.
         var items = new Models.OpcWriteResultItem[writeResult.Count];

@@ -38,10 +38,10 @@ namespace Pritador.Fusion.Pipeline.Standard
             // listed only once.
             var optionsDict = options.Columns.ToDictionary(key => key.Name, value => value.TargetDataType);
 
-            var missingColumns = options.Columns.Select(x => x.Name);
+            var castColumns = options.Columns.Select(x => x.Name);
             // A configured column absent from the batch only logs a warning; the batch is still
             // emitted with the columns it has.
-            if(data.IsMissingColumns(missingColumns, out var message))
+            if(data.IsMissingColumns(castColumns, out var message))
             {
                 context.Warning(message);
             }

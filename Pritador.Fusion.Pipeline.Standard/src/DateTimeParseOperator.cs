@@ -83,10 +83,10 @@ public class DateTimeParseOperator
             }
 
             // transform the column values into a timestamp array
-            var transformmedBatch = new RecordBatch.Builder().Transform(data, column, resultArray).Build();
+            var transformedBatch = new RecordBatch.Builder().Transform(data, column, resultArray).Build();
 
             // emit the results
-            return context.EmitAsync(transformmedBatch, Selector.Success);
+            return context.EmitAsync(transformedBatch, Selector.Success);
         }
         catch (FormatException ex)
         {

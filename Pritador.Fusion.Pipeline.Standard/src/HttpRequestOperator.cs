@@ -254,7 +254,7 @@ public class HttpRequestOperator : BasePipelineOperator
 			}
 
 			var uriRaw      = uri.GetComponents(UriComponents.SerializationInfoString, UriFormat.UriEscaped);
-			var contentType = response.ContentType ?? "application/octet-stream";
+			var contentType = response.ContentType ?? DefaultContentType;
 			var statusCode  = response.StatusCode;
 			var timestamp   = DateTimeOffset.UtcNow.Ticks;
 

@@ -63,9 +63,9 @@ public class SimulateOperator : BasePipelineOperator
             return value * Amplitude;
         }
 
-        public double GetPeriod()
+        public double GetCyclesPerMillisecond()
         {
-            // Despite the name, this returns cycles per millisecond, matching steps of 1 ms.
+            // Cycles per millisecond, matching steps of 1 ms.
             // Example: 2 Hz gives 0.002, so one cycle spans 500 steps.
             return FrequencyHertz / 1000.0;
         }
@@ -194,7 +194,7 @@ public class SimulateOperator : BasePipelineOperator
 
     private static double GenerateSin(Column column, long step)
     {
-        var value = Math.Sin(2 * Math.PI * step * column.GetPeriod());
+        var value = Math.Sin(2 * Math.PI * step * column.GetCyclesPerMillisecond());
         value = column.ApplyAmplitude(value);
         value = column.ApplyVerticalOffset(value);
         return value;
@@ -202,7 +202,7 @@ public class SimulateOperator : BasePipelineOperator
 
     private static double GenerateSawTooth(Column column, long step)
     {
-        var t = step * column.GetPeriod();
+        var t = step * column.GetCyclesPerMillisecond();
         // Ranges over [-1, 1) and resets at each half-cycle boundary of t; t = 0.25 gives -0.5.
         var value = 2 * (t - Math.Floor(0.5 + t));
 
@@ -213,7 +213,7 @@ public class SimulateOperator : BasePipelineOperator
 
     private static double GenerateTriangle(Column column, long step)
     {
-        var t = step * column.GetPeriod();
+        var t = step * column.GetCyclesPerMillisecond();
         // Ranges over [-1, 1]: t = 0 gives -1 and t = 0.5 gives 1.
         var value = 2 * Math.Abs(2.0 * (t - Math.Floor(t + 0.5))) - 1;
 
@@ -225,7 +225,7 @@ public class SimulateOperator : BasePipelineOperator
     private static double GenerateSquare(Column column, long step)
     {
         // 1. generate Sin
-        var value = Math.Sin(2 * Math.PI * step * column.GetPeriod());
+        var value = Math.Sin(2 * Math.PI * step * column.GetCyclesPerMillisecond());
 
         // 2. round to nearest w/ max outside bounds (+1 or -1)
         value = value > 0 ? Math.Ceiling(value) : Math.Floor(value);

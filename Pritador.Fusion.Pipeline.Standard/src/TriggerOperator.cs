@@ -311,15 +311,15 @@ public class TriggerOperator : BasePipelineOperator
             return true;
         }
 
-        var scalar = data.Column(_options.ColumnName);
-        if (scalar == null)
+        var column = data.Column(_options.ColumnName);
+        if (column == null)
         {
             context.Error($"Column <{_options.ColumnName}> does not exist");
             return false;
         }
 
         // An empty column never triggers and leaves the stored data unchanged.
-        if (scalar.Length > 0)
+        if (column.Length > 0)
         {
             // The seed is used only until the first batch is saved as previous data.
             if (state.PreviousData == null && !string.IsNullOrWhiteSpace(_options.SeedValue))
@@ -327,16 +327,16 @@ public class TriggerOperator : BasePipelineOperator
                 var stringBuilder = new StringArray.Builder();
                 var seededValue = stringBuilder.Append(_options.SeedValue).Build();
 
-                var visitor1 = new CastVisitor();
+                var castVisitor = new CastVisitor();
                 var builder = new RecordBatch.Builder();
                 // The seed text is cast to the incoming column's type so the visitor finds the
                 // same array type on both sides.
-                visitor1.CastAndAppend(_options.ColumnName, builder, seededValue, data.Schema.GetFieldByName(_options.ColumnName).DataType.TypeId, null);
+                castVisitor.CastAndAppend(_options.ColumnName, builder, seededValue, data.Schema.GetFieldByName(_options.ColumnName).DataType.TypeId, null);
                 state.PreviousData = builder.Build();
             }
 
             var visitor = new ValueVisitor(context, _options, _options.ColumnName, state.PreviousData);
-            scalar.Accept(visitor);
+            column.Accept(visitor);
             SaveState(state, data, visitor);
 
             return visitor.IsTriggered;

@@ -22,7 +22,7 @@ public class ExpressionOperator : BasePipelineOperator
 		// apply.
 		var options = context.Configuration<Options>() ?? new Options();
 		if (string.IsNullOrWhiteSpace(options.ColumnName))
-			options.ColumnName = "Value";
+			options.ColumnName = Options.DefaultColumnName;
 
 		try
 		{

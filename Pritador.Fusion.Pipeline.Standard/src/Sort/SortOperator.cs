@@ -68,7 +68,7 @@ public class SortOperator : BasePipelineOperator
 
         // Deferred query, evaluated only when used below, once the schema has been found to have
         // fields.
-        var columns                         = options.Columns.Where(x => data.Schema.GetFieldByName(x.Name) == null);
+        var missingColumns                  = options.Columns.Where(x => data.Schema.GetFieldByName(x.Name) == null);
 
         // An empty schema counts as missing columns, though no names are listed for it.
         if (data.Schema.Fields.Count == 0)
@@ -82,12 +82,12 @@ public class SortOperator : BasePipelineOperator
 
         // Lists every missing name in one message, for example "[a,b]", rather than only the
         // first.
-        if (columns.Any())
+        if (missingColumns.Any())
         {
             var builder          = new StringBuilder();
 
             builder.Append("Incoming dataset is missing the following columns [");
-            builder.AppendJoin(',', columns.Select(x => x.Name));
+            builder.AppendJoin(',', missingColumns.Select(x => x.Name));
             builder.Append("]");
 
             context.Error(builder.ToString());

@@ -251,7 +251,7 @@ public class HttpClient : IDisposable
                 byte[] content = null;
                 string contentText = null;
                 
-                var responseContentType = (string) response.Content.Headers.ContentType?.MediaType ?? DefaultContentType;
+                var responseContentType = response.Content.Headers.ContentType?.MediaType ?? DefaultContentType;
                 var contentEncoding = DetermineContentEncoding(request.ContentEncoding, responseContentType);
 
                 switch (contentEncoding)

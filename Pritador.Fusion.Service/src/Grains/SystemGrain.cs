@@ -301,13 +301,13 @@ public class SystemGrain(
 
         var result = await backupRestoreService.ExportAsync(request, cancellationToken);
 
-        var resourceCount2 = result.Resources?.Length ?? 0;
-        var dashboardCount2 = result.Dashboards?.Length ?? 0;
-        var pipelineCount2 = result.Pipelines?.Length ?? 0;
+        var exportedResources = result.Resources?.Length ?? 0;
+        var exportedDashboards = result.Dashboards?.Length ?? 0;
+        var exportedPipelines = result.Pipelines?.Length ?? 0;
 
         logger.LogInformation(
             "Export completed with <{ResourceCount}> resource(s), <{DashboardCount}> dashboard(s), <{PipelineCount}> pipeline(s)",
-            resourceCount2, dashboardCount2, pipelineCount2);
+            exportedResources, exportedDashboards, exportedPipelines);
 
         return result;
     }
@@ -631,11 +631,11 @@ public class SystemGrain(
     {
         public async Task Execute(IJobExecutionContext context)
         {
-            var gx = context.MergedJobDataMap;
-            var grainContext = (ISystemGrain)gx["context"];
-            var schedule = (ScheduledMaintenanceConfiguration.ScheduleItem)gx["schedule"];
-            var taskScheduler = (TaskScheduler)gx["taskScheduler"];
-            var cancellationToken = (CancellationToken)gx["cancellationToken"];
+            var jobData = context.MergedJobDataMap;
+            var grainContext = (ISystemGrain)jobData["context"];
+            var schedule = (ScheduledMaintenanceConfiguration.ScheduleItem)jobData["schedule"];
+            var taskScheduler = (TaskScheduler)jobData["taskScheduler"];
+            var cancellationToken = (CancellationToken)jobData["cancellationToken"];
 
             // The job runs on a Quartz thread, outside the grain. Starting the work on the
             // TaskScheduler captured while scheduling puts the call back on the grain's scheduler.

@@ -102,7 +102,7 @@ namespace Pritador.Fusion.Service.Grains
 
             // Consolidate build info
             var version = typeof(SystemGrain).Assembly.GetName().Version;
-            var severVersion = new Pritador.Fusion.Infrastructure.Domain.SemanticVersion(version.Major, version.Minor, version.Build, BuildInfo.VersionPrerelease, BuildInfo.VcsCommitHash);
+            var serverVersion = new Pritador.Fusion.Infrastructure.Domain.SemanticVersion(version.Major, version.Minor, version.Build, BuildInfo.VersionPrerelease, BuildInfo.VcsCommitHash);
 
             // Calculate the uptime
             TimeSpan uptime = DateTime.UtcNow - StartupTime;
@@ -110,7 +110,7 @@ namespace Pritador.Fusion.Service.Grains
             Node nodeTelemetry = new()
             {
                 Name = _silo.Name,
-                Version = severVersion,
+                Version = serverVersion,
                 Timestamp = DateTimeOffset.Now,
                 Uptime = uptime,
                 Cpu = Load,

@@ -26,7 +26,7 @@ namespace Pritador.Fusion.Service.Health
                 monitoringOptions.Monitors.Add(new HealthMonitorOptions
                 {
                     Enabled = true,
-                    Key = "system/health/utilization",
+                    Key = HealthMonitors.Utilization,
                     AdvisoryInterval = 3600,
                     WarningInterval = 15 * 60,
                     Alert = true,
@@ -45,7 +45,7 @@ namespace Pritador.Fusion.Service.Health
             if (options is null)
                 return null;
 
-            if (key == "system/health/utilization")
+            if (key == HealthMonitors.Utilization)
                 return new SystemUtilizationMonitor(options, GrainFactory);
 
             return null;

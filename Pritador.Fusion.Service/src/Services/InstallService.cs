@@ -307,7 +307,7 @@ public class InstallService
 
         var db = new DatabasePersistenceOptions
         {
-            Provider = config.Cluster.Standalone ? null : "postgres",
+            Provider = config.Cluster.Standalone ? null : DatabasePersistenceOptions.DefaultClusteredProvider,
             Migrate = true,
             ConnectionString = GetConnectionString(serverAccount),
             MigrationConnectionString = GetConnectionString(databaseOwner)
