@@ -90,7 +90,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             // Null cells are copied as null cells, so the copy keeps its null markers.
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -99,7 +99,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new Int16Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -108,7 +108,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new Int32Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -117,7 +117,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new Int64Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -126,7 +126,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new UInt8Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -135,7 +135,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new UInt16Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -144,7 +144,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new UInt32Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -153,7 +153,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new UInt64Array.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -162,7 +162,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new FloatArray.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -171,7 +171,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             var builder = new DoubleArray.Builder();
             AppendData(
             i => array.GetValue(i),
-            value => { if (value.HasValue) builder.Append(value.Value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
@@ -211,7 +211,7 @@ namespace Pritador.Fusion.Pipeline.Standard.Hysteresis
             // String cells are read with UTF-8 decoding; null cells are copied as null cells.
             AppendData(
             i => array.IsNull(i) ? null : array.GetStringSafe(i, System.Text.Encoding.UTF8),
-            value => { if (value != null) builder.Append(value); else builder.AppendNull(); },
+            value => builder.Append(value),
             () => builder.Build());
         }
 
