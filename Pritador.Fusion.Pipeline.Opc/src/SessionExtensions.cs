@@ -21,7 +21,7 @@ public static class SessionExtensions
         return cancellationToken.Register(() => session.Cancel(requestSettings.RequestId, session.DefaultRequestSettings));
     }
 
-    public static Task<IReadOnlyList<ReferenceDescription>> BrowseAsync(this Session session,
+    public static async Task<IReadOnlyList<ReferenceDescription>> BrowseAsync(this Session session,
         RequestSettings requestSettings,
         NodeId node,
         BrowseContext browseContext,
@@ -40,50 +40,42 @@ public static class SessionExtensions
         // A null node starts the browse from NodeId 84 in namespace 0.
         var nodeId = node ?? new NodeId(84, 0);
 
-        // The registration is disposed when the returned task completes.
-        var registration = session.HandleCancellationToken(requestSettings, token);
+        // The registration is disposed when the awaited call completes.
+        using var registration = session.HandleCancellationToken(requestSettings, token);
         var asyncResult = session.BeginBrowse(nodeId, browseContext, requestSettings, null, null);
         static Func<IAsyncResult, IReadOnlyList<ReferenceDescription>> func(Session session) => 
             f => session.EndBrowse(f, out _);
-        var task = Task.Factory.FromAsync(asyncResult, func(session));
-        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
-        return task;
+        return await Task.Factory.FromAsync(asyncResult, func(session));
     }
 
-    public static Task ConnectAsync(this Session session, SecuritySelection securitySelection,
+    public static async Task ConnectAsync(this Session session, SecuritySelection securitySelection,
         RequestSettings requestSettings, Uri uri, CancellationToken token)
     {
-        var registration = session.HandleCancellationToken(requestSettings, token);
+        using var registration = session.HandleCancellationToken(requestSettings, token);
         var beginConnect = session.BeginConnect(uri.ToString(), securitySelection, null,
             RetryInitialConnect.NoRetries, requestSettings, null, session);
 
-        var task = Task.Factory.FromAsync(beginConnect, session.EndConnect);
-        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
-        return task;
+        await Task.Factory.FromAsync(beginConnect, session.EndConnect);
     }
 
-    public static Task DisconnectAsync(this Session session, RequestSettings requestSettings, 
+    public static async Task DisconnectAsync(this Session session, RequestSettings requestSettings, 
         CancellationToken token)
     {
-        var registration = session.HandleCancellationToken(requestSettings, token);
+        using var registration = session.HandleCancellationToken(requestSettings, token);
         var beginDisconnect = session.BeginDisconnect(SubscriptionCleanupPolicy.DeleteSubscriptions, requestSettings, 
             null, null);
 
-        var task = Task.Factory.FromAsync(beginDisconnect, session.EndDisconnect);
-        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
-        return task;
+        await Task.Factory.FromAsync(beginDisconnect, session.EndDisconnect);
     }
 
-    public static Task<IReadOnlyList<DataValue>> ReadAsync(this Session session, RequestSettings requestSettings, 
+    public static async Task<IReadOnlyList<DataValue>> ReadAsync(this Session session, RequestSettings requestSettings, 
         IList<ReadValueId> nodes, CancellationToken token)
     {
-        var registration = session.HandleCancellationToken(requestSettings, token);
+        using var registration = session.HandleCancellationToken(requestSettings, token);
         var asyncResult = session.BeginRead(nodes, 0, TimestampsToReturn.Both, requestSettings, null, session);
 
         var reader = new Func<IAsyncResult, IReadOnlyList<DataValue>>(res => session.EndRead(res));
-        var task = Task.Factory.FromAsync(asyncResult, reader);
-        task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
-        return task;
+        return await Task.Factory.FromAsync(asyncResult, reader);
     }
 
     public static async Task<IEnumerable<Models.OpcWriteResultItem>> WriteAsync(this Session session,
