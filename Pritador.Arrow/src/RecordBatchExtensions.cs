@@ -228,7 +228,7 @@ public static class RecordBatchExtensions
             {
                 // The bytes are copied into a new array, so the cell does not point at the Arrow
                 // buffer.
-                Set(i, array.IsNull(i) ? null : array.GetBytes(i).ToArray());
+                Set(i, array.GetBytes(i).ToArray());
             }
         }
 

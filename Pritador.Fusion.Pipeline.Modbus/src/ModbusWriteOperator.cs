@@ -66,7 +66,9 @@ namespace Pritador.Fusion.Pipeline.Modbus
                 options.Ids ?? [])
                 .ToArray();
 
-            if ((options.MappingMode ?? MapMode.ByIndex) is MapMode.ByIndex)
+            // A missing mapping mode means ByIndex, as in ExecuteAsync.
+            var mapMode = options.MappingMode ?? MapMode.ByIndex;
+            if (mapMode is MapMode.ByIndex)
             {
                 ItemIds = items.Select(x => x.Id).ToArray();
             }
@@ -89,7 +91,7 @@ namespace Pritador.Fusion.Pipeline.Modbus
 
             // In ByIndex mode the expected column names are the tag ids as strings; otherwise they
             // are the tag names, so input columns must be named after the tags.
-            TagNames = ((options.MappingMode ?? MapMode.ByIndex) is MapMode.ByIndex
+            TagNames = (mapMode is MapMode.ByIndex
                 ? ItemIds.Select(x => x.ToString())
                 : AliasLookup.Values.Select(x => x.GetTagName())).ToArray();
         }
