@@ -27,8 +27,17 @@ namespace Pritador.Fusion.Pipeline.Mqtt
                 collection.Add(certificate);
             }
 
-            // The broker certificate is added after the client certificate, so when both exist the
-            // client one is first in the collection.
+            return collection;
+        }
+
+        /// <summary>
+        /// The broker certificate, or the authority that signed it, which the broker's certificate
+        /// is checked against; it is not sent as a client certificate.
+        /// </summary>
+        public X509Certificate2Collection GetTrustChain()
+        {
+            var collection = new X509Certificate2Collection();
+
             if (HasContent(_options.ServerCertificate))
             {
                 var caCertificate = new Pritador.Fusion.Infrastructure.Cryptography.CertificateFactory()

@@ -53,7 +53,9 @@ public class MqttConnectionFactory
                 tls.WithAllowUntrustedCertificates(options.Auth.AllowUntrustedCertificates);
                 tls.WithIgnoreCertificateChainErrors(options.Auth.IgnoreCertificateChainErrors);
                 tls.WithIgnoreCertificateRevocationErrors(options.Auth.IgnoreCertificateRevocationErrors);
-                tls.WithClientCertificatesProvider(new MqttCertificateProvider(options.Auth));
+                var certificates = new MqttCertificateProvider(options.Auth);
+                tls.WithClientCertificatesProvider(certificates);
+                tls.WithTrustChain(certificates.GetTrustChain());
                 tls.WithAllowRenegotiation(true);
             });
         }

@@ -94,8 +94,8 @@ namespace Pritador.Fusion.Pipeline.Standard
             }
             
             // Only the bytes of the first record's value are decoded. The slice starts at offset 0
-            // of the value buffer and is as long as value 0.
-            var buffer = currentValueColumn.ValueBuffer.Memory.Slice(0, currentValueColumn.GetValueLength(0));
+            // of the value buffer and is as long as value 0; a column without rows has no bytes.
+            var buffer = currentValueColumn.Length == 0 ? ReadOnlyMemory<byte>.Empty : currentValueColumn.ValueBuffer.Memory.Slice(0, currentValueColumn.GetValueLength(0));
             var columnBuilder = new RecordBatch.Builder();
 
             var cursor = 0;  

@@ -49,8 +49,8 @@ public class GroupByOperator : BasePipelineOperator
 	public override async Task ExecuteAsync(IPipelineOperatorContext context, RecordBatch data, CancellationToken cancellationToken)
 	{
 		var groupColumnRefs = new IArrowArray[_groupColumns.Length];
-		var visitor                       = new HashCodeRowVisitor();
-		var recordBatchGroups             = new Dictionary<int, AppendHelper[]>();
+		// Groups are keyed by their first row; a row joins a group when its group cells are equal.
+		var recordBatchGroups             = new Dictionary<int, AppendHelper[]>(new RowEqualityComparer(groupColumnRefs));
 		for (var i = 0; i < _groupColumns.Length; i++)
 		{
 			// Each configured group column is looked up by name here, on every batch.
@@ -62,10 +62,7 @@ public class GroupByOperator : BasePipelineOperator
 		{
 			for (var rowN = 0; rowN < data.Length; rowN++)
 			{
-				// Rows are grouped by hash code alone, so two distinct key combinations whose
-				// hashes collide land in the same output batch.
-				var group = visitor.GetRowHashcode(rowN, groupColumnRefs);
-				if (!recordBatchGroups.TryGetValue(group, out var helpers))
+				if (!recordBatchGroups.TryGetValue(rowN, out var helpers))
 				{
 					// ArrayPool may hand back an array longer than ColumnCount, so only the first
 					// ColumnCount slots are filled and read; extra slots may hold stale helpers
@@ -76,7 +73,7 @@ public class GroupByOperator : BasePipelineOperator
 						helpers[idx] = new AppendHelper(data.Column(idx));
 					}
 					
-					recordBatchGroups.Add(group, helpers);
+					recordBatchGroups.Add(rowN, helpers);
 				}
 
 				for (var colN = 0; colN < data.ColumnCount; colN++)
@@ -85,7 +82,7 @@ public class GroupByOperator : BasePipelineOperator
 				}
 			}
 
-			// One batch is emitted per distinct group hash, in dictionary enumeration order, and
+			// One batch is emitted per distinct group key, in dictionary enumeration order, and
 			// each keeps every input column, not just the group columns.
 			foreach (var kv in recordBatchGroups)
 			{

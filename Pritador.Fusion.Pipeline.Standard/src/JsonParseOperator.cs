@@ -254,9 +254,9 @@ public class JsonParseOperator : BasePipelineOperator
             }
             case DoubleArray.Builder baBuilder:
             {
-                // Parsing uses the current culture, so decimal separators depend on the host
-                // settings.
-                if (double.TryParse(token.ToFlatString(), out var value))
+                // JSON numbers use a dot whatever the host culture, so they parse invariantly.
+                if (double.TryParse(token.ToFlatString(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out var value))
                 {
                     baBuilder.Append(value);
                     return;

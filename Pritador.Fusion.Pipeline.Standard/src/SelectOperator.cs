@@ -128,16 +128,13 @@ public class SelectOperator : BasePipelineOperator
         var appendHelpers = _orderedColumns!.Select(col => col.Source!).Distinct().ToDictionary(source => source, source => new AppendHelper(data.Column(source)));
 
         var columns = _orderedColumns!.Select(x => data.Column(x.Source!)).ToArray();
-        var foundSet = new HashSet<int>();
-        var visitor = new HashCodeRowVisitor();
+        var foundSet = new HashSet<int>(new RowEqualityComparer(columns));
 
         for (var i = 0; i < data.Length; ++i)
         {
-            // Rows are treated as duplicates when their hash codes are equal, so two distinct rows
-            // that collide also drop the later row. The first occurrence is kept.
-            var hashCode = visitor.GetRowHashcode(i, columns);
-
-            if (!foundSet.Add(hashCode))
+            // Rows are treated as duplicates when all their selected cells are equal. The first
+            // occurrence is kept.
+            if (!foundSet.Add(i))
             {
                 continue;
             }

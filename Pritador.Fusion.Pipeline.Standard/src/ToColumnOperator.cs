@@ -136,6 +136,7 @@ public class ToColumnOperator : BasePipelineOperator
                 {
                     context.Error(ex, $"Column <{column.Mapping.SourceColumn}> does not exist in the incoming record batch.");
                     await context.EmitAsync(data, Selector.Error);
+                    return;
                 }
             }
 

@@ -63,7 +63,7 @@ namespace Pritador.Schema
 
 		private SchemaEnum DefineEnum(string name, string typeId, IEnumerable<SchemaEnumField> fields, IEnumerable<SchemaAttribute> attributes)
 		{
-			var type = DefineSchemaTypeId(name, false, null);
+			var type = DefineSchemaTypeId(typeId, false, null);
 			var @enum = new SchemaEnum(name, type, fields, attributes);
 			DefineSchemaTypeId(name, false, @enum);
 			return @enum;
@@ -813,7 +813,7 @@ namespace Pritador.Schema
 					}
 					break;
 				}
-				IParseResult<IList<string>> fract = ReturnHelper<IList<string>>(elementStart2, ref cursor, (Cursor state) => elements2.AsReadOnly());
+				IParseResult<IList<string>> fract = elements2.Count < 1 ? null : ReturnHelper<IList<string>>(elementStart2, ref cursor, (Cursor state) => elements2.AsReadOnly());
 				if (fract != null)
 				{
 					int len = cursor.Location - startCursor.Location;

@@ -165,17 +165,18 @@ public class StoreForwardEngine<TCommand> : IDisposable
 
     private void TransferStaleRecordsToPersistentQueue(CancellationToken cancellationToken)
     {
-        if (!Options.PersistentStore.Enabled)
-        {
-            return;
-        }
-
         // NOTE: We intentionally do not attempt "move" operations between caches.
         // We dequeue from the memory cache and enqueue into the persistent cache,
         // which preserves the original `RecordBatch` and sequence numbers.
         var batch = ArrayPool<StoreForwardRequest<TCommand>>.Shared.Rent(Options.FlushBatchSize);
         try
         {
+            // Returning here still runs the finally, which releases bypassed ingests.
+            if (!Options.PersistentStore.Enabled)
+            {
+                return;
+            }
+
             // Cutoff is when data loss is most likely to occur.
             var now = Clock.GetUtcNow().UtcDateTime;
             // MaximumStorageDuration is in milliseconds. Records at least this old are moved to

@@ -93,12 +93,11 @@ public class MqttPublishOperator : BasePipelineOperator
 
         var mqttClient = context.GetResourceTrait<IMqttClient>(options.Resource);
 
-        // Payload generation runs outside the try, so an ApiException raised while building the
-        // payload is not turned into an error batch here.
-        var request = await GeneratePayloadAsync(context, options, data, cancellationToken);
-
         try
         {
+            // An ApiException raised while building the payload is turned into an error batch below.
+            var request = await GeneratePayloadAsync(context, options, data, cancellationToken);
+
             var result = await mqttClient.PublishAsync(request, cancellationToken);
 
             // A broker rejection that does not throw still produces a one-row error batch carrying

@@ -541,9 +541,9 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
 
     private void PushAlert(PipelineAlertSeverity severity, string message)
     {
-        // This throws if there is no active job context. The callers here use it only while a run
-        // has been set up.
-        JobContext!.Alert(severity, message);
+        // Before a run has set up its job context (the pipeline lookup failed, say) there is no
+        // job to alert, and the caller goes on to fault the job.
+        JobContext?.Alert(severity, message);
     }
 
     private async Task FaultAsync(string? message = null)

@@ -97,14 +97,23 @@ public partial class SqliteCache<TCommand>(
         foreach (var record in requests)
         {
             var buffer = MessagePackSerializer.Serialize(record.Command, TypelessContractlessStandardResolver.Options);
-            using var cmd = CreateCommand(conn, "insert into cache (id, timestamp, sequence, count, len, command)" +
-                                                " values (@id, @timestamp, @sequence, @count, @len, @command);");
+            // The batch is stored in the Arrow file format that Reduce reads back.
+            using var batchStream = new MemoryStream();
+            if (record.Batch is not null)
+            {
+                using var batchWriter = new ArrowFileWriter(batchStream, record.Batch.Schema, leaveOpen: true);
+                batchWriter.WriteRecordBatch(record.Batch);
+                batchWriter.WriteEnd();
+            }
+            using var cmd = CreateCommand(conn, "insert into cache (id, timestamp, sequence, count, len, batch, command)" +
+                                                " values (@id, @timestamp, @sequence, @count, @len, @batch, @command);");
             cmd.Transaction = tran;
             cmd.Parameters.AddWithValue("id", record.Id);
             cmd.Parameters.AddWithValue("timestamp", record.Timestamp.ToString("O", CultureInfo.InvariantCulture));
             cmd.Parameters.AddWithValue("sequence", record.Sequence);
             cmd.Parameters.AddWithValue("count", record.Count);
             cmd.Parameters.AddWithValue("len", record.Length);
+            cmd.Parameters.AddWithValue("batch", record.Batch is null ? DBNull.Value : batchStream.ToArray());
             cmd.Parameters.AddWithValue("command", buffer);
             try
             {

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Pritador.Fusion.Pipeline.Database.MySql;
+using Pritador.StoreForward;
+using Pritador.StoreForward.Cache;
 using static Pritador.Tests.Database.DatabaseKit;
 
 namespace Pritador.Tests.Database;
@@ -90,5 +92,42 @@ public class StoreForwardTests
         {
             await mysql.StopAsync();
         }
+    }
+
+    [Fact]
+    public async Task With_both_caches_off_inserts_go_straight_to_the_server()
+    {
+        var table = NewTableName();
+        var model = NewResource("database/mysql", new Dictionary<string, string>
+        {
+            ["ConnectionString"] = MySqlConnectionString,
+            ["storeForward:MemoryStore:Enabled"] = "false",
+            ["storeForward:PersistentStore:Enabled"] = "false",
+        });
+        var mysql = await ConfigureAsync(new MySqlResource(Logs, Logs.CreateLogger<MySqlResource>()), model);
+        await mysql.StartAsync();
+        try
+        {
+            // The insert waits for the engine to let it through, so it runs on its own task.
+            await Task.Run(() => mysql.InsertAsync(new[] { Insert(table, Rows((1, "a"))) }, true, CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(["1|a"], await ReadMySqlTableAsync(table));
+        }
+        finally
+        {
+            await mysql.StopAsync();
+        }
+    }
+
+    [Fact]
+    public void The_sqlite_cache_reads_back_a_request_with_its_batch()
+    {
+        using var cache = new SqliteCache<string>($"Data Source={Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db")}", TaskScheduler.Default);
+        cache.Enqueue(new[] { new StoreForwardRequest<string>(Guid.NewGuid(), DateTime.UtcNow, 1, Rows((1, "a")), 1, 10, "insert") });
+
+        var read = new StoreForwardRequest<string>[1];
+        Assert.Equal(1, cache.Peek(read));
+        Assert.Equal("insert", read[0].Command);
+        Assert.Equal(["1|a"], Enumerable.Range(0, read[0].Batch.Length)
+            .Select(i => $"{((Apache.Arrow.Int32Array)read[0].Batch.Column("Id")).GetValue(i)}|{((Apache.Arrow.StringArray)read[0].Batch.Column("Name")).GetString(i)}"));
     }
 }

@@ -62,6 +62,9 @@ public sealed class SchemaTests : IDisposable
         var mode = Assert.Single(assembly.Enumerations);
         Assert.Equal(new[] { "Read", "Write" }, mode.Fields.Select(x => x.Name));
         Assert.Equal("label", Assert.Single(mode.Fields[0].Attributes).Name);
+        // Whole numbers stay integers, and the enum keeps its declared type.
+        Assert.Equal(new object[] { 0L, 1L }, mode.Fields.Select(x => x.Value));
+        Assert.True(mode.TypeId is { Name: "i32", IsInteger: true });
 
         // What the backup looks up: the schema whose @key names the entity kind.
         var device = assembly.Schemas.Single(s => s.Attributes.Any(a => a.Name == "key" && a.Values[0].Equals("DeviceRead")));
@@ -72,6 +75,8 @@ public sealed class SchemaTests : IDisposable
         Assert.Equal(new[] { "name", "tagId" }, ((Pritador.Schema.Schema)fields["tags"].TypeId.NodeRef!).Fields.Select(f => f.Name));
         Assert.Equal(new[] { "target", "format", "retry" }, ((Pritador.Schema.Schema)fields["output"].TypeId.NodeRef!).Fields.Select(f => f.Name));
         Assert.Equal("Read", Assert.Single(fields["mode"].DefaultValue));
+        var connection = assembly.Schemas.Single(s => s.Name == "Connection").Fields.Single(f => f.Name == "timeout");
+        Assert.Equal(30L, Assert.Single(connection.DefaultValue));
     }
 
     [Fact]

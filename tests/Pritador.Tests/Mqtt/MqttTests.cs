@@ -2,6 +2,8 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using MQTTnet;
 using MQTTnet.Server;
@@ -131,6 +133,13 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
         Assert.Empty(On("fusion/in"));
         Assert.StartsWith("Failed to connect due to communication error", Text(Assert.Single(On("fusion/errors"))));
 
+        // A payload template that fails on the batch is reported the same way.
+        var failing = await cluster.StartAsync(Publisher(good, good, "fusion/in", "{{ input[\"Missing\"][0] }}"));
+        Assert.Equal(PipelineJobStatus.Completed, await HostRuns.FinishedAsync(failing));
+        Assert.True(await HostRuns.UntilAsync(() => On("fusion/errors").Length == 2), "the failed payload was not reported");
+        Assert.Empty(On("fusion/in"));
+        Assert.Contains("payload", Text(On("fusion/errors")[1]), StringComparison.OrdinalIgnoreCase);
+
         var connectable = cluster.Grains.GetGrain<IResourceGrain>(good).AsReference<IConnectable>();
         Assert.True((await connectable.TestConnectionAsync(Broker(_port), default)).Success);
         var failed = await connectable.TestConnectionAsync(Broker(refused), default);
@@ -154,5 +163,43 @@ public sealed class MqttTests(ClusterFixture cluster) : IAsyncLifetime
         Assert.False((bool)refused["success"]!);
         Assert.StartsWith("[00002]: Failed to connect due to communication error", (string)refused["error"]!);
         Assert.Equal((false, "Configuration is empty"), ((bool)empty["success"]!, (string)empty["error"]!));
+    }
+
+    [Fact]
+    public async Task TlsBroker_SignedByAPrivateAuthority_IsTrustedThroughTheServerCertificate()
+    {
+        cluster.SignIn();
+        var (notBefore, notAfter) = (DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var authorityRequest = new CertificateRequest("CN=Test Authority", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        authorityRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var authority = authorityRequest.CreateSelfSigned(notBefore, notAfter);
+        (X509Certificate2 Certificate, RSA Key) Issue(string name)
+        {
+            var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var addresses = new SubjectAlternativeNameBuilder();
+            addresses.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(addresses.Build());
+            return (request.Create(authority, notBefore, notAfter, RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key), key);
+        }
+        var (brokerCertificate, _) = Issue("broker");
+        var (client, clientKey) = Issue("client");
+
+        var port = FreePort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithEncryptedEndpoint()
+            .WithEncryptedEndpointBoundIPAddress(IPAddress.Loopback).WithEncryptedEndpointPort(port)
+            .WithEncryptionCertificate(X509CertificateLoader.LoadPkcs12(brokerCertificate.Export(X509ContentType.Pfx), null)).Build());
+        await broker.StartAsync();
+        var resource = await HostRuns.CreateResourceAsync(cluster, "mqtt/client", Broker(_port));
+
+        var settings = new Dictionary<string, string>(Broker(port))
+        {
+            ["tls"] = "tls12", ["auth:certificate:content"] = client.ExportCertificatePem(),
+            ["auth:privateKey:content"] = clientKey.ExportRSAPrivateKeyPem(), ["auth:serverCertificate:content"] = authority.ExportCertificatePem()
+        };
+        var result = await cluster.Grains.GetGrain<IResourceGrain>(resource).AsReference<IConnectable>().TestConnectionAsync(settings, default);
+        await broker.StopAsync();
+
+        Assert.True(result.Success, string.Join(",", result.Errors ?? []));
     }
 }

@@ -73,6 +73,18 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
     }
 
     [Fact]
+    public async Task JobWhosePipelineIsGone_Faults_WithAPipelineException()
+    {
+        cluster.SignIn();
+        var job = new PipelineJob(Guid.NewGuid(), Guid.NewGuid());
+        await cluster.Services.GetRequiredService<Fusion.Service.Persistence.IPipelineJobRepository>().AddAsync(job);
+        var grain = cluster.Grains.GetGrain<IPipelineJobGrain>(job.Id);
+
+        await Assert.ThrowsAsync<Fusion.Infrastructure.Pipeline.PipelineException>(() => grain.ExecuteAsync(new PipelineExecutionOptions()));
+        Assert.Equal(PipelineJobStatus.Faulted, (await grain.GetAsync()).Status);
+    }
+
+    [Fact]
     public async Task RunningJob_IsActive_WritesItsMemory_CancelStopsIt_DeleteRemovesIt()
     {
         cluster.SignIn();

@@ -1,5 +1,6 @@
 using Pritador.Fusion.Infrastructure.Domain;
 using Pritador.Fusion.Infrastructure.Grains;
+using Pritador.Fusion.Infrastructure.Pipeline;
 using Pritador.Tests.Host;
 
 namespace Pritador.Tests.Standard;
@@ -77,14 +78,21 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
             .Dataset("right", "K:String:x,z", "Name:String:ex,zed")
             .Op("group", "std/groupby", "Columns:0=K")
             .Op("each", "std/foreach")
-            .Op("window", "std/concat", "Mode=Count", "SpanCount=3");
+            .Op("window", "std/concat", "Mode=Count", "SpanCount=3")
+            // (0, 524287) and (1, 0) have the same row hash.
+            .Dataset("pairs", "A:Int32:0,1,0", "B:Int32:524287,0,524287")
+            .Op("pairgroup", "std/groupby", "Columns:0=A", "Columns:1=B")
+            .Op("distinct", "std/select", "Distinct=true", "Columns:0:Source=A", "Columns:1:Source=B");
         pipeline.Op("join", "std/join", "JoinType=Inner", $"LeftOperatorId={pipeline["data"]}", $"RightOperatorId={pipeline["right"]}",
                 "Condition:Relation=EqualTo", "Condition:LeftColumnName=K", "Condition:RightColumnName=K")
             .Pipe("data", "group", 0).Pipe("data", "each", 0).Pipe("each", "window", 0)
             .Pipe("data", "join", 0).Pipe("data", "right", 0).Pipe("right", "join", 0)
             .Capture("group", "group", 0)
             .Capture("window", "window", 0)
-            .Capture("join", "join", 0);
+            .Capture("join", "join", 0)
+            .Pipe("data", "pairs", 0).Pipe("pairs", "pairgroup", 0).Pipe("pairs", "distinct", 0)
+            .Capture("pairgroup", "pairgroup", 0)
+            .Capture("distinct", "distinct", 0);
         var job = await pipeline.RunAsync(cluster);
 
         Assert.Equal([["K,V", "x,1", "x,3"], ["K,V", "y,2"], ["K,V", "z,4"]], job.AllRows("group"));
@@ -92,6 +100,8 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
         Assert.Equal([["K,V", "x,1", "y,2", "x,3"]], job.AllRows("window"));
         Assert.Equal("x,1", job.Rows("join")[1][..3]);
         Assert.Equal(4, job.Rows("join").Length);
+        Assert.Equal([["A,B", "0,524287", "0,524287"], ["A,B", "1,0"]], job.AllRows("pairgroup"));
+        Assert.Equal(["A,B", "0,524287", "1,0"], job.Rows("distinct"));
     }
 
     [Fact]
@@ -266,5 +276,49 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
         Assert.Empty(job.Rows("select"));
         Assert.True(job.Alerted(PipelineAlertSeverity.Error, "Column(s) [Missing] missing"));
         Assert.True(job.Alerted(PipelineAlertSeverity.Error, "Columns <Missing> in configuration not found"));
+    }
+
+    [Fact]
+    public async Task Decode_of_no_rows_and_a_cancelled_csv_read_emit_no_success()
+    {
+        var empty = new Apache.Arrow.RecordBatch.Builder().Append("Data", false, new Apache.Arrow.BinaryArray.Builder().Build()).Build();
+        var decode = Opc.OpcGrainContext.Create<IPipelineOperatorContext>(null!, null!, new Dictionary<string, string> { ["ColumnOptions:0:Name"] = "V" });
+        await new Fusion.Pipeline.Standard.BinaryDecodeOperator().ExecuteAsync(decode, empty, default);
+
+        var csv = System.Text.Encoding.UTF8.GetBytes("1,2\n3,4");
+        var file = new Apache.Arrow.RecordBatch.Builder().Append("FileData", false, new Apache.Arrow.BinaryArray.Builder().Append(csv.AsSpan()).Build()).Build();
+        var read = Opc.OpcGrainContext.Create<IPipelineOperatorContext>(null!, null!, new Dictionary<string, string>
+        {
+            ["Columns:0:Title"] = "A", ["Columns:0:DataType"] = "Int32", ["Columns:1:Title"] = "B", ["Columns:1:DataType"] = "Int32"
+        });
+        await new Fusion.Pipeline.Standard.FromCsvOperator().ExecuteAsync(read, file, new CancellationToken(true));
+
+        var decoded = Assert.Single(((Opc.OpcGrainContext)(object)decode).Emitted);
+        Assert.Equal((int)Fusion.Pipeline.Standard.BinaryDecodeOperator.Selector.Error, decoded.Selector);
+        Assert.Contains("Insufficient data", ((Apache.Arrow.StringArray)decoded.Batch!.Column("ErrorMessage")).GetString(0));
+        Assert.Empty(((Opc.OpcGrainContext)(object)read).Emitted);
+    }
+
+    [Fact]
+    public async Task Csv_and_json_numbers_parse_alike_under_any_host_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var csv = await Fusion.Pipeline.Standard.FromCsvOperator.ParseAsync(new Fusion.Pipeline.Standard.FromCsvOperator.Options
+            {
+                SeparatorCharacter = ",",
+                Columns = [new() { Title = "D", DataType = Apache.Arrow.Types.ArrowTypeId.Double }, new() { Title = "F", DataType = Apache.Arrow.Types.ArrowTypeId.Float }]
+            }, new StringReader("1.5,2.25"), (_, message) => throw new Xunit.Sdk.XunitException(message), default);
+            var json = Fusion.Pipeline.Standard.JsonParseOperator.Parse("{\"v\": 1.5}", [new() { Name = "V", Query = "v", DataType = "number" }]);
+
+            Assert.Equal((1.5, 2.25f), (((Apache.Arrow.DoubleArray)csv.Column("D")).GetValue(0), ((Apache.Arrow.FloatArray)csv.Column("F")).GetValue(0)));
+            Assert.Equal(1.5, ((Apache.Arrow.DoubleArray)json.Column("V")).GetValue(0));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -38,7 +38,7 @@ public class XsvSerializer<T>
         // Copied once, so headers added to the builder after Build do not affect this serializer.
         Headers = headers.ToArray();
         HeadersWritten = false;
-        StreamWriter = new StreamWriter(stream, Encoding.UTF8);
+        StreamWriter = new StreamWriter(stream, SerializerOptions.Encoding ?? Encoding.UTF8);
     }
 
 
