@@ -98,12 +98,14 @@ public partial class SqliteCache<TCommand>(
         {
             var buffer = MessagePackSerializer.Serialize(record.Command, TypelessContractlessStandardResolver.Options);
             // The batch is stored in the Arrow file format that Reduce reads back.
-            using var batchStream = new MemoryStream();
+            object batchBuffer = DBNull.Value;
             if (record.Batch is not null)
             {
+                using var batchStream = new MemoryStream();
                 using var batchWriter = new ArrowFileWriter(batchStream, record.Batch.Schema, leaveOpen: true);
                 batchWriter.WriteRecordBatch(record.Batch);
                 batchWriter.WriteEnd();
+                batchBuffer = batchStream.ToArray();
             }
             using var cmd = CreateCommand(conn, "insert into cache (id, timestamp, sequence, count, len, batch, command)" +
                                                 " values (@id, @timestamp, @sequence, @count, @len, @batch, @command);");
@@ -113,7 +115,7 @@ public partial class SqliteCache<TCommand>(
             cmd.Parameters.AddWithValue("sequence", record.Sequence);
             cmd.Parameters.AddWithValue("count", record.Count);
             cmd.Parameters.AddWithValue("len", record.Length);
-            cmd.Parameters.AddWithValue("batch", record.Batch is null ? DBNull.Value : batchStream.ToArray());
+            cmd.Parameters.AddWithValue("batch", batchBuffer);
             cmd.Parameters.AddWithValue("command", buffer);
             try
             {
