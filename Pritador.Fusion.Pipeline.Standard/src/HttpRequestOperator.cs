@@ -153,6 +153,11 @@ public class HttpRequestOperator : BasePipelineOperator
 				_ => null
 			};
 
+		// Column and template content report their own errors; no request goes out without its body.
+		if (content == null && options.ContentSource is HttpContentSource.Column or HttpContentSource.Template) {
+			return null;
+		}
+
 		return new HttpClient.Request
 		{
 			Uri = uri.ToString(),

@@ -169,13 +169,13 @@ public class HysteresisOperator : BasePipelineOperator
         state.LastRowFromPreviousRecorded = lastAdded == data.Length - 1;
 
         var hValues = hysteresisColumn.Build();
-        // State is only committed when some row was emitted; with no output the batch produces
-        // nothing and no state is committed.
+        // State and the last-row copy are committed for every batch, so a crossing at the start
+        // of the next batch sees this batch's final row; a batch without output emits nothing.
+        SetLastRow(state, data);
+        await stateContext.CommitAsync(state);
+
         if (hValues.Length > 0)
         {
-            SetLastRow(state, data);
-            await stateContext.CommitAsync(state);
-
             RecordBatch output = BuildOutputRecordBatch(state, appenders, hValues);
             await context.EmitAsync(output, Selector.Success);
         }

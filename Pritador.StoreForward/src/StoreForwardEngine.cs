@@ -184,8 +184,9 @@ public class StoreForwardEngine<TCommand> : IDisposable
             var cutoff = TimeSpan.FromMilliseconds(Options.MemoryStore.MaximumStorageDuration);
 
             // When storage is full (80% of the way full), we force eviction to stop the service from crashing.
+            // A capacity of 0 means no limit, so it never forces eviction.
             var occupancy = MemoryCache.Statistics.RecordSize / Math.Max(Options.MemoryStore.MaximumCapacity, 0.0001);
-            var force = occupancy >= StorageThresholdRatio;
+            var force = Options.MemoryStore.MaximumCapacity != 0 && occupancy >= StorageThresholdRatio;
 
             lock (_lock)
             {
@@ -425,9 +426,9 @@ public class StoreForwardEngine<TCommand> : IDisposable
         // Ensure we have enough data to flush.
         var storageUsage = cache.Statistics.RecordSize / Math.Max(options.MaximumCapacity, 0.0001);
         // A flush happens when any of these holds: the cache is disabled, occupancy is at least
-        // 0.8, a full batch is waiting (for example 100 records with FlushBatchSize 100), or
-        // FlushInterval has elapsed since the last successful forward.
-        var shouldFlush = !options.Enabled || storageUsage >= StorageThresholdRatio ||
+        // 0.8 of a set capacity (0 is no limit), a full batch is waiting (for example 100 records
+        // with FlushBatchSize 100), or FlushInterval has elapsed since the last successful forward.
+        var shouldFlush = !options.Enabled || (options.MaximumCapacity != 0 && storageUsage >= StorageThresholdRatio) ||
                           cache.Statistics.RecordCount >= Options.FlushBatchSize ||
                           (batchTimer.Elapsed >= batchDuration && cache.Statistics.RecordCount > 0);
         if (!shouldFlush)

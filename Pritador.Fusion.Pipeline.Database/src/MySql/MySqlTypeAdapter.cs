@@ -89,7 +89,7 @@ internal class MySqlTypeAdapter : SqlTypeAdapter
 			ArrowTypeId.Time32 => "TIME",
 			ArrowTypeId.Time64 => "TIME",
 			ArrowTypeId.Timestamp => "DATETIME",
-			ArrowTypeId.Decimal128 => "DECIMAL",
+			ArrowTypeId.Decimal128 => "DECIMAL(38,18)",
 			_ => throw new($"Arrow Type ({arrowType}) not yet supported")
 		};
 	}

@@ -177,7 +177,7 @@ internal class SqlServerTypeAdapter : SqlTypeAdapter
             ArrowTypeId.Timestamp or ArrowTypeId.Date64 => "datetime2",
             ArrowTypeId.Time32 => "time",
             ArrowTypeId.Time64 => "time",
-            ArrowTypeId.Decimal128 => "decimal",
+            ArrowTypeId.Decimal128 => "decimal(38, 18)",
             _ => throw new Exception($"Arrow Type ({arrowType}) not yet supported")
         };
     }

@@ -149,6 +149,12 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
     [Authorize(Admin = true)]
     public async Task ResumeAsync(CancellationToken cancellationToken)
     {
+        // A run already going in this activation is left to go on; resuming would start a second.
+        if (JobTask is not null)
+        {
+            return;
+        }
+
         // Only Failed or Running jobs can be resumed. Any other status is logged and the grain is
         // released right away instead of being kept active.
         if (!CanResume())
@@ -223,8 +229,8 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
                 await UpdateAsync(job => job.Cancelling());
 
                 // This cancels the run token and then awaits JobTask, so by the time state is
-                // cleared OnJobComplete has already run. Its status update was skipped only if the
-                // grain token was cancelled.
+                // cleared OnJobComplete has already run. It skipped its status update, as the job
+                // is Cancelling.
                 await CancelOperatorExecutionAsync();
 
                 // Clear state 
@@ -438,8 +444,9 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
 
             try
             {
-                // Skip update if grain is cancelling, could be in a cancelation request and possibly inconsistent state
-                if (!GrainCancellationTokenSource.IsCancellationRequested)
+                // Skip update if grain is cancelling or a cancel request is under way: that request
+                // sets the final status
+                if (!GrainCancellationTokenSource.IsCancellationRequested && Job.Status is not PipelineJobStatus.Cancelling)
                 {
                     if (faulted)
                     {
@@ -502,12 +509,13 @@ public class PipelineJobGrain : Grain<PipelineJobState>, IPipelineJobGrain, IDis
             await foreach (var @event in JobEventStream.SubscribeAsync(cancellationToken).ConfigureAwait(false))
             {
                 // Only alert events are persisted. Status-change events published on the same
-                // stream by UpdateAsync are skipped here, up to the final one, which ends the run.
+                // stream by UpdateAsync are skipped here, up to the final one or a cancel, which
+                // ends the run.
                 if (@event is AlertPipelineJobEvent alertEvent)
                 {
                     await DispatchAlertAsync(alertEvent.Alert, cancellationToken);
                 }
-                else if (@event is StatusChangedPipelineJobEvent { Status: PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelled })
+                else if (@event is StatusChangedPipelineJobEvent { Status: PipelineJobStatus.Completed or PipelineJobStatus.Faulted or PipelineJobStatus.Cancelling or PipelineJobStatus.Cancelled })
                 {
                     break;
                 }

@@ -71,14 +71,18 @@ public class StoreForwardTests
         var model = NewResource("database/mysql", new Dictionary<string, string>
         {
             ["ConnectionString"] = MySqlBehindPort(port),
-            ["storeForward:MemoryStore:MaximumStorageDuration"] = "300",
+            ["storeForward:MemoryStore:MaximumStorageDuration"] = "3000",
+            // No limit: nothing is forced out to disk before it is stale.
+            ["storeForward:MemoryStore:MaximumCapacity"] = "0",
         });
         var mysql = await ConfigureAsync(new MySqlResource(Logs, Logs.CreateLogger<MySqlResource>()), model);
         await mysql.StartAsync();
         try
         {
             await mysql.InsertAsync(new[] { Insert(table, Rows((1, "a"), (2, "b"))) }, true, CancellationToken.None);
-            Assert.Equal(2, (await mysql.GetStoreForwardStateAsync()).MemoryCacheRecordCount);
+            await WaitUntilAsync(async () => (await mysql.GetStoreForwardStateAsync()).ForwardErrorCount > 0);
+            var held = await mysql.GetStoreForwardStateAsync();
+            Assert.Equal((2L, 0L), (held.MemoryCacheRecordCount, held.PersistentCacheRecordCount));
 
             await WaitUntilAsync(async () => await mysql.GetStoreForwardStateAsync() is { MemoryCacheRecordCount: 0, PersistentCacheRecordCount: 2 });
 

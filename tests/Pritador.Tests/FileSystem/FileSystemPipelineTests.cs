@@ -14,7 +14,7 @@ namespace Pritador.Tests.FileSystem;
 [Collection(ClusterCollection.Name)]
 public sealed class FileSystemPipelineTests(ClusterFixture cluster)
 {
-    private const int ReadSuccess = 0, WriteSuccess = 0, WatchCreated = 2;
+    private const int ReadSuccess = 0, WriteSuccess = 0, WatchAny = 0, WatchCreated = 2;
 
     [Fact]
     public async Task WrittenFile_IsReadBack()
@@ -116,6 +116,34 @@ public sealed class FileSystemPipelineTests(ClusterFixture cluster)
         await job.WaitForAsync(PipelineRun.IsFinished);
 
         Assert.Equal("a,b\n1,2\n", File.ReadAllText(seen));
+    }
+
+    [Fact]
+    public async Task Watch_GivesTheSizeOfAFileOverTwoGigabytes()
+    {
+        cluster.SignIn();
+        var (resource, folder) = await ModuleFlow.CreateFolderResourceAsync(cluster);
+        Directory.CreateDirectory(Path.Combine(folder, "inbox"));
+
+        var flow = new ModuleFlow();
+        var watch = flow.Add("std/file/watch", new Dictionary<string, string>
+        {
+            ["Resource"] = resource.ToString(), ["Path"] = "inbox", ["Filter"] = "*.bin",
+            ["ObservationMode"] = "Polling", ["PollingMode:PollingIntervalMilliseconds"] = "200"
+        });
+        flow.Pipe(watch, flow.Add("std/log", new Dictionary<string, string> { ["Level"] = "warn", ["Template"] = "{{ input[\"Size\"][0] }}" }), WatchAny);
+
+        var job = await cluster.StartAsync(flow.Build());
+        await job.WaitForAsync(x => x.Status == PipelineJobStatus.Running);
+        await Task.Delay(1000);
+        // A sparse file: 3 GiB long, without taking the disk space.
+        using (var file = File.Create(Path.Combine(folder, "inbox", "big.bin")))
+            file.SetLength(3L << 30);
+
+        for (var i = 0; i < 100 && !(await job.GetAlertsAsync()).Any(x => x.Message == "3221225472"); i++) await Task.Delay(100);
+        await job.CancelAsync();
+
+        Assert.Contains("3221225472", (await job.GetAlertsAsync()).Select(x => x.Message));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Threading.Channels;
 using Apache.Arrow;
 using Microsoft.Extensions.DependencyInjection;
+using Orleans.Runtime;
 using Orleans.Serialization;
 using Pritador.Fusion.Infrastructure;
 using Pritador.Fusion.Infrastructure.Domain;
@@ -105,8 +106,22 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
         await job.WriteMemoryAsync("client", "value");
         Assert.Equal(new Dictionary<string, string> { ["tick"] = "ticked", ["client"] = "value" }, (await job.GetMemorySnapshotAsync()).Value);
 
+        // The job's event stream shows each status the cancel passes through.
+        var queue = cluster.Grains.GetGrain<IBroadcastStreamGrain>(BroadcastStreamId.Create(Constants.PipelineEventNamespace, running.Id).ToString());
+        var subscription = Guid.NewGuid();
+        await queue.SubscribeAsync(subscription);
         var cancelled = await job.CancelAsync();
+        RequestContext.Set("SubscriptionId", subscription);
+        var statuses = new List<PipelineJobStatus>();
+        while (statuses.LastOrDefault() != PipelineJobStatus.Cancelled)
+        {
+            var message = await queue.DequeueAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+            if (cluster.Client.ServiceProvider.GetRequiredService<Serializer>().Deserialize<PipelineJobEvent>(message.Data) is StatusChangedPipelineJobEvent changed)
+                statuses.Add(changed.Status);
+        }
 
+        RequestContext.Remove("SubscriptionId");
+        Assert.Equal([PipelineJobStatus.Cancelling, PipelineJobStatus.Cancelled], statuses);
         Assert.Equal(PipelineJobStatus.Cancelled, cancelled.Status);
         Assert.Equal(PipelineJobStatus.Cancelled, (await job.GetAsync()).Status);
         // Deleting the job takes it off the supervisor's list.
@@ -147,6 +162,9 @@ public sealed class PipelineJobTests(ClusterFixture cluster)
             await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.SaveState, Guid.Empty));
             await Task.Delay(100);
         }
+
+        // Resuming the paused run starts no second one beside it.
+        await job.ResumeAsync();
 
         // A step pauses again at the next operator called.
         await job.DebugCommandAsync(new PipelineDebugCommand(PipelineDebugCommandId.Step, Guid.Empty));

@@ -115,11 +115,14 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
             .Op("hysteresis", "std/hysteresis", "ValueColumn=V", "HysteresisColumn=Slope", "RateChangeThreshold=1")
             .Op("each", "std/foreach")
             .Op("trigger", "std/trigger", "ColumnName=V", "TriggerMode=Rising")
+            .Op("rows", "std/foreach")
+            .Op("rowhysteresis", "std/hysteresis", "ValueColumn=V", "HysteresisColumn=Slope", "RateChangeThreshold=1")
             .Pipe("data", "avg", 0).Pipe("data", "sum", 0).Pipe("data", "hysteresis", 0).Pipe("data", "steps", 0)
-            .Pipe("steps", "each", 0).Pipe("each", "trigger", 0)
+            .Pipe("steps", "each", 0).Pipe("each", "trigger", 0).Pipe("data", "rows", 0).Pipe("rows", "rowhysteresis", 0)
             .Capture("avg", "avg", 0)
             .Capture("sum", "sum", 0)
             .Capture("hysteresis", "hysteresis", 0)
+            .Capture("rowhysteresis", "rowhysteresis", 0)
             .Capture("trigger", "triggered", 1)
             .RunAsync(cluster);
 
@@ -127,6 +130,8 @@ public sealed class DataOperatorTests(ClusterFixture cluster)
         Assert.Equal(["V", "74"], job.Rows("sum"));
         // The baseline row, then each change of slope by more than 1 with the row before it.
         Assert.Equal(["V,Slope", "10,0", "12,1", "20,8", "21,1"], job.Rows("hysteresis"));
+        // One row a batch: 11 and 12 emit nothing, and 20's predecessor is 12, the row just before it.
+        Assert.Equal([["V,Slope", "10,0"], ["V,Slope", "12,1", "20,8"], ["V,Slope", "21,1"]], job.AllRows("rowhysteresis"));
         // The first value (no earlier one), then each rise: 1 to 2 and 2 to 5.
         Assert.Equal(["3", "2", "5"], job.AllRows("triggered").Select(x => x[1]));
     }

@@ -60,14 +60,18 @@ public sealed class IoOperatorTests(ClusterFixture cluster)
             .Op("http", "std/http", "Method=GET", "Url=items/{{ input[\"Id\"][0] }}", $"Resource={service}", "QueryParams:q=a b")
             .Op("rest", "std/rest/get", "Method=GET", "Url=items", $"Resource={closed}")
             .Op("response", "std/select", "Columns:0:Source=StatusCode", "Columns:1:Source=ContentType", "Columns:2:Source=Content")
-            .Pipe("data", "http", 0).Pipe("http", "response", 0).Pipe("data", "rest", 0)
+            // Its body column is missing: no request goes out.
+            .Op("post", "std/http", "Method=POST", "Url=items", $"Resource={service}", "ContentSource=Column", "ContentColumn=Body")
+            .Pipe("data", "http", 0).Pipe("http", "response", 0).Pipe("data", "rest", 0).Pipe("data", "post", 0)
             .Capture("response", "response", 0)
             .Capture("rest", "unreachable", 1)
+            .Capture("post", "nobody", 1)
             .RunAsync(cluster);
 
         Assert.Equal(["StatusCode,ContentType,Content", "200,application/json,\"{\"\"path\"\":\"\"/items/7?q=a%20b\"\"}\""], job.Rows("response"));
         Assert.Equal("GET", Assert.Single(server.Requests).Method);
         Assert.Equal(["Id", "7"], job.Rows("unreachable"));
+        Assert.Equal(["Id", "7"], job.Rows("nobody"));
         Assert.True(job.Alerted(PipelineAlertSeverity.Error, "There was a problem completing the HTTP request"));
     }
 

@@ -124,12 +124,12 @@ public class FileWatchOperator : BasePipelineOperator
                         else
                             AppendObjectAlgorithm.Append(tb, fileSystemChange.LastModified);
                     }))
-                    .Append("Size", true, b => b.Int32(ib =>
+                    .Append("Size", true, b => b.Int64(ib =>
                     {
                         if (fileSystemChange.Size == null)
                             ib.AppendNull();
                         else
-                            ib.Append((int)fileSystemChange.Size.Value);
+                            ib.Append(fileSystemChange.Size.Value);
                     }))
                     .Append("ContentType", false, b => b.String(sb => sb.Append(fileSystemChange.ContentType)))
                     .Append("Extension", false, b => b.String(sb => sb.Append(fileSystemChange.Extension)));
